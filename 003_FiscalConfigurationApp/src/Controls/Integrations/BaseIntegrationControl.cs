@@ -1,0 +1,82 @@
+using System;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace FiscalConfigurationApp.Controls.Integrations;
+
+public class BaseIntegrationControl : UserControl
+{
+    public BaseIntegrationControl()
+    {
+    }
+
+    private void InitializeComponent()
+    {
+        SuspendLayout();
+        // 
+        // BaseIntegrationControl
+        // 
+        Name = "BaseIntegrationControl";
+        Size = new System.Drawing.Size(388, 150);
+        ResumeLayout(false);
+    }
+
+    /// <summary>
+    /// Subclasses must override both methods; the base versions throw.
+    /// </summary>
+    public virtual Task SetConfig(JObject config)
+    {
+        throw new NotImplementedException();
+    }
+
+    public virtual JObject GetConfig()
+    {
+        throw new NotImplementedException();
+    }
+
+    public static async Task<BaseIntegrationControl> GetControl(string platform, string type, JObject config)
+    {
+        config ??= new JObject();
+
+        BaseIntegrationControl result = null;
+
+        try
+        {
+            // Type matching ignores case; a null type throws and is reported through the catch
+            // below.
+            switch (type.ToLower())
+            {
+                case "rkeeper":
+                    result = new RKeeperControl();
+                    break;
+                case "belvaza":
+                    result = new BelvazaControl();
+                    break;
+                case "snkterminal":
+                    result = new SnkTerminalControl();
+                    break;
+                case "moy_sklad":
+                    result = new MoySkladControl();
+                    break;
+            }
+
+            // Unknown types raise an error so the user sees the type name instead of an empty
+            // panel.
+            if (result == null)
+                throw new Exception("Неизвестный тип интеграции: " + type);
+
+            await result.SetConfig(config);
+        }
+        catch (Exception e)
+        {
+            // Errors are shown, not rethrown; callers get null or a control whose config failed to
+            // load.
+            MainForm.ShowError(e, null);
+        }
+
+
+        return result;
+    }
+}
