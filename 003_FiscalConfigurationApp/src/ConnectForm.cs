@@ -1,6 +1,5 @@
 using Commons.Utils;
-using MeaMod.DNS.Multicast;
-using MeaMod.DNS.Model;
+using Makaretu.Dns;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

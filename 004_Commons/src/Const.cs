@@ -11,4 +11,10 @@ public static class Const
     /// Shift lifetime in days.
     /// </summary>
     public const int SHIFT_EXPIRATION_DAYS = 1;
+
+    public static class Urls
+    {
+        public const string BelvazaUrlProd = "https://api.cloud.example";
+        public const string BelvazaUrlTest = "https://test.api.cloud.example";
+    }
 }

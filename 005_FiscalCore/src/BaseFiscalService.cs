@@ -1,5 +1,6 @@
 using Commons.Utils;
 using FiscalCore.Core;
+using FiscalCore.Core.DTO;
 using FiscalCore.Core.FN;
 using FiscalCore.Core.Printer;
 using FiscalCore.Core.Printer.Templates.Xml;
@@ -284,6 +285,11 @@ namespace FiscalCore
         {
             return SmartCardFacade.GetSmartCardReaders(fiscalCore);
         }
+
+        /// <summary>
+        /// No smart-card readers unless an engine that uses them overrides this.
+        /// </summary>
+        public virtual SmartCardInfoDTO[] GetSmartCardInfo(Core.FiscalCore fiscalCore) => Array.Empty<SmartCardInfoDTO>();
 
         public UpdateManager ServiceUpdateManager => updateManager;
 

@@ -134,6 +134,8 @@ namespace ServerCommons.Utils
             }
         }
 
+        public bool IsListening => listener.IsListening;
+
         public void Dispose()
         {
             listener?.Stop();

@@ -103,7 +103,7 @@ namespace ServerCommons.Utils
             }
         }
 
-        public int ExecuteNonQuery(string data, IDictionary<string, object> param)
+        public int ExecuteNonQuery(string data, IDictionary<string, object> param = null)
         {
             return ExecuteSqlCommand<int>(data, param, c => c.ExecuteNonQuery());
         }
@@ -113,7 +113,7 @@ namespace ServerCommons.Utils
             return ExecuteSqlCommand<T>(data, param, c => c.ExecuteScalar());
         }
 
-        public List<IDictionary<string, object>> ExecuteQuery(string data, IDictionary<string, object> param)
+        public List<IDictionary<string, object>> ExecuteQuery(string data, IDictionary<string, object> param = null)
         {
             return ExecuteSqlCommand<List<IDictionary<string, object>>>(data, param, (c) =>
             {

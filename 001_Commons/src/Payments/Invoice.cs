@@ -29,7 +29,7 @@ namespace Commons.Payments
             // for deserialization
         }
 
-        public Invoice(string source, string type, InvoiceItem[] items, DateTime date, decimal amount, JObject sourceData)
+        public Invoice(string source, string type, InvoiceItem[] items, DateTime date, decimal amount, JObject sourceData = null)
         {
             // OrderId and DbId start as the Id string, so LogId shows just the Id until DbId is
             // changed.

@@ -199,7 +199,7 @@ namespace Commons.Fiscal
             }
         }
 
-        public void SetSignature(byte[] data, int offset)
+        public void SetSignature(byte[] data, int offset = 0)
         {
             Buffer.BlockCopy(data, offset, signature, 0, SIGNATURE_SIZE);
         }

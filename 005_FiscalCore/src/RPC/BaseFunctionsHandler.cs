@@ -19,13 +19,13 @@ namespace FiscalCore.RPC
         }
 
         /// <summary>
-        /// initialize = true initializes the core first if needed; false returns it as it is.
+        /// checkInit = true initializes the core first if needed; false returns it as it is.
         /// </summary>
-        public FiscalCore.Core.FiscalCore GetFiscalCore(bool initialize = true)
+        public FiscalCore.Core.FiscalCore GetFiscalCore(bool checkInit = true)
         {
             try
             {
-                if (initialize)
+                if (checkInit)
                     fiscalCore.InitializeIfNeeded();
             }
             catch (FiscalCoreException t)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
-using MeaMod.DNS.Model;
-using MeaMod.DNS.Multicast;
+using Makaretu.Dns;
 
 namespace FiscalCore.Utils
 {

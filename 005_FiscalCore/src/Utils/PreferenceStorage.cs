@@ -126,7 +126,7 @@ namespace FiscalCore.Utils
         /// Every typed getter returns defaultValue whenever the Helper read throws. Only inline
         /// settings are read, never the separate files.
         /// </summary>
-        public bool GetBool(string key, bool defaultValue)
+        public bool GetBool(string key, bool defaultValue = false)
         {
             try
             {
@@ -138,7 +138,7 @@ namespace FiscalCore.Utils
             }
         }
 
-        public int GetInt(string key, int defaultValue)
+        public int GetInt(string key, int defaultValue = 0)
         {
             try
             {
@@ -150,7 +150,7 @@ namespace FiscalCore.Utils
             }
         }
 
-        public long GetLong(string key, long defaultValue)
+        public long GetLong(string key, long defaultValue = 0)
         {
             try
             {
@@ -186,7 +186,7 @@ namespace FiscalCore.Utils
             }
         }
 
-        public string GetString(string key, string defaultValue)
+        public string GetString(string key, string defaultValue = null)
         {
             try
             {

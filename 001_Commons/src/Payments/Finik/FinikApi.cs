@@ -201,6 +201,16 @@ namespace Commons.Payments.Finik
             }
         }
 
+        /// <summary>
+        /// Payments are reported only by callback, so polling finds nothing new.
+        /// </summary>
+        public override PaymentOperationStatus GetQrStatus(Invoice invoice, out List<PaymentTransaction> payments, out JObject statusResponse)
+        {
+            payments = new List<PaymentTransaction>();
+            statusResponse = null;
+            return PaymentOperationStatus.Pending;
+        }
+
         public override void ExecuteCancelRequest(Invoice invoice)
         {
         }

@@ -31,7 +31,7 @@ namespace Commons.Utils.Graphics
         /// The size argument only sets the wrap width; empty input returns zero width and one line
         /// height.
         /// </summary>
-        public Size MeasureString(string input, FontWrapper font, Size size, StringFormat stringFormat)
+        public Size MeasureString(string input, FontWrapper font, Size size, StringFormat stringFormat = null)
         {
             var options = new TextOptions(font.Font)
             {

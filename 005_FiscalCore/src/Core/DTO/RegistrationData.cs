@@ -1,5 +1,4 @@
 using Commons.Utils;
-using FiscalCore.Core.Storage;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Linq;

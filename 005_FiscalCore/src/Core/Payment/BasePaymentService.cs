@@ -910,7 +910,7 @@ namespace FiscalCore.Core.Payment {
             response = null;
             usbDevice ??= new UsbAndroidDevice(fiscalModule.Logger, usbDeviceId, usbDeviceId, fiscalModule.Mode);
 
-            bool result = usbDevice.ExecuteUsbRequest(request, data, timeout, ref response);
+            bool result = usbDevice.ExecuteUsbRequest(request, data, timeout, out response);
             if (!result) {
                 errorMessage = usbDevice.ErrorMessage;
                 SetPosRequestStatus(id, true, false, errorMessage);

@@ -754,7 +754,7 @@ namespace FiscalCore.Core.Printer
             if (cGraphics == null)
             {
                 // Always full strip size. FlushBitmap crops it to the used height.
-                cBitmap = new BitmapWrapper(printWidth, printHeight, Commons.Utils.Graphics.PixelFormat.Format32bppArgb);
+                cBitmap = new BitmapWrapper(printWidth, printHeight, global::Commons.Utils.Graphics.PixelFormat.Format32bppArgb);
                 if (this.dpiX > 0 && this.dpiY > 0)
                 {
                     cBitmap.SetResolution(dpiX, dpiY);
@@ -792,7 +792,7 @@ namespace FiscalCore.Core.Printer
                     if (cY > 0)
                     {
                         // Copies only the used top cY rows into a bitmap of exact height.
-                        var cBitmap2 = new BitmapWrapper(cBitmap.Width, cY, Commons.Utils.Graphics.PixelFormat.Format32bppArgb);
+                        var cBitmap2 = new BitmapWrapper(cBitmap.Width, cY, global::Commons.Utils.Graphics.PixelFormat.Format32bppArgb);
                         try
                         {
                             if (this.dpiX > 0 && this.dpiY > 0)

@@ -5,8 +5,6 @@ using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using Commons.Utils;
 using System.Linq;
-using Commons.MidalixLib.Impl;
-using FiscalCore.Core.Inputs;
 
 namespace FiscalCore.Core.Printer
 {

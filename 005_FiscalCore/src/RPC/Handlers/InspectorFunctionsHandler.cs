@@ -1,6 +1,5 @@
 using System;
 using FiscalCore.Core;
-using FiscalCore.Core.DBHandler;
 using FiscalCore.Core.Printer;
 using FiscalCore.Core.Printer.Receipts;
 

@@ -5,9 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Text;
 using FiscalCore.Core;
-using FiscalCore.Core.DBHandler;
 using Commons.Payments;
-using FiscalCore.Core.Messages;
 using FiscalCore.Core.DTO;
 using FiscalCore.RPC.Handlers.Internal;
 

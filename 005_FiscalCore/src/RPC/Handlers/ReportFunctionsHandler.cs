@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using Newtonsoft.Json.Linq;
 using FiscalCore.Core;
-using FiscalCore.Core.DBHandler;
 using FiscalCore.Core.DTO;
 using FiscalCore.Core.Printer;
 using FiscalCore.Core.Printer.Receipts;

@@ -6,7 +6,6 @@ using System.Numerics;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Commons.Network;
 using Commons.Utils;
 using Commons.Utils.Graphics;
 using FiscalCore.Core.DTO;

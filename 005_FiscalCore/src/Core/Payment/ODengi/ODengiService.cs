@@ -37,7 +37,7 @@ public class ODengiService : BasePaymentService
     protected override string DefaultTitle => "О-Деньги";
     protected override string DefaultIcon => defaultIcon;
 
-    protected override bool ExecutePaymentInternal(Commons.Payments.Invoice invoice)
+    protected override bool ExecutePaymentInternal(global::Commons.Payments.Invoice invoice)
     {
         try
         {
@@ -56,11 +56,11 @@ public class ODengiService : BasePaymentService
             // Only the QR string is passed; no bitmap is supplied for display.
             SetPaymentQr(Title, invoice.Qr, null, invoice.Amount);
 
-            Commons.Payments.PaymentOperationStatus status = Commons.Payments.PaymentOperationStatus.CREATED;
+            global::Commons.Payments.PaymentOperationStatus status = global::Commons.Payments.PaymentOperationStatus.CREATED;
             JObject statusResponse = null;
             // Loops while the invoice stays CREATED. CheckAbort runs each round; disposal also
             // stops it.
-            while (!isDisposed && status == Commons.Payments.PaymentOperationStatus.CREATED)
+            while (!isDisposed && status == global::Commons.Payments.PaymentOperationStatus.CREATED)
             {
                 CheckAbort();
                 status = api.GetQrStatus(invoice, out _, out statusResponse);
@@ -70,7 +70,7 @@ public class ODengiService : BasePaymentService
                 fiscalModule.Logger.Log(logTag, statusResponse.ToString(Formatting.None));
             }
 
-            if (status == Commons.Payments.PaymentOperationStatus.SUCCESS)
+            if (status == global::Commons.Payments.PaymentOperationStatus.SUCCESS)
             {
                 // invoiceId must be set in SourceData by the status call. It serves both as the
                 // transaction number and as the receipt line.
@@ -101,19 +101,19 @@ public class ODengiService : BasePaymentService
         }
     }
 
-    protected override void InitiateInvoiceInternal(Commons.Payments.Invoice invoice)
+    protected override void InitiateInvoiceInternal(global::Commons.Payments.Invoice invoice)
     {
         var registrationData = fiscalModule.RegistrationData;
         invoice.Description = registrationData.Place + ", " + registrationData.Address;
         api.CreateQR(invoice);
     }
 
-    protected override Commons.Payments.PaymentOperationStatus GetQrStatus(Commons.Payments.Invoice invoice, out List<Commons.Payments.PaymentTransaction> payments, out JObject statusResponse)
+    protected override global::Commons.Payments.PaymentOperationStatus GetQrStatus(global::Commons.Payments.Invoice invoice, out List<global::Commons.Payments.PaymentTransaction> payments, out JObject statusResponse)
     {
         return api.GetQrStatus(invoice, out payments, out statusResponse);
     }
 
-    protected override void CancelInvoiceInternal(Commons.Payments.Invoice invoice)
+    protected override void CancelInvoiceInternal(global::Commons.Payments.Invoice invoice)
     {
         api.ExecuteCancelRequest(invoice);
     }
@@ -126,14 +126,14 @@ public class ODengiService : BasePaymentService
         return true;
     }
 
-    protected override bool ExecuteRefundInternal(Commons.Payments.PaymentTransaction transaction, decimal amount)
+    protected override bool ExecuteRefundInternal(global::Commons.Payments.PaymentTransaction transaction, decimal amount)
     {
         return true;
     }
 
     protected override bool CancelLastPaymentInternal()
     {
-        Commons.Payments.Invoice invoice = GetLastInvoice();
+        global::Commons.Payments.Invoice invoice = GetLastInvoice();
         if (invoice != null)
         {
             api.ExecuteCancelRequest(invoice);

@@ -143,7 +143,7 @@ public class OptimaService : BasePaymentService
             : new JValue((long)amount);
     }
 
-    protected override bool ExecutePaymentInternal(Commons.Payments.Invoice invoice)
+    protected override bool ExecutePaymentInternal(global::Commons.Payments.Invoice invoice)
     {
         var amount = invoice.Amount;
 
@@ -219,7 +219,7 @@ public class OptimaService : BasePaymentService
         return true;
     }
 
-    protected override bool ExecuteRefundInternal(Commons.Payments.PaymentTransaction transaction, decimal amount)
+    protected override bool ExecuteRefundInternal(global::Commons.Payments.PaymentTransaction transaction, decimal amount)
     {
         OptimaTransaction prevStep = OptimaTransaction.FromJson(transaction.TransactionData);
 

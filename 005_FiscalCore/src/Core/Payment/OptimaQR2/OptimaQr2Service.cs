@@ -40,7 +40,7 @@ public class OptimaQr2Service : BasePaymentService
     protected override string DefaultTitle => "Optima";
     protected override string DefaultIcon => defaultIcon;
 
-    protected override bool ExecutePaymentInternal(Commons.Payments.Invoice invoice)
+    protected override bool ExecutePaymentInternal(global::Commons.Payments.Invoice invoice)
     {
         try
         {
@@ -110,19 +110,19 @@ public class OptimaQr2Service : BasePaymentService
         }
     }
 
-    protected override void InitiateInvoiceInternal(Commons.Payments.Invoice invoice)
+    protected override void InitiateInvoiceInternal(global::Commons.Payments.Invoice invoice)
     {
         var registrationData = fiscalModule.RegistrationData;
         invoice.Description = registrationData.Place + ", " + registrationData.Address;
         api.CreateQR(invoice);
     }
 
-    protected override PaymentOperationStatus GetQrStatus(Commons.Payments.Invoice invoice, out List<PaymentTransaction> payments, out JObject statusResponse)
+    protected override PaymentOperationStatus GetQrStatus(global::Commons.Payments.Invoice invoice, out List<PaymentTransaction> payments, out JObject statusResponse)
     {
         return api.GetQrStatus(invoice, out payments, out statusResponse);
     }
 
-    protected override void CancelInvoiceInternal(Commons.Payments.Invoice invoice)
+    protected override void CancelInvoiceInternal(global::Commons.Payments.Invoice invoice)
     {
         api.ExecuteCancelRequest(invoice);
     }
@@ -142,7 +142,7 @@ public class OptimaQr2Service : BasePaymentService
 
     protected override bool CancelLastPaymentInternal()
     {
-        Commons.Payments.Invoice invoice = GetLastInvoice();
+        global::Commons.Payments.Invoice invoice = GetLastInvoice();
         if (invoice != null)
         {
             api.ExecuteCancelRequest(invoice);

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using Commons.Utils;
-using FiscalCore.Core.Fiscal;
 using ServerCommons.Utils;
 
 namespace FiscalCore.Core.Payment.PayMob;

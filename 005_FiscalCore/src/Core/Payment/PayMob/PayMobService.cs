@@ -4,7 +4,6 @@ using System.Text;
 using Commons.Payments;
 using Commons.Utils;
 using FiscalCore.Core.Bills;
-using FiscalCore.Core.Fiscal;
 using FiscalCore.Utils;
 using System.Numerics;
 using Newtonsoft.Json.Linq;

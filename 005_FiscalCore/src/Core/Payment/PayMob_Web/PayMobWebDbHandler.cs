@@ -1,5 +1,4 @@
 using Commons.Utils;
-using FiscalCore.Base;
 using ServerCommons.Utils;
 using System.Collections.Generic;
 using System.Linq;

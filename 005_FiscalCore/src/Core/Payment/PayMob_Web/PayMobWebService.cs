@@ -1,6 +1,5 @@
 using Commons.Payments;
 using Commons.Utils;
-using FiscalCore.Base;
 using FiscalCore.Core.Bills;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -13,7 +12,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
-using static FiscalCore.Base.BaseFiscalModuleWrapper;
 
 namespace FiscalCore.Core.Payment.PayMob_Web
 {

@@ -6,7 +6,6 @@ using ServerCommons.Utils;
 using System.Collections.Generic;
 using System.Linq;
 using static Commons.Utils.Helper;
-using static FiscalCore.Core.Fiscal;
 
 namespace FiscalCore.Core.Payment.PosSoft {
     public class PosSoftDbHandler {

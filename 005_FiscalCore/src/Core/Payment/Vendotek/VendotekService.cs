@@ -5,8 +5,6 @@ using System.Numerics;
 using System.Text;
 using FiscalCore.Core.Bills;
 using Commons.Payments;
-using FiscalCore.Devices;
-using Commons.Drivers;
 using Commons.Utils;
 using Newtonsoft.Json.Linq;
 

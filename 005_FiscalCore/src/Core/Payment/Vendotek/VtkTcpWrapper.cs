@@ -1,8 +1,6 @@
 using Commons.Payments;
 using Commons.Utils;
-using Commons.Wsp;
 using FiscalCore.Core;
-using FiscalCore.Core.Types;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -10,7 +8,6 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Numerics;
 using System.Threading;
-using static FiscalCore.Core.Fiscal;
 
 namespace FiscalCore.Core.Payment.Vendotek {
     /// <summary>

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Commons.Utils;
-using FiscalCore.Models.Config;
 using FiscalCore.RPC;
 using Newtonsoft.Json.Linq;
 

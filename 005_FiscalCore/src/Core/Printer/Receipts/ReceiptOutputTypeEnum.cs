@@ -7,6 +7,8 @@ namespace FiscalCore.Core.Printer.Receipts {
     Paper,
     Bitmaps,
     Html,
-    Pdf
+    Pdf,
+    // Old name of Paper (the hardware printer); declared last so Paper stays the written name.
+    Serial = Paper
   }
 }

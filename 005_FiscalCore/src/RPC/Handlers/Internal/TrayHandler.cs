@@ -314,7 +314,7 @@ public class TrayHandler : BaseFunctionsHandler
     }
   }
 
-  public static void AddFailedPrint(BaseFiscalModuleWrapper fiscalModule, string message, string[] bitmaps, string originalData)
+  public static void AddFailedPrint(BaseFiscalModuleWrapper fiscalModule, string message, string[] bitmaps, string originalData = null)
   {
     lock (statusLock)
     {

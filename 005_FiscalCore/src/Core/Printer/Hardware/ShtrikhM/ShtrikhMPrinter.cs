@@ -2,7 +2,6 @@ using Commons.Utils;
 using Commons.Utils.Graphics;
 using FiscalCore.Core.Commons;
 using FiscalCore.Core.DTO;
-using FiscalCore.Core.Logo;
 using FiscalCore.Core.Printer.Hardware;
 using Newtonsoft.Json.Linq;
 using System;

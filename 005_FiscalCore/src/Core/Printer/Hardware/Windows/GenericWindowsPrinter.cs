@@ -295,7 +295,7 @@ namespace FiscalCore.Core.Printer.Hardware.Windows
 		{
 			using (var stream = new MemoryStream())
 			{
-				image.Save(stream, Commons.Utils.Graphics.ImageFormat.Png);
+				image.Save(stream, global::Commons.Utils.Graphics.ImageFormat.Png);
 				stream.Seek(0, SeekOrigin.Begin);
 				var b = (System.Drawing.Bitmap)System.Drawing.Bitmap.FromStream(stream);
 				b.SetResolution(image.HorizontalResolution, image.VerticalResolution);

@@ -9,6 +9,7 @@ namespace FiscalCore.Core.Printer.Templates.Blocks {
     LOGO,
     LINE,
     QR,
-    BARCODE
+    BARCODE,
+    NONE
   }
 }

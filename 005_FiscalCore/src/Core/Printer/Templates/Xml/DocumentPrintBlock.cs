@@ -1,8 +1,6 @@
 using Commons.Utils;
 using Commons.Utils.Graphics;
-using FiscalCore.Core.DTO.Checks;
 using FiscalCore.Core.Printer.Receipts;
-using FiscalCore.FormExtractor;
 using System.Xml.Serialization;
 
 namespace FiscalCore.Core.Printer.Templates.Xml

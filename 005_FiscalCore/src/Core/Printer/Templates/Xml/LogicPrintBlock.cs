@@ -2,7 +2,6 @@ using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Commons.Utils;
 using FiscalCore.Core.Printer.Templates.Blocks;
-using FiscalCore.Core.Printer.Templates.Text;
 
 namespace FiscalCore.Core.Printer.Templates.Xml;
 
