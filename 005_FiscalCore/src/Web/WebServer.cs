@@ -211,17 +211,13 @@ namespace FiscalCore.Web
             }
         }
 
+        /// <summary>
+        /// The module refuses the request while its licence is not valid; after the first check
+        /// the licence is refreshed in the background, so a request does not wait for the server.
+        /// </summary>
         private void CheckLicense()
         {
-            var fiscalModule = fiscalCore.CurrentFiscalModule;
-            fiscalModule.ValidateLicense(false);
-            if (!fiscalModule.IsLicenseValid())
-            {
-                var message = fiscalModule.GetLicenseMessage();
-                if (string.IsNullOrEmpty(message))
-                    message = "Лицензия недействительна";
-                throw new FiscalCoreException(FiscalErrorEnum.ACCESS_DENIED, message);
-            }
+            fiscalCore.CurrentFiscalModule.CheckLicenseBackground();
         }
 
         private void CheckClosedShift()

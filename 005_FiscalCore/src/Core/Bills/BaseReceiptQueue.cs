@@ -8,7 +8,6 @@ using System.Threading;
 
 using Commons.Fiscal;
 using Commons.Utils;
-using Commons.Json;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

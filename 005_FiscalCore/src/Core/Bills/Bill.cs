@@ -4,7 +4,6 @@ using Commons.Fiscal;
 using Commons.Payments;
 using Commons.Utils;
 using FiscalCore.Core.Commons;
-using FiscalCore.Core.Db;
 using FiscalCore.Core.DTO;
 using FiscalCore.Core.Printer;
 using FiscalCore.Core.Printer.Receipts;

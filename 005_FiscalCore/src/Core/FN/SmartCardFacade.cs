@@ -7,7 +7,6 @@ using System.Net.Http;
 using System.Text;
 using System.Threading;
 using Commons.Utils;
-using FiscalCore.Core.Commons.Files;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PCSC;

@@ -630,7 +630,7 @@ namespace FiscalCore.Core.Payment {
 
             if (status == PaymentOperationStatus.SUCCESS) {
                 fiscalModule.Logger.Log(logTag, statusResponse?.ToString(Newtonsoft.Json.Formatting.None));
-                invoice.Finish(PaymentOperationStatus.SUCCESS);
+                invoice.Finish(PaymentOperationStatus.SUCCESS, null);
             } else if (!isDisposed) {
                 fiscalModule.Logger.Log(logTag, statusResponse?.ToString(Newtonsoft.Json.Formatting.None));
                 invoice.Finish(PaymentOperationStatus.FAILED, "Ошибка платежа");

@@ -880,7 +880,7 @@ namespace FiscalCore.Core.Printer
                 // "ДУБЛИКАТ" header lines.
                 if (j > 0)
                     preparedBlock.Rows.InsertRange(0, PrintRow.Parse("\tДУБЛИКАТ\t"));
-                string[] copyResult = fiscalModule.Printer.PrintRows(preparedBlock.Rows, j == 0 ? "receipt" : "receipt_clone", printData, output);
+                string[] copyResult = fiscalModule.Printer.PrintRows(preparedBlock.Rows, j == 0 ? "receipt" : "receipt_clone", printData, output, false);
                 // Only the first copy's output is returned. Output from later copies is discarded.
                 if (result == null)
                     result = copyResult;
@@ -949,7 +949,7 @@ namespace FiscalCore.Core.Printer
                 fiscalModule.SaveLastDocument(fnRecord, bill);
             }
 
-            return fiscalModule.Printer.PrintRows(PrintRow.Parse(strContent), "payment", printData, output);
+            return fiscalModule.Printer.PrintRows(PrintRow.Parse(strContent), "payment", printData, output, false);
         }
 
         /// <summary>
@@ -1143,7 +1143,7 @@ namespace FiscalCore.Core.Printer
         {
             try
             {
-                fiscalModule.Printer.PrintText(0, "ККМ перешла в автономный режим");
+                fiscalModule.Printer.PrintText(0, "ККМ перешла в автономный режим", null);
             }
             catch(Exception e)
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Commons.Monitoring;
 using Commons.Utils;
 
 namespace FiscalCore.Utils.Monitoring
@@ -16,10 +17,11 @@ namespace FiscalCore.Utils.Monitoring
         private const string LOG_TAG = "Monitoring";
 
         private static readonly object instancesLock = new object();
-        private static readonly List<MonitoringFacade> instances = new List<MonitoringFacade>();
+        // Weak, so the facades of modules dropped by a restart are not kept alive.
+        private static readonly List<WeakReference<MonitoringFacade>> instances = new List<WeakReference<MonitoringFacade>>();
 
         private readonly object eventsLock = new object();
-        private readonly Dictionary<string, MonitoringEvent> events = new Dictionary<string, MonitoringEvent>();
+        private readonly Dictionary<string, MonitoringEventItem> events = new Dictionary<string, MonitoringEventItem>();
         private readonly ILogger logger;
 
         public MonitoringFacade(ILogger logger)
@@ -27,18 +29,19 @@ namespace FiscalCore.Utils.Monitoring
             this.logger = logger;
             lock (instancesLock)
             {
-                instances.Add(this);
+                instances.RemoveAll(r => !r.TryGetTarget(out _));
+                instances.Add(new WeakReference<MonitoringFacade>(this));
             }
         }
 
         public void AddErrorEvent(string category, string tag, string message)
         {
-            AddEvent(true, category, tag, message);
+            AddEvent(MonitoringEventType.Error, category, tag, message);
         }
 
         public void AddWarningEvent(string category, string tag, string message)
         {
-            AddEvent(false, category, tag, message);
+            AddEvent(MonitoringEventType.Warning, category, tag, message);
         }
 
         /// <summary>
@@ -46,7 +49,7 @@ namespace FiscalCore.Utils.Monitoring
         /// </summary>
         public void ClearEvents(string category, string tag)
         {
-            List<MonitoringEvent> cleared;
+            List<MonitoringEventItem> cleared;
             lock (eventsLock)
             {
                 cleared = events.Values.Where(e => e.Category == category && (tag == null || e.Tag == tag)).ToList();
@@ -57,17 +60,17 @@ namespace FiscalCore.Utils.Monitoring
                 logger?.Log(LOG_TAG, "Cleared: " + e.Category + " " + e.Tag);
         }
 
-        private void AddEvent(bool isError, string category, string tag, string message)
+        private void AddEvent(MonitoringEventType type, string category, string tag, string message)
         {
             var key = Key(category, tag);
             lock (eventsLock)
             {
                 // A repeat of the open event is not logged again.
-                if (events.TryGetValue(key, out var existing) && existing.IsError == isError && existing.Message == message)
+                if (events.TryGetValue(key, out var existing) && existing.Type == type && existing.Message == message)
                     return;
-                events[key] = new MonitoringEvent(isError, DateTime.Now, category, tag, message);
+                events[key] = new MonitoringEventItem(type, DateTime.Now, category, tag, message);
             }
-            if (isError)
+            if (type == MonitoringEventType.Error)
                 logger?.LogError(LOG_TAG, category + " " + tag + ": " + message);
             else
                 logger?.Log(LOG_TAG, "Warning: " + category + " " + tag + ": " + message);
@@ -82,8 +85,10 @@ namespace FiscalCore.Utils.Monitoring
         {
             lock (instancesLock)
             {
-                foreach (var instance in instances)
+                foreach (var reference in instances)
                 {
+                    if (!reference.TryGetTarget(out var instance))
+                        continue;
                     lock (instance.eventsLock)
                     {
                         instance.events.Clear();
@@ -91,24 +96,6 @@ namespace FiscalCore.Utils.Monitoring
                 }
                 instances.Clear();
             }
-        }
-
-        public class MonitoringEvent
-        {
-            public MonitoringEvent(bool isError, DateTime date, string category, string tag, string message)
-            {
-                IsError = isError;
-                Date = date;
-                Category = category;
-                Tag = tag;
-                Message = message;
-            }
-
-            public bool IsError { get; }
-            public DateTime Date { get; }
-            public string Category { get; }
-            public string Tag { get; }
-            public string Message { get; }
         }
     }
 }

@@ -41,7 +41,7 @@ public static class TemplateProcessor
     /// <summary>
     /// Корневая сборка для получения ресурсов
     /// </summary>
-    private static readonly Assembly rootAssembly = AppDomain.CurrentDomain.GetAssemblies().First(f => f.FullName.StartsWith("FiscalCore."));
+    private static readonly Assembly rootAssembly = AppDomain.CurrentDomain.GetAssemblies().First(f => f.FullName.StartsWith("FiscalCore,"));
 
     /// <summary>
     /// Разбор шаблона
