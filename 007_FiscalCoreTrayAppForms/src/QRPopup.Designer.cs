@@ -2,7 +2,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 
-namespace FiscalCoreTrayApp.Forms
+namespace RenvoNexTrayApp.Forms
 {
     partial class QRPopup
     {

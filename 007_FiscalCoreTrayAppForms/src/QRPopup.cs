@@ -1,4 +1,4 @@
-using FiscalCoreTrayApp.Helpers;
+using RenvoNexTrayApp.Helpers;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Drawing;
@@ -8,7 +8,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using Commons.Utils;
 
-namespace FiscalCoreTrayApp.Forms
+namespace RenvoNexTrayApp.Forms
 {
     public partial class QRPopup : Form
     {
@@ -173,7 +173,7 @@ namespace FiscalCoreTrayApp.Forms
             var response = await coreWrapper.MakeRequest(
                 this,
                 "bills/abortPosAction", new JObject {["fmNumber"] = originalFmNumber},
-                doNotCache: true, requestUrl
+                true, requestUrl
             );
 
             if (response == null)

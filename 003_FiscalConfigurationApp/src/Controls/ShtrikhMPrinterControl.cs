@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using Commons.KG;
 using Newtonsoft.Json.Linq;
 namespace FiscalConfigurationApp.Controls;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using Commons.KG;
 using Newtonsoft.Json.Linq;
 namespace FiscalConfigurationApp.Controls;
 

@@ -30,7 +30,7 @@ namespace FiscalConfigurationApp.Dialogs
             // Skip(1) drops the first RoleTypeEnum name, so list index i stands for enum value i +
             // 1. This relies on the values being 0, 1, 2… in declaration order. For example, value
             // 3 sits at index 2.
-            cmbUserType.Items.AddRange(Enum.GetNames(typeof(RoleTypeEnum)).Skip(1).ToArray());
+            cmbUserType.Items.AddRange(Enum.GetValues(typeof(RoleTypeEnum)).Cast<RoleTypeEnum>().Distinct().Skip(1).Select(t => (object)t.ToString()).ToArray());
 
             if (data != null)
             {

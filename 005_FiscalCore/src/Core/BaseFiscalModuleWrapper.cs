@@ -1409,8 +1409,7 @@ namespace FiscalCore.Core
 				cashierName ??= CurrentUser?.Name ?? registrationData?.CashierName;
 
 				bill.Validate();
-				if (!GetState().ShiftOpened)
-					OpenShift(cashierName, true, new PrintOptions(), out _);
+				OpenShiftIfClosed(cashierName);
 
 				bill.PreFinish();
 				FnRecord record;
@@ -1464,6 +1463,7 @@ namespace FiscalCore.Core
 			lock (operationLock)
 			{
 				CheckIsRunning();
+				OpenShiftIfClosed(cashierName);
 				RegisterDepositInternal(cashierName, amount);
 			}
 		}
@@ -1473,8 +1473,18 @@ namespace FiscalCore.Core
 			lock (operationLock)
 			{
 				CheckIsRunning();
+				OpenShiftIfClosed(cashierName);
 				RegisterWithdrawalInternal(cashierName, amount, withdrawPos);
 			}
+		}
+
+		/// <summary>
+		/// Receipts and cash documents belong to an open shift; the first of them opens it.
+		/// </summary>
+		private void OpenShiftIfClosed(string cashierName)
+		{
+			if (!GetState().ShiftOpened)
+				OpenShift(cashierName, true, new PrintOptions(), out _);
 		}
 
 		/// <summary>
@@ -1909,7 +1919,7 @@ namespace FiscalCore.Core
 				e = aggregate.InnerException;
 			if (e is FiscalCoreException fiscalCoreException)
 				return fiscalCoreException;
-			Log(context + ": " + e);
+			Log(context + ": " + e.Message);
 			if (e is HttpRequestException || e is TaskCanceledException || e is IOException || e is System.Net.Sockets.SocketException)
 				return new FiscalCoreException(FiscalErrorEnum.EXTERNAL_DEVICE_ERROR, "Нет связи (" + context + "): " + e.Message);
 			return new FiscalCoreException(FiscalErrorEnum.FISCAL_MODULE_ERROR, context + ": " + e.Message);

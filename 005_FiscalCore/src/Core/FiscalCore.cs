@@ -501,7 +501,7 @@ namespace FiscalCore.Core
 					if (result != 0)
 					{
 						throw new FiscalCoreException(FiscalErrorEnum.InitializationError,
-							$"Error starting { baseFiscalModule.Mode } core, code " + result, result);
+							$"Error starting { baseFiscalModule.Mode } core, code " + result, result, 0);
 					}
 					initialized = true;
 				}

@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using Commons;
 using Commons.Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -4,6 +4,8 @@ namespace FiscalCore.Core.Commons {
   /// </summary>
   public enum TaxType {
     VAT,
-    ST
+    ST,
+    // Older name of ST (sales tax, НСП), used by the smart-card engine.
+    SALE_TAX = ST
   }
 }

@@ -82,7 +82,7 @@ namespace FiscalCore.Core.Reports
             if (amountTLV != null)
                 amount = (BigInteger)amountTLV.Value;
 
-            var cashAmountTLV = record.GetTLV(FnTag.CashAmount);
+            var cashAmountTLV = record.GetTLV(FnTag.CashAmount) ?? record.GetTLV(FnTag.BILL_CASH_AMOUNT);
             if (cashAmountTLV != null)
                 cashAmount = (BigInteger)cashAmountTLV.Value;
 

@@ -1,6 +1,9 @@
 namespace FiscalCore.Core.Reports {
   /// <summary>
-  /// Document kinds kept in history; NONE is the default value.
+  /// Document kinds kept in history; NONE is the default value. SIMPLE_FN, EXTENDED_FN,
+  /// CORRECTION_FN and BSO are the receipt kinds of an older naming that the cashier report
+  /// still lists; they take the values of the four receipt kinds, so that report counts every
+  /// receipt.
   /// </summary>
   public enum HistoricalDocumentType {
     NONE,
@@ -11,6 +14,10 @@ namespace FiscalCore.Core.Reports {
     SALE,
     SALE_RETURN,
     PURCHASE,
-    PURCHASE_RETURN
+    PURCHASE_RETURN,
+    SIMPLE_FN = SALE,
+    EXTENDED_FN = SALE_RETURN,
+    CORRECTION_FN = PURCHASE,
+    BSO = PURCHASE_RETURN
   }
 }

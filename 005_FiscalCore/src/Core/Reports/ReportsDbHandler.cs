@@ -208,8 +208,8 @@ namespace FiscalCore.Core.Reports
             UserFacade uf = parent.Users;
             List<IDictionary<string, object>> list = db.ExecuteQuery("SELECT USER_ID, TYPE, COUNT(*) AS COUNT, SUM(AMOUNT) AS AMOUNT" + " FROM DOCUMENTS" + " WHERE DATE>=@DATE1" + " AND DATE <=@DATE2" + " AND (@USER_ID = 0 OR USER_ID=@USER_ID)" + " GROUP BY USER_ID, TYPE" + " ORDER BY USER_ID", new Dictionary<string, object>
             {
-                {"DATE1", Commons.Utils.Helper.toUnixTimestamp(startDate) },
-                {"DATE2", Commons.Utils.Helper.toUnixTimestamp(endDate) },
+                {"DATE1", global::Commons.Utils.Helper.toUnixTimestamp(startDate) },
+                {"DATE2", global::Commons.Utils.Helper.toUnixTimestamp(endDate) },
                 {"USER_ID", userId }
             });
             Dictionary<long, CashierReportItemDto> items = new Dictionary<long, CashierReportItemDto>();

@@ -16,7 +16,8 @@ using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using Commons.Utils;
 using Commons.Fiscal;
-using static FiscalCore.Core.Commons;
+using FiscalCore.Core.Commons;
+using Commons.DTO;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
 

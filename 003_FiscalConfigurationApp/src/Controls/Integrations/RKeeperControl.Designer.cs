@@ -1,0 +1,74 @@
+namespace FiscalConfigurationApp.Controls.Integrations;
+
+partial class RKeeperControl
+{
+    private System.ComponentModel.IContainer components = null;
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing && (components != null))
+        {
+            components.Dispose();
+        }
+        base.Dispose(disposing);
+    }
+
+    private void InitializeComponent()
+    {
+        this.label1 = new System.Windows.Forms.Label();
+        this.txtDomain = new System.Windows.Forms.TextBox();
+        this.label2 = new System.Windows.Forms.Label();
+        this.txtPort = new System.Windows.Forms.TextBox();
+        this.SuspendLayout();
+        // 
+        // label1
+        // 
+        this.label1.AutoSize = true;
+        this.label1.Location = new System.Drawing.Point(82, 17);
+        this.label1.Name = "label1";
+        this.label1.Size = new System.Drawing.Size(86, 15);
+        this.label1.TabIndex = 100;
+        this.label1.Text = "Адрес сервера";
+        // 
+        // txtDomain
+        // 
+        this.txtDomain.Location = new System.Drawing.Point(172, 14);
+        this.txtDomain.Name = "txtDomain";
+        this.txtDomain.Size = new System.Drawing.Size(300, 23);
+        this.txtDomain.TabIndex = 0;
+        // 
+        // label2
+        // 
+        this.label2.AutoSize = true;
+        this.label2.Location = new System.Drawing.Point(139, 46);
+        this.label2.Name = "label2";
+        this.label2.Size = new System.Drawing.Size(29, 15);
+        this.label2.TabIndex = 101;
+        this.label2.Text = "Порт";
+        // 
+        // txtPort
+        // 
+        this.txtPort.Location = new System.Drawing.Point(172, 43);
+        this.txtPort.Name = "txtPort";
+        this.txtPort.Size = new System.Drawing.Size(190, 23);
+        this.txtPort.TabIndex = 1;
+        // 
+        // RKeeperControl
+        // 
+        this.AutoScaleDimensions = new System.Drawing.SizeF(7F, 15F);
+        this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+        this.Controls.Add(this.label1);
+        this.Controls.Add(this.txtDomain);
+        this.Controls.Add(this.label2);
+        this.Controls.Add(this.txtPort);
+        this.Name = "RKeeperControl";
+        this.Size = new System.Drawing.Size(490, 88);
+        this.ResumeLayout(false);
+        this.PerformLayout();
+    }
+
+    private System.Windows.Forms.Label label1;
+    private System.Windows.Forms.TextBox txtDomain;
+    private System.Windows.Forms.Label label2;
+    private System.Windows.Forms.TextBox txtPort;
+}

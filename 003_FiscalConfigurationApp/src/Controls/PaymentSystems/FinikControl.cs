@@ -1,0 +1,143 @@
+using Commons.Utils;
+using Newtonsoft.Json.Linq;
+
+namespace FiscalConfigurationApp.Controls.PaymentSystems;
+
+/// <summary>
+/// Settings of Finik QR payments (type finik). The service passes this config unchanged to the
+/// external payments service, so the keys are those of the shared FinikApi: apiKey, accountId
+/// and the optional apiUrl.
+/// </summary>
+public class FinikControl : BasePaymentControl
+{
+    private Label label1;
+    private TextBox txtApiKey;
+    private Label label2;
+    private TextBox txtAccountId;
+    private Label label3;
+    private TextBox txtApiUrl;
+    private System.ComponentModel.IContainer components = null;
+
+    public FinikControl()
+    {
+        InitializeComponent();
+    }
+
+    public override Task SetConfig(JObject config)
+    {
+        // An empty config keeps the designer defaults.
+        if (config.Count == 0) return Task.CompletedTask;
+        txtApiKey.Text = config.ContainsKey("apiKey") ? Helper.getString(config, "apiKey") : string.Empty;
+        txtAccountId.Text = config.ContainsKey("accountId") ? Helper.getString(config, "accountId") : string.Empty;
+        txtApiUrl.Text = config.ContainsKey("apiUrl") ? Helper.getString(config, "apiUrl") : string.Empty;
+        return Task.CompletedTask;
+    }
+
+    public override JObject GetConfig()
+    {
+        var apiUrl = txtApiUrl.Text.Trim();
+        if (!string.IsNullOrEmpty(apiUrl))
+        {
+            // Constructing a Uri throws on a malformed or relative address, so a bad address
+            // aborts the save.
+            new Uri(apiUrl); // just for check
+        }
+
+        var result = new JObject
+        {
+            ["apiKey"] = txtApiKey.Text.Trim(),
+            ["accountId"] = txtAccountId.Text.Trim(),
+        };
+
+        // Left out when empty, so the default address applies.
+        if (!string.IsNullOrEmpty(apiUrl))
+        {
+            result["apiUrl"] = apiUrl;
+        }
+
+        return result;
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing && components != null)
+        {
+            components.Dispose();
+        }
+        base.Dispose(disposing);
+    }
+
+    private void InitializeComponent()
+    {
+        label1 = new Label();
+        txtApiKey = new TextBox();
+        label2 = new Label();
+        txtAccountId = new TextBox();
+        label3 = new Label();
+        txtApiUrl = new TextBox();
+        SuspendLayout();
+        // 
+        // label1
+        // 
+        label1.AutoSize = true;
+        label1.Location = new Point(114, 17);
+        label1.Name = "label1";
+        label1.Size = new Size(54, 15);
+        label1.TabIndex = 100;
+        label1.Text = "API-ключ";
+        // 
+        // txtApiKey
+        // 
+        txtApiKey.Location = new Point(172, 14);
+        txtApiKey.Name = "txtApiKey";
+        txtApiKey.Size = new Size(190, 23);
+        txtApiKey.TabIndex = 0;
+        // 
+        // label2
+        // 
+        label2.AutoSize = true;
+        label2.Location = new Point(114, 46);
+        label2.Name = "label2";
+        label2.Size = new Size(54, 15);
+        label2.TabIndex = 101;
+        label2.Text = "ID счёта";
+        // 
+        // txtAccountId
+        // 
+        txtAccountId.Location = new Point(172, 43);
+        txtAccountId.Name = "txtAccountId";
+        txtAccountId.Size = new Size(190, 23);
+        txtAccountId.TabIndex = 1;
+        // 
+        // label3
+        // 
+        label3.AutoSize = true;
+        label3.Location = new Point(107, 75);
+        label3.Name = "label3";
+        label3.Size = new Size(61, 15);
+        label3.TabIndex = 102;
+        label3.Text = "Адрес API";
+        // 
+        // txtApiUrl
+        // 
+        txtApiUrl.Location = new Point(172, 72);
+        txtApiUrl.Name = "txtApiUrl";
+        txtApiUrl.Size = new Size(190, 23);
+        txtApiUrl.TabIndex = 2;
+        // 
+        // FinikControl
+        // 
+        AutoScaleDimensions = new SizeF(7F, 15F);
+        AutoScaleMode = AutoScaleMode.Font;
+        Controls.Add(label1);
+        Controls.Add(txtApiKey);
+        Controls.Add(label2);
+        Controls.Add(txtAccountId);
+        Controls.Add(label3);
+        Controls.Add(txtApiUrl);
+        Name = "FinikControl";
+        Size = new Size(378, 117);
+        ResumeLayout(false);
+        PerformLayout();
+    }
+}
