@@ -162,7 +162,7 @@ public partial class MainForm
 		await LoadTab(tabMain.SelectedTab);
 	}
 
-	private async void lstTabs_SelectedIndexChanged(object sender, EventArgs e)
+	private void lstTabs_SelectedIndexChanged(object sender, EventArgs e)
 	{
 		if (switchingTabs || lstTabs.SelectedIndex < 0 || lstTabs.SelectedIndex >= tabMain.TabCount)
 			return;
@@ -297,12 +297,12 @@ public partial class MainForm
 		return registrations;
 	}
 
-	private async void btnIntegrationsConfig_Click(object sender, EventArgs e)
+	private void btnIntegrationsConfig_Click(object sender, EventArgs e)
 	{
 		new IntegrationsEditorDialog().ShowDialog(this);
 	}
 
-	private async void btnAndroidIntegrationsConfig_Click(object sender, EventArgs e)
+	private void btnAndroidIntegrationsConfig_Click(object sender, EventArgs e)
 	{
 		new IntegrationsEditorDialog().ShowDialog(this);
 	}

@@ -47,37 +47,44 @@ public partial class MainForm
 
 	private async Task LoadPrinterSettings()
 	{
-		var response = await RequestHelper.MakeRequest(this, "config/getPrinterSettings/", FmData(PrinterFmNumber));
-		if (response == null)
-			return;
+		try
+		{
+			var response = await RequestHelper.MakeRequest(this, "config/getPrinterSettings/", FmData(PrinterFmNumber));
+			if (response == null)
+				return;
 
-		printers.Clear();
-		foreach (var printer in Helper.getArray(response, "printers").OfType<JObject>())
-			printers[Helper.getString(printer, "class")] = printer;
+			printers.Clear();
+			foreach (var printer in Helper.getArray(response, "printers").OfType<JObject>())
+				printers[Helper.getString(printer, "class")] = printer;
 
-		var printerClass = response["printerClass"]?.ToString();
-		if (!string.IsNullOrEmpty(printerClass) && !printers.ContainsKey(printerClass))
-			printers[printerClass] = new JObject { ["class"] = printerClass };
+			var printerClass = response["printerClass"]?.ToString();
+			if (!string.IsNullOrEmpty(printerClass) && !printers.ContainsKey(printerClass))
+				printers[printerClass] = new JObject { ["class"] = printerClass };
 
-		// The panel is rebuilt for the freshly read settings even if the class stays the same.
-		currentPrinterClass = null;
-		cmbPrinterClass.Items.Clear();
-		cmbPrinterClass.Items.AddRange(printers.Keys.Select(t => (object)new PrinterClassItem(t)).ToArray());
-		cmbPrinterClass.SelectedItem = cmbPrinterClass.Items.Cast<PrinterClassItem>().FirstOrDefault(t => t.Class == printerClass);
-		if (cmbPrinterClass.SelectedIndex < 0)
-			ShowPrinterPanel(null);
+			// The panel is rebuilt for the freshly read settings even if the class stays the same.
+			currentPrinterClass = null;
+			cmbPrinterClass.Items.Clear();
+			cmbPrinterClass.Items.AddRange(printers.Keys.Select(t => (object)new PrinterClassItem(t)).ToArray());
+			cmbPrinterClass.SelectedItem = cmbPrinterClass.Items.Cast<PrinterClassItem>().FirstOrDefault(t => t.Class == printerClass);
+			if (cmbPrinterClass.SelectedIndex < 0)
+				ShowPrinterPanel(null);
 
-		var template = response["printerBillTemplate"]?.ToString();
-		if (string.IsNullOrEmpty(template))
-			cmbBillTemplate.SelectedIndex = 0;
-		else
-			cmbBillTemplate.Text = template;
+			var template = response["printerBillTemplate"]?.ToString();
+			if (string.IsNullOrEmpty(template))
+				cmbBillTemplate.SelectedIndex = 0;
+			else
+				cmbBillTemplate.Text = template;
 
-		txtReceiptCopies.Value = Math.Max(txtReceiptCopies.Minimum, Math.Min(txtReceiptCopies.Maximum, response["receiptCopies"]?.Type == JTokenType.Integer ? (int)response["receiptCopies"] : 0));
-		chkUsePrintQueue.Checked = GetBool(response, "usePrintQueue", true);
-		chkUsePrintBuffer.Checked = GetBool(response, "usePrintBuffer", false);
-		chkPrinterUseCashDrawer.Checked = GetBool(response, "useCashDrawer", false);
-		chkWindowsPrintToBitmap.Checked = GetBool(response, "printToBitmaps", false);
+			txtReceiptCopies.Value = Math.Max(txtReceiptCopies.Minimum, Math.Min(txtReceiptCopies.Maximum, response["receiptCopies"]?.Type == JTokenType.Integer ? (int)response["receiptCopies"] : 0));
+			chkUsePrintQueue.Checked = GetBool(response, "usePrintQueue", true);
+			chkUsePrintBuffer.Checked = GetBool(response, "usePrintBuffer", false);
+			chkPrinterUseCashDrawer.Checked = GetBool(response, "useCashDrawer", false);
+			chkWindowsPrintToBitmap.Checked = GetBool(response, "printToBitmaps", false);
+		}
+		catch (Exception ex)
+		{
+			ShowError(ex);
+		}
 	}
 
 	private static bool GetBool(JObject o, string key, bool defaultValue) =>
@@ -430,16 +437,23 @@ public partial class MainForm
 
 	private async Task LoadSmartCardSettings()
 	{
-		var response = await RequestHelper.MakeRequest(this, "config/getSmartCardSettings/", FmData(SmartCardFmNumber));
-		if (response == null)
-			return;
+		try
+		{
+			var response = await RequestHelper.MakeRequest(this, "config/getSmartCardSettings/", FmData(SmartCardFmNumber));
+			if (response == null)
+				return;
 
-		var readerName = response["smartCardReaderName"]?.ToString();
-		cmbSmartCardReader.Items.Clear();
-		cmbSmartCardReader.Items.AddRange(Helper.getArray(response, "readers").Select(t => (object)t.ToString()).ToArray());
-		if (!string.IsNullOrEmpty(readerName) && !cmbSmartCardReader.Items.Contains(readerName))
-			cmbSmartCardReader.Items.Add(readerName);
-		cmbSmartCardReader.SelectedItem = readerName;
+			var readerName = response["smartCardReaderName"]?.ToString();
+			cmbSmartCardReader.Items.Clear();
+			cmbSmartCardReader.Items.AddRange(Helper.getArray(response, "readers").Select(t => (object)t.ToString()).ToArray());
+			if (!string.IsNullOrEmpty(readerName) && !cmbSmartCardReader.Items.Contains(readerName))
+				cmbSmartCardReader.Items.Add(readerName);
+			cmbSmartCardReader.SelectedItem = readerName;
+		}
+		catch (Exception ex)
+		{
+			ShowError(ex);
+		}
 	}
 
 	private async void cmbSmartCardFmNumber_SelectedIndexChanged(object sender, EventArgs e)
@@ -472,12 +486,19 @@ public partial class MainForm
 	/// </summary>
 	private async Task LoadExternalSmartCardReaders()
 	{
-		var response = await RequestHelper.MakeRequest(this, "config/getExternalSmartCardReaders/");
-		if (response == null)
-			return;
+		try
+		{
+			var response = await RequestHelper.MakeRequest(this, "config/getExternalSmartCardReaders/");
+			if (response == null)
+				return;
 
-		txtExternalSmartCardReaders.Text = string.Join(Environment.NewLine,
-			Helper.getArray(response, "externalSmartCardReaders").OfType<JObject>().Select(t => Helper.getString(t, "name")));
+			txtExternalSmartCardReaders.Text = string.Join(Environment.NewLine,
+				Helper.getArray(response, "externalSmartCardReaders").OfType<JObject>().Select(t => Helper.getString(t, "name")));
+		}
+		catch (Exception ex)
+		{
+			ShowError(ex);
+		}
 	}
 
 	private async void btnGetExternalSmartCards_Click(object sender, EventArgs e)

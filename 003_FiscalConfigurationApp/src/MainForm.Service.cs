@@ -162,14 +162,21 @@ public partial class MainForm
 	/// </summary>
 	private async Task LoadNetworkProfiles()
 	{
-		var response = await RequestHelper.MakeRequest(this, "commons/getNetworkConfigs/", FmData(), false);
-		networkProfiles = response?["configs"] as JObject;
-		if (networkProfiles == null || networkProfiles.Count == 0)
-			return;
+		try
+		{
+			var response = await RequestHelper.MakeRequest(this, "commons/getNetworkConfigs/", FmData(), false);
+			networkProfiles = response?["configs"] as JObject;
+			if (networkProfiles == null || networkProfiles.Count == 0)
+				return;
 
-		cmbOFDServer.Items.Clear();
-		cmbOFDServer.Items.AddRange(networkProfiles.Properties().Select(p => (object)p.Name).ToArray());
-		cmbOFDServer.SelectedIndex = 0;
+			cmbOFDServer.Items.Clear();
+			cmbOFDServer.Items.AddRange(networkProfiles.Properties().Select(p => (object)p.Name).ToArray());
+			cmbOFDServer.SelectedIndex = 0;
+		}
+		catch (Exception ex)
+		{
+			ShowError(ex);
+		}
 	}
 
 	private async void btnSetOFDServer_Click(object sender, EventArgs e)
@@ -209,7 +216,14 @@ public partial class MainForm
 
 	private async void btnRefreshFM_Click(object sender, EventArgs e)
 	{
-		await RefreshFmNumbers();
+		try
+		{
+			await RefreshFmNumbers();
+		}
+		catch (Exception ex)
+		{
+			ShowError(ex);
+		}
 	}
 
 	private async void btnGetShiftState_Click(object sender, EventArgs e)
@@ -258,24 +272,31 @@ public partial class MainForm
 	/// </summary>
 	private async Task LoadRegistrations()
 	{
-		var registrations = await RefreshFmNumbers();
-		if (registrations == null)
-			return;
-
-		grdRegistrations.Rows.Clear();
-		foreach (var registration in registrations.OfType<JObject>())
+		try
 		{
-			var registrationData = registration["registrationData"] as JObject;
-			int index = grdRegistrations.Rows.Add(
-				registration["registrationNumber"]?.ToString(),
-				registration["fmNumber"]?.ToString(),
-				registrationData?["companyName"]?.ToString(),
-				registrationData?["place"]?.ToString(),
-				registrationData?["address"]?.ToString());
-			grdRegistrations.Rows[index].Tag = registration;
+			var registrations = await RefreshFmNumbers();
+			if (registrations == null)
+				return;
+
+			grdRegistrations.Rows.Clear();
+			foreach (var registration in registrations.OfType<JObject>())
+			{
+				var registrationData = registration["registrationData"] as JObject;
+				int index = grdRegistrations.Rows.Add(
+					registration["registrationNumber"]?.ToString(),
+					registration["fmNumber"]?.ToString(),
+					registrationData?["companyName"]?.ToString(),
+					registrationData?["place"]?.ToString(),
+					registrationData?["address"]?.ToString());
+				grdRegistrations.Rows[index].Tag = registration;
+			}
+			grdRegistrations.ClearSelection();
+			UpdateRegistrationButtons();
 		}
-		grdRegistrations.ClearSelection();
-		UpdateRegistrationButtons();
+		catch (Exception ex)
+		{
+			ShowError(ex);
+		}
 	}
 
 	private JObject SelectedRegistration => grdRegistrations.SelectedRows.Count > 0 ? grdRegistrations.SelectedRows[0].Tag as JObject : null;

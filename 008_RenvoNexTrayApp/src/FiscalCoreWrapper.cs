@@ -70,7 +70,7 @@ namespace RenvoNexTrayApp
 			catch (Exception ex)
 			{
 				// Failures are never rethrown: the caller gets null and must check for it.
-				Console.Error.WriteLine("DBG " + ex); if (showErrors)
+				if (showErrors)
 					MainForm.ShowError(ex, form == MainForm.Instance ? null : form);
 
 				return null;

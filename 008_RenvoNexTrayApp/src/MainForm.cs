@@ -39,7 +39,7 @@ public class MainForm : Form
 
     public MainForm()
     {
-        Console.Error.WriteLine("DBG ctor"); Instance = this;
+        Instance = this;
         Text = "RenvoNex";
         ShowInTaskbar = false;
 
@@ -66,7 +66,7 @@ public class MainForm : Form
         // Well under the service's 10 s "connected" window and its 10 s and 20 s prompt timeouts.
         tmrPoll = new System.Windows.Forms.Timer() { Interval = 1000 };
         tmrPoll.Tick += tmrPoll_Tick;
-        tmrPoll.Start(); Console.Error.WriteLine("DBG started");
+        tmrPoll.Start();
     }
 
     public static MainForm Instance { get; private set; }
@@ -211,7 +211,7 @@ public class MainForm : Form
 
     private async Task Poll()
     {
-        Console.Error.WriteLine("DBG poll"); List<FiscalCoreWrapper> polled = cores.ToList();
+        List<FiscalCoreWrapper> polled = cores.ToList();
         if (blankCore != null && !cores.Contains(blankCore))
         {
             polled.Add(blankCore);

@@ -47,9 +47,9 @@ namespace FiscalConfigurationApp.Dialogs
             // label2
             // 
             label2.AutoSize = true;
-            label2.Location = new System.Drawing.Point(74, 44);
+            label2.Location = new System.Drawing.Point(62, 44);
             label2.Name = "label2";
-            label2.Size = new System.Drawing.Size(60, 15);
+            label2.Size = new System.Drawing.Size(72, 15);
             label2.TabIndex = 11;
             label2.Text = "Номер ФМ:";
             // 

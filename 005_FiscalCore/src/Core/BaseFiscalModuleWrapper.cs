@@ -892,7 +892,8 @@ namespace FiscalCore.Core
 				if (logTransportData)
 					Log(url + ": " + body.ToString(Newtonsoft.Json.Formatting.None));
 				JArray array = body as JArray ?? (body as JObject)?.Properties().Select(p => p.Value).OfType<JArray>().FirstOrDefault() ?? new JArray();
-				return array.OfType<JObject>().ToList();
+				// Entries the portal marks inactive are not offered.
+				return array.OfType<JObject>().Where(j => j.Value<bool?>("active") != false).ToList();
 			}
 			catch (Exception e)
 			{

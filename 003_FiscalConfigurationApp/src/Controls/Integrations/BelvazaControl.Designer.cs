@@ -30,9 +30,9 @@ partial class BelvazaControl
         // label1
         // 
         this.label1.AutoSize = true;
-        this.label1.Location = new System.Drawing.Point(107, 17);
+        this.label1.Location = new System.Drawing.Point(102, 17);
         this.label1.Name = "label1";
-        this.label1.Size = new System.Drawing.Size(61, 15);
+        this.label1.Size = new System.Drawing.Size(66, 15);
         this.label1.TabIndex = 100;
         this.label1.Text = "Client ID";
         // 
@@ -46,9 +46,9 @@ partial class BelvazaControl
         // label2
         // 
         this.label2.AutoSize = true;
-        this.label2.Location = new System.Drawing.Point(82, 46);
+        this.label2.Location = new System.Drawing.Point(74, 46);
         this.label2.Name = "label2";
-        this.label2.Size = new System.Drawing.Size(86, 15);
+        this.label2.Size = new System.Drawing.Size(94, 15);
         this.label2.TabIndex = 101;
         this.label2.Text = "Client secret";
         // 
@@ -63,9 +63,9 @@ partial class BelvazaControl
         // label3
         // 
         this.label3.AutoSize = true;
-        this.label3.Location = new System.Drawing.Point(101, 75);
+        this.label3.Location = new System.Drawing.Point(95, 75);
         this.label3.Name = "label3";
-        this.label3.Size = new System.Drawing.Size(67, 15);
+        this.label3.Size = new System.Drawing.Size(73, 15);
         this.label3.TabIndex = 102;
         this.label3.Text = "ID бармена";
         // 
@@ -79,9 +79,9 @@ partial class BelvazaControl
         // label4
         // 
         this.label4.AutoSize = true;
-        this.label4.Location = new System.Drawing.Point(133, 104);
+        this.label4.Location = new System.Drawing.Point(130, 104);
         this.label4.Name = "label4";
-        this.label4.Size = new System.Drawing.Size(35, 15);
+        this.label4.Size = new System.Drawing.Size(38, 15);
         this.label4.TabIndex = 103;
         this.label4.Text = "Режим";
         // 
@@ -97,9 +97,9 @@ partial class BelvazaControl
         // label5
         // 
         this.label5.AutoSize = true;
-        this.label5.Location = new System.Drawing.Point(107, 133);
+        this.label5.Location = new System.Drawing.Point(102, 133);
         this.label5.Name = "label5";
-        this.label5.Size = new System.Drawing.Size(61, 15);
+        this.label5.Size = new System.Drawing.Size(66, 15);
         this.label5.TabIndex = 104;
         this.label5.Text = "Адрес API";
         // 

@@ -36,9 +36,9 @@ partial class MoySkladControl
         // label1
         // 
         this.label1.AutoSize = true;
-        this.label1.Location = new System.Drawing.Point(75, 17);
+        this.label1.Location = new System.Drawing.Point(67, 17);
         this.label1.Name = "label1";
-        this.label1.Size = new System.Drawing.Size(93, 15);
+        this.label1.Size = new System.Drawing.Size(101, 15);
         this.label1.TabIndex = 100;
         this.label1.Text = "Метка аккаунта";
         // 
@@ -52,9 +52,9 @@ partial class MoySkladControl
         // label2
         // 
         this.label2.AutoSize = true;
-        this.label2.Location = new System.Drawing.Point(82, 46);
+        this.label2.Location = new System.Drawing.Point(74, 46);
         this.label2.Name = "label2";
-        this.label2.Size = new System.Drawing.Size(86, 15);
+        this.label2.Size = new System.Drawing.Size(94, 15);
         this.label2.TabIndex = 101;
         this.label2.Text = "Токен доступа";
         // 
@@ -68,9 +68,9 @@ partial class MoySkladControl
         // label3
         // 
         this.label3.AutoSize = true;
-        this.label3.Location = new System.Drawing.Point(75, 75);
+        this.label3.Location = new System.Drawing.Point(67, 75);
         this.label3.Name = "label3";
-        this.label3.Size = new System.Drawing.Size(93, 15);
+        this.label3.Size = new System.Drawing.Size(101, 15);
         this.label3.TabIndex = 102;
         this.label3.Text = "Секретный ключ";
         // 
@@ -84,9 +84,9 @@ partial class MoySkladControl
         // label4
         // 
         this.label4.AutoSize = true;
-        this.label4.Location = new System.Drawing.Point(69, 104);
+        this.label4.Location = new System.Drawing.Point(60, 104);
         this.label4.Name = "label4";
-        this.label4.Size = new System.Drawing.Size(99, 15);
+        this.label4.Size = new System.Drawing.Size(108, 15);
         this.label4.TabIndex = 103;
         this.label4.Text = "Токен активации";
         // 
@@ -100,9 +100,9 @@ partial class MoySkladControl
         // label5
         // 
         this.label5.AutoSize = true;
-        this.label5.Location = new System.Drawing.Point(69, 133);
+        this.label5.Location = new System.Drawing.Point(60, 133);
         this.label5.Name = "label5";
-        this.label5.Size = new System.Drawing.Size(99, 15);
+        this.label5.Size = new System.Drawing.Size(108, 15);
         this.label5.TabIndex = 104;
         this.label5.Text = "Логин (остатки)";
         // 
@@ -116,9 +116,9 @@ partial class MoySkladControl
         // label6
         // 
         this.label6.AutoSize = true;
-        this.label6.Location = new System.Drawing.Point(63, 162);
+        this.label6.Location = new System.Drawing.Point(53, 162);
         this.label6.Name = "label6";
-        this.label6.Size = new System.Drawing.Size(105, 15);
+        this.label6.Size = new System.Drawing.Size(115, 15);
         this.label6.TabIndex = 105;
         this.label6.Text = "Пароль (остатки)";
         // 
@@ -133,9 +133,9 @@ partial class MoySkladControl
         // label7
         // 
         this.label7.AutoSize = true;
-        this.label7.Location = new System.Drawing.Point(31, 191);
+        this.label7.Location = new System.Drawing.Point(18, 191);
         this.label7.Name = "label7";
-        this.label7.Size = new System.Drawing.Size(137, 15);
+        this.label7.Size = new System.Drawing.Size(150, 15);
         this.label7.TabIndex = 106;
         this.label7.Text = "Справочник документов";
         // 
@@ -149,9 +149,9 @@ partial class MoySkladControl
         // label8
         // 
         this.label8.AutoSize = true;
-        this.label8.Location = new System.Drawing.Point(43, 220);
+        this.label8.Location = new System.Drawing.Point(32, 220);
         this.label8.Name = "label8";
-        this.label8.Size = new System.Drawing.Size(125, 15);
+        this.label8.Size = new System.Drawing.Size(136, 15);
         this.label8.TabIndex = 107;
         this.label8.Text = "Справочник остатков";
         // 

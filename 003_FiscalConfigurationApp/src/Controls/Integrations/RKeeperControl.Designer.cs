@@ -24,9 +24,9 @@ partial class RKeeperControl
         // label1
         // 
         this.label1.AutoSize = true;
-        this.label1.Location = new System.Drawing.Point(82, 17);
+        this.label1.Location = new System.Drawing.Point(74, 17);
         this.label1.Name = "label1";
-        this.label1.Size = new System.Drawing.Size(86, 15);
+        this.label1.Size = new System.Drawing.Size(94, 15);
         this.label1.TabIndex = 100;
         this.label1.Text = "Адрес сервера";
         // 
@@ -40,9 +40,9 @@ partial class RKeeperControl
         // label2
         // 
         this.label2.AutoSize = true;
-        this.label2.Location = new System.Drawing.Point(139, 46);
+        this.label2.Location = new System.Drawing.Point(137, 46);
         this.label2.Name = "label2";
-        this.label2.Size = new System.Drawing.Size(29, 15);
+        this.label2.Size = new System.Drawing.Size(31, 15);
         this.label2.TabIndex = 101;
         this.label2.Text = "Порт";
         // 

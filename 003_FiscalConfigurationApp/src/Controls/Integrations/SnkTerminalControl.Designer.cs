@@ -22,9 +22,9 @@ partial class SnkTerminalControl
         // label1
         // 
         this.label1.AutoSize = true;
-        this.label1.Location = new System.Drawing.Point(88, 17);
+        this.label1.Location = new System.Drawing.Point(81, 17);
         this.label1.Name = "label1";
-        this.label1.Size = new System.Drawing.Size(80, 15);
+        this.label1.Size = new System.Drawing.Size(87, 15);
         this.label1.TabIndex = 100;
         this.label1.Text = "ID терминала";
         // 

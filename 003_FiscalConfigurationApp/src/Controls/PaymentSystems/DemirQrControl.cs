@@ -80,9 +80,9 @@ public class DemirQrControl : BasePaymentControl
         // label1
         // 
         label1.AutoSize = true;
-        label1.Location = new Point(114, 17);
+        label1.Location = new Point(109, 17);
         label1.Name = "label1";
-        label1.Size = new Size(54, 15);
+        label1.Size = new Size(59, 15);
         label1.TabIndex = 100;
         label1.Text = "API-ключ";
         // 
@@ -96,9 +96,9 @@ public class DemirQrControl : BasePaymentControl
         // label2
         // 
         label2.AutoSize = true;
-        label2.Location = new Point(114, 46);
+        label2.Location = new Point(109, 46);
         label2.Name = "label2";
-        label2.Size = new Size(54, 15);
+        label2.Size = new Size(59, 15);
         label2.TabIndex = 101;
         label2.Text = "ID счёта";
         // 
@@ -112,9 +112,9 @@ public class DemirQrControl : BasePaymentControl
         // label3
         // 
         label3.AutoSize = true;
-        label3.Location = new Point(107, 75);
+        label3.Location = new Point(102, 75);
         label3.Name = "label3";
-        label3.Size = new Size(61, 15);
+        label3.Size = new Size(66, 15);
         label3.TabIndex = 102;
         label3.Text = "Адрес API";
         // 

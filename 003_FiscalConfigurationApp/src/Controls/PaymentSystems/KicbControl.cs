@@ -53,7 +53,7 @@ public class KicbControl : BasePaymentControl
         chkPrintSlips.AutoSize = true;
         chkPrintSlips.Location = new Point(172, 16);
         chkPrintSlips.Name = "chkPrintSlips";
-        chkPrintSlips.Size = new Size(113, 19);
+        chkPrintSlips.Size = new Size(121, 19);
         chkPrintSlips.TabIndex = 0;
         chkPrintSlips.Text = "Печатать слипы";
         chkPrintSlips.UseVisualStyleBackColor = true;

@@ -64,9 +64,9 @@ public class KicbWinControl : BasePaymentControl
         // label1
         // 
         label1.AutoSize = true;
-        label1.Location = new Point(82, 17);
+        label1.Location = new Point(74, 17);
         label1.Name = "label1";
-        label1.Size = new Size(86, 15);
+        label1.Size = new Size(94, 15);
         label1.TabIndex = 100;
         label1.Text = "Адрес сервиса";
         // 
@@ -82,7 +82,7 @@ public class KicbWinControl : BasePaymentControl
         chkPrintSlips.AutoSize = true;
         chkPrintSlips.Location = new Point(172, 45);
         chkPrintSlips.Name = "chkPrintSlips";
-        chkPrintSlips.Size = new Size(113, 19);
+        chkPrintSlips.Size = new Size(121, 19);
         chkPrintSlips.TabIndex = 1;
         chkPrintSlips.Text = "Печатать слипы";
         chkPrintSlips.UseVisualStyleBackColor = true;

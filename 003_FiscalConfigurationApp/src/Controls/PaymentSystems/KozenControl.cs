@@ -64,9 +64,9 @@ public class KozenControl : BasePaymentControl
         // label1
         // 
         label1.AutoSize = true;
-        label1.Location = new Point(82, 17);
+        label1.Location = new Point(74, 17);
         label1.Name = "label1";
-        label1.Size = new Size(86, 15);
+        label1.Size = new Size(94, 15);
         label1.TabIndex = 100;
         label1.Text = "Адрес сервиса";
         // 
@@ -82,7 +82,7 @@ public class KozenControl : BasePaymentControl
         chkPrintReceipts.AutoSize = true;
         chkPrintReceipts.Location = new Point(172, 45);
         chkPrintReceipts.Name = "chkPrintReceipts";
-        chkPrintReceipts.Size = new Size(170, 19);
+        chkPrintReceipts.Size = new Size(184, 19);
         chkPrintReceipts.TabIndex = 1;
         chkPrintReceipts.Text = "Печатать чеки терминала";
         chkPrintReceipts.UseVisualStyleBackColor = true;

@@ -106,9 +106,9 @@ public class MkassaControl : BasePaymentControl
         // label1
         // 
         label1.AutoSize = true;
-        label1.Location = new Point(82, 17);
+        label1.Location = new Point(74, 17);
         label1.Name = "label1";
-        label1.Size = new Size(86, 15);
+        label1.Size = new Size(94, 15);
         label1.TabIndex = 100;
         label1.Text = "Адрес сервиса";
         // 
@@ -122,9 +122,9 @@ public class MkassaControl : BasePaymentControl
         // label2
         // 
         label2.AutoSize = true;
-        label2.Location = new Point(127, 46);
+        label2.Location = new Point(123, 46);
         label2.Name = "label2";
-        label2.Size = new Size(41, 15);
+        label2.Size = new Size(45, 15);
         label2.TabIndex = 101;
         label2.Text = "Филиал";
         // 
@@ -138,9 +138,9 @@ public class MkassaControl : BasePaymentControl
         // label3
         // 
         label3.AutoSize = true;
-        label3.Location = new Point(82, 75);
+        label3.Location = new Point(74, 75);
         label3.Name = "label3";
-        label3.Size = new Size(86, 15);
+        label3.Size = new Size(94, 15);
         label3.TabIndex = 102;
         label3.Text = "Номер филиала";
         // 
@@ -154,9 +154,9 @@ public class MkassaControl : BasePaymentControl
         // label4
         // 
         label4.AutoSize = true;
-        label4.Location = new Point(95, 104);
+        label4.Location = new Point(88, 104);
         label4.Name = "label4";
-        label4.Size = new Size(73, 15);
+        label4.Size = new Size(80, 15);
         label4.TabIndex = 103;
         label4.Text = "Номер кассы";
         // 
@@ -172,7 +172,7 @@ public class MkassaControl : BasePaymentControl
         chkUsePayouts.AutoSize = true;
         chkUsePayouts.Location = new Point(172, 132);
         chkUsePayouts.Name = "chkUsePayouts";
-        chkUsePayouts.Size = new Size(151, 19);
+        chkUsePayouts.Size = new Size(163, 19);
         chkUsePayouts.TabIndex = 4;
         chkUsePayouts.Text = "Использовать выплаты";
         chkUsePayouts.UseVisualStyleBackColor = true;

@@ -114,9 +114,9 @@ public class MkassaQrControl : BasePaymentControl
         // label1
         // 
         label1.AutoSize = true;
-        label1.Location = new Point(133, 17);
+        label1.Location = new Point(130, 17);
         label1.Name = "label1";
-        label1.Size = new Size(35, 15);
+        label1.Size = new Size(38, 15);
         label1.TabIndex = 100;
         label1.Text = "Логин";
         // 
@@ -130,9 +130,9 @@ public class MkassaQrControl : BasePaymentControl
         // label2
         // 
         label2.AutoSize = true;
-        label2.Location = new Point(127, 46);
+        label2.Location = new Point(123, 46);
         label2.Name = "label2";
-        label2.Size = new Size(41, 15);
+        label2.Size = new Size(45, 15);
         label2.TabIndex = 101;
         label2.Text = "Пароль";
         // 
@@ -147,9 +147,9 @@ public class MkassaQrControl : BasePaymentControl
         // label3
         // 
         label3.AutoSize = true;
-        label3.Location = new Point(114, 75);
+        label3.Location = new Point(109, 75);
         label3.Name = "label3";
-        label3.Size = new Size(54, 15);
+        label3.Size = new Size(59, 15);
         label3.TabIndex = 102;
         label3.Text = "API-ключ";
         // 
@@ -163,9 +163,9 @@ public class MkassaQrControl : BasePaymentControl
         // label4
         // 
         label4.AutoSize = true;
-        label4.Location = new Point(101, 104);
+        label4.Location = new Point(95, 104);
         label4.Name = "label4";
-        label4.Size = new Size(67, 15);
+        label4.Size = new Size(73, 15);
         label4.TabIndex = 103;
         label4.Text = "ID филиала";
         // 
@@ -179,9 +179,9 @@ public class MkassaQrControl : BasePaymentControl
         // label5
         // 
         label5.AutoSize = true;
-        label5.Location = new Point(101, 133);
+        label5.Location = new Point(95, 133);
         label5.Name = "label5";
-        label5.Size = new Size(67, 15);
+        label5.Size = new Size(73, 15);
         label5.TabIndex = 104;
         label5.Text = "ID кассира";
         // 
@@ -195,9 +195,9 @@ public class MkassaQrControl : BasePaymentControl
         // label6
         // 
         label6.AutoSize = true;
-        label6.Location = new Point(107, 162);
+        label6.Location = new Point(102, 162);
         label6.Name = "label6";
-        label6.Size = new Size(61, 15);
+        label6.Size = new Size(66, 15);
         label6.TabIndex = 105;
         label6.Text = "Адрес API";
         // 

@@ -79,9 +79,9 @@ public class ODengiControl : BasePaymentControl
         // label1
         // 
         label1.AutoSize = true;
-        label1.Location = new Point(133, 17);
+        label1.Location = new Point(130, 17);
         label1.Name = "label1";
-        label1.Size = new Size(35, 15);
+        label1.Size = new Size(38, 15);
         label1.TabIndex = 100;
         label1.Text = "Логин";
         // 
@@ -95,9 +95,9 @@ public class ODengiControl : BasePaymentControl
         // label2
         // 
         label2.AutoSize = true;
-        label2.Location = new Point(127, 46);
+        label2.Location = new Point(123, 46);
         label2.Name = "label2";
-        label2.Size = new Size(41, 15);
+        label2.Size = new Size(45, 15);
         label2.TabIndex = 101;
         label2.Text = "Пароль";
         // 
@@ -112,9 +112,9 @@ public class ODengiControl : BasePaymentControl
         // label3
         // 
         label3.AutoSize = true;
-        label3.Location = new Point(82, 75);
+        label3.Location = new Point(74, 75);
         label3.Name = "label3";
-        label3.Size = new Size(86, 15);
+        label3.Size = new Size(94, 15);
         label3.TabIndex = 102;
         label3.Text = "Адрес сервиса";
         // 

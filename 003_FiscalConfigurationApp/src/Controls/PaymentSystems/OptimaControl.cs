@@ -69,9 +69,9 @@ public class OptimaControl : BasePaymentControl
         // label1
         // 
         label1.AutoSize = true;
-        label1.Location = new Point(82, 17);
+        label1.Location = new Point(74, 17);
         label1.Name = "label1";
-        label1.Size = new Size(86, 15);
+        label1.Size = new Size(94, 15);
         label1.TabIndex = 100;
         label1.Text = "Адрес сервиса";
         // 
@@ -87,7 +87,7 @@ public class OptimaControl : BasePaymentControl
         chkUseDecimals.AutoSize = true;
         chkUseDecimals.Location = new Point(172, 45);
         chkUseDecimals.Name = "chkUseDecimals";
-        chkUseDecimals.Size = new Size(125, 19);
+        chkUseDecimals.Size = new Size(135, 19);
         chkUseDecimals.TabIndex = 1;
         chkUseDecimals.Text = "Сумма с тыйынами";
         chkUseDecimals.UseVisualStyleBackColor = true;
@@ -97,7 +97,7 @@ public class OptimaControl : BasePaymentControl
         chkUseDecimalPoint.AutoSize = true;
         chkUseDecimalPoint.Location = new Point(172, 74);
         chkUseDecimalPoint.Name = "chkUseDecimalPoint";
-        chkUseDecimalPoint.Size = new Size(202, 19);
+        chkUseDecimalPoint.Size = new Size(219, 19);
         chkUseDecimalPoint.TabIndex = 2;
         chkUseDecimalPoint.Text = "Сумма через десятичную точку";
         chkUseDecimalPoint.UseVisualStyleBackColor = true;

@@ -113,9 +113,9 @@ public class OptimaQr2Control : BasePaymentControl
         // label1
         // 
         label1.AutoSize = true;
-        label1.Location = new Point(114, 17);
+        label1.Location = new Point(109, 17);
         label1.Name = "label1";
-        label1.Size = new Size(54, 15);
+        label1.Size = new Size(59, 15);
         label1.TabIndex = 100;
         label1.Text = "API-ключ";
         // 
@@ -129,9 +129,9 @@ public class OptimaQr2Control : BasePaymentControl
         // label2
         // 
         label2.AutoSize = true;
-        label2.Location = new Point(114, 46);
+        label2.Location = new Point(109, 46);
         label2.Name = "label2";
-        label2.Size = new Size(54, 15);
+        label2.Size = new Size(59, 15);
         label2.TabIndex = 101;
         label2.Text = "ID счёта";
         // 
@@ -145,9 +145,9 @@ public class OptimaQr2Control : BasePaymentControl
         // label3
         // 
         label3.AutoSize = true;
-        label3.Location = new Point(63, 75);
+        label3.Location = new Point(53, 75);
         label3.Name = "label3";
-        label3.Size = new Size(105, 15);
+        label3.Size = new Size(115, 15);
         label3.TabIndex = 102;
         label3.Text = "Код точки продаж";
         // 
@@ -161,9 +161,9 @@ public class OptimaQr2Control : BasePaymentControl
         // label4
         // 
         label4.AutoSize = true;
-        label4.Location = new Point(107, 104);
+        label4.Location = new Point(102, 104);
         label4.Name = "label4";
-        label4.Size = new Size(61, 15);
+        label4.Size = new Size(66, 15);
         label4.TabIndex = 103;
         label4.Text = "Код кассы";
         // 
@@ -177,9 +177,9 @@ public class OptimaQr2Control : BasePaymentControl
         // label5
         // 
         label5.AutoSize = true;
-        label5.Location = new Point(95, 133);
+        label5.Location = new Point(88, 133);
         label5.Name = "label5";
-        label5.Size = new Size(73, 15);
+        label5.Size = new Size(80, 15);
         label5.TabIndex = 104;
         label5.Text = "ID юр. лица";
         // 
@@ -193,9 +193,9 @@ public class OptimaQr2Control : BasePaymentControl
         // label6
         // 
         label6.AutoSize = true;
-        label6.Location = new Point(107, 162);
+        label6.Location = new Point(102, 162);
         label6.Name = "label6";
-        label6.Size = new Size(61, 15);
+        label6.Size = new Size(66, 15);
         label6.TabIndex = 105;
         label6.Text = "Адрес API";
         // 

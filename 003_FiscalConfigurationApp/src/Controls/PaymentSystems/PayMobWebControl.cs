@@ -82,9 +82,9 @@ public class PayMobWebControl : BasePaymentControl
         // label1
         // 
         label1.AutoSize = true;
-        label1.Location = new Point(82, 17);
+        label1.Location = new Point(74, 17);
         label1.Name = "label1";
-        label1.Size = new Size(86, 15);
+        label1.Size = new Size(94, 15);
         label1.TabIndex = 100;
         label1.Text = "Адрес сервера";
         // 
@@ -100,7 +100,7 @@ public class PayMobWebControl : BasePaymentControl
         chkFullRefunds.AutoSize = true;
         chkFullRefunds.Location = new Point(172, 45);
         chkFullRefunds.Name = "chkFullRefunds";
-        chkFullRefunds.Size = new Size(164, 19);
+        chkFullRefunds.Size = new Size(177, 19);
         chkFullRefunds.TabIndex = 1;
         chkFullRefunds.Text = "Только полные возвраты";
         chkFullRefunds.UseVisualStyleBackColor = true;
@@ -110,7 +110,7 @@ public class PayMobWebControl : BasePaymentControl
         chkPrintPaymentReceipts.AutoSize = true;
         chkPrintPaymentReceipts.Location = new Point(172, 74);
         chkPrintPaymentReceipts.Name = "chkPrintPaymentReceipts";
-        chkPrintPaymentReceipts.Size = new Size(151, 19);
+        chkPrintPaymentReceipts.Size = new Size(163, 19);
         chkPrintPaymentReceipts.TabIndex = 2;
         chkPrintPaymentReceipts.Text = "Печатать чеки оплаты";
         chkPrintPaymentReceipts.UseVisualStyleBackColor = true;
@@ -120,7 +120,7 @@ public class PayMobWebControl : BasePaymentControl
         chkPrintRefundReceipts.AutoSize = true;
         chkPrintRefundReceipts.Location = new Point(172, 103);
         chkPrintRefundReceipts.Name = "chkPrintRefundReceipts";
-        chkPrintRefundReceipts.Size = new Size(164, 19);
+        chkPrintRefundReceipts.Size = new Size(177, 19);
         chkPrintRefundReceipts.TabIndex = 3;
         chkPrintRefundReceipts.Text = "Печатать чеки возврата";
         chkPrintRefundReceipts.UseVisualStyleBackColor = true;
@@ -132,7 +132,7 @@ public class PayMobWebControl : BasePaymentControl
         chkPrintCloseShiftReceipts.CheckState = CheckState.Checked;
         chkPrintCloseShiftReceipts.Location = new Point(172, 132);
         chkPrintCloseShiftReceipts.Name = "chkPrintCloseShiftReceipts";
-        chkPrintCloseShiftReceipts.Size = new Size(196, 19);
+        chkPrintCloseShiftReceipts.Size = new Size(212, 19);
         chkPrintCloseShiftReceipts.TabIndex = 4;
         chkPrintCloseShiftReceipts.Text = "Печатать чек закрытия смены";
         chkPrintCloseShiftReceipts.UseVisualStyleBackColor = true;
@@ -144,7 +144,7 @@ public class PayMobWebControl : BasePaymentControl
         chkPrintXReport.CheckState = CheckState.Checked;
         chkPrintXReport.Location = new Point(172, 161);
         chkPrintXReport.Name = "chkPrintXReport";
-        chkPrintXReport.Size = new Size(125, 19);
+        chkPrintXReport.Size = new Size(135, 19);
         chkPrintXReport.TabIndex = 5;
         chkPrintXReport.Text = "Печатать X-отчёт";
         chkPrintXReport.UseVisualStyleBackColor = true;

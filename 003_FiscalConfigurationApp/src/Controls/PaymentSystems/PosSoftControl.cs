@@ -63,9 +63,9 @@ public class PosSoftControl : BasePaymentControl
         // label1
         // 
         label1.AutoSize = true;
-        label1.Location = new Point(139, 17);
+        label1.Location = new Point(137, 17);
         label1.Name = "label1";
-        label1.Size = new Size(29, 15);
+        label1.Size = new Size(31, 15);
         label1.TabIndex = 100;
         label1.Text = "Хост";
         // 
@@ -79,9 +79,9 @@ public class PosSoftControl : BasePaymentControl
         // label2
         // 
         label2.AutoSize = true;
-        label2.Location = new Point(139, 46);
+        label2.Location = new Point(137, 46);
         label2.Name = "label2";
-        label2.Size = new Size(29, 15);
+        label2.Size = new Size(31, 15);
         label2.TabIndex = 101;
         label2.Text = "Порт";
         // 

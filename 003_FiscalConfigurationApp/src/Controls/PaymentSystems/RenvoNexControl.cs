@@ -67,9 +67,9 @@ public class RenvoNexControl : BasePaymentControl
         // label1
         // 
         label1.AutoSize = true;
-        label1.Location = new Point(82, 17);
+        label1.Location = new Point(74, 17);
         label1.Name = "label1";
-        label1.Size = new Size(86, 15);
+        label1.Size = new Size(94, 15);
         label1.TabIndex = 100;
         label1.Text = "Адрес сервиса";
         // 
@@ -83,9 +83,9 @@ public class RenvoNexControl : BasePaymentControl
         // label2
         // 
         label2.AutoSize = true;
-        label2.Location = new Point(56, 46);
+        label2.Location = new Point(46, 46);
         label2.Name = "label2";
-        label2.Size = new Size(112, 15);
+        label2.Size = new Size(122, 15);
         label2.TabIndex = 101;
         label2.Text = "Платёжная система";
         // 

@@ -79,9 +79,9 @@ public class SlkPaymentControl : BasePaymentControl
         // label1
         // 
         label1.AutoSize = true;
-        label1.Location = new Point(114, 17);
+        label1.Location = new Point(109, 17);
         label1.Name = "label1";
-        label1.Size = new Size(54, 15);
+        label1.Size = new Size(59, 15);
         label1.TabIndex = 100;
         label1.Text = "ID счёта";
         // 
@@ -95,9 +95,9 @@ public class SlkPaymentControl : BasePaymentControl
         // label2
         // 
         label2.AutoSize = true;
-        label2.Location = new Point(139, 46);
+        label2.Location = new Point(137, 46);
         label2.Name = "label2";
-        label2.Size = new Size(29, 15);
+        label2.Size = new Size(31, 15);
         label2.TabIndex = 101;
         label2.Text = "Банк";
         // 
@@ -111,9 +111,9 @@ public class SlkPaymentControl : BasePaymentControl
         // label3
         // 
         label3.AutoSize = true;
-        label3.Location = new Point(82, 75);
+        label3.Location = new Point(74, 75);
         label3.Name = "label3";
-        label3.Size = new Size(86, 15);
+        label3.Size = new Size(94, 15);
         label3.TabIndex = 102;
         label3.Text = "Адрес сервиса";
         // 

@@ -68,9 +68,9 @@ public class VendotekControl : BasePaymentControl
         // label1
         // 
         label1.AutoSize = true;
-        label1.Location = new Point(50, 17);
+        label1.Location = new Point(39, 17);
         label1.Name = "label1";
-        label1.Size = new Size(118, 15);
+        label1.Size = new Size(129, 15);
         label1.TabIndex = 100;
         label1.Text = "IP-адрес терминала";
         // 
@@ -84,9 +84,9 @@ public class VendotekControl : BasePaymentControl
         // label2
         // 
         label2.AutoSize = true;
-        label2.Location = new Point(139, 46);
+        label2.Location = new Point(137, 46);
         label2.Name = "label2";
-        label2.Size = new Size(29, 15);
+        label2.Size = new Size(31, 15);
         label2.TabIndex = 101;
         label2.Text = "Порт";
         // 

@@ -97,9 +97,9 @@ public class ZeroPayControl : BasePaymentControl
         // label1
         // 
         label1.AutoSize = true;
-        label1.Location = new Point(133, 17);
+        label1.Location = new Point(130, 17);
         label1.Name = "label1";
-        label1.Size = new Size(35, 15);
+        label1.Size = new Size(38, 15);
         label1.TabIndex = 100;
         label1.Text = "Логин";
         // 
@@ -113,9 +113,9 @@ public class ZeroPayControl : BasePaymentControl
         // label2
         // 
         label2.AutoSize = true;
-        label2.Location = new Point(127, 46);
+        label2.Location = new Point(123, 46);
         label2.Name = "label2";
-        label2.Size = new Size(41, 15);
+        label2.Size = new Size(45, 15);
         label2.TabIndex = 101;
         label2.Text = "Пароль";
         // 
@@ -130,9 +130,9 @@ public class ZeroPayControl : BasePaymentControl
         // label3
         // 
         label3.AutoSize = true;
-        label3.Location = new Point(95, 75);
+        label3.Location = new Point(88, 75);
         label3.Name = "label3";
-        label3.Size = new Size(73, 15);
+        label3.Size = new Size(80, 15);
         label3.TabIndex = 102;
         label3.Text = "ID партнёра";
         // 
@@ -146,9 +146,9 @@ public class ZeroPayControl : BasePaymentControl
         // label4
         // 
         label4.AutoSize = true;
-        label4.Location = new Point(31, 104);
+        label4.Location = new Point(18, 104);
         label4.Name = "label4";
-        label4.Size = new Size(137, 15);
+        label4.Size = new Size(150, 15);
         label4.TabIndex = 103;
         label4.Text = "ID терминала партнёра";
         // 
@@ -162,9 +162,9 @@ public class ZeroPayControl : BasePaymentControl
         // label5
         // 
         label5.AutoSize = true;
-        label5.Location = new Point(24, 133);
+        label5.Location = new Point(11, 133);
         label5.Name = "label5";
-        label5.Size = new Size(144, 15);
+        label5.Size = new Size(157, 15);
         label5.TabIndex = 104;
         label5.Text = "ID партнёра в каталоге";
         // 
@@ -178,9 +178,9 @@ public class ZeroPayControl : BasePaymentControl
         // label6
         // 
         label6.AutoSize = true;
-        label6.Location = new Point(82, 162);
+        label6.Location = new Point(74, 162);
         label6.Name = "label6";
-        label6.Size = new Size(86, 15);
+        label6.Size = new Size(94, 15);
         label6.TabIndex = 105;
         label6.Text = "Адрес сервиса";
         // 

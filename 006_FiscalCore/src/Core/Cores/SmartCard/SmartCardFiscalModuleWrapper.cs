@@ -976,7 +976,7 @@ namespace FiscalCore.Core.Cores.SmartCard
                 // Uses the global lock with throwaway flags because this static probe is not tied
                 // to one module's session state.
                 byte[] bytes = SendCardCommand(SmartCardFacade.GlobalLock, card, 0x11, 0x00, 0x00, null, ref hasToSelectApplet, ref hasToSetPinCode);
-                return TLVField.MakeFromBuffer(bytes, 0, FnTagDataAttribute.GetFieldLength(FnTag.FN_NUMBER)).Value!.ToString();
+                return TLVField.MakeFromBuffer(bytes, 0, (ushort)FnTagDataAttribute.GetFieldLength(FnTag.FN_NUMBER)).Value!.ToString();
             }
             catch (Exception)
             {
@@ -992,7 +992,7 @@ namespace FiscalCore.Core.Cores.SmartCard
         {
             bool hasToSelectApplet = false, hasToSetPinCode = false;
             byte[] bytes = SendCardCommandWithoutLock(card, 0x11, 0x00, 0x00, null, ref hasToSelectApplet, ref hasToSetPinCode);
-            return TLVField.MakeFromBuffer(bytes, 0, FnTagDataAttribute.GetFieldLength(FnTag.FN_NUMBER)).Value!.ToString();
+            return TLVField.MakeFromBuffer(bytes, 0, (ushort)FnTagDataAttribute.GetFieldLength(FnTag.FN_NUMBER)).Value!.ToString();
         }
 
         public string? GetDefaultFmNumber()
@@ -1006,7 +1006,7 @@ namespace FiscalCore.Core.Cores.SmartCard
             {
                 return SendCardCommand(c, 0x11, 0x00, 0x00, null);
             });
-            return TLVField.MakeFromBuffer(bytes, 0, FnTagDataAttribute.GetFieldLength(FnTag.FN_NUMBER)).Value!.ToString();
+            return TLVField.MakeFromBuffer(bytes, 0, (ushort)FnTagDataAttribute.GetFieldLength(FnTag.FN_NUMBER)).Value!.ToString();
         }
 
         /// <summary>
@@ -1498,7 +1498,7 @@ namespace FiscalCore.Core.Cores.SmartCard
             ProcessFinishedDocument(queue.FinishDocumentProcessing());
             // Sending starts without being awaited, so document processing does not wait for the
             // network.
-            _ = queue.SendNowAsync();
+            queue.SendNowAsync();
         }
 
         private void RemoveLastDocumentFromCard(SmartCardFacade smartCard)
