@@ -175,14 +175,14 @@ public partial class MainForm
 			MaximizeBox = false,
 			MinimizeBox = false,
 			StartPosition = FormStartPosition.CenterParent,
-			ClientSize = new Size(330, 110),
+			ClientSize = new Size(360, 110),
 		})
 		{
-			var cmbType = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Bounds = new Rectangle(110, 12, 208, 23) };
+			var cmbType = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Bounds = new Rectangle(130, 12, 218, 23) };
 			cmbType.Items.AddRange(PaymentSystemTypes.Cast<object>().ToArray());
-			var txtId = new TextBox { Bounds = new Rectangle(110, 41, 208, 23) };
-			var btnOk = new Button { Text = "ОК", DialogResult = DialogResult.OK, Bounds = new Rectangle(162, 77, 75, 23) };
-			var btnCancel = new Button { Text = "Отмена", DialogResult = DialogResult.Cancel, Bounds = new Rectangle(243, 77, 75, 23) };
+			var txtId = new TextBox { Bounds = new Rectangle(130, 41, 218, 23) };
+			var btnOk = new Button { Text = "ОК", DialogResult = DialogResult.OK, Bounds = new Rectangle(192, 77, 75, 23) };
+			var btnCancel = new Button { Text = "Отмена", DialogResult = DialogResult.Cancel, Bounds = new Rectangle(273, 77, 75, 23) };
 			dialog.Controls.AddRange(new Control[]
 			{
 				new Label { Text = "Тип:", AutoSize = true, Location = new Point(12, 15) }, cmbType,

@@ -19,8 +19,11 @@ namespace FiscalCore.Core.Payment
     public abstract class BaseExternalPaymentService : BasePaymentService
     {
         private const string API_URL = "https://api.payments.example/external_payments/";
+        private readonly string apiUrl;
         protected BaseExternalPaymentService(BaseFiscalModuleWrapper fiscalModule, JObject serviceConfig, JObject specificConfig) : base(fiscalModule, serviceConfig, specificConfig, true)
         {
+            // The config key "externalPaymentsUrl" replaces the default address of the external service.
+            apiUrl = specificConfig != null && specificConfig.ContainsKey("externalPaymentsUrl") ? specificConfig.getString("externalPaymentsUrl") : API_URL;
         }
 
         private JObject ExecuteRequest(string command, JObject data, bool log)
@@ -34,7 +37,7 @@ namespace FiscalCore.Core.Payment
                 {
                     Log($"{command}: {ToLog(data)}");
                 }
-                using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, API_URL))
+                using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, apiUrl))
                 {
                     request.Content = new StringContent(data.ToString(Newtonsoft.Json.Formatting.None), Encoding.UTF8, "application/json");
                     using (HttpResponseMessage response = httpClient.Send(request))
@@ -144,7 +147,7 @@ namespace FiscalCore.Core.Payment
                         // Any status is forced back to EXECUTING while the amount paid is below
                         // the invoice amount. For example, 60 paid of 100 keeps polling, so the
                         // loop ends only on full payment, abort or an error.
-                        if (transaction.AmountPaid < invoice.Amount)
+                        if (transaction.Status == PaymentOperationStatus.SUCCESS && transaction.AmountPaid < invoice.Amount)
                         {
                             transaction.Status = PaymentOperationStatus.EXECUTING;
                         }

@@ -33,41 +33,54 @@ namespace FiscalCore.Core.Cores
         }
 
         /// <summary>
+        /// The receipt's type and sums as the counters take them ({ recType, total, cash,
+        /// cashless, prepaid, postpaid }); null for a document that is not a receipt.
+        /// </summary>
+        public static JObject GetBill(FnRecord record)
+        {
+            if (record.Type != FnRecordType.BILL)
+                return null;
+            var bill = new JObject { ["recType"] = Convert.ToInt32(record.GetTLV(FnTag.BILL_REC_TYPE)?.Value ?? 1) };
+            for (int i = 0; i < sumNames.Length; i++)
+            {
+                object value = record.GetTLV(billSumTags[i])?.Value;
+                bill[sumNames[i]] = value == null ? 0 : (long)(BigInteger)value;
+            }
+            return bill;
+        }
+
+        /// <summary>
         /// Books a document that has just got its number: an opening report starts a new shift
         /// with zero shift counters, a receipt adds its sums to its type in the shift and the totals.
         /// </summary>
-        public static void Add(JObject counters, FnRecord record)
+        public static void Add(JObject counters, FnRecordType type, JObject bill)
         {
             JObject shift = (JObject)counters["shift"];
-            JObject totals = (JObject)counters["totals"];
-            if (record.Type == FnRecordType.OPEN_SHIFT_REPORT)
+            if (type == FnRecordType.OPEN_SHIFT_REPORT)
             {
                 counters["shiftNumber"] = counters.Value<long>("shiftNumber") + 1;
                 counters["shiftOpened"] = true;
                 shift = new JObject { ["fds"] = 0, ["bills"] = 0, ["ops"] = new JObject() };
                 counters["shift"] = shift;
             }
-            else if (record.Type == FnRecordType.CLOSE_SHIFT_REPORT)
+            else if (type == FnRecordType.CLOSE_SHIFT_REPORT)
             {
                 counters["shiftOpened"] = false;
             }
-            if (counters.Value<bool>("shiftOpened") || record.Type == FnRecordType.CLOSE_SHIFT_REPORT)
+            if (counters.Value<bool>("shiftOpened") || type == FnRecordType.CLOSE_SHIFT_REPORT)
                 shift["fds"] = shift.Value<long>("fds") + 1;
-            if (record.Type != FnRecordType.BILL)
+            if (bill == null)
                 return;
 
-            string recType = Convert.ToString(record.GetTLV(FnTag.BILL_REC_TYPE)?.Value ?? 1);
-            foreach (JObject period in new[] { shift, totals })
+            string recType = bill.Value<int>("recType").ToString();
+            foreach (JObject period in new[] { shift, (JObject)counters["totals"] })
             {
                 period["bills"] = period.Value<long>("bills") + 1;
                 JObject ops = (JObject)period["ops"];
                 JObject op = (JObject)ops[recType] ?? new JObject();
                 op["count"] = op.Value<long>("count") + 1;
-                for (int i = 0; i < sumNames.Length; i++)
-                {
-                    object value = record.GetTLV(billSumTags[i])?.Value;
-                    op[sumNames[i]] = op.Value<long>(sumNames[i]) + (value == null ? 0 : (long)(BigInteger)value);
-                }
+                foreach (string name in sumNames)
+                    op[name] = op.Value<long>(name) + bill.Value<long>(name);
                 ops[recType] = op;
             }
         }

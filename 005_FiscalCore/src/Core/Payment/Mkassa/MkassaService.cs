@@ -325,7 +325,7 @@ namespace FiscalCore.Core.Payment.Mkassa
         protected override bool ExecuteRefundInternal(PaymentTransaction transaction, decimal amount)
         {
             MkassaTransaction mkassaTransaction = MkassaTransaction.FromJson(transaction.TransactionData);
-            JObject transactionResponse = ExecuteReversal(mkassaTransaction, amount.toMoneyDecimal());
+            JObject transactionResponse = ExecuteReversal(mkassaTransaction, amount);
             ParseResult(transactionResponse, Helper.createMoney(amount), out string receiptData);
             transaction.Receipt = receiptData;
             return true;
@@ -520,7 +520,7 @@ namespace FiscalCore.Core.Payment.Mkassa
             JObject response = ExecuteRequest("end_work", request);
             StringBuilder result = new StringBuilder();
             AppendShiftData(response, result, "qr", "Оплаты QR", "Возвраты QR");
-            AppendShiftData(response, result, "qr", "Оплаты картой", "Возвраты картой");
+            AppendShiftData(response, result, "card", "Оплаты картой", "Возвраты картой");
             return result.ToString();
         }
     }

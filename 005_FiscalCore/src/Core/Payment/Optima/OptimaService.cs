@@ -223,11 +223,11 @@ public class OptimaService : BasePaymentService
     {
         OptimaTransaction prevStep = OptimaTransaction.FromJson(transaction.TransactionData);
 
-        JObject response = RefundInternal(prevStep, amount.toMoneyDecimal());
+        JObject response = RefundInternal(prevStep, amount);
 
         ProcessResponse(response, amount.createMoney(), out string receipt);
         transaction.Receipt = receipt;
-        return false;
+        return true;
     }
 
     private JObject RefundInternal(OptimaTransaction transaction, decimal amount)

@@ -332,7 +332,7 @@ namespace FiscalCore.Core.Payment.PosSoft
                 {
                     ["operation"] = "refund",
                     ["CRN"] = dbHandler.GetNextTransactionId(),
-                    ["amount"] = amount,
+                    ["amount"] = (long)amount.createMoney(),
                     ["currency"] = CURRENCY_CODE,
                 };
 

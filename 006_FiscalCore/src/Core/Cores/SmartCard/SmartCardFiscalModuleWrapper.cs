@@ -160,6 +160,8 @@ namespace FiscalCore.Core.Cores.SmartCard
 
         public override void ProcessAfterInit(List<BaseFiscalModuleWrapper> fiscalModules)
         {
+            if (fiscalModules.Count == 0 && SmartCardFacade.GetSmartCardReaders(fiscalCore).Length == 0)
+                Log("Считыватели смарт-карт не найдены, ядро работает без фискальных модулей");
             // Registration is only triggered automatically off the test network.
             if (IsTestNetwork) return;
 
