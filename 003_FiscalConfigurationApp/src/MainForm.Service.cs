@@ -291,7 +291,7 @@ public partial class MainForm
 				grdRegistrations.Rows[index].Tag = registration;
 			}
 			grdRegistrations.ClearSelection();
-			UpdateRegistrationButtons();
+			UpdateRegistrationButtons(null);
 		}
 		catch (Exception ex)
 		{
@@ -301,9 +301,8 @@ public partial class MainForm
 
 	private JObject SelectedRegistration => grdRegistrations.SelectedRows.Count > 0 ? grdRegistrations.SelectedRows[0].Tag as JObject : null;
 
-	private void UpdateRegistrationButtons()
+	private void UpdateRegistrationButtons(JObject registration)
 	{
-		var registration = SelectedRegistration;
 		var registered = registration?["isRegistered"]?.Type == JTokenType.Boolean && (bool)registration["isRegistered"];
 		btnReregister.Enabled = registered;
 		btnCloseFN.Enabled = registered;
@@ -312,8 +311,9 @@ public partial class MainForm
 
 	private void grdRegistrations_RowStateChanged(object sender, DataGridViewRowStateChangedEventArgs e)
 	{
-		if (e.StateChanged == DataGridViewElementStates.Selected)
-			UpdateRegistrationButtons();
+		// Mono reports the row's whole new state in StateChanged, not only the changed flag, and
+		// SelectedRows may not list the row yet while the event runs, so the row itself is asked.
+		UpdateRegistrationButtons(e.Row.Selected ? e.Row.Tag as JObject : SelectedRegistration);
 	}
 
 	private async void btnRefreshRegistrations_Click(object sender, EventArgs e)

@@ -76,11 +76,10 @@ public partial class MainForm
 
 	private void grdSectionCounters_RowStateChanged(object sender, DataGridViewRowStateChangedEventArgs e)
 	{
-		if (e.StateChanged == DataGridViewElementStates.Selected)
-		{
-			btnEditSectionCounter.Enabled = SelectedSectionCounter != null;
-			btnDeleteSectionCounter.Enabled = SelectedSectionCounter != null;
-		}
+		// As for the registrations: Mono puts the row's whole state in StateChanged.
+		var selected = e.Row.Selected || SelectedSectionCounter != null;
+		btnEditSectionCounter.Enabled = selected;
+		btnDeleteSectionCounter.Enabled = selected;
 	}
 
 	private async void cmbSectionCountersFmNumber_SelectedIndexChanged(object sender, EventArgs e)

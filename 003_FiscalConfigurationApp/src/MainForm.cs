@@ -42,7 +42,7 @@ public partial class MainForm : Form
 
 	private void grdUsers_RowStateChanged(object sender, DataGridViewRowStateChangedEventArgs e) {
 		// Reacts only to selection changes and only ever enables the buttons.
-		if (e.StateChanged == DataGridViewElementStates.Selected && grdUsers.SelectedRows.Count > 0)
+		if ((e.StateChanged & DataGridViewElementStates.Selected) != 0 && e.Row.Selected)
 		{
 			btnDeleteUser.Enabled = true;
 			btnEditUser.Enabled = true;

@@ -95,6 +95,7 @@ namespace FiscalCore
             webServer.RegisterHandler(new PaymentFunctionsHandler(this, core));
             webServer.RegisterHandler(new ReportFunctionsHandler(core));
             webServer.RegisterHandler(new InspectorFunctionsHandler(core));
+            webServer.RegisterHandler(new NomenclatureFunctionsHandler(core));
         }
 
         /// <summary>

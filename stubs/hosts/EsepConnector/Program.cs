@@ -61,6 +61,7 @@ namespace EsepConnector
             var connector = new Connector(usersFile, dataFolder);
             using var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Prefixes.Add($"http://localhost:{port}/");
             listener.Start();
             Console.WriteLine($"EsepConnector listening on http://127.0.0.1:{port}/ (data {dataFolder})");
 

@@ -41,6 +41,7 @@ namespace TaxPortal
             var portal = new Portal(usersFile, referenceFile, dataFolder);
             using var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Prefixes.Add($"http://localhost:{port}/");
             listener.Start();
             Console.WriteLine($"TaxPortal listening on http://127.0.0.1:{port}/web-control (data {dataFolder})");
 
