@@ -375,7 +375,7 @@ public partial class MainForm
 			btnSave.Click += async (s, e) => await SaveTemplate();
 		}
 
-		private static string Name(JObject template) =>
+		private static string TemplateTitle(JObject template) =>
 			Helper.getString(template, "category") + "/" + Helper.getString(template, "id") +
 			(template["isReadonly"]?.Type == JTokenType.Boolean && (bool)template["isReadonly"] ? string.Empty : " *");
 
@@ -390,7 +390,7 @@ public partial class MainForm
 			currentTemplate = null;
 			btnSave.Enabled = false;
 			foreach (var template in Helper.getArray(response, "templates").OfType<JObject>())
-				lstTemplates.Items.Add(new KeyValuePair<string, JObject>(Name(template), template));
+				lstTemplates.Items.Add(new KeyValuePair<string, JObject>(TemplateTitle(template), template));
 			lstTemplates.DisplayMember = "Key";
 		}
 

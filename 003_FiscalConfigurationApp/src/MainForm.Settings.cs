@@ -213,14 +213,18 @@ public partial class MainForm
 		data["useTotalCounters"] = chkUseTotalCounters.Checked;
 		data["receiptUploadEnabled"] = chkGlobalUploadBills.Checked;
 		data["receiptUploadServer"] = cmbGlobalBillServerUrl.Text.Trim();
-		// Null drops the module's own settings, so the common ones apply to it again.
-		data["fmSettings"] = grpWindowsDocumentSettings.Visible && chkFmBillQueueSettings.Checked
-			? new JObject
-			{
-				["receiptUploadEnabled"] = chkFmUploadBills.Checked,
-				["receiptUploadServer"] = cmbFmBillServerUrl.Text.Trim(),
-			}
-			: null;
+		// Null drops the module's own settings, so the common ones apply to it again. Android has
+		// no such settings and leaves the key out.
+		if (grpWindowsDocumentSettings.Visible)
+		{
+			data["fmSettings"] = chkFmBillQueueSettings.Checked
+				? new JObject
+				{
+					["receiptUploadEnabled"] = chkFmUploadBills.Checked,
+					["receiptUploadServer"] = cmbFmBillServerUrl.Text.Trim(),
+				}
+				: null;
+		}
 		await SaveSettings("config/setDocumentSettings/", data);
 	}
 

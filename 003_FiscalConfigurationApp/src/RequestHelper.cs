@@ -61,6 +61,18 @@ public static class RequestHelper
 		UsbDevice = null;
 	}
 
+	private static bool IsConnectionRefused(Exception ex)
+	{
+		for (var e = ex; e != null; e = e.InnerException)
+		{
+			if (e is System.Net.Sockets.SocketException socketException && socketException.SocketErrorCode == System.Net.Sockets.SocketError.ConnectionRefused)
+				return true;
+			if (e is WebException webException && webException.Status == WebExceptionStatus.ConnectFailure)
+				return true;
+		}
+		return false;
+	}
+
 	/// <summary>
 	/// Sends one command and returns the reply, or null on any failure, which is shown to the user
 	/// when showErrors is set (owned by owner unless owner is the main window).
@@ -99,7 +111,9 @@ public static class RequestHelper
 						{
 							httpResponse = await httpClient.SendAsync(httpRequest, cancellation.Token);
 						}
-						catch (Exception) when (expectRestart)
+						// A reply cut off by the restart is what was asked for; a service that
+						// refused the connection was not reached at all.
+						catch (Exception ex) when (expectRestart && !IsConnectionRefused(ex))
 						{
 							return new JObject();
 						}

@@ -1533,8 +1533,9 @@ namespace FiscalCore.Core
 				}
 				StartCloseFN();
 				record = ProcessDocument(record);
-				if (totals != null && !record.HasField(totals.Tag))
-					record.Add(totals);
+				foreach (IBinaryField field in totals?.Fields ?? Enumerable.Empty<IBinaryField>())
+					if (!record.HasField(field.Tag))
+						record.Add(field);
 				FinishCloseFNInternal();
 				try
 				{

@@ -74,7 +74,7 @@ namespace FiscalCore.Core
                 ["document"] = dataBase64
             };
 
-            using var request = new HttpRequestMessage(HttpMethod.Post, $"{API_URL}/sendDocument");
+            using var request = new HttpRequestMessage(HttpMethod.Post, $"{fiscalModule.FiscalCore.GlobalPreferences.GetString("senderServer", API_URL)}/sendDocument");
             // Basic credentials are the ASCII bytes of "login:password", base64-encoded, set on
             // every request.
             request.Headers.Authorization = new AuthenticationHeaderValue(

@@ -303,6 +303,7 @@ namespace IntegrationsHost
 
             Terminal terminal;
             long id;
+            long? previousAck;
             string externalId;
             lock (dataLock)
             {
@@ -311,10 +312,11 @@ namespace IntegrationsHost
                 if (string.IsNullOrEmpty(fmNumber) || !terminals.TryGetValue(fmNumber, out terminal))
                     return (409, new JObject { ["error"] = "No connected service" + (string.IsNullOrEmpty(fmNumber) ? " (or several: give fmNumber)" : " for " + fmNumber) });
 
+                previousAck = terminal.LastAck;
                 id = body.Value<long?>("id") ?? (lastIds.Value<long?>(fmNumber) ?? 0) + 1;
                 if (id > (lastIds.Value<long?>(fmNumber) ?? 0))
                     SaveLastId(fmNumber, id);
-                externalId = body.ContainsKey("externalId") ? body.Value<string>("externalId") : "ext-" + fmNumber + "-" + id;
+                externalId = body.ContainsKey("externalId") ? body.Value<string>("externalId") : "ext-" + id + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
                 if (!string.IsNullOrEmpty(externalId))
                     responses.Remove(externalId);
             }
@@ -373,8 +375,9 @@ namespace IntegrationsHost
                 ["id"] = id,
                 ["externalId"] = externalId,
                 ["ack"] = acked,
-                // The service acks its last handled id: the pushed one when it handled the command.
-                ["handled"] = acked == id,
+                // The service acks its last handled id: the pushed one when it handled the command,
+                // which it does only for an id above the one it handled before, or for 0.
+                ["handled"] = acked == id && (id == 0 || id > (previousAck ?? -1)),
                 ["response"] = response
             });
         }

@@ -10,8 +10,9 @@ namespace FiscalCore.Core.Bills {
       logTag = fiscalModule.FiscalMemoryNumber + " Internal Receipt Queue";
       // The module preference wins over the global one, which wins over the default.
       serverUrl = fiscalModule.Preferences.GetString("internalReceiptUploadServer", fiscalModule.FiscalCore.GlobalPreferences.GetString("internalReceiptUploadServer", DEFAULT_UPLOAD_SERVER));
-      // Enabled only with a non-empty URL, off the test network and for non-external modules.
-      isEnabled = !string.IsNullOrEmpty(serverUrl) && !fiscalModule.IsTestNetwork && !(fiscalModule is IExternalFiscalModuleWrapper);
+      // Enabled unless internalReceiptUploadEnabled is false, and only with a non-empty URL, off the
+      // test network and for non-external modules.
+      isEnabled = fiscalModule.Preferences.GetBool("internalReceiptUploadEnabled", true) && !string.IsNullOrEmpty(serverUrl) && !fiscalModule.IsTestNetwork && !(fiscalModule is IExternalFiscalModuleWrapper);
       Console.WriteLine($"{logTag}: isEnabled = {isEnabled}, {serverUrl}");
     }
   }

@@ -36,7 +36,7 @@ namespace FiscalCore.Core.Payment {
         private readonly List<PaymentTransaction> transactions = new();
         private readonly object transactionsLock = new();
         private readonly int transactionCheckPeriodInSeconds;
-        private readonly bool hasInvoices;
+        private bool hasInvoices;
         private readonly bool useCachedTransactions;
         private Invoice lastInvoice;
         private BitmapWrapper iconBitmap;
@@ -100,9 +100,9 @@ namespace FiscalCore.Core.Payment {
             httpClient.Timeout = TimeSpan.FromSeconds(paymentTimeoutInSeconds);
             var tableName = fiscalModule.SQLite.ExecuteScalar<string>("SELECT name FROM sqlite_master WHERE type='table' AND name=@name", new Dictionary<string, object>() { { "name", invoiceTableName } });
             if (!string.IsNullOrEmpty(tableName)) {
-                // hasInvoices is set only here, from whether the invoice table existed at
-                // construction. CheckPaymentTransactions and ClearInvoices do nothing while it is
-                // false.
+                // hasInvoices is set here, from whether the invoice table existed at construction,
+                // and by AddInvoice. CheckPaymentTransactions and ClearInvoices do nothing while it
+                // is false.
                 hasInvoices = true;
                 lock (transactionsLock) {
                     try {
@@ -503,6 +503,7 @@ namespace FiscalCore.Core.Payment {
 
             invoices.Add(invoice);
             fiscalModule.SQLite.ExecuteNonQuery("CREATE TABLE IF NOT EXISTS [" + invoiceTableName + "] (ID TEXT PRIMARY KEY, DATE INTEGER NOT NULL, DATA TEXT)");
+            hasInvoices = true;
             fiscalModule.SQLite.ExecuteNonQuery("DELETE FROM [" + invoiceTableName + "] WHERE ID=@id", new Dictionary<string, object>() { { "id", invoice.DbId } });
             fiscalModule.SQLite.ExecuteNonQuery("INSERT INTO [" + invoiceTableName + "] (ID, DATE, DATA) VALUES (@id, @date, @data)",
                 new Dictionary<string, object>() { { "id", invoice.DbId }, { "date", invoice.Date.toUnixTimestamp() }, { "data", invoice.ToJSON().ToString(Newtonsoft.Json.Formatting.None) } });

@@ -106,7 +106,7 @@ namespace FiscalCore.Core.Printer {
             // configured.
             if (string.IsNullOrEmpty(printerClass) && RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) {
                 #region default настройки для ESC/POS принтера
-                preferences.Set("printerClass", "esc_pos");
+                preferences.Set("printerClass", printerClass = "esc_pos");
                 preferences.Set("printerConfig_esc_pos", new JObject {
                     ["connectionMode"] = "serial",
                     ["serialPortName"] = "/dev/ttyS1",
@@ -194,6 +194,7 @@ namespace FiscalCore.Core.Printer {
                 bitmap.Save(printerLogoPath);
                 bitmap.Save(baseLogoPath);
             }
+            logo = bitmap;
         }
         
         #endregion

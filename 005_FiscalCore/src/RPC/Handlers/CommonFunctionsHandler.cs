@@ -1,6 +1,7 @@
 using FiscalCore.Core;
 using FiscalCore.Core.Commons;
 using FiscalCore.Core.DTO;
+using FiscalCore.Core.FN;
 using FiscalCore.Core.Commons;
 using FiscalCore.Core.Printer;
 using FiscalCore.Core.Printer.Receipts;
@@ -10,6 +11,7 @@ using Commons.Fiscal;
 using Commons.Users;
 using Commons.Utils;
 using Newtonsoft.Json.Linq;
+using PCSC.Exceptions;
 using System;
 using System.Globalization;
 using System.IO;
@@ -798,6 +800,75 @@ namespace FiscalCore.RPC.Handlers
             catch (FiscalCoreException fcex)
             {
                 throw new RPCException(fcex);
+            }
+        }
+
+        /// <summary>
+        /// The reader this service lends to a remote SmartCardFacade ("http:" reader name on
+        /// another service), held from its getSmartCardConfig until terminateSmartCard.
+        /// </summary>
+        private SmartCardFacade remoteSmartCard;
+        private readonly object remoteSmartCardLock = new object();
+
+        /// <summary>
+        /// Opens the first reader of this machine; external ("http:") readers are skipped, so a
+        /// remote reader is never lent on. Without a reader the facade refuses with its error.
+        /// </summary>
+        private SmartCardFacade GetRemoteSmartCard()
+        {
+            lock (remoteSmartCardLock)
+            {
+                try
+                {
+                    return remoteSmartCard ??= SmartCardFacade.GetCardFacade(SmartCardFacade.GetSmartCardReaders(GetFiscalCore(false)).FirstOrDefault(r => !r.StartsWith("http:")));
+                }
+                catch (PCSCException ex)
+                {
+                    throw new RPCException(FiscalErrorEnum.SMARTCARD_ERROR, ex.Message);
+                }
+                catch (FiscalCoreException ex)
+                {
+                    throw new RPCException(ex);
+                }
+            }
+        }
+
+        [RPCMethod(MethodName = "getSmartCardConfig")]
+        public void GetSmartCardConfig(RPCRequest request)
+        {
+            request.Put("maxBuffer", GetRemoteSmartCard().MaxBuffer);
+        }
+
+        /// <summary>
+        /// Sends the remote side's APDU to the local card; the reply goes back whole, with its
+        /// status word, for the remote side to check.
+        /// </summary>
+        [RPCMethod(MethodName = "sendSmartCardAPDU")]
+        public void SendSmartCardAPDU(RPCRequest request)
+        {
+            var card = GetRemoteSmartCard();
+            try
+            {
+                var answer = card.ExecuteWithLock(remoteSmartCardLock, () => card.SendPacket(request.GetBase64Bytes("packet"), false));
+                request.Put("responsePacket", Helper.bytesToBase64(answer));
+            }
+            catch (PCSCException ex)
+            {
+                throw new RPCException(FiscalErrorEnum.SMARTCARD_ERROR, ex.Message);
+            }
+            catch (FiscalCoreException ex)
+            {
+                throw new RPCException(ex);
+            }
+        }
+
+        [RPCMethod(MethodName = "terminateSmartCard")]
+        public void TerminateSmartCard(RPCRequest request)
+        {
+            lock (remoteSmartCardLock)
+            {
+                remoteSmartCard?.Dispose();
+                remoteSmartCard = null;
             }
         }
     }

@@ -25,6 +25,7 @@ namespace FiscalCore.Utils.Backup
         private const string BACKUP_SERVER = "https://backup.example/backup/";
         private const string BACKUP_USERNAME = "backup@backup.example";
         private const string BACKUP_PASSWORD = "<BACKUP_PASSWORD>";
+        private static string BackupServer => PreferenceStorage.GlobalPreference.GetString("backupServer", BACKUP_SERVER);
 
         /// <summary>
         /// Compared with the lowercased folder name at any depth.
@@ -180,7 +181,7 @@ namespace FiscalCore.Utils.Backup
                 // The uuid from the last successful upload, null before the first one.
                 var lastUuid = preferences.GetString("backupUuid", null);
 
-                using (var request = new HttpRequestMessage(HttpMethod.Post, BACKUP_SERVER + "upload/"))
+                using (var request = new HttpRequestMessage(HttpMethod.Post, BackupServer + "upload/"))
                 {
                     var jObj = new JObject
                     {
@@ -379,7 +380,7 @@ namespace FiscalCore.Utils.Backup
 
                 // The current data goes to a sibling folder named _data_yyyyMMddHHmmss before
                 // anything is overwritten.
-                var copyPath = Path.Combine(backupPath, $"..\\_data_{DateTime.Now:yyyyMMddHHmmss}");
+                var copyPath = Path.Combine(backupPath, "..", $"_data_{DateTime.Now:yyyyMMddHHmmss}");
 
                 if (Directory.Exists(backupPath))
                     Helper.CopyFolder(backupPath, copyPath, true, null);
@@ -387,7 +388,7 @@ namespace FiscalCore.Utils.Backup
                 var lNeedRaw = BACKUP_USERNAME + ":" + password;
                 var lBase64 = Convert.ToBase64String(Encoding.ASCII.GetBytes(lNeedRaw));
 
-                using (var request = new HttpRequestMessage(HttpMethod.Post, BACKUP_SERVER + "download/"))
+                using (var request = new HttpRequestMessage(HttpMethod.Post, BackupServer + "download/"))
                 {
                     var jObj = new JObject
                     {

@@ -185,9 +185,8 @@ namespace FiscalCore.Core.Payment.Kicb
                 throw new FiscalCoreException(FiscalErrorEnum.OTHER, $"Ответ {Title}: не найдена транзакция для ФД {sourceFdNumber}");
 
             string receipt;
-            // Refunds the full paid amount of the source transaction, whatever the pay items
-            // total.
-            RefundInternal(sourceTransaction.AmountPaidInt, sourceTransaction.Id, out receipt);
+            // Refunds the pay items' total, as the other terminal services do.
+            RefundInternal(payItems.Sum(t => (long)t.Total), sourceTransaction.Id, out receipt);
             AddPrintReceiptData(payItems, receipt);
 
             return true;

@@ -224,7 +224,7 @@ namespace FiscalCore.Core.Printer.Hardware.ShtrikhM
                             byte[] bufferStatus = WriteCommand(0x26, new byte[] { 0x01 }, false, false, true, false);
                             // A zero in bufferStatus[3] throws DivideByZeroException, which the
                             // catch below logs and ignores.
-                            printChars = Helper.bytesToUShort(bufferStatus, 1) / bufferStatus[3];
+                            printChars = Helper.bytesToUShortLE(bufferStatus, 1) / bufferStatus[3];
                             // For example, a width of 576 divided by 12 gives printChars 48, so
                             // maxChars becomes 48. Results under 40 are raised to 40 for maxChars,
                             // while MaxChars still reports printChars.
@@ -437,7 +437,7 @@ namespace FiscalCore.Core.Printer.Hardware.ShtrikhM
                     ushort ln = (ushort)((y % maxEBufferLines) + 1);
                     // With the 1200-line buffer, row 1200 gets number 1 again, matching the flush
                     // every maxEBufferLines rows in Print.
-                    byte[] pfx = Helper.ushortToBytes(ln);
+                    byte[] pfx = Helper.ushortToBytesLE(ln);
                     lineData = new byte[(data.Length / 8) + 2];
                     pfx.CopyTo(lineData, 0);
                     data.CopyTo(lineData, 2);
@@ -468,7 +468,7 @@ namespace FiscalCore.Core.Printer.Hardware.ShtrikhM
 
                 if (i > 0 && i % maxEBufferLines == 0)
                 {
-                    byte[] ln = Helper.ushortToBytes((ushort)maxEBufferLines);
+                    byte[] ln = Helper.ushortToBytesLE((ushort)maxEBufferLines);
                     WriteCommand(0xC3, new byte[] { 1, 0, ln[0], ln[1] }, false, false, true, true);
                 }
 
@@ -480,7 +480,7 @@ namespace FiscalCore.Core.Printer.Hardware.ShtrikhM
 
             if (rest > 0)
             {
-                byte[] ln = Helper.ushortToBytes((ushort)rest);
+                byte[] ln = Helper.ushortToBytesLE((ushort)rest);
                 WriteCommand(0xC3, new byte[] { 1, 0, ln[0], ln[1] }, false, false, true, true); // печать графики из буфера :: (0xC3)
             }
         }
@@ -543,7 +543,7 @@ namespace FiscalCore.Core.Printer.Hardware.ShtrikhM
                 buffer.Clear();
                 buffer.Add(0x03);
                 // Total encoded length, not the last chunk's length.
-                buffer.AddRange(Helper.ushortToBytes((ushort)bytes.Length));
+                buffer.AddRange(Helper.ushortToBytesLE((ushort)bytes.Length));
                 buffer.AddRange(S);
                 WriteCommand(0xDE, buffer.ToArray(), false, false, true, true); // Печать штрихкода (0xDE)
             }
