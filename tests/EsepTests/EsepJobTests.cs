@@ -1,6 +1,7 @@
 using System.Numerics;
 using Commons.Fiscal;
 using Commons.Utils;
+using FiscalCore.Core.Cores.Esep;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -53,18 +54,24 @@ namespace EsepTests
         }
 
         [Fact]
-        public void XReport_CountsTheConnectorsShift()
+        public void XReport_TakesTheConnectorsCountersAndCash()
         {
             esep.OpenShift();
+            esep.Ok("bills/registerDeposit", new JObject { ["amount"] = "5.00" });
             Assert.NotEmpty(esep.Ok("shifts/printXReport", new JObject { ["printToBitmaps"] = true })["bitmaps"]);
-            STLVField counters = esep.Module.GetCounters();
+            // The amounts the report prints are read from the connector's X report.
             JObject state = esep.ConnectorState();
+            var module = (EsepFiscalModuleWrapper)esep.Module;
+            Assert.Equal((decimal)state["Deposited"], Money(module.DepositedAmount));
+            Assert.Equal((decimal)state["Withdrawn"], Money(module.WithdrawnAmount));
+            Assert.Equal((decimal)state["Cash"], Money(module.Cash));
+
+            STLVField counters = module.GetCounters();
             Assert.Equal((uint)state["ShiftNumber"], counters.GetTLV(FnTag.SHIFT_NUMBER_1038).Value);
             STLVField income = counters.GetSTLV(FnTag.STLV_1194).GetSTLV(FnTag.INCOME_COUNTERS);
             JToken sales = state["Operations"]["INCOME"];
             Assert.Equal((uint)(sales?["Count"] ?? 0), income.GetTLV(FnTag.INCOME_NUMBER_1135).Value);
             Assert.Equal((decimal)(sales?["Cash"] ?? 0), Money(income.GetTLV(FnTag.MONEY_COUNT_TLV_1136).Value));
-            Assert.Equal((decimal)state["Cash"], Money(esep.Module.CashRegister.Cash));
         }
 
         [Fact]

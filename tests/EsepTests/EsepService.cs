@@ -93,7 +93,8 @@ namespace EsepTests
             using var content = new StringContent(body.ToString(Formatting.None), Encoding.UTF8, "application/json");
             using var response = http.PostAsync("http://127.0.0.1:4445/fiscal/" + command, content).Result;
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            return JObject.Parse(response.Content.ReadAsStringAsync().Result);
+            using var reader = new JsonTextReader(new StringReader(response.Content.ReadAsStringAsync().Result)) { DateParseHandling = DateParseHandling.None };
+            return JObject.Load(reader);
         }
 
         public JObject Ok(string command, JObject body = null)

@@ -683,6 +683,7 @@ namespace FiscalCore.Core
 			}
 			if (!fiscalCore.FiscalModules.Contains(this))
 				fiscalCore.AddFiscalModule(this);
+			fiscalCore.FiscalService.UpdateDns(fiscalCore);
 			StartServices();
 			StartLicenseCheck();
 		}

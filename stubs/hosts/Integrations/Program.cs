@@ -13,7 +13,8 @@
 // Each server starts only when its port is given. --rkeeper-user makes the RKeeper server demand
 // that Basic login (else any or no login is taken). --belvaza-key is the key of the HMAC the
 // service puts on its integration messages ("---" when the sender has no password, as MoySklad).
-// --data keeps the Belvaza command numbers across restarts (default ./data).
+// --data keeps the Belvaza command numbers across restarts (default ./data). The listeners take
+// requests for the host 127.0.0.1 only, so the settings name that host (not "localhost").
 using System.Globalization;
 using System.Net;
 using System.Text;

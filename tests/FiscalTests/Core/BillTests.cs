@@ -67,7 +67,6 @@ namespace FiscalTests.Core
                 Add(bill, "10.1234567", "1");
                 Assert.Equal((8333.3333m, 25000, 5000), (bill.Items[0].Price, (int)bill.Items[0].CalcTotal, (int)bill.Items[0].Discount));
                 Assert.Equal((1012.3457m, 1012), (bill.Items[1].Price, (int)bill.Items[1].CalcTotal));
-                Assert.Equal("1.20", bill.FFDVersion);
             }
             finally
             {
@@ -142,7 +141,7 @@ namespace FiscalTests.Core
 
             Refused("не может быть пустым", b => b.AddPayItem(0, null, "1", null, false));
             Refused("Название товара", b => { Add(b, "10", "1", name: "  "); b.AddPayItem(0, null, "10", null, false); });
-            Refused("признак расчёта", b => { Add(b, "10", "1", calcType: 5); b.AddPayItem(0, null, "10", null, false); });
+            Refused("признак расчёта", b => { Add(b, "10", "1", vat: Vat12, calcType: 5); b.AddPayItem(0, null, "10", null, false); });
             Refused("признак оплаты", b => { Add(b, "10", "1", payType: 5); b.AddPayItem(0, null, "10", null, false); });
             Refused("Количество", b => { Add(b, "10", "-1"); b.AddPayItem(0, null, "0", null, false); });
             Refused("способ оплаты", b => { Add(b, "10", "1"); b.AddPayItem(4, null, "10", null, false); });

@@ -257,7 +257,7 @@ namespace FiscalCore.Core.Printer {
         /// Parses the text into rows. immediatePrint false lets the job go to the queue.
         /// </summary>
         public string[] PrintText(int font, string text, string reference, PrintOutput output, bool immediatePrint, bool ignoreFailedPrints = false) {
-            return PrintRows(PrintRow.Parse(text), reference, null, output, immediatePrint, ignoreFailedPrints);
+            return PrintRows(PrintRow.Parse(text), reference, null, output, immediatePrint, ignoreFailedPrints, text);
         }
 
         /// <summary>
@@ -286,7 +286,7 @@ namespace FiscalCore.Core.Printer {
             }
         }
 
-        public string[] PrintRows(List<PrintRow> rows, string reference, PrintData printData, PrintOutput output, bool immediatePrint, bool ignoreFailedPrints = false) {
+        public string[] PrintRows(List<PrintRow> rows, string reference, PrintData printData, PrintOutput output, bool immediatePrint, bool ignoreFailedPrints = false, string originalData = null) {
             // A null output means the hardware printer. Output types other than Serial, Bitmaps
             // and Pdf print nothing and return null.
             if (output != null
@@ -313,7 +313,7 @@ namespace FiscalCore.Core.Printer {
                         }
                         
                         var bitmaps = ExecutePrint(new PrintOutput {Type = ReceiptOutputTypeEnum.Bitmaps}, (r) => r.PrintRows(rows, printData));
-                        TrayHandler.AddFailedPrint(fiscalModule, e.Message, bitmaps);
+                        TrayHandler.AddFailedPrint(fiscalModule, e.Message, bitmaps, originalData);
                         throw; //И всё равно пробрасываем исключение обратно
                     } else {
                         throw;
@@ -325,7 +325,7 @@ namespace FiscalCore.Core.Printer {
                 if (!string.IsNullOrEmpty(e) && this.printFailedToBitmaps) {
                     if (!ignoreFailedPrints) {
                         var bitmaps = ExecutePrint(new PrintOutput {Type = ReceiptOutputTypeEnum.Bitmaps}, (r) => r.PrintRows(rows, printData));
-                        TrayHandler.AddFailedPrint(fiscalModule, e, bitmaps);
+                        TrayHandler.AddFailedPrint(fiscalModule, e, bitmaps, originalData);
                     }
                 }
 

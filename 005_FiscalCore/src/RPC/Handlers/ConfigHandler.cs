@@ -1,13 +1,25 @@
 using FiscalCore.Core;
+using FiscalCore.Core.Bills;
 using FiscalCore.Core.Commons;
+using FiscalCore.Core.DTO;
+using FiscalCore.Core.Printer;
+using FiscalCore.Core.Printer.Templates.Xml;
 using FiscalCore.Core.Users;
 using FiscalCore.Utils;
 using FiscalCore.Utils.DateTimeProviders;
+using Commons.Monitoring;
 using Commons.Utils;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 
 namespace FiscalCore.RPC.Handlers
 {

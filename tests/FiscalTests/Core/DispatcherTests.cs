@@ -1,0 +1,89 @@
+using Commons.Utils;
+using FiscalCore.Core.Commons;
+using FiscalCore.Core.License;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace FiscalTests.Core
+{
+    /// <summary>
+    /// What the dispatcher refuses before a handler runs: an unknown method, a user without the
+    /// handler's role, a module without a valid licence, a settings change during a shift.
+    /// </summary>
+    [Collection("BlankCore")]
+    public class DispatcherTests
+    {
+        private readonly BlankService service;
+
+        public DispatcherTests(BlankService service)
+        {
+            this.service = service;
+        }
+
+        private static void Refused(JObject reply, FiscalErrorEnum status, string message)
+        {
+            Assert.Equal((int)status, reply.Value<int>("status"));
+            Assert.Contains(message, reply.Value<string>("errorMessage"));
+        }
+
+        [Fact]
+        public void UnknownMethodIsRefused()
+        {
+            Refused(service.Call("shifts/noSuchMethod", new JObject()), FiscalErrorEnum.UNSUPPORTED, "shifts/noSuchMethod");
+            Refused(service.Call("nowhere/getState", new JObject()), FiscalErrorEnum.UNSUPPORTED, "nowhere/getState");
+            // Methods are matched without regard to case.
+            Assert.Equal(0, service.Call("SHIFTS/GETDAYSTATE", new JObject()).Value<int>("status"));
+        }
+
+        [Fact]
+        public void UserWithoutTheHandlersRoleIsRefused()
+        {
+            // The inspector's methods refuse the cashier; the cashier's reports refuse the inspector.
+            Refused(service.Call("inspector/getShortReport", new JObject(), BlankService.CashierPin), FiscalErrorEnum.AccessError, "Недостаточно прав");
+            Refused(service.Call("shifts/printXReport", new JObject(), BlankService.InspectorPin), FiscalErrorEnum.AccessError, "Недостаточно прав");
+            Refused(service.Call("shifts/printXReport", new JObject(), "9999"), FiscalErrorEnum.PIN_ERROR, "пином не найден");
+            // Without a PIN, a logged-in user or a tray app to ask for one, the request is refused.
+            Assert.Equal(0, service.Call("commons/logout", new JObject(), null).Value<int>("status"));
+            Refused(service.Call("shifts/printXReport", new JObject(), null), FiscalErrorEnum.AccessError, "авторизация");
+            Assert.Equal(0, service.Call("shifts/printXReport", new JObject(), BlankService.CashierPin).Value<int>("status"));
+        }
+
+        [Fact]
+        public void ModuleWithoutValidLicenceRefusesLicensedHandlers()
+        {
+            var module = service.Module;
+            bool opened = module.GetState().ShiftOpened;
+            module.SetLicenseState(LicenseStatusEnum.EXPIRED, DateTime.Now.AddDays(-1), null, null);
+            try
+            {
+                var reply = service.Call(opened ? "shifts/closeDay" : "shifts/openDay", new JObject());
+                Refused(reply, FiscalErrorEnum.AccessError, "Лицензия");
+                Assert.Equal(ShiftErrorCodesEnum.LICENSE_EXPIRED, reply.Value<int>("extCode"));
+                Assert.Equal(opened, module.GetState().ShiftOpened);
+
+                // A valid status past its expiry date refuses as well.
+                module.SetLicenseState(LicenseStatusEnum.OK, DateTime.Now.AddMinutes(-1), null, null);
+                Refused(service.Call("bills/registerDeposit", new JObject { ["amount"] = "1" }), FiscalErrorEnum.AccessError, "Лицензия");
+
+                // Handlers that need no licence still answer.
+                Assert.Equal(0, service.Call("commons/getLicenseStatus", new JObject()).Value<int>("status"));
+            }
+            finally
+            {
+                module.SetLicenseState(LicenseStatusEnum.OK, DateTime.Now.AddYears(1), null, null);
+            }
+        }
+
+        [Fact]
+        public void SettingsAreRefusedWhileTheShiftIsOpen()
+        {
+            Assert.Equal(0, service.Call("shifts/openDay", new JObject { ["ignoreOpenShift"] = true }).Value<int>("status"));
+            var delete = new JObject { ["id"] = 999999 };
+            Refused(service.Call("config/deleteUser", delete), FiscalErrorEnum.InvalidOperation, "закройте смену");
+            // Methods marked so are allowed during the shift.
+            Assert.Equal(0, service.Call("config/getTaxRates", new JObject()).Value<int>("status"));
+            Assert.Equal(0, service.Call("shifts/closeDay", new JObject()).Value<int>("status"));
+            Assert.Equal(0, service.Call("config/deleteUser", delete).Value<int>("status"));
+        }
+    }
+}
