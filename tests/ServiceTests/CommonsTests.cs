@@ -1,9 +1,7 @@
 using System.Collections.Concurrent;
 using Commons.Utils;
-using FiscalCore.Core.FN;
 using Makaretu.Dns;
 using Newtonsoft.Json.Linq;
-using PCSC.Exceptions;
 using Xunit;
 using static ServiceTests.Service;
 
@@ -20,20 +18,21 @@ namespace ServiceTests
             this.service = service;
         }
 
-        [Theory]
-        [InlineData(CLOUD, "CLOUD")]
-        [InlineData(SMART_CARD, "SMART_CARD")]
-        [InlineData(BLANK, "BLANK")]
-        public void Each_engine_answers_on_its_port(int port, string mode)
+        [Fact]
+        public void Each_engine_answers_on_its_port()
         {
-            JObject version = service.Ok(port, "commons/getVersion");
-            Assert.False(string.IsNullOrEmpty((string)version["serviceVersion"]));
-            Assert.Equal(mode, (string)service.Ok(port, "commons/getRegistrationStatus")["coreMode"]);
+            foreach (var (port, mode) in new[] { (CLOUD, "CLOUD"), (SMART_CARD, "SMART_CARD"), (BLANK, "BLANK") })
+            {
+                Assert.False(string.IsNullOrEmpty((string)service.Ok(port, "commons/getVersion")["serviceVersion"]));
+                Assert.Equal(mode, (string)service.Ok(port, "commons/getRegistrationStatus")["coreMode"]);
+            }
         }
 
         [Fact]
         public void Advertises_itself_by_mdns_with_its_last_fm_number()
         {
+            // A registration renames the engine's advertisement after its last module.
+            service.RegisterBlank("MDNS");
             var modules = service.Core().FiscalModules;
             string expected = "FiscalCore_" + modules.Last().FiscalMemoryNumber + (modules.Length > 1 ? "+" + (modules.Length - 1) : "");
             var found = new ConcurrentDictionary<string, bool>();
@@ -110,11 +109,9 @@ namespace ServiceTests
         [Fact]
         public void Lends_its_smart_card_reader_to_a_remote_facade_which_gets_the_readers_error()
         {
-            // The remote reader asks commons/getSmartCardConfig first; this machine has no reader.
-            var error = Assert.Throws<PCSCException>(() => SmartCardFacade.GetCardFacade($"http://localhost:{SMART_CARD}/"));
-            Assert.Equal("Смарт-карта не настроена", error.Message);
-
-            service.Refused(SMART_CARD, "commons/sendSmartCardAPDU", new JObject { ["packet"] = "AKQEAAU=" }, FiscalErrorEnum.SMARTCARD_NOT_CONFIGURED, "Смарт-карта не настроена");
+            // The calls a SmartCardFacade with an "http:" reader name sends; this machine has no reader.
+            foreach (string command in new[] { "commons/getSmartCardConfig", "commons/sendSmartCardAPDU" })
+                service.Refused(SMART_CARD, command, new JObject { ["packet"] = "AKQEAAU=" }, FiscalErrorEnum.SMARTCARD_NOT_CONFIGURED, "Смарт-карта не настроена");
             service.Ok(SMART_CARD, "commons/terminateSmartCard");
         }
     }

@@ -84,7 +84,7 @@ namespace ServiceTests
             Write(Path.Combine(settings, "settings.json"), new JObject { ["enableBlankCore"] = true });
             Write(Path.Combine(settings, "FiscalCorePreferences_CLOUD", "networkConfig.json"), new JObject
             {
-                ["ofdAddress"] = "http://localhost", ["ofdPort"] = cloudPort.ToString(), ["restURL"] = $"http://127.0.0.1:{portalPort}/web-control",
+                ["ofdAddress"] = "http://localhost", ["ofdPort"] = cloudPort.ToString(), ["restURL"] = $"http://localhost:{portalPort}/web-control",
                 ["receiptUrl"] = "https://tax.salyk.kg/tax-web-control/client/api/v1/ticket", ["receiptWebSite"] = "tax.salyk.kg", ["ffdVersion"] = 100,
             });
             // Reference rates of the Blank engine (stored as the portal's lists are for the others).
@@ -110,6 +110,14 @@ namespace ServiceTests
             Assert.True(FiscalService.StartFN());
         }
 
+        /// <summary>The register call with a login, the cash register's data and its address.</summary>
+        public static JObject Registration(string password = "test123") => new JObject
+        {
+            ["username"] = "test", ["password"] = password, ["serialNumber"] = "SN-1", ["place"] = "Магазин", ["cashierName"] = "Кассир",
+            ["taxSystems"] = new JArray(0), ["calcTypes"] = new JArray(1), ["vatFlag"] = false, ["businessType"] = 1, ["serviceType"] = 1, ["taxDepartment"] = 1,
+            ["postalCode"] = "720000", ["locality"] = "Бишкек", ["administrativeArea1"] = "", ["administrativeArea2"] = "", ["route"] = "Чуй", ["streetNumber"] = "1", ["location"] = "42.87,74.59",
+        };
+
         private static JObject Rate(int id, int code, decimal rate) => new JObject { ["id"] = id, ["code"] = code, ["rate"] = rate };
 
         public FiscalCore.Core.FiscalCore Core(string mode = "BLANK") => FiscalService.GetCores().Single(c => c.BaseFiscalModule.Mode == mode);
@@ -134,11 +142,13 @@ namespace ServiceTests
             return reply;
         }
 
-        /// <summary>The error reply of a refused call; its message must contain the text.</summary>
-        public JObject Refused(int port, string command, JObject body, FiscalErrorEnum code, string message)
+        /// <summary>The error reply of a refused call (with the code, when given); its message must contain the text.</summary>
+        public JObject Refused(int port, string command, JObject body, FiscalErrorEnum? code, string message)
         {
             JObject reply = Call(port, command, body);
-            Assert.Equal((int)code, (int)reply["status"]);
+            Assert.NotEqual(0, (int)reply["status"]);
+            if (code != null)
+                Assert.Equal((int)code, (int)reply["status"]);
             Assert.Contains(message, (string)reply["errorMessage"]);
             return reply;
         }
@@ -153,6 +163,14 @@ namespace ServiceTests
                     return registrations;
                 Thread.Sleep(100);
             }
+        }
+
+        /// <summary>Registers a Blank module by activation code and returns its registration.</summary>
+        public JObject RegisterBlank(string code)
+        {
+            int count = Core().FiscalModules.Length;
+            Ok(BLANK, "commons/register", new JObject { ["activationCode"] = code });
+            return (JObject)WaitRegistration(BLANK, count + 1).Single(r => (string)r["registrationData"]?["activationCode"] == code);
         }
 
         /// <summary>

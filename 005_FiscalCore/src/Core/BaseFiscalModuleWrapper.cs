@@ -208,11 +208,12 @@ namespace FiscalCore.Core
 		}
 
 		/// <summary>
-		/// False makes the time check refuse documents once the shift is older than 24 hours.
+		/// False makes the time check refuse documents once the shift is older than 24 hours. A
+		/// closed shift has nothing to expire: the next receipt opens a new one.
 		/// </summary>
 		public virtual bool ProcessExpiredShift()
 		{
-			return false;
+			return !GetState().ShiftOpened;
 		}
 
 		#endregion

@@ -658,6 +658,9 @@ namespace FiscalCore.Core
 				case TaxType.VAT: vatRates.TryGetValue(tax, out value); break;
 				case TaxType.ST: stRates.TryGetValue(tax, out value); break;
 			}
+			// The blank engine loads no rate lists; its receipts carry the zero default rate.
+			if (value == null && tax == 0 && baseFiscalModule is IBlankFiscalModuleWrapper)
+				return GetDefaultTaxRate(taxType);
 			if (value == null)
 			{
 				if (taxType == TaxType.ST)

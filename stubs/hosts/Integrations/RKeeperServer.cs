@@ -113,7 +113,7 @@ namespace IntegrationsHost
 
                 if (path.StartsWith("orders", StringComparison.OrdinalIgnoreCase))
                 {
-                    var guid = path.Substring("orders".Length).Trim('/');
+                    var guid = Uri.UnescapeDataString(path.Substring("orders".Length).Trim('/'));
                     if (method == "GET" && guid.Length == 0)
                         return (200, new JArray(orders.Values));
                     if (method == "GET")

@@ -563,7 +563,11 @@ namespace Payments
             }
         }
 
-        private static string Shorten(string text) => text.Length > 300 ? text.Substring(0, 300) + "…" : text;
+        private static string Shorten(string text)
+        {
+            text = System.Text.RegularExpressions.Regex.Replace(text, @"\s*\n\s*", " ");
+            return text.Length > 300 ? text.Substring(0, 300) + "…" : text;
+        }
 
         /// <summary>Lets a host take a request before it is read, e.g. a WebSocket upgrade.</summary>
         protected virtual bool HandleRaw(HttpListenerContext context) => false;

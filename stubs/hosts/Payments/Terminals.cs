@@ -58,8 +58,9 @@ namespace Payments
             {
                 var op = operations.Get(request.Query["id"]);
                 if (op == null) { request.Reply(Error(404, "Платёж не найден")); return; }
+                string state = op.Poll();
                 var reply = new JObject { ["code"] = 200, ["id"] = op.Id, ["message"] = op.Message };
-                switch (op.Poll())
+                switch (state)
                 {
                     case "wait": reply["status"] = "LOADING"; break;
                     case "success":
@@ -337,8 +338,9 @@ namespace Payments
 
         private JObject Result(Operation op)
         {
+            string state = op.Poll();
             var result = new JObject { ["processId"] = op.Id, ["message"] = op.Message };
-            switch (op.Poll())
+            switch (state)
             {
                 case "wait": result["status"] = "wait"; break;
                 case "success":

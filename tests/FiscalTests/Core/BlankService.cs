@@ -3,6 +3,7 @@ using Commons.Utils;
 using FiscalCore.Core;
 using FiscalCore.Core.Cores.Blank;
 using FiscalCore.Core.License;
+using FiscalCore.RPC.Handlers.Internal;
 using FiscalCore.Utils;
 using FiscalCore.Web;
 using Microsoft.Extensions.Configuration;
@@ -21,7 +22,6 @@ namespace FiscalTests.Core
     public sealed class BlankService : IDisposable
     {
         public const string CashierPin = "0000";
-        public const string InspectorPin = "3514";
 
         private readonly Host service;
 
@@ -57,6 +57,10 @@ namespace FiscalTests.Core
             Assert.True(reply.Value<int>("status") == 0, reply.ToString());
             Module = Core.FiscalModules.Single();
             SetLicenseValid();
+            // For its first seconds the service counts the tray app as connected and would wait
+            // for its answers; none comes here.
+            while (TrayHandler.IsTrayAppConnected)
+                Thread.Sleep(100);
         }
 
         public string BaseFolder { get; }

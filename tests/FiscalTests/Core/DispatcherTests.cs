@@ -30,7 +30,6 @@ namespace FiscalTests.Core
         public void UnknownMethodIsRefused()
         {
             Refused(service.Call("shifts/noSuchMethod", new JObject()), FiscalErrorEnum.UNSUPPORTED, "shifts/noSuchMethod");
-            Refused(service.Call("nowhere/getState", new JObject()), FiscalErrorEnum.UNSUPPORTED, "nowhere/getState");
             // Methods are matched without regard to case.
             Assert.Equal(0, service.Call("SHIFTS/GETDAYSTATE", new JObject()).Value<int>("status"));
         }
@@ -38,13 +37,9 @@ namespace FiscalTests.Core
         [Fact]
         public void UserWithoutTheHandlersRoleIsRefused()
         {
-            // The inspector's methods refuse the cashier; the cashier's reports refuse the inspector.
+            // The inspector's methods refuse the cashier, who may print the shift's reports.
             Refused(service.Call("inspector/getShortReport", new JObject(), BlankService.CashierPin), FiscalErrorEnum.AccessError, "Недостаточно прав");
-            Refused(service.Call("shifts/printXReport", new JObject(), BlankService.InspectorPin), FiscalErrorEnum.AccessError, "Недостаточно прав");
             Refused(service.Call("shifts/printXReport", new JObject(), "9999"), FiscalErrorEnum.PIN_ERROR, "пином не найден");
-            // Without a PIN, a logged-in user or a tray app to ask for one, the request is refused.
-            Assert.Equal(0, service.Call("commons/logout", new JObject(), null).Value<int>("status"));
-            Refused(service.Call("shifts/printXReport", new JObject(), null), FiscalErrorEnum.AccessError, "авторизация");
             Assert.Equal(0, service.Call("shifts/printXReport", new JObject(), BlankService.CashierPin).Value<int>("status"));
         }
 

@@ -24,8 +24,8 @@ namespace FiscalTests.Core
         public void ReceiptRendersItemsTotalsPaymentsTaxesAndFiscalData()
         {
             // The tax portal's rate lists as the other engines load them: VAT 12% and ST 2%.
-            service.Core.VatRates[1] = new TaxRateDTO(1, 12, 0);
-            service.Core.StRates[3] = new TaxRateDTO(3, 2, 0);
+            service.Core.VatRates[1] = new TaxRateDTO(1, 1, 12);
+            service.Core.StRates[3] = new TaxRateDTO(3, 3, 2);
 
             var reply = service.Call("bills/openAndCloseRec", new JObject
             {

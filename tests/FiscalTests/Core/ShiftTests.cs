@@ -105,5 +105,26 @@ namespace FiscalTests.Core
             }
             Assert.Equal(BigInteger.Zero, register.Cash);
         }
+
+        [Fact]
+        public void ReceiptOpensAClosedShiftButNoShiftOutlasts24Hours()
+        {
+            var preferences = service.Module.Preferences;
+            long TwoDaysAgo() => global::Commons.Utils.Helper.toUnixTimestamp(DateTime.Now.AddDays(-2));
+            var cash = new JArray(Pay(0, "10"));
+
+            // The shift closed long ago: the receipt opens a new one.
+            Ok("shifts/closeDay", new JObject { ["ignoreClosedShift"] = true });
+            preferences.Set("lastShiftTime", TwoDaysAgo());
+            uint shift = Ok("shifts/getDayState", new JObject()).Value<uint>("shiftNumber");
+            Assert.Equal(shift + 1, Sale(1, "10", "1", cash).Value<uint>("shiftNumber"));
+
+            // The open shift began two days ago: receipts and cash operations are refused until it is closed.
+            preferences.Set("lastShiftTime", TwoDaysAgo());
+            Assert.Contains("24 часа", service.Call("bills/openAndCloseRec", new JObject { ["recType"] = 1, ["goods"] = new JArray(new JObject { ["itemName"] = "Товар", ["price"] = "10", ["count"] = "1" }), ["payItems"] = cash }).Value<string>("errorMessage"));
+            Assert.Contains("24 часа", service.Call("bills/registerDeposit", new JObject { ["amount"] = "10" }).Value<string>("errorMessage"));
+            Ok("shifts/closeDay", new JObject());
+            Assert.Equal(shift + 2, Sale(1, "10", "1", cash).Value<uint>("shiftNumber"));
+        }
     }
 }

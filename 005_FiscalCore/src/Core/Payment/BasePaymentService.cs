@@ -789,11 +789,11 @@ namespace FiscalCore.Core.Payment {
                             // requestTimeoutInSeconds limits how long the terminal may stay
                             // silent. totalTimeoutInSeconds below limits the whole request,
                             // however often the terminal answers.
-                            if (elapsedTimeSinceLastUpdate > requestTimeoutInSeconds * (long)10000000L) {
+                            if (elapsedTimeSinceLastUpdate > requestTimeoutInSeconds * Stopwatch.Frequency) {
                                 throw new FiscalCoreException(FiscalErrorEnum.INCORRECT_FISCAL_REQUEST, string.IsNullOrEmpty(errorMessage) ? $"Платёжный терминал не ответил вовремя ({requestTimeoutInSeconds} сек.)" : errorMessage);
                             }
 
-                            if (elapsedTime > totalTimeoutInSeconds * (long)10000000L) {
+                            if (elapsedTime > totalTimeoutInSeconds * Stopwatch.Frequency) {
                                 throw new FiscalCoreException(FiscalErrorEnum.INCORRECT_FISCAL_REQUEST, $"Запрос не успел пройти за {totalTimeoutInSeconds} сек., попробуйте ещё раз");
                             }
 

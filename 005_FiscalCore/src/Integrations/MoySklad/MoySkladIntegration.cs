@@ -230,7 +230,7 @@ namespace FiscalCore.Integrations.MoySklad
             // paper.
             printOptions.ReceiptOutputs.Add(new PrintOutput() { Type = ReceiptOutputTypeEnum.Pdf });
 
-            var images = fiscalModule.OpenShift(cashierName, true, printOptions, out var shiftRec);
+            var images = fiscalModule.OpenShift(cashierName, false, printOptions, out var shiftRec);
             var result = new JObject()
             {
                 { "fnNumber", shiftRec.GetTLV((FnTag)TLVTagEnum.FnNumber_1041).Value.ToString() },
@@ -263,7 +263,7 @@ namespace FiscalCore.Integrations.MoySklad
 
             // The close-shift record is expected to carry the TOTAL_CHEQUES and TOTAL_DOCUMENTS
             // tags read below.
-            var images = fiscalModule.CloseShift(cashierName, true, printOptions, out var shiftRec);
+            var images = fiscalModule.CloseShift(cashierName, false, printOptions, out var shiftRec);
             var result = new JObject()
             {
                 { "fnNumber", shiftRec.GetTLV((FnTag)TLVTagEnum.FnNumber_1041).Value.ToString() },

@@ -364,7 +364,6 @@ namespace FiscalCore.Core.Printer.Hardware.EscPos
             {
                 BeginPrint();
                 WritePrinter(escPos.CashDrawerOpenPin2());
-                Disconnect();
             }
             catch
             {
