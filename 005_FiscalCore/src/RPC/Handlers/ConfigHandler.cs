@@ -534,7 +534,8 @@ namespace FiscalCore.RPC.Handlers
 
                 // The receipt queues and the transport log flag are read when the module's
                 // services are built, so every module of the core builds them again.
-
+                foreach (var module in GetFiscalModules(false))
+                    module.SoftRestart();
             }
             catch (FiscalCoreException ex)
             {
@@ -828,10 +829,7 @@ namespace FiscalCore.RPC.Handlers
                 }
                 catch (Exception ex) when (!(ex is FiscalCoreException))
                 {
-                    if (previous != null)
-                        fiscalModule.Preferences.Set("paymentSystems", previous);
-                    else
-                        fiscalModule.Preferences.Remove("paymentSystems");
+
                     fiscalModule.SoftRestart();
                     throw new RPCException(FiscalErrorEnum.INVALID_PARAMETER, "Неверные настройки платёжной системы: " + ex.Message);
                 }
