@@ -301,9 +301,7 @@ namespace FiscalCore.RPC.Handlers
                     preferences.Set(key, request.GetBool(key));
             }
 
-            // The printer, its queue and the bitmaps fallback are built from these settings when
-            // the engine starts.
-            mainFiscalService.Restart();
+
         }
 
         [RPCMethod(MethodName = "getPrinterData", DoNotCheckShift = true)]
@@ -829,7 +827,10 @@ namespace FiscalCore.RPC.Handlers
                 }
                 catch (Exception ex) when (!(ex is FiscalCoreException))
                 {
-
+                    if (previous != null)
+                        fiscalModule.Preferences.Set("paymentSystems", previous);
+                    else
+                        fiscalModule.Preferences.Remove("paymentSystems");
                     fiscalModule.SoftRestart();
                     throw new RPCException(FiscalErrorEnum.INVALID_PARAMETER, "Неверные настройки платёжной системы: " + ex.Message);
                 }
