@@ -41,15 +41,16 @@ namespace FiscalConfigurationApp
             optUSB.Checked = !optNetwork.Checked;
                         
             mdns = new ServiceDiscovery();
+            // Makaretu listens only on interfaces that are Up, and Mono reports the loopback's
+            // state as Unknown: where it is the only interface, Makaretu gets a client on it.
+            if (!MulticastService.GetNetworkInterfaces().Any())
+                UseLoopback(mdns.Mdns);
             var prefix = "FiscalCore_";
             mdns.ServiceInstanceDiscovered += (s, e) =>
             {
-                // Builds "address:port" from the A record's fifth and the SRV record's fourth
-                // space-separated fields, so it depends on the record text layout.
-                string url = e.Message.AdditionalRecords.SingleOrDefault(s => s.Type == DnsType.A)
-                       .ToString().Split(' ')[4].Trim() + ":" +
-                       e.Message.AdditionalRecords.SingleOrDefault(s => s.Type == DnsType.SRV)
-                       .ToString().Split(' ')[3].Trim();
+                // "address:port" from the A and SRV records (their text layout varies with the TTL).
+                string url = e.Message.AdditionalRecords.OfType<ARecord>().First().Address + ":" +
+                       e.Message.AdditionalRecords.OfType<SRVRecord>().First().Port;
                 // Discovery events are marshalled onto the form's thread, so serviceMap and cmbUrl
                 // are only touched there.
                 BeginInvoke(new Action(() =>
@@ -77,6 +78,15 @@ namespace FiscalConfigurationApp
                     }
                 }));
             };
+        }
+
+        private static void UseLoopback(MulticastService service)
+        {
+            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+            var loopback = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces().Where(n => n.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Loopback);
+            var client = Activator.CreateInstance(typeof(MulticastService).Assembly.GetType("Makaretu.Dns.MulticastClient"), flags, null, new object[] { true, false, loopback }, null);
+            client.GetType().GetEvent("MessageReceived").AddEventHandler(client, Delegate.CreateDelegate(typeof(EventHandler<System.Net.Sockets.UdpReceiveResult>), service, "OnDnsMessage"));
+            typeof(MulticastService).GetField("client", flags).SetValue(service, client);
         }
 
         private async void ConnectForm_Load(object sender, EventArgs e)

@@ -48,7 +48,8 @@ namespace ConfigTests
                 }.ToString());
 
                 service = Start("dotnet", Base, output, Path.Combine(Base, "FiscalService.dll"));
-                WaitUntil(() => Ready(), "the service on 4449");
+                // The engines listen before the start is logged as done.
+                WaitUntil(() => Ready() && Log.Contains(Started), "the service on 4449");
             }
             catch
             {

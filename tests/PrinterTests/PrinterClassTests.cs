@@ -36,11 +36,11 @@ namespace PrinterTests
             using var printer = new Printer(svc.Temp).SerialLine();
             printer.Host("EscPosPrinter", "--device", printer.Device);
             svc.Use("esc_pos", EscPos(new JObject { ["connectionMode"] = "serial", ["serialPortName"] = printer.Line, ["serialBaudRate"] = 115200 }),
-                new JObject { ["useCashDrawer"] = true });
+                new JObject { ["useCashDrawer"] = true, ["usePrintQueue"] = false });
 
             svc.Ok("bills/openAndCloseRec", PrinterService.Receipt("Хлеб ржаной"));
 
-            Printer.Until(() => printer.Entries("cut").Count > 0);
+            Printer.Until(() => printer.Entries("cut").Count > 0, 3);
             var entries = printer.Entries();
             Assert.Equal("drawer", (string)entries[0]["type"]);
             Assert.Contains(printer.Texts(), t => t.StartsWith("Хлеб ржаной"));

@@ -8,55 +8,30 @@ namespace FiscalConfigurationApp.Controls.PaymentSystems;
 /// apiKey, then either the sale point (salePointCode, cashCode, legalPartyId) or accountId, and
 /// the optional apiUrl.
 /// </summary>
-public class OptimaQr2Control : BasePaymentControl
+public class OptimaQr2Control : ApiAccountControl
 {
-    private Label label1;
-    private TextBox txtApiKey;
-    private Label label2;
-    private TextBox txtAccountId;
-    private Label label3;
-    private TextBox txtSalePointCode;
     private Label label4;
-    private TextBox txtCashCode;
+    private TextBox txtSalePointCode;
     private Label label5;
-    private TextBox txtLegalPartyId;
+    private TextBox txtCashCode;
     private Label label6;
-    private TextBox txtApiUrl;
-    private System.ComponentModel.IContainer components = null;
+    private TextBox txtLegalPartyId;
 
-    public OptimaQr2Control()
+    public OptimaQr2Control() : base(3)
     {
         InitializeComponent();
     }
 
-    public override Task SetConfig(JObject config)
+    protected override void ReadAccount(JObject config)
     {
-        // An empty config keeps the designer defaults.
-        if (config.Count == 0) return Task.CompletedTask;
-        txtApiKey.Text = config.ContainsKey("apiKey") ? Helper.getString(config, "apiKey") : string.Empty;
-        txtAccountId.Text = config.ContainsKey("accountId") ? Helper.getString(config, "accountId") : string.Empty;
+        base.ReadAccount(config);
         txtSalePointCode.Text = config.ContainsKey("salePointCode") ? Helper.getString(config, "salePointCode") : string.Empty;
         txtCashCode.Text = config.ContainsKey("cashCode") ? Helper.getString(config, "cashCode") : string.Empty;
         txtLegalPartyId.Text = config.ContainsKey("legalPartyId") ? Helper.getString(config, "legalPartyId") : string.Empty;
-        txtApiUrl.Text = config.ContainsKey("apiUrl") ? Helper.getString(config, "apiUrl") : string.Empty;
-        return Task.CompletedTask;
     }
 
-    public override JObject GetConfig()
+    protected override void WriteAccount(JObject result)
     {
-        var apiUrl = txtApiUrl.Text.Trim();
-        if (!string.IsNullOrEmpty(apiUrl))
-        {
-            // Constructing a Uri throws on a malformed or relative address, so a bad address
-            // aborts the save.
-            new Uri(apiUrl); // just for check
-        }
-
-        var result = new JObject
-        {
-            ["apiKey"] = txtApiKey.Text.Trim(),
-        };
-
         // The service reads the sale point when salePointCode is present, and accountId otherwise,
         // so only one of the two sets is saved.
         var salePointCode = txtSalePointCode.Text.Trim();
@@ -76,80 +51,26 @@ public class OptimaQr2Control : BasePaymentControl
         {
             result["accountId"] = txtAccountId.Text.Trim();
         }
-
-        if (!string.IsNullOrEmpty(apiUrl))
-        {
-            result["apiUrl"] = apiUrl;
-        }
-
-        return result;
-    }
-
-    protected override void Dispose(bool disposing)
-    {
-        if (disposing && components != null)
-        {
-            components.Dispose();
-        }
-        base.Dispose(disposing);
     }
 
     private void InitializeComponent()
     {
-        label1 = new Label();
-        txtApiKey = new TextBox();
-        label2 = new Label();
-        txtAccountId = new TextBox();
-        label3 = new Label();
-        txtSalePointCode = new TextBox();
         label4 = new Label();
-        txtCashCode = new TextBox();
+        txtSalePointCode = new TextBox();
         label5 = new Label();
-        txtLegalPartyId = new TextBox();
+        txtCashCode = new TextBox();
         label6 = new Label();
-        txtApiUrl = new TextBox();
+        txtLegalPartyId = new TextBox();
         SuspendLayout();
         // 
-        // label1
+        // label4
         // 
-        label1.AutoSize = true;
-        label1.Location = new Point(109, 17);
-        label1.Name = "label1";
-        label1.Size = new Size(59, 15);
-        label1.TabIndex = 100;
-        label1.Text = "API-ключ";
-        // 
-        // txtApiKey
-        // 
-        txtApiKey.Location = new Point(172, 14);
-        txtApiKey.Name = "txtApiKey";
-        txtApiKey.Size = new Size(190, 23);
-        txtApiKey.TabIndex = 0;
-        // 
-        // label2
-        // 
-        label2.AutoSize = true;
-        label2.Location = new Point(109, 46);
-        label2.Name = "label2";
-        label2.Size = new Size(59, 15);
-        label2.TabIndex = 101;
-        label2.Text = "ID счёта";
-        // 
-        // txtAccountId
-        // 
-        txtAccountId.Location = new Point(172, 43);
-        txtAccountId.Name = "txtAccountId";
-        txtAccountId.Size = new Size(190, 23);
-        txtAccountId.TabIndex = 1;
-        // 
-        // label3
-        // 
-        label3.AutoSize = true;
-        label3.Location = new Point(53, 75);
-        label3.Name = "label3";
-        label3.Size = new Size(115, 15);
-        label3.TabIndex = 102;
-        label3.Text = "Код точки продаж";
+        label4.AutoSize = true;
+        label4.Location = new Point(53, 75);
+        label4.Name = "label4";
+        label4.Size = new Size(115, 15);
+        label4.TabIndex = 102;
+        label4.Text = "Код точки продаж";
         // 
         // txtSalePointCode
         // 
@@ -158,14 +79,14 @@ public class OptimaQr2Control : BasePaymentControl
         txtSalePointCode.Size = new Size(190, 23);
         txtSalePointCode.TabIndex = 2;
         // 
-        // label4
+        // label5
         // 
-        label4.AutoSize = true;
-        label4.Location = new Point(102, 104);
-        label4.Name = "label4";
-        label4.Size = new Size(66, 15);
-        label4.TabIndex = 103;
-        label4.Text = "Код кассы";
+        label5.AutoSize = true;
+        label5.Location = new Point(102, 104);
+        label5.Name = "label5";
+        label5.Size = new Size(66, 15);
+        label5.TabIndex = 103;
+        label5.Text = "Код кассы";
         // 
         // txtCashCode
         // 
@@ -174,14 +95,14 @@ public class OptimaQr2Control : BasePaymentControl
         txtCashCode.Size = new Size(190, 23);
         txtCashCode.TabIndex = 3;
         // 
-        // label5
+        // label6
         // 
-        label5.AutoSize = true;
-        label5.Location = new Point(88, 133);
-        label5.Name = "label5";
-        label5.Size = new Size(80, 15);
-        label5.TabIndex = 104;
-        label5.Text = "ID юр. лица";
+        label6.AutoSize = true;
+        label6.Location = new Point(88, 133);
+        label6.Name = "label6";
+        label6.Size = new Size(80, 15);
+        label6.TabIndex = 104;
+        label6.Text = "ID юр. лица";
         // 
         // txtLegalPartyId
         // 
@@ -190,40 +111,14 @@ public class OptimaQr2Control : BasePaymentControl
         txtLegalPartyId.Size = new Size(190, 23);
         txtLegalPartyId.TabIndex = 4;
         // 
-        // label6
-        // 
-        label6.AutoSize = true;
-        label6.Location = new Point(102, 162);
-        label6.Name = "label6";
-        label6.Size = new Size(66, 15);
-        label6.TabIndex = 105;
-        label6.Text = "Адрес API";
-        // 
-        // txtApiUrl
-        // 
-        txtApiUrl.Location = new Point(172, 159);
-        txtApiUrl.Name = "txtApiUrl";
-        txtApiUrl.Size = new Size(190, 23);
-        txtApiUrl.TabIndex = 5;
-        // 
         // OptimaQr2Control
         // 
-        AutoScaleDimensions = new SizeF(7F, 15F);
-        AutoScaleMode = AutoScaleMode.Font;
-        Controls.Add(label1);
-        Controls.Add(txtApiKey);
-        Controls.Add(label2);
-        Controls.Add(txtAccountId);
-        Controls.Add(label3);
-        Controls.Add(txtSalePointCode);
         Controls.Add(label4);
-        Controls.Add(txtCashCode);
+        Controls.Add(txtSalePointCode);
         Controls.Add(label5);
-        Controls.Add(txtLegalPartyId);
+        Controls.Add(txtCashCode);
         Controls.Add(label6);
-        Controls.Add(txtApiUrl);
-        Name = "OptimaQr2Control";
-        Size = new Size(378, 204);
+        Controls.Add(txtLegalPartyId);
         ResumeLayout(false);
         PerformLayout();
     }

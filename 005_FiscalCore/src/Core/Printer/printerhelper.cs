@@ -194,7 +194,6 @@ namespace FiscalCore.Core.Printer {
                 bitmap.Save(printerLogoPath);
                 bitmap.Save(baseLogoPath);
             }
-            logo = bitmap;
         }
         
         #endregion

@@ -301,7 +301,9 @@ namespace FiscalCore.RPC.Handlers
                     preferences.Set(key, request.GetBool(key));
             }
 
-
+            // The printer, its queue and the bitmaps fallback are built from these settings when
+            // the engine starts.
+            mainFiscalService.Restart();
         }
 
         [RPCMethod(MethodName = "getPrinterData", DoNotCheckShift = true)]

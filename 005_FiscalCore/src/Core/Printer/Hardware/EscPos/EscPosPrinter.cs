@@ -364,6 +364,7 @@ namespace FiscalCore.Core.Printer.Hardware.EscPos
             {
                 BeginPrint();
                 WritePrinter(escPos.CashDrawerOpenPin2());
+                Disconnect();
             }
             catch
             {
