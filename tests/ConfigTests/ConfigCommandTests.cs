@@ -331,9 +331,12 @@ namespace ConfigTests
         }
 
         [Fact]
-        public void UploadedUpdatePackageIsCopiedInByItsUpdater()
+        public void UpdateIsFoundOnTheUpdateServerAndAnUploadedPackageIsCopiedIn()
         {
-            Assert.Contains("не настроено", (string)s.Ok("config/checkForUpdates")["message"]);
+            File.WriteAllBytes(Path.Combine(s.Updates, "FiscalService", "99.1.zip"), Zip(("marker.txt", Encoding.UTF8.GetBytes("x"))));
+            var check = s.Ok("config/checkForUpdates");
+            Assert.Equal((true, "99.1"), ((bool)check["hasUpdate"], (string)check["version"]));
+
             Assert.Contains("zip", s.Refused("config/uploadUpdate", Update(Encoding.UTF8.GetBytes("not a package"))));
             Assert.Contains("ExecuteUpdate.exe", s.Refused("config/uploadUpdate", Update(Zip(("marker.txt", Encoding.UTF8.GetBytes("x"))))));
 

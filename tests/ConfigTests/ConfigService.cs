@@ -16,8 +16,9 @@ namespace ConfigTests
     /// <summary>
     /// The built fiscal service as a process, run from a copy of its build output in a temp folder
     /// (its base folder: data/, log/, receipts/ are made there) with the Blank engine on 4449, and the
-    /// Services stand-in as the backup server (global "backupServer") and an SNTP server on port 123
-    /// whose clock runs two hours ahead. Each test registers a Blank module of its own.
+    /// Services stand-in as the backup server (global "backupServer"), the update server
+    /// ("updateServer") and an SNTP server on port 123 whose clock runs two hours ahead. Each test
+    /// registers a Blank module of its own.
     /// </summary>
     public sealed class ConfigService : IDisposable
     {
@@ -35,9 +36,13 @@ namespace ConfigTests
             try
             {
                 BackupPort = FreePort();
+                int updatesPort = FreePort();
+                Directory.CreateDirectory(Path.Combine(Updates, "FiscalService"));
                 services = Start("dotnet", null, null, Path.Combine(Root, "stubs", "hosts", "Services", "bin", "Debug", "net10.0", "Services.dll"),
-                    "--data", Path.Combine(temp, "services"), "--backup", BackupPort.ToString(), "--ntp", "123", "--ntp-offset", (NtpOffsetHours * 3600).ToString());
+                    "--data", Path.Combine(temp, "services"), "--backup", BackupPort.ToString(), "--ntp", "123", "--ntp-offset", (NtpOffsetHours * 3600).ToString(),
+                    "--updates", updatesPort.ToString(), "--updates-folder", Updates);
                 WaitListening(BackupPort);
+                WaitListening(updatesPort);
 
                 CopyFolder(Path.Combine(Root, "006_FiscalCore", "bin", "Debug", "net10.0"), Base);
                 Directory.CreateDirectory(Path.Combine(Base, "data", "settings"));
@@ -45,6 +50,7 @@ namespace ConfigTests
                 {
                     ["enableBlankCore"] = true,
                     ["backupServer"] = $"http://127.0.0.1:{BackupPort}/backup/",
+                    ["updateServer"] = $"http://127.0.0.1:{updatesPort}",
                 }.ToString());
 
                 service = Start("dotnet", Base, output, Path.Combine(Base, "FiscalService.dll"));
@@ -59,6 +65,8 @@ namespace ConfigTests
         }
 
         public string Base => Path.Combine(temp, "service");
+        /// <summary>The update server's packages: &lt;component&gt;/&lt;version&gt;.zip.</summary>
+        public string Updates => Path.Combine(temp, "updates");
         public int BackupPort { get; }
         public static string Root
         {

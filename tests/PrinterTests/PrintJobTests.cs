@@ -1,4 +1,3 @@
-using Commons.Utils;
 using Newtonsoft.Json.Linq;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
@@ -54,7 +53,6 @@ namespace PrinterTests
 
             // As the tray app's "Печать" button sends it.
             using var printer = new Printer(svc.Temp).Host("EscPosPrinter", "--port", port.ToString());
-            Printer.WaitListening(port);
             svc.Ok("commons/printText", new JObject { ["text"] = failed["originalData"], ["immediatePrint"] = true, ["ignoreFailed"] = true, ["fmNumber"] = failed["originalFmNumber"] });
             Assert.Single(printer.Texts(), t => t.StartsWith("Повтор") && t.EndsWith("печати"));
         }

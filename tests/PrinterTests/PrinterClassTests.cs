@@ -1,4 +1,3 @@
-using FiscalCore.Core;
 using Newtonsoft.Json.Linq;
 using SixLabors.ImageSharp;
 using Xunit;
@@ -52,14 +51,16 @@ namespace PrinterTests
         {
             using var printer = new Printer(svc.Temp).SerialLine();
             printer.Host("ShtrikhM", "--device", printer.Device, "--model", "ШТРИХ-ФР-Ф-KIRILL");
-            svc.Use("shtrikh_m", ShtrikhM("text"), new JObject { ["usePrintQueue"] = false });
+            var config = ShtrikhM("text");
+            config["paperWidthMm"] = 80;
+            svc.Use("shtrikh_m", config, new JObject { ["usePrintQueue"] = false });
 
             JObject reply = null;
             printer.OnTtyS0(() => reply = svc.Run("bills/openAndCloseRec", PrinterService.Receipt("Молоко")));
 
-            // The model reports 576 dots in 12-dot characters: 48 a line.
+            // 80 mm paper would give 49 characters; the model reports 576 dots in 12-dot characters: 48.
             Assert.Contains(printer.Texts(), t => t.StartsWith("Молоко"));
-            Assert.Contains(printer.Texts(), t => t.StartsWith("ИТОГ") && t.Length == 24);
+            Assert.Contains(new string('-', 48), printer.Texts());
             Assert.Equal((string)reply["qrCode"], (string)printer.Entries("qr").Single()["data"]);
             Assert.Single(printer.Entries("cut"));
         }
@@ -116,9 +117,12 @@ namespace PrinterTests
             svc.Ok("bills/openAndCloseRec", PrinterService.Receipt("Чай"));
 
             string jpg = Assert.Single(Directory.GetFiles(folder, "*.jpg").Except(before));
-            using var image = Image.Load(jpg);
-            Assert.Equal(400, image.Width);
-            Assert.True(image.Height > 300);
+            using (var image = Image.Load(jpg))
+            {
+                Assert.Equal(400, image.Width);
+                Assert.True(image.Height > 300);
+            }
+            File.Delete(jpg);
         }
 
         [Fact]

@@ -194,6 +194,7 @@ namespace FiscalCore.Core.Printer {
                 bitmap.Save(printerLogoPath);
                 bitmap.Save(baseLogoPath);
             }
+            logo = bitmap;
         }
         
         #endregion

@@ -12,10 +12,8 @@ using Commons.Utils;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -979,77 +977,49 @@ namespace FiscalCore.RPC.Handlers
         [RPCMethod(MethodName = "checkForUpdates", DoNotCheckShift = true)]
         public void CheckForUpdates(RPCRequest request)
         {
-            // UpdateManager has no update server to ask.
-            request.Put("message", "Автоматическое обновление не настроено: сервер обновлений не задан");
+            try
+            {
+                // Null when the running version is the newest one.
+                var update = mainFiscalService.ServiceUpdateManager.CheckForUpdates();
+                request.Put("hasUpdate", update != null);
+                request.Put("version", update?.Version);
+            }
+            catch (FiscalCoreException ex)
+            {
+                throw new RPCException(ex);
+            }
         }
 
         /// <summary>
         /// An update package (a .zip whose updater/ExecuteUpdate.exe copies the package's files
-        /// into the service's folder) is unpacked under update/. The reply goes first; then new
-        /// requests are held off, the updater runs and the service restarts.
+        /// into the service's folder). It is unpacked at once, so a wrong file is refused; the
+        /// reply goes first, then the update holds off new requests, runs and restarts the service.
         /// </summary>
         [RPCMethod(MethodName = "uploadUpdate", DoNotCheckShift = true, DoNotLog = true)]
         public void UploadUpdate(RPCRequest request, RequestContext context)
         {
-            var name = System.IO.Path.GetFileNameWithoutExtension(System.IO.Path.GetFileName(request.GetString("fileName")));
-            var folder = System.IO.Path.Combine(Core.FiscalCore.BASE_FOLDER, "update", string.IsNullOrEmpty(name) ? "update" : name);
-            var data = request.GetBase64Bytes("data");
-
-            if (Directory.Exists(folder))
-                Directory.Delete(folder, true);
+            var updateManager = mainFiscalService.ServiceUpdateManager;
+            string folder;
             try
             {
-                using (var zip = new ZipArchive(new MemoryStream(data), ZipArchiveMode.Read))
-                {
-                    zip.ExtractToDirectory(folder, true);
-                }
+                folder = updateManager.UnpackUpdate(request.GetString("fileName"), request.GetBase64Bytes("data"));
             }
-            catch (Exception ex) when (ex is InvalidDataException || ex is IOException)
+            catch (FiscalCoreException ex)
             {
-                throw new RPCException(FiscalErrorEnum.INVALID_PARAMETER, "Файл обновления не является архивом zip: " + ex.Message);
+                throw new RPCException(ex);
             }
-
-            var updater = System.IO.Path.Combine(folder, "updater", "ExecuteUpdate.exe");
-            if (!File.Exists(updater))
-                throw new RPCException(FiscalErrorEnum.INVALID_PARAMETER, "В пакете обновления нет updater/ExecuteUpdate.exe");
-
-            var token = new object();
-            if (!mainFiscalService.RegisterUpdateBegin(true, token))
-                throw new RPCException(FiscalErrorEnum.InvalidOperation, "Сервис уже обновляется, ожидайте");
 
             var logger = mainFiscalService.Logger;
+            // Not as a request: the update waits until this one has ended.
             context.AddPostRequestAction(() => Task.Run(() =>
             {
                 try
                 {
-                    // The updater is a .NET Framework program, run by Mono off Windows.
-                    var startInfo = Helper.Platform.Equals("windows") ? new ProcessStartInfo(updater) : new ProcessStartInfo("mono") { ArgumentList = { updater } };
-                    startInfo.ArgumentList.Add(Core.FiscalCore.BASE_FOLDER);
-                    startInfo.UseShellExecute = false;
-                    using (var process = Process.Start(startInfo))
-                    {
-                        process.WaitForExit();
-                    }
+                    updateManager.InstallUpdate(folder, false);
                 }
                 catch (Exception e)
                 {
                     logger.Log("Update", e);
-                }
-                finally
-                {
-                    mainFiscalService.RegisterUpdateEnd();
-                }
-
-                try
-                {
-                    mainFiscalService.RestartHard();
-                }
-                catch (Exception e)
-                {
-                    // Without the restart script the engines at least start again on the
-                    // copied data.
-                    logger.Log("Update", e);
-                    mainFiscalService.Restart();
                 }
             }));
         }

@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Commons.Utils;
+using FiscalConfigurationApp;
+using Xunit;
+
+namespace ConfigAppTests
+{
+    /// <summary>The connection window: a typed address, --connect, a service found by mDNS.</summary>
+    [Collection("app")]
+    public class ConnectTests
+    {
+        private readonly App app;
+
+        public ConnectTests(App app)
+        {
+            this.app = app;
+        }
+
+        private ConnectForm Connect(Action<ConnectForm> choose)
+        {
+            var form = app.Show(() => new ConnectForm());
+            try
+            {
+                app.Ui(() => choose(form));
+                app.Fire(form, "btnConnect_Click", true);
+                app.WaitUi(() => form.DialogResult == DialogResult.OK || !app.NoBox(0) && Fail(), "the connection");
+                return form;
+            }
+            finally
+            {
+                app.Ui(() => form.Dispose());
+            }
+        }
+
+        private static bool Fail() => throw new Exception("the connection was refused");
+
+        [Fact]
+        public void TypedAddressWithoutSchemeConnects()
+        {
+            var form = Connect(f => App.Member(f, "cmbUrl").GetType().GetProperty("Text").SetValue(App.Member(f, "cmbUrl"), "127.0.0.1:4449"));
+
+            Assert.Equal("BLANK", form.CoreMode);
+            Assert.Equal(App.Url, RequestHelper.ServerURL);
+            Assert.Equal(App.Url, RegistryHelper.GetSetting("LastUrl", string.Empty));
+        }
+
+        [Fact]
+        public void DiscoveredServiceConnects()
+        {
+            var form = app.Show(() => new ConnectForm());
+            try
+            {
+                var cmbUrl = app.Get<ComboBox>(form, "cmbUrl");
+                app.Fire(form, "cmbUrl_DropDown", true);
+                app.WaitUi(() => cmbUrl.Items.OfType<KeyValuePair<string, string>>().Any(t => t.Key == "127.0.0.1:4449"), "the service by mDNS");
+                app.Ui(() => cmbUrl.SelectedValue = "127.0.0.1:4449");
+                Assert.Equal("127.0.0.1:4449 [BLANK]", app.Ui(() => cmbUrl.Text));
+
+                app.Fire(form, "btnConnect_Click", true);
+                app.WaitUi(() => form.DialogResult == DialogResult.OK, "the connection");
+                Assert.Equal(App.Url, RequestHelper.ServerURL);
+            }
+            finally
+            {
+                app.Ui(() => form.Dispose());
+            }
+        }
+
+        [Fact]
+        public void CommandLineConnectsAndOpensTheMainWindow()
+        {
+            string home = Path.Combine(Path.GetTempPath(), "configapp-home-" + Guid.NewGuid().ToString("N"));
+            string values = Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "fiscalconfigurationapp", "values.xml");
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(App.Bin, "FiscalConfigurationApp.exe") + "\" --connect http://localhost:4449")
+            {
+                UseShellExecute = false,
+            };
+            info.EnvironmentVariables["HOME"] = home;
+            using (var process = Process.Start(info))
+            {
+                try
+                {
+                    // The address is saved only after the service answered config/getCoreInfo.
+                    App.WaitUntil(() => File.Exists(values) && File.ReadAllText(values).Contains("http://localhost:4449"), "the saved address");
+                    Assert.False(process.HasExited);
+                }
+                finally
+                {
+                    process.Kill();
+                    Directory.Delete(home, true);
+                }
+            }
+        }
+
+        [Fact]
+        public void RefusedConnectionKeepsTheWindowOpen()
+        {
+            RegistryHelper.SaveSetting("LastUrl", App.Url);
+            var form = app.Show(() => new ConnectForm());
+            try
+            {
+                app.Ui(() => app.Get<ComboBox>(form, "cmbUrl").Text = "http://127.0.0.1:1");
+                Assert.StartsWith("Ошибка связи с сервисом http://127.0.0.1:1", app.Fire(form, "btnConnect_Click"));
+                Assert.Equal(DialogResult.None, app.Ui(() => form.DialogResult));
+                Assert.True(app.Ui(() => form.Visible));
+                Assert.Equal(App.Url, RegistryHelper.GetSetting("LastUrl", string.Empty));
+            }
+            finally
+            {
+                app.Ui(() => form.Dispose());
+                RequestHelper.Init(App.Url);
+            }
+        }
+    }
+}
