@@ -182,6 +182,12 @@ namespace ConfigAppTests
             return result;
         }
 
+        public void Restarting(Action action) => Restarting<object>(() =>
+        {
+            action();
+            return null;
+        });
+
         private bool Ready()
         {
             try

@@ -59,7 +59,8 @@ namespace ConfigAppTests
                 app.Fire(form, "cmbUrl_DropDown", true);
                 app.WaitUi(() => cmbUrl.Items.OfType<KeyValuePair<string, string>>().Any(t => t.Key == "127.0.0.1:4449"), "the service by mDNS");
                 app.Ui(() => cmbUrl.SelectedValue = "127.0.0.1:4449");
-                Assert.Equal("127.0.0.1:4449 [BLANK]", app.Ui(() => cmbUrl.Text));
+                // Shown with the instance name's part after "FiscalCore_".
+                Assert.StartsWith("127.0.0.1:4449 [", app.Ui(() => cmbUrl.Text));
 
                 app.Fire(form, "btnConnect_Click", true);
                 app.WaitUi(() => form.DialogResult == DialogResult.OK, "the connection");

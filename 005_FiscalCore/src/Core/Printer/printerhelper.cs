@@ -488,7 +488,7 @@ namespace FiscalCore.Core.Printer {
                 default:
                     InitPrinterIfNeeded();
                     printer.QueryData();
-                    result["logo"] = logo.bitmapToBase64(false);
+                    result["logo"] = logo?.bitmapToBase64(false);
                     result["logoWidth"] = printer.LogoWidth;
                     result["logoHeight"] = printer.LogoHeight;
                     result["basePrinterLogo"] = null;

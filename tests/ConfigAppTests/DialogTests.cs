@@ -1,0 +1,251 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Windows.Forms;
+using FiscalConfigurationApp;
+using FiscalConfigurationApp.Dialogs;
+using FiscalConfigurationApp.Dialogs._regions.KG;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace ConfigAppTests
+{
+    /// <summary>The registration forms, the smart-card page and the service menu's dialogs.</summary>
+    [Collection("app")]
+    public class DialogTests
+    {
+        private readonly App app;
+        private readonly MainForm main;
+
+        public DialogTests(App app)
+        {
+            this.app = app;
+            main = app.Main;
+        }
+
+        private Form Registration(JObject registration, bool reregistration) => app.Show(() => (Form)Activator.CreateInstance(
+            typeof(MainForm).GetNestedType("RegistrationForm", System.Reflection.BindingFlags.NonPublic), registration, reregistration, "SN-FORM"));
+
+        private static T Field<T>(Form form, string name) => (T)App.Member(form, name);
+
+        /// <summary>Logs in to load the lists and picks the first of each.</summary>
+        private void FillLists(Form form)
+        {
+            app.Ui(() =>
+            {
+                Field<TextBox>(form, "txtUsername").Text = "tester";
+                Field<TextBox>(form, "txtPassword").Text = "secret";
+            });
+            app.Fire(form, "btnLoadLists_Click", true);
+            app.WaitUi(() => Field<ComboBox>(form, "cmbBusinessType").Items.Count > 0 && form.Enabled, "the reference lists");
+            app.Ui(() =>
+            {
+                Field<CheckedListBox>(form, "lstTaxSystems").SetItemChecked(0, true);
+                Field<CheckedListBox>(form, "lstCalcItems").SetItemChecked(0, true);
+                foreach (var name in new[] { "cmbBusinessType", "cmbServiceType", "cmbTaxDepartment" })
+                    Field<ComboBox>(form, name).SelectedIndex = 0;
+            });
+        }
+
+        [Fact]
+        public void ModuleIsRegisteredAndReregisteredThroughTheForms()
+        {
+            var before = app.Modules();
+            var form = Registration(null, false);
+            FillLists(form);
+            app.Ui(() =>
+            {
+                Field<TextBox>(form, "txtCashierName").Text = "Кассир";
+                Field<TextBox>(form, "txtPlace").Text = "Зал 1";
+                Field<TextBox>(form, "txtLocation").Text = "42.87,74.59";
+            });
+            Assert.Equal("Регистрация выполнена.", app.Fire(form, "btnOk_Click"));
+            var fmNumber = app.Modules().Except(before).Single();
+
+            // The new module is in the registrations grid; choosing it allows a re-registration.
+            app.Call(main, "LoadRegistrations");
+            var grid = app.Get<DataGridView>(main, "grdRegistrations");
+            app.Ui(() => grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[1].Value == fmNumber).Selected = true);
+            Assert.True(app.Get<Button>(main, "btnReregister").Enabled);
+
+            var registration = app.Ui(() => (JObject)grid.SelectedRows[0].Tag);
+            form = Registration(registration, true);
+            FillLists(form);
+            app.Ui(() =>
+            {
+                Field<TextBox>(form, "txtPlace").Text = "Зал 2";
+                Field<CheckedListBox>(form, "lstUpdateReasons").SetItemChecked(0, true);
+            });
+            Assert.Equal("Перерегистрация выполнена.", app.Fire(form, "btnOk_Click"));
+            Assert.Equal("Зал 2", (string)app.Ok("commons/getRegistrationStatus", new JObject { ["fmNumber"] = fmNumber })["registrationData"]["place"]);
+        }
+
+        [Fact]
+        public void SmartCardPageIsShownForTheSmartCardCoreAndSavesExternalReaders()
+        {
+            RequestHelper.Init("http://127.0.0.1:4447");
+            var form = app.Ui(() => new MainForm("SMART_CARD", "linux", string.Empty));
+            try
+            {
+                app.Ui(() => form.Show());
+                app.WaitUi(() => app.Get<ListBox>(form, "lstTabs").Items.Contains("Смарт-карта"), "the smart-card page");
+                app.Ui(() => app.Get<TextBox>(form, "txtExternalSmartCardReaders").Text = "http://127.0.0.1:5001\r\nhttp://127.0.0.1:5001\r\n");
+                app.Fire(form, "btnSaveExternalSmartCards_Click", true);
+                Assert.Equal("Внешние смарт-карты сохранены.", app.NextBox());
+                // The engine has no module without a reader, so the reader list that follows is refused.
+                app.NextBox();
+
+                var readers = (JArray)JObject.Parse(new HttpClient().PostAsync("http://127.0.0.1:4447/fiscal/config/getExternalSmartCardReaders", new StringContent("{}")).Result.Content.ReadAsStringAsync().Result)["externalSmartCardReaders"];
+                Assert.Equal(new[] { "http://127.0.0.1:5001" }, readers.Select(t => (string)t["name"]));
+            }
+            finally
+            {
+                app.Ui(() => form.Dispose());
+                typeof(MainForm).GetProperty("Instance").SetValue(null, main);
+                RequestHelper.Init(App.Url);
+            }
+        }
+
+        [Fact]
+        public void HoldingTheServiceInfoButtonOpensTheServiceMenu()
+        {
+            app.Fire(main, "btnGetServiceInfo_MouseDown", true, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
+            App.WaitUntil(() => app.OpenForm<ServiceMenuDialog>() != null, "the service menu", 10);
+            app.Ui(() => app.OpenForm<ServiceMenuDialog>().Close());
+        }
+
+        [Fact]
+        public void LogsDialogShowsTheServicesLog()
+        {
+            var dialog = app.Show(() => new LogsDialog());
+            try
+            {
+                app.WaitUi(() => App.Member(dialog, "txtLogs") is TextBox logs && logs.Text.Contains("Фискальный сервис запущен"), "the log lines");
+            }
+            finally
+            {
+                app.Ui(() => dialog.Close());
+            }
+        }
+
+        [Fact]
+        public void InternalQueueSettingsAreSavedForTheChosenModule()
+        {
+            var dialog = app.Show(() => new InternalQueueSettingsDialog());
+            app.WaitUi(() => dialog.Enabled, "the internal queue settings");
+            app.Ui(() =>
+            {
+                Field<CheckBox>(dialog, "chkUploadEnabled").Checked = false;
+                Field<TextBox>(dialog, "txtUploadServer").Text = "http://127.0.0.1:9/internal";
+            });
+            app.Fire(dialog, "btnOk_Click", true);
+            app.WaitUi(() => dialog.DialogResult == DialogResult.OK, "the saved settings");
+
+            var settings = app.Ok("config/getInternalQueueSettings", app.Fm());
+            Assert.Equal((false, "http://127.0.0.1:9/internal"), ((bool)settings["internalReceiptUploadEnabled"], (string)settings["internalReceiptUploadServer"]));
+        }
+
+        [Fact]
+        public void TaxRateOverridesAreSaved()
+        {
+            var dialog = app.Show(() => new OverrideSettingsDialog());
+            app.WaitUi(() => dialog.Enabled, "the overrides");
+            app.Ui(() => Field<DataGridView>(dialog, "grdOverrides").Rows.Add("ST", "1", "4"));
+            app.Fire(dialog, "btnOk_Click", true);
+            app.WaitUi(() => dialog.DialogResult == DialogResult.OK, "the saved overrides");
+
+            var saved = (JObject)((JArray)app.Ok("config/getOverrideSettings", app.Fm())["overrideTaxRates"]).Single();
+            Assert.Equal(("ST", 1, 4), ((string)saved["type"], (int)saved["code"], (int)saved["calcType"]));
+            app.Ok("config/setOverrideSettings", app.Fm(new JObject { ["overrideTaxRates"] = new JArray() }));
+        }
+
+        [Fact]
+        public void BackupIsRestoredFromTheBackupServer()
+        {
+            var server = (string)JObject.Parse(File.ReadAllText(Path.Combine(app.Base, "data", "settings", "settings.json")))["backupServer"];
+            var upload = new JObject
+            {
+                ["parentTin"] = "02345678901234", ["fmNumber"] = "9999000000000001",
+                ["data"] = new JArray(new JObject
+                {
+                    ["type"] = "folder", ["name"] = "settings",
+                    ["data"] = new JArray(new JObject { ["type"] = "file", ["name"] = "restored.json", ["data"] = Convert.ToBase64String(Encoding.UTF8.GetBytes("{}")) }),
+                }),
+            };
+            using (var client = new HttpClient())
+            using (var request = new HttpRequestMessage(HttpMethod.Post, server + "upload/") { Content = new StringContent(upload.ToString(), Encoding.UTF8, "application/json") })
+            {
+                request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("backup@backup.example:backup-pw")));
+                Assert.True(client.SendAsync(request).Result.IsSuccessStatusCode);
+            }
+
+            var dialog = app.Show(() => new RestoreBackupDialog());
+            app.Ui(() =>
+            {
+                Field<TextBox>(dialog, "txtParentTin").Text = "02345678901234";
+                Field<TextBox>(dialog, "txtFmNumber").Text = "9999000000000001";
+                Field<TextBox>(dialog, "txtPassword").Text = "backup-pw";
+            });
+            app.Restarting(() =>
+            {
+                app.Fire(dialog, "btnRestore_Click", true);
+                Assert.StartsWith("Данные ядра будут заменены", app.NextBox());
+                Assert.Equal("Бэкап восстановлен.", app.NextBox());
+            });
+            Assert.True(File.Exists(Path.Combine(app.Base, "data", "settings", "restored.json")));
+        }
+
+        [Fact]
+        public void ForcedCloseFromTheServiceMenuClosesTheModule()
+        {
+            var fmNumber = app.Register("SN-CLOSE");
+            app.Call(main, "RefreshFmNumbers");
+            app.Ui(() => app.Get<ComboBox>(main, "cmbFmNumber").SelectedItem = fmNumber);
+            var menu = app.Show(() => new ServiceMenuDialog());
+            try
+            {
+                app.Fire(menu, "btnForceCloseFN_Click", true);
+                Assert.StartsWith("Внимание! Принудительное закрытие ФН " + fmNumber, app.NextBox());
+                App.WaitUntil(() => app.OpenForm<ForcedCloseFNDialog>() != null, "the closing dialog");
+                var dialog = app.OpenForm<ForcedCloseFNDialog>();
+                Assert.Equal("Кассир", app.Ui(() => Field<TextBox>(dialog, "txtCashierName").Text));
+
+                app.Fire(dialog, "btnCloseFN_Click", true);
+                Assert.StartsWith("Закрыть ФН " + fmNumber, app.NextBox());
+                Assert.Equal($"ФН {fmNumber} закрыт.", app.NextBox());
+                Assert.NotEqual(0, (int)app.Call("config/getModuleSettings", new JObject { ["fmNumber"] = fmNumber })["status"]);
+            }
+            finally
+            {
+                app.Ui(() => app.Get<ComboBox>(main, "cmbFmNumber").SelectedItem = app.FmNumber);
+                app.Ui(() => menu.Dispose());
+            }
+        }
+
+        [Fact]
+        public void UpdatePackageWithoutUpdaterIsRefusedAndTheDialogStaysOpen()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "configapp-update-" + Guid.NewGuid().ToString("N") + ".zip");
+            using (var zip = new ZipArchive(File.Create(file), ZipArchiveMode.Create))
+                zip.CreateEntry("marker.txt");
+            var dialog = app.Show(() => new UploadUpdateDialog("linux"));
+            try
+            {
+                app.Ui(() => Field<TextBox>(dialog, "txtFile").Text = file);
+                app.Fire(dialog, "btnUpload_Click", true);
+                Assert.StartsWith("После загрузки обновления", app.NextBox());
+                Assert.Contains("ExecuteUpdate.exe", app.NextBox());
+                Assert.True(app.Ui(() => dialog.Visible));
+            }
+            finally
+            {
+                app.Ui(() => dialog.Close());
+                File.Delete(file);
+            }
+        }
+    }
+}
