@@ -44,13 +44,55 @@ namespace ServiceTests
             Assert.Equal("ОсОО «Тестовая касса»", (string)first["registrationData"]["companyName"]);
 
             body["registrationNumber"] = first["registrationNumber"];
-            body["updateReasons"] = new JArray(0);
+            body["updateReasons"] = new JArray(0, 3);
             body["place"] = "Склад";
             service.Ok(CLOUD, "commons/register", body);
             JObject status = service.Ok(CLOUD, "commons/getRegistrationStatus", new JObject { ["registrationNumber"] = first["registrationNumber"] });
             Assert.Equal("Склад", (string)status["registrationData"]["place"]);
             Assert.Equal((string)first["fmNumber"], (string)status["fmNumber"]);
+            JObject atPortal = PortalRegister((string)first["fmNumber"]);
+            Assert.Equal(("Склад", "[0,3]"), ((string)atPortal["storeName"], atPortal["updates"].Last()["updateReasons"].ToString(Newtonsoft.Json.Formatting.None)));
         }
+
+        [Fact]
+        public void Closing_the_fm_of_a_portal_registration_takes_it_off_the_portal()
+        {
+            JObject body = Registration();
+            body["serialNumber"] = "SN-CLOSE";
+            service.Ok(CLOUD, "commons/register", body);
+            string fm = (string)service.Ok(CLOUD, "commons/getAllRegistrations")["registrations"].Last(r => (string)r["registrationData"]["serialNumber"] == "SN-CLOSE")["fmNumber"];
+
+            service.Ok(CLOUD, "commons/closeFN", new JObject { ["fmNumber"] = fm, ["cashierName"] = "Кассир" });
+            Assert.Equal("CLOSED", (string)PortalRegister(fm)["status"]);
+            Assert.True((bool)PortalData["fiscalMemories"].Single(f => (string)f["fiscalMemoryNumber"] == fm)["closed"]);
+        }
+
+        [Fact]
+        public void Reference_lists_come_from_the_portal_and_a_reload_takes_its_changes()
+        {
+            var login = new JObject { ["username"] = "test", ["password"] = "test123" };
+            string file = Path.Combine(service.Portal, "reference.json");
+            JObject reference = JObject.Parse(File.ReadAllText(file));
+            var before = service.Core();
+            JObject lists = service.Ok(CLOUD, "commons/getRESTData", new JObject(login) { ["forced"] = true });
+            Assert.Equal(reference["taxSystems"].Where(t => (bool)t["active"]).Select(t => (string)t["name"]), lists["taxSystems"].Select(t => (string)t["name"]));
+            Assert.Equal(new[] { 0m, 12m }, lists["taxRates"]["vat"].Select(t => (decimal)t["rate"]));
+            service.WaitRestarted(before);
+
+            JToken inactive = reference["calcItemAttributes"].Single(i => !(bool)i["active"]);
+            inactive["active"] = true;
+            File.WriteAllText(file, reference.ToString());
+            before = service.Core();
+            service.Ok(CLOUD, "commons/updateRESTData", login);
+            service.WaitRestarted(before);
+            lists = service.Ok(CLOUD, "commons/getRESTData", new JObject { ["scope"] = "calcItems" });
+            Assert.Contains((string)inactive["name"], lists["calcItems"].Select(i => (string)i["name"]));
+        }
+
+        private JObject PortalData => JObject.Parse(File.ReadAllText(Path.Combine(service.Portal, "cash-registers.json")));
+
+        /// <summary>The portal's active or closed cash register of the fiscal memory.</summary>
+        private JObject PortalRegister(string fm) => (JObject)PortalData["cashRegisters"].Single(c => (string)c["fiscalMemoryNumber"] == fm);
 
         [Fact]
         public void Registration_is_refused_without_its_required_data_or_a_valid_login()

@@ -39,6 +39,8 @@ namespace ServiceTests
         public string Base { get; } = Path.Combine(Path.GetTempPath(), "service-tests-" + Guid.NewGuid().ToString("N"));
         public FiscalCore.FiscalService FiscalService { get; private set; }
         public string FmNumber { get; private set; }
+        /// <summary>The TaxPortal stand-in's folder: its cash-registers.json and reference.json.</summary>
+        public string Portal => Path.Combine(Base, "TaxPortal");
 
         public Service()
         {
@@ -76,7 +78,10 @@ namespace ServiceTests
         {
             int cloudPort = FreePort(), portalPort = FreePort();
             StartStandIn("CloudFiscal", cloudPort);
-            StartStandIn("TaxPortal", portalPort);
+            // The portal serves a copy of its reference lists, which tests may edit.
+            Directory.CreateDirectory(Portal);
+            File.Copy(Path.Combine(Root, "stubs", "hosts", "TaxPortal", "reference.json"), Path.Combine(Portal, "reference.json"));
+            StartStandIn("TaxPortal", portalPort, "--reference", Path.Combine(Portal, "reference.json"));
 
             // What an installation brings beside the program, and the settings of this run.
             CopyFolder(Path.Combine(ownBase, "tools"), Path.Combine(Base, "tools"));
@@ -241,10 +246,10 @@ namespace ServiceTests
                 Licensed(() => Run(open ? Shifts.OpenDay : Shifts.CloseDay));
         }
 
-        private void StartStandIn(string name, int port)
+        private void StartStandIn(string name, int port, params string[] more)
         {
             var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (string arg in new[] { Path.Combine(Root, "stubs", "hosts", name, "bin", "Debug", "net10.0", name + ".dll"), "--port", port.ToString(), "--data", Path.Combine(Base, name) })
+            foreach (string arg in new[] { Path.Combine(Root, "stubs", "hosts", name, "bin", "Debug", "net10.0", name + ".dll"), "--port", port.ToString(), "--data", Path.Combine(Base, name) }.Concat(more))
                 info.ArgumentList.Add(arg);
             var process = Process.Start(info);
             process.OutputDataReceived += (s, e) => { };

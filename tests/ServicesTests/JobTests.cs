@@ -78,7 +78,7 @@ namespace ServicesTests
         {
             var registration = host.Module.RegistrationData;
             string uploads = host.Url("receipts") + $"BackSLK/hs/Sales/Put/{registration.UserTIN}/{host.FmNumber}/{registration.RegistrationNumber}";
-            string queue = Path.Combine(host.Module.DataFolder, "receiptQueue");
+            string queue = host.ReceiptQueue();
             host.StartStandIn("receipts", "--receipts-refuse", "1");
 
             long fdNumber = (long)host.Sell("25.00")["fdNumber"];

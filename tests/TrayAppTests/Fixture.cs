@@ -76,7 +76,7 @@ namespace TrayAppTests
         {
             get
             {
-                var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+                var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(Service).Assembly.Location));
                 while (dir != null && !File.Exists(Path.Combine(dir.FullName, "Fiscal.sln")))
                     dir = dir.Parent;
                 return dir?.FullName ?? throw new DirectoryNotFoundException("Fiscal.sln");
@@ -247,14 +247,16 @@ namespace TrayAppTests
         private static readonly List<string> errorBoxes = new List<string>();
         private readonly MainForm form;
 
-        static Tray()
+        /// <summary>Started from the first tray, not from a static constructor: the thread reads this class's fields.</summary>
+        private static void StartThread()
         {
             RegistryHelper.AppName = "RenvoNexTrayAppTests";
             var ready = new ManualResetEventSlim();
             var thread = new Thread(() =>
             {
-                invoker = new Control();
-                invoker.CreateControl();
+                var control = new Control();
+                _ = control.Handle;
+                invoker = control;
                 var watch = new System.Windows.Forms.Timer { Interval = 100 };
                 watch.Tick += (s, e) =>
                 {
@@ -277,6 +279,8 @@ namespace TrayAppTests
         /// <param name="enterReturnData">The app's setting (menu "Запрашивать данные возврата").</param>
         public Tray(bool enterReturnData = false)
         {
+            if (invoker == null)
+                StartThread();
             lock (errorBoxes) errorBoxes.Clear();
             RegistryHelper.SaveSetting("enterReturnData", enterReturnData);
             form = Run(() => new MainForm());

@@ -10,34 +10,20 @@ namespace FiscalConfigurationApp.Dialogs
     /// uploads (internalReceiptUploadEnabled) and where to (internalReceiptUploadServer). An empty
     /// server is sent as is; the service then falls back to its global or built-in address.
     /// </summary>
-    public partial class InternalQueueSettingsDialog : Form
+    public partial class InternalQueueSettingsDialog : FmDialog
     {
-        private readonly string fmNumber;
-
         public InternalQueueSettingsDialog()
         {
-            // Read once, so the values loaded and the values saved belong to the same module.
-            fmNumber = MainForm.Instance?.FmNumber;
-
             InitializeComponent();
 
-            Text += " (ФМ " + fmNumber + ")";
+            ShowFmNumber();
         }
 
         private async void InternalQueueSettingsDialog_Load(object sender, EventArgs e)
         {
-            JObject response = await RequestHelper.MakeRequest(this, "config/getInternalQueueSettings/", new JObject
-            {
-                ["fmNumber"] = fmNumber
-            }, true, true, false, false);
-
-            // Without a reply nothing is known to edit, so Apply stays off rather than overwrite the
-            // module's settings with empty fields.
+            JObject response = await LoadSettings("config/getInternalQueueSettings/", btnOk);
             if (response == null)
-            {
-                btnOk.Enabled = false;
                 return;
-            }
 
             try
             {
@@ -61,27 +47,17 @@ namespace FiscalConfigurationApp.Dialogs
                     new Uri(server); // just for check
                 }
 
-                if (await RequestHelper.MakeRequest(this, "config/setInternalQueueSettings/", new JObject
-                    {
-                        ["fmNumber"] = fmNumber,
-                        ["internalReceiptUploadEnabled"] = chkUploadEnabled.Checked,
-                        ["internalReceiptUploadServer"] = server,
-                    }, true, true, false, false) != null)
+                await SaveSettings("config/setInternalQueueSettings/", new JObject
                 {
-                    DialogResult = DialogResult.OK;
-                    Close();
-                }
+                    ["fmNumber"] = fmNumber,
+                    ["internalReceiptUploadEnabled"] = chkUploadEnabled.Checked,
+                    ["internalReceiptUploadServer"] = server,
+                });
             }
             catch (Exception ex)
             {
                 MainForm.ShowError(ex, this);
             }
-        }
-
-        private void btnCancel_Click(object sender, EventArgs e)
-        {
-            DialogResult = DialogResult.Cancel;
-            Close();
         }
     }
 }

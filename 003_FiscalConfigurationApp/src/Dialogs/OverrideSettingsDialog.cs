@@ -11,34 +11,21 @@ namespace FiscalConfigurationApp.Dialogs
     /// VAT or sales-tax (ST) rate. The service keeps them as overrideTaxRates [{type, code,
     /// calcType}].
     /// </summary>
-    public partial class OverrideSettingsDialog : Form
+    public partial class OverrideSettingsDialog : FmDialog
     {
-        private readonly string fmNumber;
-
         public OverrideSettingsDialog()
         {
-            // Read once, so the rows loaded and the rows saved belong to the same module.
-            fmNumber = MainForm.Instance?.FmNumber;
-
             InitializeComponent();
 
-            Text += " (ФМ " + fmNumber + ")";
+            ShowFmNumber();
         }
 
         private async void OverrideSettingsDialog_Load(object sender, EventArgs e)
         {
-            JObject response = await RequestHelper.MakeRequest(this, "config/getOverrideSettings/", new JObject
-            {
-                ["fmNumber"] = fmNumber
-            }, true, true, false, false);
-
-            // Without a reply, saving would replace the module's overrides with an empty list, so
-            // Apply stays off.
+            // Without a reply, saving would replace the module's overrides with an empty list.
+            JObject response = await LoadSettings("config/getOverrideSettings/", btnOk);
             if (response == null)
-            {
-                btnOk.Enabled = false;
                 return;
-            }
 
             try
             {
@@ -89,26 +76,16 @@ namespace FiscalConfigurationApp.Dialogs
                     });
                 }
 
-                if (await RequestHelper.MakeRequest(this, "config/setOverrideSettings/", new JObject
-                    {
-                        ["fmNumber"] = fmNumber,
-                        ["overrideTaxRates"] = overrides,
-                    }, true, true, false, false) != null)
+                await SaveSettings("config/setOverrideSettings/", new JObject
                 {
-                    DialogResult = DialogResult.OK;
-                    Close();
-                }
+                    ["fmNumber"] = fmNumber,
+                    ["overrideTaxRates"] = overrides,
+                });
             }
             catch (Exception ex)
             {
                 MainForm.ShowError(ex, this);
             }
-        }
-
-        private void btnCancel_Click(object sender, EventArgs e)
-        {
-            DialogResult = DialogResult.Cancel;
-            Close();
         }
     }
 }

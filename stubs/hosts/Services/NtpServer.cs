@@ -6,7 +6,8 @@
 // An SNTP server (RFC 4330) on 127.0.0.1:<port>: each client-mode request (mode 3) gets a server-mode reply
 // (mode 4, stratum 1, reference "LOCL") whose receive and transmit timestamps are this machine's clock plus
 // --ntp-offset seconds (negative for a clock behind), and whose originate timestamp echoes the request's
-// transmit timestamp. An offset of a day or more makes the service's clock "too far off".
+// transmit timestamp. The service takes the server's time as it comes; with no server to answer, its clock
+// has no time and the tray app is told (invalidDateTime).
 using System.Net;
 using System.Net.Sockets;
 

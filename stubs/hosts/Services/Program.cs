@@ -15,8 +15,9 @@
 //   receipts   module or engine preference "receiptUploadServer": "http://127.0.0.1:<port>/BackSLK/hs/Sales/Put/{TIN}/{FmNumber}/{RegNumber}"
 //              (with "receiptUploadEnabled": true), "internalReceiptUploadServer": "http://127.0.0.1:<port>/v1/receipts"
 //   sender     engine preference (data/settings/FiscalCorePreferences_<Mode>/settings.json) "senderServer": "http://127.0.0.1:<port>"
-//   ntp        engine preference coreSettings {"useInternetTime": true, "internetTimeServer": "127.0.0.1"} (port 123)
-//   updates    none yet (the service's update check comes later)
+//   ntp        engine preference coreSettings (its own file, FiscalCorePreferences_<Mode>/coreSettings.json)
+//              {"useInternetTime": true, "internetTimeServer": "127.0.0.1"} (port 123)
+//   updates    global preference "updateServer": "http://127.0.0.1:<port>/" (the service checks on its own with "automaticUpdates": true)
 using System.Globalization;
 
 namespace Services

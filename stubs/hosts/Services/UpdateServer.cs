@@ -1,6 +1,6 @@
 // Part of the Services stand-in (see Program.cs). Stands in for the update server of the service's
 // updates (005_FiscalCore/src/Utils/Update: UpdateManager, UpdateInfoDTO(component, version, downloadUrl));
-// the first commit names no update URL and the service's check comes later.
+// the first commit names no update URL, so the service asks the one in the global preference "updateServer".
 //
 // Serves the packages of a folder laid out as <folder>/<component>/<version>.zip (a package is the zip that
 // the updater 002 ExecuteUpdate unpacks and copies; versions are dotted numbers, compared part by part):

@@ -1,7 +1,8 @@
 // Stand-in for the tax authority's portal (lk.salyk.kg/web-control). Not the product: a small
 // working replacement for the engines' RestUrl on this machine. It logs users in from users.json,
-// serves the reference lists of reference.json, activates fiscal memories, registers,
-// re-registers and closes cash registers, and keeps them in <data>/cash-registers.json.
+// serves the reference lists of reference.json (read at each request, so an edit is served at
+// once), activates fiscal memories, registers, re-registers and closes cash registers, and keeps
+// them in <data>/cash-registers.json.
 //
 //   TaxPortal [--port 18080] [--data <folder>] [--users <users.json>] [--reference <reference.json>]
 //
@@ -83,7 +84,7 @@ namespace TaxPortal
 
         private readonly object dataLock = new object();
         private readonly JArray users;
-        private readonly JObject reference;
+        private readonly string referenceFile;
         private readonly string dataFile;
         private readonly Dictionary<string, JObject> tokens = new Dictionary<string, JObject>();
         private readonly JObject data;
@@ -91,7 +92,7 @@ namespace TaxPortal
         public Portal(string usersFile, string referenceFile, string dataFolder)
         {
             users = JArray.Parse(File.ReadAllText(usersFile));
-            reference = JObject.Parse(File.ReadAllText(referenceFile));
+            this.referenceFile = referenceFile;
             Directory.CreateDirectory(dataFolder);
             dataFile = Path.Combine(dataFolder, "cash-registers.json");
             data = File.Exists(dataFile) ? JObject.Parse(File.ReadAllText(dataFile)) : new JObject();
@@ -100,6 +101,7 @@ namespace TaxPortal
             if (data["fiscalMemories"] == null) data["fiscalMemories"] = new JArray();
         }
 
+        private JObject reference => JObject.Parse(File.ReadAllText(referenceFile));
         private JArray CashRegisters => (JArray)data["cashRegisters"];
         private JArray FiscalMemories => (JArray)data["fiscalMemories"];
 

@@ -22,12 +22,20 @@ public class ApiAccountControl : BasePaymentControl
     }
 
     /// <summary>
-    /// Leaves extraRows rows between the account and the address rows, for a subclass to fill
-    /// with TabIndex 2 on.
+    /// Leaves extraRows rows between the account and the address rows, which the subclass's
+    /// AddRows fills with TabIndex 2 on.
     /// </summary>
     protected ApiAccountControl(int extraRows)
     {
         InitializeComponent(extraRows);
+    }
+
+    /// <summary>
+    /// Called while the panel is built, before the subclass's constructor body, so the added rows
+    /// are scaled with the rest of the panel.
+    /// </summary>
+    protected virtual void AddRows()
+    {
     }
 
     public override Task SetConfig(JObject config)
@@ -40,6 +48,9 @@ public class ApiAccountControl : BasePaymentControl
         return Task.CompletedTask;
     }
 
+    /// <summary>
+    /// Reads the keys that name the account.
+    /// </summary>
     protected virtual void ReadAccount(JObject config)
     {
         txtAccountId.Text = config.ContainsKey("accountId") ? Helper.getString(config, "accountId") : string.Empty;
@@ -133,7 +144,8 @@ public class ApiAccountControl : BasePaymentControl
         // 
         label3.AutoSize = true;
         label3.Location = new Point(102, 75 + 29 * extraRows);
-        label3.Name = "label3";
+        // Numbered after the labels of the rows in between.
+        label3.Name = "label" + (3 + extraRows);
         label3.Size = new Size(66, 15);
         label3.TabIndex = 102 + extraRows;
         label3.Text = "Адрес API";
@@ -153,6 +165,7 @@ public class ApiAccountControl : BasePaymentControl
         Controls.Add(txtApiKey);
         Controls.Add(label2);
         Controls.Add(txtAccountId);
+        AddRows();
         Controls.Add(label3);
         Controls.Add(txtApiUrl);
         Name = GetType().Name;

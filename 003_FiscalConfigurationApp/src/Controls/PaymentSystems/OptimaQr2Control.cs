@@ -10,16 +10,15 @@ namespace FiscalConfigurationApp.Controls.PaymentSystems;
 /// </summary>
 public class OptimaQr2Control : ApiAccountControl
 {
-    private Label label4;
+    private Label label3;
     private TextBox txtSalePointCode;
-    private Label label5;
+    private Label label4;
     private TextBox txtCashCode;
-    private Label label6;
+    private Label label5;
     private TextBox txtLegalPartyId;
 
     public OptimaQr2Control() : base(3)
     {
-        InitializeComponent();
     }
 
     protected override void ReadAccount(JObject config)
@@ -53,24 +52,26 @@ public class OptimaQr2Control : ApiAccountControl
         }
     }
 
-    private void InitializeComponent()
+    /// <summary>
+    /// The sale point rows, between the account and the address rows.
+    /// </summary>
+    protected override void AddRows()
     {
-        label4 = new Label();
+        label3 = new Label();
         txtSalePointCode = new TextBox();
-        label5 = new Label();
+        label4 = new Label();
         txtCashCode = new TextBox();
-        label6 = new Label();
+        label5 = new Label();
         txtLegalPartyId = new TextBox();
-        SuspendLayout();
         // 
-        // label4
+        // label3
         // 
-        label4.AutoSize = true;
-        label4.Location = new Point(53, 75);
-        label4.Name = "label4";
-        label4.Size = new Size(115, 15);
-        label4.TabIndex = 102;
-        label4.Text = "Код точки продаж";
+        label3.AutoSize = true;
+        label3.Location = new Point(53, 75);
+        label3.Name = "label3";
+        label3.Size = new Size(115, 15);
+        label3.TabIndex = 102;
+        label3.Text = "Код точки продаж";
         // 
         // txtSalePointCode
         // 
@@ -79,14 +80,14 @@ public class OptimaQr2Control : ApiAccountControl
         txtSalePointCode.Size = new Size(190, 23);
         txtSalePointCode.TabIndex = 2;
         // 
-        // label5
+        // label4
         // 
-        label5.AutoSize = true;
-        label5.Location = new Point(102, 104);
-        label5.Name = "label5";
-        label5.Size = new Size(66, 15);
-        label5.TabIndex = 103;
-        label5.Text = "Код кассы";
+        label4.AutoSize = true;
+        label4.Location = new Point(102, 104);
+        label4.Name = "label4";
+        label4.Size = new Size(66, 15);
+        label4.TabIndex = 103;
+        label4.Text = "Код кассы";
         // 
         // txtCashCode
         // 
@@ -95,14 +96,14 @@ public class OptimaQr2Control : ApiAccountControl
         txtCashCode.Size = new Size(190, 23);
         txtCashCode.TabIndex = 3;
         // 
-        // label6
+        // label5
         // 
-        label6.AutoSize = true;
-        label6.Location = new Point(88, 133);
-        label6.Name = "label6";
-        label6.Size = new Size(80, 15);
-        label6.TabIndex = 104;
-        label6.Text = "ID юр. лица";
+        label5.AutoSize = true;
+        label5.Location = new Point(88, 133);
+        label5.Name = "label5";
+        label5.Size = new Size(80, 15);
+        label5.TabIndex = 104;
+        label5.Text = "ID юр. лица";
         // 
         // txtLegalPartyId
         // 
@@ -110,16 +111,11 @@ public class OptimaQr2Control : ApiAccountControl
         txtLegalPartyId.Name = "txtLegalPartyId";
         txtLegalPartyId.Size = new Size(190, 23);
         txtLegalPartyId.TabIndex = 4;
-        // 
-        // OptimaQr2Control
-        // 
-        Controls.Add(label4);
+        Controls.Add(label3);
         Controls.Add(txtSalePointCode);
-        Controls.Add(label5);
+        Controls.Add(label4);
         Controls.Add(txtCashCode);
-        Controls.Add(label6);
+        Controls.Add(label5);
         Controls.Add(txtLegalPartyId);
-        ResumeLayout(false);
-        PerformLayout();
     }
 }

@@ -206,7 +206,8 @@ namespace FiscalCore.RPC.Handlers
                 {
                     throw new Commons.Utils.FiscalCoreException(Commons.Utils.FiscalErrorEnum.PROCESS_ERROR, "Документ не найден в архиве");
                 }
-                var printDocument = PrinterDocumentDTO.FromJSON(Commons.Utils.Helper.parseJson(document.PrintDocument));
+                var printDocument = PrinterDocumentDTO.FromJSON(Commons.Utils.Helper.parseJson(document.PrintDocument))
+                    ?? throw new Commons.Utils.FiscalCoreException(Commons.Utils.FiscalErrorEnum.PROCESS_ERROR, "Документ не содержит печатной формы");
                 bfm.SenderService.Send(printDocument, email, $"{bfm.RegistrationData.Place}: чек #{document.DocId}", phone);
             }
             catch (Commons.Utils.FiscalCoreException fe)

@@ -13,9 +13,8 @@ namespace FiscalConfigurationApp.Dialogs._regions.KG
     /// shown as the JSON the service keeps for it and can be written back after editing, to
     /// resolve data conflicts.
     /// </summary>
-    public partial class DocumentEditorDialog : Form
+    public partial class DocumentEditorDialog : FmDialog
     {
-        private readonly string fmNumber;
         /// <summary>
         /// The document shown in the editor; null while none is loaded, which keeps Save off.
         /// </summary>
@@ -27,12 +26,9 @@ namespace FiscalConfigurationApp.Dialogs._regions.KG
 
         public DocumentEditorDialog()
         {
-            // Read once, so the list and every save belong to the same module.
-            fmNumber = MainForm.Instance?.FmNumber;
-
             InitializeComponent();
 
-            Text += " (ФМ " + fmNumber + ")";
+            ShowFmNumber();
             dtFrom.Value = DateTime.Today;
             dtTo.Value = DateTime.Today;
         }

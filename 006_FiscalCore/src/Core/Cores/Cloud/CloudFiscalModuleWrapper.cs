@@ -1,5 +1,6 @@
 using System.Net;
 using System.Numerics;
+using System.Security.Cryptography;
 using System.Text;
 using Commons.DTO;
 using Commons.Fiscal;
@@ -331,10 +332,26 @@ namespace FiscalCore.Core.Cores.Cloud
         }
 
         /// <summary>
+        /// A register the portal knows (registered with a login, not by activation code) is taken
+        /// off it first, as a card's is, with a hash of the memory's token in place of the card's.
         /// The closing document goes to the service like any other; the memory is closed after it.
         /// </summary>
         public override void StartCloseFN()
         {
+            if (!string.IsNullOrEmpty(registrationData?.ActivationCode))
+                return;
+            string action = "/service-api/disable/fn/" + FiscalMemoryNumber + "/hash/" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(preferences.GetString(TOKEN_KEY) ?? string.Empty)));
+            try
+            {
+                using HttpRequestMessage requestMessage = new(HttpMethod.Put, fiscalCore.NetworkConfig.RestUrl + action);
+                using HttpResponseMessage httpResponse = httpClient.Send(requestMessage);
+                if (httpResponse.StatusCode != HttpStatusCode.NoContent && httpResponse.StatusCode != HttpStatusCode.OK)
+                    throw ProcessException(httpResponse, true);
+            }
+            catch (Exception e)
+            {
+                throw ProcessException(e, action);
+            }
         }
 
         public override void FinishCloseFNInternal()
