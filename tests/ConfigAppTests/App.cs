@@ -248,7 +248,10 @@ namespace ConfigAppTests
             while (boxes.TryTake(out _))
             {
             }
-            Call(target, handler, null, args ?? EventArgs.Empty);
+            // Posted, not waited for: a handler may open a modal dialog, whose loop then runs the
+            // test's next steps.
+            var method = target.GetType().GetMethod(handler, Any);
+            invoker.BeginInvoke((Action)(() => method.Invoke(target, new object[] { null, args ?? EventArgs.Empty })));
         }
 
         public string NextBox(int seconds = 120)

@@ -207,6 +207,9 @@ namespace ServiceTests
         public void Licensed(Action jobs, BaseFiscalModuleWrapper module = null)
         {
             module ??= Module;
+            // A check the module started in the background (at its start) ends first, or it would
+            // put its refusal over the state set here.
+            SpinWait.SpinUntil(() => module.GetLicenseServerStatus() is not (LicenseServerStatusEnum.UNKNOWN or LicenseServerStatusEnum.CHECKING), 10000);
             module.ValidateLicense(false);
             Assert.False(module.IsLicenseValid());
             module.SetLicenseState(LicenseStatusEnum.OK, DateTime.Now.AddDays(1), null, null);
@@ -227,8 +230,15 @@ namespace ServiceTests
             {
                 Thread.Sleep(100);
                 var core = FiscalService.GetCores().FirstOrDefault(c => c.BaseFiscalModule.Mode == "BLANK");
-                if (core != null && core != before && core.FiscalModules.Length > 0 && (int)Call(BLANK, "commons/getVersion")["status"] == 0)
-                    return;
+                try
+                {
+                    if (core != null && core != before && core.FiscalModules.Length > 0 && (int)Call(BLANK, "commons/getVersion")["status"] == 0)
+                        return;
+                }
+                catch (AggregateException)
+                {
+                    // The new core is listed before its web server listens.
+                }
             }
             throw new TimeoutException("the service did not restart");
         }
@@ -252,8 +262,11 @@ namespace ServiceTests
             foreach (string arg in new[] { Path.Combine(Root, "stubs", "hosts", name, "bin", "Debug", "net10.0", name + ".dll"), "--port", port.ToString(), "--data", Path.Combine(Base, name) }.Concat(more))
                 info.ArgumentList.Add(arg);
             var process = Process.Start(info);
-            process.OutputDataReceived += (s, e) => { };
-            process.ErrorDataReceived += (s, e) => { };
+            var log = new StreamWriter("/tmp/standin-" + name + "-" + Environment.ProcessId + ".log") { AutoFlush = true };
+            process.OutputDataReceived += (s, e) => { lock (log) log.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " " + e.Data); };
+            process.ErrorDataReceived += (s, e) => { lock (log) log.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " ERR " + e.Data); };
+            process.Exited += (s, e) => { lock (log) log.WriteLine("EXITED " + process.ExitCode); };
+            process.EnableRaisingEvents = true;
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             standIns.Add(process);

@@ -63,10 +63,10 @@ namespace TrayAppTests
                 WaitUntil(() => (FmNumber = (string)((JArray)Ok("commons/getAllRegistrations", null, false)["registrations"])
                     .FirstOrDefault(r => (bool)r["isRegistered"])?["fmNumber"]) != null, "the module's registration");
             }
-            catch
+            catch (Exception e)
             {
                 Dispose();
-                throw;
+                lock (output) throw new InvalidOperationException(e.Message + "; the service wrote:\n" + output, e);
             }
         }
 

@@ -16,7 +16,7 @@ public static class Program
     public static void Main()
     {
         Directory.SetCurrentDirectory(AppContext.BaseDirectory);
-        var logger = new Logger();
+        var logger = new Logger(null, "FiscalService");
         var config = new ConfigurationBuilder().SetBasePath(AppContext.BaseDirectory).AddJsonFile("appsettings.json", optional: true).Build();
         var stopped = new ManualResetEventSlim();
         using var sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, c => { c.Cancel = true; stopped.Set(); });

@@ -22,7 +22,7 @@ namespace FiscalCore.Utils.Update
     /// </summary>
     public class UpdateManager : IDisposable
     {
-        public const string COMPONENT = "FiscalService";
+        private const string COMPONENT = "FiscalService";
         private const string LOG_TAG = "Update";
         private static readonly TimeSpan FIRST_CHECK_DELAY = TimeSpan.FromMinutes(1);
         private static readonly TimeSpan CHECK_INTERVAL = TimeSpan.FromHours(4);
