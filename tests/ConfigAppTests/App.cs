@@ -263,7 +263,30 @@ namespace ConfigAppTests
         /// <summary>True when no message box opened within the time.</summary>
         public bool NoBox(int milliseconds = 1500) => !boxes.TryTake(out _, milliseconds);
 
-        public void WaitUi(Func<bool> condition, string what) => WaitUntil(() => Ui(condition), what);
+        public void WaitUi(Func<bool> condition, string what)
+        {
+            try
+            {
+                WaitUntil(() => Ui(condition), what);
+            }
+            catch (TimeoutException e)
+            {
+                throw new TimeoutException(e.Message + "; messages: " + string.Join(" | ", boxes.ToArray()));
+            }
+        }
+
+        /// <summary>Shows a page of the main window as the list on the left does, and reads it (load is the page's read).</summary>
+        public void Page(string tab, string load)
+        {
+            Ui(() =>
+            {
+                var page = (TabPage)Member(Main, tab);
+                ((System.Collections.Generic.HashSet<TabPage>)Member(Main, "loadedTabs")).Add(page);
+                var tabs = (TabControl)Member(Main, "tabMain");
+                ((ListBox)Member(Main, "lstTabs")).SelectedIndex = tabs.TabPages.IndexOf(page);
+            });
+            Call(Main, load);
+        }
 
         /// <summary>A dialog shown modeless over the main window, as the app would show it.</summary>
         public T Show<T>(Func<T> create) where T : Form => Ui(() =>

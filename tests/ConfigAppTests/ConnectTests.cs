@@ -57,7 +57,9 @@ namespace ConfigAppTests
             {
                 var cmbUrl = app.Get<ComboBox>(form, "cmbUrl");
                 app.Fire(form, "cmbUrl_DropDown", true);
-                app.WaitUi(() => cmbUrl.Items.OfType<KeyValuePair<string, string>>().Any(t => t.Key == "127.0.0.1:4449"), "the service by mDNS");
+                // Each engine advertises its port; the list settles once all three answered.
+                app.WaitUi(() => cmbUrl.Items.OfType<KeyValuePair<string, string>>().Select(t => t.Key).OrderBy(t => t)
+                    .SequenceEqual(new[] { "127.0.0.1:4445", "127.0.0.1:4447", "127.0.0.1:4449" }), "the service's engines by mDNS");
                 app.Ui(() => cmbUrl.SelectedValue = "127.0.0.1:4449");
                 // Shown with the instance name's part after "FiscalCore_".
                 Assert.StartsWith("127.0.0.1:4449 [", app.Ui(() => cmbUrl.Text));

@@ -40,7 +40,8 @@ namespace ConfigAppTests
                 Field<TextBox>(form, "txtUsername").Text = "tester";
                 Field<TextBox>(form, "txtPassword").Text = "secret";
             });
-            app.Fire(form, "btnLoadLists_Click", true);
+            // Loading the lists from the portal restarts the service.
+            app.Restarting(() => app.Fire(form, "btnLoadLists_Click", true));
             app.WaitUi(() => Field<ComboBox>(form, "cmbBusinessType").Items.Count > 0 && form.Enabled, "the reference lists");
             app.Ui(() =>
             {
@@ -116,6 +117,11 @@ namespace ConfigAppTests
             app.Fire(main, "btnGetServiceInfo_MouseDown", true, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
             App.WaitUntil(() => app.OpenForm<ServiceMenuDialog>() != null, "the service menu", 10);
             app.Ui(() => app.OpenForm<ServiceMenuDialog>().Close());
+            // Letting go of the button ends the press: that click only clears the hold.
+            app.Ui(() => app.Get<TextBox>(main, "txtStatus").Text = "-");
+            app.Fire(main, "btnGetServiceInfo_Click", true);
+            Assert.False(app.Get<bool>(main, "serviceMenuShown"));
+            Assert.Equal("-", app.Ui(() => app.Get<TextBox>(main, "txtStatus").Text));
         }
 
         [Fact]
@@ -217,7 +223,9 @@ namespace ConfigAppTests
                 app.Fire(dialog, "btnCloseFN_Click", true);
                 Assert.StartsWith("Закрыть ФН " + fmNumber, app.NextBox());
                 Assert.Equal($"ФН {fmNumber} закрыт.", app.NextBox());
-                Assert.NotEqual(0, (int)app.Call("config/getModuleSettings", new JObject { ["fmNumber"] = fmNumber })["status"]);
+                // The Blank memory keeps the closing in its counters.
+                var counters = JObject.Parse(File.ReadAllText(Path.Combine(app.Base, "data", "settings", "FiscalCorePreferences_BLANK_" + fmNumber, "blankCounters.json")));
+                Assert.True((bool)counters["closed"]);
             }
             finally
             {

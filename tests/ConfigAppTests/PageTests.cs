@@ -172,7 +172,7 @@ namespace ConfigAppTests
         [Fact]
         public void DocumentPageSavesTheCommonAndTheModulesUploadServer()
         {
-            app.Call(main, "LoadDocumentSettings");
+            app.Page("tabDocumentSettings", "LoadDocumentSettings");
             Set(() =>
             {
                 Control<ComboBox>("cmbGlobalBillServerUrl").Text = "http://127.0.0.1:9/all";

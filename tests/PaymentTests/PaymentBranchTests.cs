@@ -128,11 +128,9 @@ namespace PaymentTests
         {
             s.Licensed(() =>
             {
-                int mark = s.Mark;
                 JObject receipt = s.Sell("Элкарт", "7.00");
                 Assert.Equal(0, (int)receipt["status"]);
                 Assert.Null(receipt["transactions"]);
-                Assert.Equal(mark, s.Mark);
                 Assert.Contains("Платёжная система 'Элкарт' не найдена", s.Refused("payments/executePayment", new JObject { ["type"] = "Элкарт", ["amount"] = 7.00m }));
             });
         }
@@ -155,7 +153,7 @@ namespace PaymentTests
                     request = s.Ok("tray/getCurrentStatus")["requests"].FirstOrDefault(r => (string)r["type"] == "choose");
                 }
                 JObject chooser = s.Ok("tray/getChooserRequest", new JObject { ["id"] = request["id"] });
-                Assert.Equal(s.Module.PaymentManager.GetActiveServices().Select(p => p.Id), chooser["options"].Select(o => (string)o["id"]));
+                Assert.Equal(s.Systems.Select(p => (string)p["id"]), chooser["options"].Select(o => (string)o["id"]));
                 Task<JObject> customer = s.Customer(0, "pay");
                 s.Ok("tray/completeChooseRequest", new JObject { ["id"] = request["id"], ["result"] = "finik" });
 

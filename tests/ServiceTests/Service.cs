@@ -262,11 +262,8 @@ namespace ServiceTests
             foreach (string arg in new[] { Path.Combine(Root, "stubs", "hosts", name, "bin", "Debug", "net10.0", name + ".dll"), "--port", port.ToString(), "--data", Path.Combine(Base, name) }.Concat(more))
                 info.ArgumentList.Add(arg);
             var process = Process.Start(info);
-            var log = new StreamWriter("/tmp/standin-" + name + "-" + Environment.ProcessId + ".log") { AutoFlush = true };
-            process.OutputDataReceived += (s, e) => { lock (log) log.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " " + e.Data); };
-            process.ErrorDataReceived += (s, e) => { lock (log) log.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " ERR " + e.Data); };
-            process.Exited += (s, e) => { lock (log) log.WriteLine("EXITED " + process.ExitCode); };
-            process.EnableRaisingEvents = true;
+            process.OutputDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => { };
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             standIns.Add(process);

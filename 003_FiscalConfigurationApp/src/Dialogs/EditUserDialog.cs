@@ -93,10 +93,12 @@ namespace FiscalConfigurationApp.Dialogs
                         ["roles"] = new JArray() { new JObject() { ["type"] = userType.ToString() } }
                     };
 
-                    await RequestHelper.MakeRequest(this, "config/addUser", new JObject()
+                    // No reply (the error is shown) keeps the dialog open.
+                    if (await RequestHelper.MakeRequest(this, "config/addUser", new JObject()
                     {
                         ["user"] = newUser,
-                    });
+                    }) == null)
+                        return;
 
 
                 }
@@ -109,10 +111,11 @@ namespace FiscalConfigurationApp.Dialogs
                     // Any other roles the user had are replaced by this single role.
                     data["roles"] = new JArray() { new JObject() { ["type"] = userType.ToString() } };
 
-                    await RequestHelper.MakeRequest(this, "config/updateUser", new JObject()
+                    if (await RequestHelper.MakeRequest(this, "config/updateUser", new JObject()
                     {
                         ["user"] = data
-                    });
+                    }) == null)
+                        return;
                 }
 
                 DialogResult = DialogResult.OK;

@@ -225,8 +225,9 @@ namespace FiscalCore.Core.Payment {
                             throw new Exception("Платёжная система не выбрана");
 
                         var service = paymentServices.First(t => t.Id == choosedPaymentId);
-                        if (service.ExecutePaymentFiltered(billItems, payItems, out _))
+                        if (service.ExecutePaymentFiltered(billItems, payItems, out var chosenTransactions))
                             result = true;
+                        transactions.AddRange(chosenTransactions);
                     } else {
                         foreach (var service in paymentServices) {
                             if (service.ExecutePayment(billItems, payItems, true, out var processedTransactions))

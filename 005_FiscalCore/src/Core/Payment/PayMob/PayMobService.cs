@@ -147,6 +147,7 @@ namespace FiscalCore.Core.Payment.PayMob
             if (transaction != null)
             {
                 dbHandler.AddTransaction(docId, transaction);
+                lastTransaction = null;
                 ExecuteRequest("finishPayment", new JObject()
                 {
                     ["docId"] = docId
