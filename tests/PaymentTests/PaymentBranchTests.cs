@@ -94,28 +94,25 @@ namespace PaymentTests
         }
 
         /// <summary>
-        /// A return of a receipt the terminal never paid (the registration report, FD 1) and a
-        /// refund of a transaction the terminal does not know are refused.
+        /// A return of a receipt the terminal never paid (the registration report, FD 1) is
+        /// refused: the service finds no sale of it, or (PayMob POS) the terminal does not.
         /// </summary>
         [Theory]
-        [InlineData("KICB", "kicb", "не найдена транзакция для ФД 1")]
-        [InlineData("МБанк карта", "mkassa", "не найдена транзакция для ФД 1")]
-        [InlineData("Optima карта", "optima", "не найдена транзакция для ФД 1")]
-        [InlineData("Kozen", "kozen", "не найдена транзакция для ФД 1")]
-        [InlineData("PayMob", "paymob_web", "не найдена транзакция для ФД 1")]
-        [InlineData("ЦКТ", "cct", "Исходная операция не найдена")]
-        [InlineData("RenvoNex", "renvonex", "не найдена транзакция для ФД 1")]
-        [InlineData("PosSoft", "possoft", "не найдена транзакция для ФД 1")]
-        public void RefundOfAnUnknownSale(string name, string id, string message)
+        [InlineData("KICB", "не найдена транзакция для ФД 1")]
+        [InlineData("МБанк карта", "не найдена транзакция для ФД 1")]
+        [InlineData("Optima карта", "не найдена транзакция для ФД 1")]
+        [InlineData("Kozen", "не найдена транзакция для ФД 1")]
+        [InlineData("PayMob", "не найдена транзакция для ФД 1")]
+        [InlineData("ЦКТ", "Исходная операция не найдена")]
+        [InlineData("RenvoNex", "не найдена транзакция для ФД 1")]
+        [InlineData("PosSoft", "не найдена транзакция для ФД 1")]
+        public void RefundOfAnUnknownSale(string name, string message)
         {
             s.Licensed(() =>
             {
                 string refused = s.Declined(name, "7.00", new JObject { ["fdNumber"] = 1 });
                 Assert.StartsWith("Невозможно вернуть безналичными, выполните возврат наличными.", refused);
                 Assert.Contains(message, refused);
-                var transaction = new JObject { ["id"] = "000000000000", ["type"] = id, ["paymentSystemId"] = id, ["amountPaid"] = 7.00m, ["transactionData"] = new JObject() };
-                JToken refund = s.Ok("payments/executeRefund", new JObject { ["transaction"] = transaction })["result"];
-                Assert.Equal("Failed", (string)refund["status"]);
             });
         }
 

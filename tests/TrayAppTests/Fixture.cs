@@ -83,12 +83,17 @@ namespace TrayAppTests
             }
         }
 
-        /// <summary>POST to the Blank engine, with the module's FM number unless module is false.</summary>
+        /// <summary>
+        /// POST to the Blank engine as the cashier's program sends it: with the module's FM number and
+        /// the administrator's PIN, unless module is false.
+        /// </summary>
         public JObject Call(string command, JObject body = null, bool module = true)
         {
             body = body ?? new JObject();
             if (module && body["fmNumber"] == null)
                 body["fmNumber"] = FmNumber;
+            if (module && body["pin"] == null)
+                body["pin"] = "1397";
             using (var content = new StringContent(body.ToString(Formatting.None), Encoding.UTF8, "application/json"))
             using (var response = http.PostAsync($"http://localhost:{BLANK}/fiscal/{command}", content).Result)
             {
@@ -113,6 +118,15 @@ namespace TrayAppTests
             int before = Started;
             Ok(command, body);
             WaitUntil(() => Started > before && Ready(), "the service to restart");
+        }
+
+        public string Log
+        {
+            get
+            {
+                using (var stream = new FileStream(Path.Combine(program, "log", "FiscalService.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    return new StreamReader(stream).ReadToEnd();
+            }
         }
 
         private int Started
@@ -299,7 +313,7 @@ namespace TrayAppTests
         public static T Wait<T>(Func<T, bool> where = null, int seconds = 30) where T : Form
         {
             T found = null;
-            Service.WaitUntil(() => (found = Find(where)) != null, typeof(T).Name, seconds);
+            Service.WaitUntil(() => (found = Find(where)) != null, typeof(T).Name + " (error boxes: " + string.Join("; ", ErrorBoxes) + ")", seconds);
             return found;
         }
 

@@ -19,7 +19,7 @@ namespace TrayAppTests
                 ["paymentSystems"] = new JArray(new[] { ("qr_a", "Первый QR"), ("qr_b", "Второй QR") }.Select(s => new JObject
                 {
                     ["id"] = s.Item1, ["type"] = "mkassa_qr", ["enabled"] = true, ["title"] = s.Item2, ["transactionCheckPeriodInSeconds"] = 1,
-                    ["config"] = new JObject { ["apiUrl"] = $"http://localhost:{port}/api/", ["apiKey"] = "k", ["branch"] = 1, ["login"] = "", ["password"] = "" },
+                    ["config"] = new JObject { ["apiUrl"] = $"http://127.0.0.1:{port}/api/", ["apiKey"] = "k", ["branch"] = 1, ["login"] = "", ["password"] = "" },
                 })),
             },
         };
@@ -32,13 +32,14 @@ namespace TrayAppTests
             using (var service = new Service(true, QrSystems(port)))
             {
                 service.StandIn("Payments", port, "--mkassa-qr", port.ToString());
-                var payment = service.Begin("payments/executePayment", new JObject { ["amount"] = "12.00" });
+                var payment = service.Begin("payments/executePayment", new JObject { ["type"] = "", ["amount"] = "12.00" });
 
                 var chooser = Tray.Wait<ChooserDialog>();
                 Tray.Click(chooser, "Второй QR");
 
                 // The chosen system shows its QR; the popup's Cancel ends the payment.
-                var qr = Tray.Wait<QRPopup>();
+                QRPopup qr;
+                try { qr = Tray.Wait<QRPopup>(); } catch (System.Exception e) { throw new System.Exception(e.Message + payment.Result + service.Log); }
                 Assert.EndsWith("Второй QR", Tray.Run(() => qr.Text));
                 Tray.Click(qr, "Назад");
                 Assert.Contains("отменена", (string)payment.Result["errorMessage"]);
