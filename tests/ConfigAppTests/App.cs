@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -24,12 +23,12 @@ namespace ConfigAppTests
     }
 
     /// <summary>
-    /// The built fiscal service as a process, run from a copy of its build output in a temp folder
-    /// with the Blank engine on 4449 (its reference lists and rates stored as the portal would leave
-    /// them, its own printer the virtual one) and the Services stand-in as backup and SNTP server;
-    /// one Blank module is registered. The app's forms live on one WinForms thread of this process;
-    /// its main window is connected to the service. Message boxes are answered as they open (Yes, or
-    /// OK) and their texts kept, so a handler's outcome is the text it showed.
+    /// The built fiscal service as a process, run from a copy of its build output in a temp folder:
+    /// Blank engine on 4449 with its reference lists and rates stored, its own printer the virtual
+    /// one, one module registered; the Services stand-in is its backup and SNTP server. The app's
+    /// forms live on one WinForms thread of this process, its main window connected to the service.
+    /// Message boxes are answered as they open (Yes, or OK) and their texts kept: a handler's
+    /// outcome is the text it showed.
     /// </summary>
     public sealed class App : IDisposable
     {
@@ -40,34 +39,34 @@ namespace ConfigAppTests
         private static readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
         private readonly string temp = Path.Combine(Path.GetTempPath(), "configapp-tests-" + Guid.NewGuid().ToString("N"));
         private readonly BlockingCollection<string> boxes = new BlockingCollection<string>();
-        private Process service, services;
+        private readonly List<Process> processes = new List<Process>();
         private Control invoker;
 
         public App()
         {
             try
             {
-                int backupPort = FreePort();
-                services = Start(Path.Combine(Root, "stubs", "hosts", "Services", "bin", "Debug", "net10.0", "Services.dll"), null,
+                int backupPort = 18091;
+                Start(Path.Combine(Root, "stubs", "hosts", "Services", "bin", "Debug", "net10.0", "Services.dll"), null,
                     "--data", Path.Combine(temp, "services"), "--backup", backupPort.ToString(), "--ntp", "123");
                 CopyFolder(Path.Combine(Root, "006_FiscalCore", "bin", "Debug", "net10.0"), Base);
                 string settings = Path.Combine(Base, "data", "settings"), blank = Path.Combine(settings, "FiscalCorePreferences_BLANK");
                 Write(Path.Combine(settings, "settings.json"), new JObject { ["enableBlankCore"] = true, ["backupServer"] = $"http://127.0.0.1:{backupPort}/backup/" });
-                Write(Path.Combine(blank, "availTaxSystems.json"), new JArray(Item("bitNumber", 0, "Общий налоговый режим")));
-                Write(Path.Combine(blank, "availCalcItems.json"), new JArray(Item("bitNumber", 1, "Товар"), Item("bitNumber", 4, "Услуга")));
-                Write(Path.Combine(blank, "availTaxDepartments.json"), new JArray(Item("code", 1, "УГНС Бишкек")));
-                Write(Path.Combine(blank, "availBusinessTypes.json"), new JArray(Item("code", 1, "Торговля")));
-                Write(Path.Combine(blank, "availServiceTypes.json"), new JArray(Item("code", 1, "Розница")));
-                Write(Path.Combine(blank, "availVATTaxRates.json"), new JArray(new JObject { ["id"] = 1, ["code"] = 0, ["rate"] = 0 }));
-                Write(Path.Combine(blank, "availSTTaxRates.json"), new JArray(new JObject { ["id"] = 3, ["code"] = 0, ["rate"] = 0 }, new JObject { ["id"] = 4, ["code"] = 1, ["rate"] = 2 }));
+                JObject Item(string key, int value) => new JObject { [key] = value, ["name"] = "N" + value };
+                Write(Path.Combine(blank, "availTaxSystems.json"), new JArray(Item("bitNumber", 0)));
+                Write(Path.Combine(blank, "availCalcItems.json"), new JArray(Item("bitNumber", 1), Item("bitNumber", 4)));
+                foreach (var list in new[] { "availTaxDepartments", "availBusinessTypes", "availServiceTypes" })
+                    Write(Path.Combine(blank, list + ".json"), new JArray(Item("code", 1)));
+                Write(Path.Combine(blank, "availVATTaxRates.json"), JArray.Parse("[{id:1,code:0,rate:0}]"));
+                Write(Path.Combine(blank, "availSTTaxRates.json"), JArray.Parse("[{id:3,code:0,rate:0},{id:4,code:1,rate:2}]"));
                 Write(Path.Combine(blank, "settings.json"), new JObject { ["printerClass"] = "bitmap", ["usePrintQueue"] = false });
                 Write(Path.Combine(blank, "printerConfig_bitmap.json"), new JObject());
-                service = Start(Path.Combine(Base, "FiscalService.dll"), Base);
+                Start(Path.Combine(Base, "FiscalService.dll"), Base);
                 WaitUntil(() => Ready() && Log.Contains(Started), "the service on 4449");
 
                 FmNumber = Register("SN-APP");
-                // The module prints on the virtual printer at once (no queue); read when the engine starts.
-                Restarting(() => Ok("config/setPrinterSettings", new JObject { ["fmNumber"] = FmNumber, ["printerClass"] = "bitmap", ["usePrintQueue"] = false }));
+                // The module prints on the virtual printer at once (no queue), read when the engine starts.
+                Restarting(() => Ok("config/setPrinterSettings", Fm(new JObject { ["printerClass"] = "bitmap", ["usePrintQueue"] = false })));
 
                 var ready = new ManualResetEventSlim();
                 var ui = new Thread(() =>
@@ -89,12 +88,7 @@ namespace ConfigAppTests
 
                 RegistryHelper.AppName = "ConfigAppTests";
                 RequestHelper.Init(Url);
-                Main = Ui(() =>
-                {
-                    var form = new MainForm("BLANK", "linux", string.Empty);
-                    form.Show();
-                    return form;
-                });
+                Main = Show(() => new MainForm("BLANK", "linux", string.Empty), false);
                 WaitUi(() => Get<ComboBox>(Main, "cmbFmNumber").Items.Count > 0, "the main window's modules");
             }
             catch
@@ -107,19 +101,8 @@ namespace ConfigAppTests
         public MainForm Main { get; }
         public string FmNumber { get; }
         public string Base => Path.Combine(temp, "service");
-
         public static string Bin => Path.GetDirectoryName(typeof(App).Assembly.Location);
-
-        public static string Root
-        {
-            get
-            {
-                var dir = new DirectoryInfo(Bin);
-                while (dir != null && !File.Exists(Path.Combine(dir.FullName, "Fiscal.sln")))
-                    dir = dir.Parent;
-                return dir?.FullName ?? throw new DirectoryNotFoundException("Fiscal.sln");
-            }
-        }
+        public static string Root => Path.GetFullPath(Path.Combine(Bin, "..", "..", "..", "..", ".."));
 
         public string Log
         {
@@ -130,16 +113,10 @@ namespace ConfigAppTests
             }
         }
 
-        /// <summary>How the next message box a yes/no question is answered.</summary>
-        public DialogResult Answer { get; set; } = DialogResult.Yes;
-
-        // ---- the service over HTTP ----
-
-        public JObject Call(string command, JObject body = null)
+        public JObject Call(string command, JObject body = null, string url = Url)
         {
             using (var content = new StringContent((body ?? new JObject()).ToString(), Encoding.UTF8, "application/json"))
-            using (var response = http.PostAsync(Url + "/fiscal/" + command, content).Result)
-                return JObject.Parse(response.Content.ReadAsStringAsync().Result);
+                return JObject.Parse(http.PostAsync(url + "/fiscal/" + command, content).Result.Content.ReadAsStringAsync().Result);
         }
 
         public JObject Ok(string command, JObject body = null)
@@ -156,18 +133,14 @@ namespace ConfigAppTests
             return body;
         }
 
-        /// <summary>Registers a Blank module over HTTP and returns its FM number.</summary>
         public string Register(string serialNumber)
         {
             var before = Modules();
-            Ok("commons/register", new JObject
-            {
-                ["username"] = "tester", ["password"] = "secret", ["serialNumber"] = serialNumber, ["place"] = "Касса",
-                ["taxSystems"] = new JArray(0), ["calcTypes"] = new JArray(1, 4), ["vatFlag"] = false, ["companyName"] = "ОсОО Тест",
-                ["tin"] = "01234567890123", ["businessType"] = 1, ["serviceType"] = 1, ["taxDepartment"] = 1, ["streetNumber"] = "1",
-                ["route"] = "Чуй", ["postalCode"] = "720000", ["administrativeArea1"] = "", ["administrativeArea2"] = "", ["locality"] = "Бишкек",
-                ["location"] = "42.87,74.59", ["cashierName"] = "Кассир",
-            });
+            var body = JObject.Parse("{username:'tester',password:'secret',place:'Касса',taxSystems:[0],calcTypes:[1,4],vatFlag:false,companyName:'ОсОО Тест'," +
+                "tin:'01234567890123',businessType:1,serviceType:1,taxDepartment:1,streetNumber:'1',route:'Чуй',postalCode:'720000'," +
+                "administrativeArea1:'',administrativeArea2:'',locality:'Бишкек',location:'42.87,74.59',cashierName:'Кассир'}");
+            body["serialNumber"] = serialNumber;
+            Ok("commons/register", body);
             return Modules().Except(before).Single();
         }
 
@@ -182,11 +155,7 @@ namespace ConfigAppTests
             return result;
         }
 
-        public void Restarting(Action action) => Restarting<object>(() =>
-        {
-            action();
-            return null;
-        });
+        public void Restarting(Action action) => Restarting<object>(() => { action(); return null; });
 
         private bool Ready()
         {
@@ -200,13 +169,10 @@ namespace ConfigAppTests
             }
         }
 
-        // ---- the forms ----
-
         public T Ui<T>(Func<T> func) => (T)invoker.Invoke(func);
 
         public void Ui(Action action) => invoker.Invoke(action);
 
-        /// <summary>A field or property of a form or control, read on the UI thread.</summary>
         public T Get<T>(object target, string name) => Ui(() => (T)Member(target, name));
 
         public static object Member(object target, string name)
@@ -216,52 +182,47 @@ namespace ConfigAppTests
                 var field = type.GetField(name, Any);
                 if (field != null)
                     return field.GetValue(target);
-                var property = type.GetProperty(name, Any);
-                if (property != null)
+                if (type.GetProperty(name, Any) is PropertyInfo property)
                     return property.GetValue(target);
             }
             throw new MissingMemberException(target.GetType().Name, name);
         }
 
-        /// <summary>Calls a method of a form on the UI thread and, when it returns a task, waits for it.</summary>
+        /// <summary>Sets a property (Text, Checked, Value, SelectedItem…) of a form's control.</summary>
+        public void Set(object form, string control, string property, object value) =>
+            Ui(() => { var c = Member(form, control); c.GetType().GetProperty(property).SetValue(c, value); });
+
         public object Call(object target, string method, params object[] args)
         {
             var result = Ui(() => target.GetType().GetMethod(method, Any).Invoke(target, args));
             if (result is Task task)
-            {
                 Assert.True(task.Wait(TimeSpan.FromSeconds(120)), method + " did not end");
-                return task.GetType().GetProperty("Result")?.GetValue(task);
-            }
             return result;
         }
 
-        /// <summary>Runs an event handler (the button's click) and returns the text of the message box it ends with.</summary>
+        /// <summary>Runs an event handler (the button's click) and returns the text of the message box it shows first.</summary>
         public string Fire(object target, string handler, EventArgs args = null)
         {
             Fire(target, handler, false, args);
             return NextBox();
         }
 
-        /// <summary>Runs an event handler whose end shows no message.</summary>
+        /// <summary>
+        /// Posts an event handler, not waiting for it: it may open a modal dialog, whose loop then
+        /// runs the test's next steps.
+        /// </summary>
         public void Fire(object target, string handler, bool noBox, EventArgs args = null)
         {
-            while (boxes.TryTake(out _))
-            {
-            }
-            // Posted, not waited for: a handler may open a modal dialog, whose loop then runs the
-            // test's next steps.
+            while (boxes.TryTake(out _)) { }
             var method = target.GetType().GetMethod(handler, Any);
             invoker.BeginInvoke((Action)(() => method.Invoke(target, new object[] { null, args ?? EventArgs.Empty })));
         }
 
-        public string NextBox(int seconds = 120)
+        public string NextBox()
         {
-            Assert.True(boxes.TryTake(out var text, TimeSpan.FromSeconds(seconds)), "no message box");
+            Assert.True(boxes.TryTake(out var text, TimeSpan.FromSeconds(120)), "no message box");
             return text;
         }
-
-        /// <summary>True when no message box opened within the time.</summary>
-        public bool NoBox(int milliseconds = 1500) => !boxes.TryTake(out _, milliseconds);
 
         public void WaitUi(Func<bool> condition, string what)
         {
@@ -275,39 +236,38 @@ namespace ConfigAppTests
             }
         }
 
+        public T Show<T>(Func<T> create, bool owned = true) where T : Form => Ui(() =>
+        {
+            var form = create();
+            if (owned)
+                form.Show(Main);
+            else
+                form.Show();
+            return form;
+        });
+
+        public T OpenForm<T>() where T : Form => Ui(() => Application.OpenForms.OfType<T>().LastOrDefault());
+
         /// <summary>Shows a page of the main window as the list on the left does, and reads it (load is the page's read).</summary>
         public void Page(string tab, string load)
         {
             Ui(() =>
             {
                 var page = (TabPage)Member(Main, tab);
-                ((System.Collections.Generic.HashSet<TabPage>)Member(Main, "loadedTabs")).Add(page);
-                var tabs = (TabControl)Member(Main, "tabMain");
-                ((ListBox)Member(Main, "lstTabs")).SelectedIndex = tabs.TabPages.IndexOf(page);
+                ((HashSet<TabPage>)Member(Main, "loadedTabs")).Add(page);
+                ((ListBox)Member(Main, "lstTabs")).SelectedIndex = ((TabControl)Member(Main, "tabMain")).TabPages.IndexOf(page);
             });
             Call(Main, load);
         }
-
-        /// <summary>A dialog shown modeless over the main window, as the app would show it.</summary>
-        public T Show<T>(Func<T> create) where T : Form => Ui(() =>
-        {
-            var form = create();
-            form.Show(Main);
-            return form;
-        });
-
-        public T OpenForm<T>() where T : Form => Ui(() => Application.OpenForms.OfType<T>().LastOrDefault());
 
         private void AnswerBoxes()
         {
             foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && f.Visible).ToArray())
             {
                 boxes.Add((string)Member(form, "msgbox_text"));
-                form.DialogResult = (MessageBoxButtons)Member(form, "msgbox_buttons") == MessageBoxButtons.YesNo ? Answer : DialogResult.OK;
+                form.DialogResult = (MessageBoxButtons)Member(form, "msgbox_buttons") == MessageBoxButtons.YesNo ? DialogResult.Yes : DialogResult.OK;
             }
         }
-
-        // ---- helpers ----
 
         public static void WaitUntil(Func<bool> condition, string what, int seconds = 90)
         {
@@ -320,8 +280,6 @@ namespace ConfigAppTests
             }
         }
 
-        private static JObject Item(string key, int value, string name) => new JObject { [key] = value, ["name"] = name };
-
         private static void Write(string path, JToken json)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -330,19 +288,16 @@ namespace ConfigAppTests
 
         private static int Count(string text, string value) => text.Split(new[] { value }, StringSplitOptions.None).Length - 1;
 
-        public static Process Start(string dll, string workingDirectory, params string[] args)
+        private void Start(string dll, string workingDirectory, params string[] args)
         {
-            var info = new ProcessStartInfo("dotnet", "\"" + dll + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+            var process = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
                 WorkingDirectory = workingDirectory ?? Path.GetDirectoryName(dll),
-            };
-            var process = Process.Start(info);
-            process.OutputDataReceived += (s, e) => { };
-            process.ErrorDataReceived += (s, e) => { };
+            });
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
-            return process;
+            processes.Add(process);
         }
 
         private static void CopyFolder(string source, string target)
@@ -354,37 +309,15 @@ namespace ConfigAppTests
                 CopyFolder(dir, Path.Combine(target, Path.GetFileName(dir)));
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        private static void Stop(ref Process process)
-        {
-            try
-            {
-                if (process != null && !process.HasExited)
-                {
-                    process.Kill();
-                    process.WaitForExit(10000);
-                }
-            }
-            catch (InvalidOperationException)
-            {
-            }
-            process = null;
-        }
-
         public void Dispose()
         {
             if (invoker != null)
                 Ui(() => Application.ExitThread());
-            Stop(ref service);
-            Stop(ref services);
+            foreach (var process in processes.Where(p => !p.HasExited))
+            {
+                process.Kill();
+                process.WaitForExit(10000);
+            }
             try
             {
                 Directory.Delete(temp, true);

@@ -21,31 +21,14 @@ namespace ConfigAppTests
             this.app = app;
         }
 
-        private ConnectForm Connect(Action<ConnectForm> choose)
-        {
-            var form = app.Show(() => new ConnectForm());
-            try
-            {
-                app.Ui(() => choose(form));
-                app.Fire(form, "btnConnect_Click", true);
-                app.WaitUi(() => form.DialogResult == DialogResult.OK || !app.NoBox(0) && Fail(), "the connection");
-                return form;
-            }
-            finally
-            {
-                app.Ui(() => form.Dispose());
-            }
-        }
-
-        private static bool Fail() => throw new Exception("the connection was refused");
-
         [Fact]
         public void TypedAddressWithoutSchemeConnects()
         {
-            var form = Connect(f => App.Member(f, "cmbUrl").GetType().GetProperty("Text").SetValue(App.Member(f, "cmbUrl"), "127.0.0.1:4449"));
-
-            Assert.Equal("BLANK", form.CoreMode);
-            Assert.Equal(App.Url, RequestHelper.ServerURL);
+            var form = app.Show(() => new ConnectForm());
+            app.Set(form, "cmbUrl", "Text", "127.0.0.1:4449");
+            app.Fire(form, "btnConnect_Click", true);
+            app.WaitUi(() => form.DialogResult == DialogResult.OK, "the connection");
+            Assert.Equal(("BLANK", App.Url), (form.CoreMode, RequestHelper.ServerURL));
             Assert.Equal(App.Url, RegistryHelper.GetSetting("LastUrl", string.Empty));
         }
 
@@ -53,25 +36,18 @@ namespace ConfigAppTests
         public void DiscoveredServiceConnects()
         {
             var form = app.Show(() => new ConnectForm());
-            try
-            {
-                var cmbUrl = app.Get<ComboBox>(form, "cmbUrl");
-                app.Fire(form, "cmbUrl_DropDown", true);
-                // Each engine advertises its port; the list settles once all three answered.
-                app.WaitUi(() => cmbUrl.Items.OfType<KeyValuePair<string, string>>().Select(t => t.Key).OrderBy(t => t)
-                    .SequenceEqual(new[] { "127.0.0.1:4445", "127.0.0.1:4447", "127.0.0.1:4449" }), "the service's engines by mDNS");
-                app.Ui(() => cmbUrl.SelectedValue = "127.0.0.1:4449");
-                // Shown with the instance name's part after "FiscalCore_".
-                Assert.StartsWith("127.0.0.1:4449 [", app.Ui(() => cmbUrl.Text));
+            var cmbUrl = app.Get<ComboBox>(form, "cmbUrl");
+            app.Fire(form, "cmbUrl_DropDown", true);
+            // Each engine advertises its port; the list settles once all three answered.
+            app.WaitUi(() => cmbUrl.Items.OfType<KeyValuePair<string, string>>().Select(t => t.Key).OrderBy(t => t)
+                .SequenceEqual(new[] { "127.0.0.1:4445", "127.0.0.1:4447", "127.0.0.1:4449" }), "the service's engines by mDNS");
+            app.Set(form, "cmbUrl", "SelectedValue", "127.0.0.1:4449");
+            // Shown with the instance name's part after "FiscalCore_".
+            Assert.StartsWith("127.0.0.1:4449 [", app.Get<string>(cmbUrl, "Text"));
 
-                app.Fire(form, "btnConnect_Click", true);
-                app.WaitUi(() => form.DialogResult == DialogResult.OK, "the connection");
-                Assert.Equal(App.Url, RequestHelper.ServerURL);
-            }
-            finally
-            {
-                app.Ui(() => form.Dispose());
-            }
+            app.Fire(form, "btnConnect_Click", true);
+            app.WaitUi(() => form.DialogResult == DialogResult.OK, "the connection");
+            Assert.Equal(App.Url, RequestHelper.ServerURL);
         }
 
         [Fact]
@@ -79,10 +55,7 @@ namespace ConfigAppTests
         {
             string home = Path.Combine(Path.GetTempPath(), "configapp-home-" + Guid.NewGuid().ToString("N"));
             string values = Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "fiscalconfigurationapp", "values.xml");
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(App.Bin, "FiscalConfigurationApp.exe") + "\" --connect http://localhost:4449")
-            {
-                UseShellExecute = false,
-            };
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(App.Bin, "FiscalConfigurationApp.exe") + "\" --connect http://localhost:4449") { UseShellExecute = false };
             info.EnvironmentVariables["HOME"] = home;
             using (var process = Process.Start(info))
             {
@@ -105,19 +78,12 @@ namespace ConfigAppTests
         {
             RegistryHelper.SaveSetting("LastUrl", App.Url);
             var form = app.Show(() => new ConnectForm());
-            try
-            {
-                app.Ui(() => app.Get<ComboBox>(form, "cmbUrl").Text = "http://127.0.0.1:1");
-                Assert.StartsWith("Ошибка связи с сервисом http://127.0.0.1:1", app.Fire(form, "btnConnect_Click"));
-                Assert.Equal(DialogResult.None, app.Ui(() => form.DialogResult));
-                Assert.True(app.Ui(() => form.Visible));
-                Assert.Equal(App.Url, RegistryHelper.GetSetting("LastUrl", string.Empty));
-            }
-            finally
-            {
-                app.Ui(() => form.Dispose());
-                RequestHelper.Init(App.Url);
-            }
+            app.Set(form, "cmbUrl", "Text", "http://127.0.0.1:1");
+            Assert.StartsWith("Ошибка связи с сервисом http://127.0.0.1:1", app.Fire(form, "btnConnect_Click"));
+            Assert.Equal((DialogResult.None, true), app.Ui(() => (form.DialogResult, form.Visible)));
+            Assert.Equal(App.Url, RegistryHelper.GetSetting("LastUrl", string.Empty));
+            app.Ui(() => form.Dispose());
+            RequestHelper.Init(App.Url);
         }
     }
 }

@@ -30,25 +30,20 @@ namespace ConfigAppTests
         private Form Registration(JObject registration, bool reregistration) => app.Show(() => (Form)Activator.CreateInstance(
             typeof(MainForm).GetNestedType("RegistrationForm", System.Reflection.BindingFlags.NonPublic), registration, reregistration, "SN-FORM"));
 
-        private static T Field<T>(Form form, string name) => (T)App.Member(form, name);
-
         /// <summary>Logs in to load the lists and picks the first of each.</summary>
         private void FillLists(Form form)
         {
-            app.Ui(() =>
-            {
-                Field<TextBox>(form, "txtUsername").Text = "tester";
-                Field<TextBox>(form, "txtPassword").Text = "secret";
-            });
+            app.Set(form, "txtUsername", "Text", "tester");
+            app.Set(form, "txtPassword", "Text", "secret");
             // Loading the lists from the portal restarts the service.
             app.Restarting(() => app.Fire(form, "btnLoadLists_Click", true));
-            app.WaitUi(() => Field<ComboBox>(form, "cmbBusinessType").Items.Count > 0 && form.Enabled, "the reference lists");
+            app.WaitUi(() => app.Get<ComboBox>(form, "cmbBusinessType").Items.Count > 0 && form.Enabled, "the reference lists");
             app.Ui(() =>
             {
-                Field<CheckedListBox>(form, "lstTaxSystems").SetItemChecked(0, true);
-                Field<CheckedListBox>(form, "lstCalcItems").SetItemChecked(0, true);
+                foreach (var name in new[] { "lstTaxSystems", "lstCalcItems" })
+                    ((CheckedListBox)App.Member(form, name)).SetItemChecked(0, true);
                 foreach (var name in new[] { "cmbBusinessType", "cmbServiceType", "cmbTaxDepartment" })
-                    Field<ComboBox>(form, name).SelectedIndex = 0;
+                    ((ComboBox)App.Member(form, name)).SelectedIndex = 0;
             });
         }
 
@@ -58,12 +53,8 @@ namespace ConfigAppTests
             var before = app.Modules();
             var form = Registration(null, false);
             FillLists(form);
-            app.Ui(() =>
-            {
-                Field<TextBox>(form, "txtCashierName").Text = "Кассир";
-                Field<TextBox>(form, "txtPlace").Text = "Зал 1";
-                Field<TextBox>(form, "txtLocation").Text = "42.87,74.59";
-            });
+            app.Set(form, "txtCashierName", "Text", "Кассир");
+            app.Set(form, "txtLocation", "Text", "42.87,74.59");
             Assert.Equal("Регистрация выполнена.", app.Fire(form, "btnOk_Click"));
             var fmNumber = app.Modules().Except(before).Single();
 
@@ -73,14 +64,10 @@ namespace ConfigAppTests
             app.Ui(() => grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[1].Value == fmNumber).Selected = true);
             Assert.True(app.Get<Button>(main, "btnReregister").Enabled);
 
-            var registration = app.Ui(() => (JObject)grid.SelectedRows[0].Tag);
-            form = Registration(registration, true);
+            form = Registration(app.Ui(() => (JObject)grid.SelectedRows[0].Tag), true);
             FillLists(form);
-            app.Ui(() =>
-            {
-                Field<TextBox>(form, "txtPlace").Text = "Зал 2";
-                Field<CheckedListBox>(form, "lstUpdateReasons").SetItemChecked(0, true);
-            });
+            app.Set(form, "txtPlace", "Text", "Зал 2");
+            app.Ui(() => app.Get<CheckedListBox>(form, "lstUpdateReasons").SetItemChecked(0, true));
             Assert.Equal("Перерегистрация выполнена.", app.Fire(form, "btnOk_Click"));
             Assert.Equal("Зал 2", (string)app.Ok("commons/getRegistrationStatus", new JObject { ["fmNumber"] = fmNumber })["registrationData"]["place"]);
         }
@@ -89,18 +76,17 @@ namespace ConfigAppTests
         public void SmartCardPageIsShownForTheSmartCardCoreAndSavesExternalReaders()
         {
             RequestHelper.Init("http://127.0.0.1:4447");
-            var form = app.Ui(() => new MainForm("SMART_CARD", "linux", string.Empty));
+            var form = app.Show(() => new MainForm("SMART_CARD", "linux", string.Empty), false);
             try
             {
-                app.Ui(() => form.Show());
                 app.WaitUi(() => app.Get<ListBox>(form, "lstTabs").Items.Contains("Смарт-карта"), "the smart-card page");
-                app.Ui(() => app.Get<TextBox>(form, "txtExternalSmartCardReaders").Text = "http://127.0.0.1:5001\r\nhttp://127.0.0.1:5001\r\n");
+                app.Set(form, "txtExternalSmartCardReaders", "Text", "http://127.0.0.1:5001\r\nhttp://127.0.0.1:5001\r\n");
                 app.Fire(form, "btnSaveExternalSmartCards_Click", true);
                 Assert.Equal("Внешние смарт-карты сохранены.", app.NextBox());
                 // The engine has no module without a reader, so the reader list that follows is refused.
                 app.NextBox();
 
-                var readers = (JArray)JObject.Parse(new HttpClient().PostAsync("http://127.0.0.1:4447/fiscal/config/getExternalSmartCardReaders", new StringContent("{}")).Result.Content.ReadAsStringAsync().Result)["externalSmartCardReaders"];
+                var readers = (JArray)app.Call("config/getExternalSmartCardReaders", null, "http://127.0.0.1:4447")["externalSmartCardReaders"];
                 Assert.Equal(new[] { "http://127.0.0.1:5001" }, readers.Select(t => (string)t["name"]));
             }
             finally
@@ -118,24 +104,18 @@ namespace ConfigAppTests
             App.WaitUntil(() => app.OpenForm<ServiceMenuDialog>() != null, "the service menu", 10);
             app.Ui(() => app.OpenForm<ServiceMenuDialog>().Close());
             // Letting go of the button ends the press: that click only clears the hold.
-            app.Ui(() => app.Get<TextBox>(main, "txtStatus").Text = "-");
+            app.Set(main, "txtStatus", "Text", "-");
             app.Fire(main, "btnGetServiceInfo_Click", true);
             Assert.False(app.Get<bool>(main, "serviceMenuShown"));
-            Assert.Equal("-", app.Ui(() => app.Get<TextBox>(main, "txtStatus").Text));
+            Assert.Equal("-", app.Get<string>(app.Get<TextBox>(main, "txtStatus"), "Text"));
         }
 
         [Fact]
         public void LogsDialogShowsTheServicesLog()
         {
             var dialog = app.Show(() => new LogsDialog());
-            try
-            {
-                app.WaitUi(() => App.Member(dialog, "txtLogs") is TextBox logs && logs.Text.Contains("Фискальный сервис запущен"), "the log lines");
-            }
-            finally
-            {
-                app.Ui(() => dialog.Close());
-            }
+            app.WaitUi(() => App.Member(dialog, "txtLogs") is TextBox logs && logs.Text.Contains("Фискальный сервис запущен"), "the log lines");
+            app.Ui(() => dialog.Close());
         }
 
         [Fact]
@@ -143,11 +123,8 @@ namespace ConfigAppTests
         {
             var dialog = app.Show(() => new InternalQueueSettingsDialog());
             app.WaitUi(() => dialog.Enabled, "the internal queue settings");
-            app.Ui(() =>
-            {
-                Field<CheckBox>(dialog, "chkUploadEnabled").Checked = false;
-                Field<TextBox>(dialog, "txtUploadServer").Text = "http://127.0.0.1:9/internal";
-            });
+            app.Set(dialog, "chkUploadEnabled", "Checked", false);
+            app.Set(dialog, "txtUploadServer", "Text", "http://127.0.0.1:9/internal");
             app.Fire(dialog, "btnOk_Click", true);
             app.WaitUi(() => dialog.DialogResult == DialogResult.OK, "the saved settings");
 
@@ -160,7 +137,7 @@ namespace ConfigAppTests
         {
             var dialog = app.Show(() => new OverrideSettingsDialog());
             app.WaitUi(() => dialog.Enabled, "the overrides");
-            app.Ui(() => Field<DataGridView>(dialog, "grdOverrides").Rows.Add("ST", "1", "4"));
+            app.Ui(() => app.Get<DataGridView>(dialog, "grdOverrides").Rows.Add("ST", "1", "4"));
             app.Fire(dialog, "btnOk_Click", true);
             app.WaitUi(() => dialog.DialogResult == DialogResult.OK, "the saved overrides");
 
@@ -172,30 +149,19 @@ namespace ConfigAppTests
         [Fact]
         public void BackupIsRestoredFromTheBackupServer()
         {
+            // A backup on the backup server: one settings file.
             var server = (string)JObject.Parse(File.ReadAllText(Path.Combine(app.Base, "data", "settings", "settings.json")))["backupServer"];
-            var upload = new JObject
-            {
-                ["parentTin"] = "02345678901234", ["fmNumber"] = "9999000000000001",
-                ["data"] = new JArray(new JObject
-                {
-                    ["type"] = "folder", ["name"] = "settings",
-                    ["data"] = new JArray(new JObject { ["type"] = "file", ["name"] = "restored.json", ["data"] = Convert.ToBase64String(Encoding.UTF8.GetBytes("{}")) }),
-                }),
-            };
-            using (var client = new HttpClient())
+            var upload = JObject.Parse("{parentTin:'02345678901234',fmNumber:'9999000000000001',data:[{type:'folder',name:'settings',data:[{type:'file',name:'restored.json',data:'e30='}]}]}");
             using (var request = new HttpRequestMessage(HttpMethod.Post, server + "upload/") { Content = new StringContent(upload.ToString(), Encoding.UTF8, "application/json") })
             {
                 request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("backup@backup.example:backup-pw")));
-                Assert.True(client.SendAsync(request).Result.IsSuccessStatusCode);
+                Assert.True(new HttpClient().SendAsync(request).Result.IsSuccessStatusCode);
             }
 
             var dialog = app.Show(() => new RestoreBackupDialog());
-            app.Ui(() =>
-            {
-                Field<TextBox>(dialog, "txtParentTin").Text = "02345678901234";
-                Field<TextBox>(dialog, "txtFmNumber").Text = "9999000000000001";
-                Field<TextBox>(dialog, "txtPassword").Text = "backup-pw";
-            });
+            app.Set(dialog, "txtParentTin", "Text", "02345678901234");
+            app.Set(dialog, "txtFmNumber", "Text", "9999000000000001");
+            app.Set(dialog, "txtPassword", "Text", "backup-pw");
             app.Restarting(() =>
             {
                 app.Fire(dialog, "btnRestore_Click", true);
@@ -210,7 +176,7 @@ namespace ConfigAppTests
         {
             var fmNumber = app.Register("SN-CLOSE");
             app.Call(main, "RefreshFmNumbers");
-            app.Ui(() => app.Get<ComboBox>(main, "cmbFmNumber").SelectedItem = fmNumber);
+            app.Set(main, "cmbFmNumber", "SelectedItem", fmNumber);
             var menu = app.Show(() => new ServiceMenuDialog());
             try
             {
@@ -218,7 +184,7 @@ namespace ConfigAppTests
                 Assert.StartsWith("Внимание! Принудительное закрытие ФН " + fmNumber, app.NextBox());
                 App.WaitUntil(() => app.OpenForm<ForcedCloseFNDialog>() != null, "the closing dialog");
                 var dialog = app.OpenForm<ForcedCloseFNDialog>();
-                Assert.Equal("Кассир", app.Ui(() => Field<TextBox>(dialog, "txtCashierName").Text));
+                Assert.Equal("Кассир", app.Get<string>(app.Get<TextBox>(dialog, "txtCashierName"), "Text"));
 
                 app.Fire(dialog, "btnCloseFN_Click", true);
                 Assert.StartsWith("Закрыть ФН " + fmNumber, app.NextBox());
@@ -229,7 +195,7 @@ namespace ConfigAppTests
             }
             finally
             {
-                app.Ui(() => app.Get<ComboBox>(main, "cmbFmNumber").SelectedItem = app.FmNumber);
+                app.Set(main, "cmbFmNumber", "SelectedItem", app.FmNumber);
                 app.Ui(() => menu.Dispose());
             }
         }
@@ -241,19 +207,13 @@ namespace ConfigAppTests
             using (var zip = new ZipArchive(File.Create(file), ZipArchiveMode.Create))
                 zip.CreateEntry("marker.txt");
             var dialog = app.Show(() => new UploadUpdateDialog("linux"));
-            try
-            {
-                app.Ui(() => Field<TextBox>(dialog, "txtFile").Text = file);
-                app.Fire(dialog, "btnUpload_Click", true);
-                Assert.StartsWith("После загрузки обновления", app.NextBox());
-                Assert.Contains("ExecuteUpdate.exe", app.NextBox());
-                Assert.True(app.Ui(() => dialog.Visible));
-            }
-            finally
-            {
-                app.Ui(() => dialog.Close());
-                File.Delete(file);
-            }
+            app.Set(dialog, "txtFile", "Text", file);
+            app.Fire(dialog, "btnUpload_Click", true);
+            Assert.StartsWith("После загрузки обновления", app.NextBox());
+            Assert.Contains("ExecuteUpdate.exe", app.NextBox());
+            Assert.True(app.Ui(() => dialog.Visible));
+            app.Ui(() => dialog.Close());
+            File.Delete(file);
         }
     }
 }

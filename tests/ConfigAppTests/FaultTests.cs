@@ -1,5 +1,5 @@
 using System;
-using System.Linq;
+using System.Collections.Generic;
 using System.Windows.Forms;
 using FiscalConfigurationApp;
 using FiscalConfigurationApp.Dialogs;
@@ -10,8 +10,8 @@ using Xunit;
 namespace ConfigAppTests
 {
     /// <summary>
-    /// What the forms check before sending, and what they do when the service gives no reply: the
-    /// message is shown, nothing is sent or saved, and the form stays as it was.
+    /// What the forms check before sending, and what they do without a reply: the message is shown,
+    /// nothing is sent or saved, and the form stays as it was.
     /// </summary>
     [Collection("app")]
     public class FaultTests
@@ -25,10 +25,8 @@ namespace ConfigAppTests
             main = app.Main;
         }
 
-        private static T Field<T>(object form, string name) => (T)App.Member(form, name);
-
         /// <summary>Runs the action with the app pointed at a closed port, so every request fails.</summary>
-        private void Unreachable(Action action)
+        private static void Unreachable(Action action)
         {
             RequestHelper.Init("http://127.0.0.1:1");
             try
@@ -46,51 +44,33 @@ namespace ConfigAppTests
         {
             int users = ((JArray)app.Ok("config/getUsers")["users"]).Count;
             var dialog = app.Show(() => new EditUserDialog(null));
-            try
-            {
-                app.Ui(() => Field<ComboBox>(dialog, "cmbUserType").SelectedItem = "Cashier");
-                Assert.Equal("Имя пользователя не может быть пустым.", app.Fire(dialog, "btnOk_Click"));
-                app.Ui(() =>
-                {
-                    Field<TextBox>(dialog, "cmbName").Text = "Кассир 2";
-                    Field<TextBox>(dialog, "txtPin").Text = " 12 ";
-                });
-                Assert.Equal("PIN-код должен быть не менее 4 символов.", app.Fire(dialog, "btnOk_Click"));
+            app.Set(dialog, "cmbUserType", "SelectedItem", "Cashier");
+            Assert.Equal("Имя пользователя не может быть пустым.", app.Fire(dialog, "btnOk_Click"));
+            app.Set(dialog, "cmbName", "Text", "Кассир 2");
+            app.Set(dialog, "txtPin", "Text", " 12 ");
+            Assert.Equal("PIN-код должен быть не менее 4 символов.", app.Fire(dialog, "btnOk_Click"));
 
-                app.Ui(() => Field<TextBox>(dialog, "txtPin").Text = "1234");
-                Unreachable(() => Assert.StartsWith("Ошибка связи", app.Fire(dialog, "btnOk_Click")));
-                Assert.Equal(DialogResult.None, app.Ui(() => dialog.DialogResult));
-                Assert.Equal(users, ((JArray)app.Ok("config/getUsers")["users"]).Count);
-            }
-            finally
-            {
-                app.Ui(() => dialog.Dispose());
-            }
+            app.Set(dialog, "txtPin", "Text", "1234");
+            Unreachable(() => Assert.StartsWith("Ошибка связи", app.Fire(dialog, "btnOk_Click")));
+            Assert.Equal(DialogResult.None, app.Ui(() => dialog.DialogResult));
+            Assert.Equal(users, ((JArray)app.Ok("config/getUsers")["users"]).Count);
+            app.Ui(() => dialog.Dispose());
         }
 
         [Fact]
         public void SectionCounterDialogRefusesBadFieldsAndStaysOpenWithoutReply()
         {
             app.Call(main, "LoadSectionCounters");
-            var dialog = app.Show(() => new EditSectionCounterDialog(app.FmNumber, null, Field<System.Collections.Generic.IDictionary<int, string>>(main, "sectionPaymentTypes"), null));
-            try
-            {
-                Assert.Equal("Введите наименование счётчика", app.Fire(dialog, "btnOk_Click"));
-                app.Ui(() =>
-                {
-                    Field<TextBox>(dialog, "txtName").Text = "Бар";
-                    Field<TextBox>(dialog, "txtCashMap").Text = "x";
-                });
-                app.Fire(dialog, "btnOk_Click");
-                app.Ui(() => Field<TextBox>(dialog, "txtCashMap").Text = string.Empty);
-                Unreachable(() => Assert.StartsWith("Ошибка связи", app.Fire(dialog, "btnOk_Click")));
-                Assert.False(app.Ui(() => dialog.IsDisposed));
-                Assert.Empty((JArray)app.Ok("config/getSectionCounters", app.Fm())["sectionCounters"]);
-            }
-            finally
-            {
-                app.Ui(() => dialog.Dispose());
-            }
+            var dialog = app.Show(() => new EditSectionCounterDialog(app.FmNumber, null, app.Get<IDictionary<int, string>>(main, "sectionPaymentTypes"), null));
+            Assert.Equal("Введите наименование счётчика", app.Fire(dialog, "btnOk_Click"));
+            app.Set(dialog, "txtName", "Text", "Бар");
+            app.Set(dialog, "txtCashMap", "Text", "x");
+            app.Fire(dialog, "btnOk_Click");
+            app.Set(dialog, "txtCashMap", "Text", string.Empty);
+            Unreachable(() => Assert.StartsWith("Ошибка связи", app.Fire(dialog, "btnOk_Click")));
+            Assert.False(app.Ui(() => dialog.IsDisposed));
+            Assert.Empty((JArray)app.Ok("config/getSectionCounters", app.Fm())["sectionCounters"]);
+            app.Ui(() => dialog.Dispose());
         }
 
         [Fact]
@@ -98,48 +78,36 @@ namespace ConfigAppTests
         {
             int modules = app.Modules().Length;
             var form = app.Show(() => (Form)Activator.CreateInstance(typeof(MainForm).GetNestedType("RegistrationForm", System.Reflection.BindingFlags.NonPublic), null, false, ""));
-            try
-            {
-                Assert.Equal("Введите серийный номер ККМ.", app.Fire(form, "btnOk_Click"));
-                app.Ui(() => Field<TextBox>(form, "txtSerialNumber").Text = "SN-X");
-                Assert.Equal("Выберите системы налогообложения.", app.Fire(form, "btnOk_Click"));
-                Assert.Equal(modules, app.Modules().Length);
-            }
-            finally
-            {
-                app.Ui(() => form.Dispose());
-            }
+            Assert.Equal("Введите серийный номер ККМ.", app.Fire(form, "btnOk_Click"));
+            app.Set(form, "txtSerialNumber", "Text", "SN-X");
+            Assert.Equal("Выберите системы налогообложения.", app.Fire(form, "btnOk_Click"));
+            Assert.Equal(modules, app.Modules().Length);
+            app.Ui(() => form.Dispose());
         }
 
         [Fact]
         public void PagesCheckTheirFieldsAndKeepThemWithoutReply()
         {
             app.Call(main, "LoadServiceSettings");
-            app.Ui(() =>
-            {
-                Field<CheckBox>(main, "chkEnable1CAdapter").Checked = true;
-                Field<ComboBox>(main, "cmb1CAdapterCore").SelectedIndex = -1;
-            });
+            app.Set(main, "chkEnable1CAdapter", "Checked", true);
+            app.Set(main, "cmb1CAdapterCore", "SelectedIndex", -1);
             Assert.Equal("Выберите ядро для адаптера 1C.", app.Fire(main, "btnSetWindowsServiceSettings_Click"));
             app.Call(main, "LoadServiceSettings");
 
-            app.Ui(() =>
-            {
-                Field<DateTimePicker>(main, "dtReportsFrom").Value = DateTime.Today;
-                Field<DateTimePicker>(main, "dtReportsTo").Value = DateTime.Today.AddDays(-1);
-            });
+            app.Set(main, "dtReportsFrom", "Value", DateTime.Today);
+            app.Set(main, "dtReportsTo", "Value", DateTime.Today.AddDays(-1));
             Assert.Equal("Дата начала позже даты окончания.", app.Fire(main, "btnPrintShiftTotalsReport_Click"));
 
             // A page read that gets no reply leaves the page's fields as they were.
             app.Call(main, "LoadQueueSettings");
-            bool local = app.Ui(() => Field<CheckBox>(main, "chkLocalQueue").Checked);
-            app.Ui(() => Field<CheckBox>(main, "chkLocalQueue").Checked = !local);
+            bool local = !app.Get<bool>(app.Get<CheckBox>(main, "chkLocalQueue"), "Checked");
+            app.Set(main, "chkLocalQueue", "Checked", local);
             Unreachable(() =>
             {
                 app.Call(main, "LoadQueueSettings");
                 Assert.StartsWith("Ошибка связи", app.NextBox());
             });
-            Assert.Equal(!local, app.Ui(() => Field<CheckBox>(main, "chkLocalQueue").Checked));
+            Assert.Equal(local, app.Get<bool>(app.Get<CheckBox>(main, "chkLocalQueue"), "Checked"));
             app.Call(main, "LoadQueueSettings");
         }
 
@@ -156,13 +124,13 @@ namespace ConfigAppTests
 
             var overrides = app.Show(() => new OverrideSettingsDialog());
             app.WaitUi(() => overrides.Enabled, "the overrides");
-            app.Ui(() => Field<DataGridView>(overrides, "grdOverrides").Rows.Add(null, "1", "4"));
+            app.Ui(() => app.Get<DataGridView>(overrides, "grdOverrides").Rows.Add(null, "1", "4"));
             Assert.Equal("Строка 1: выберите налог", app.Fire(overrides, "btnOk_Click"));
             app.Ui(() => overrides.Dispose());
 
             var queue = app.Show(() => new InternalQueueSettingsDialog());
             app.WaitUi(() => queue.Enabled, "the internal queue settings");
-            app.Ui(() => Field<TextBox>(queue, "txtUploadServer").Text = "not an address");
+            app.Set(queue, "txtUploadServer", "Text", "not an address");
             app.Fire(queue, "btnOk_Click");
             Assert.Equal(DialogResult.None, app.Ui(() => queue.DialogResult));
             app.Ui(() => queue.Dispose());

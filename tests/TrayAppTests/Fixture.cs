@@ -253,12 +253,15 @@ namespace TrayAppTests
     /// The tray app's hidden main window with its poll loop, made on the test process's one WinForms
     /// thread (Application.Run without a form, as Program.Main runs it). Its settings live under a key
     /// of their own. A message box would block that thread in its modal loop, so a timer there
-    /// closes every one it sees and keeps its text for ErrorBoxes.
+    /// closes every one it sees and keeps its text for ErrorBoxes; it also notes the text of each
+    /// tray balloon (under Mono a window of its own) for Balloons.
     /// </summary>
     public sealed class Tray : IDisposable
     {
         private static Control invoker;
         private static readonly List<string> errorBoxes = new List<string>();
+        private static readonly List<string> balloons = new List<string>();
+        private static readonly HashSet<Form> seen = new HashSet<Form>();
         private readonly MainForm form;
 
         /// <summary>Started from the first tray, not from a static constructor: the thread reads this class's fields.</summary>
@@ -280,6 +283,10 @@ namespace TrayAppTests
                         lock (errorBoxes) errorBoxes.Add(box.Text + ": " + text);
                         box.Close();
                     }
+                    foreach (Form balloon in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "BalloonWindow" && seen.Add(f)).ToList())
+                    {
+                        lock (balloons) balloons.Add(balloon.Text);
+                    }
                 };
                 watch.Start();
                 ready.Set();
@@ -296,6 +303,7 @@ namespace TrayAppTests
             if (invoker == null)
                 StartThread();
             lock (errorBoxes) errorBoxes.Clear();
+            lock (balloons) balloons.Clear();
             RegistryHelper.SaveSetting("enterReturnData", enterReturnData);
             form = Run(() => new MainForm());
         }
@@ -303,6 +311,11 @@ namespace TrayAppTests
         public static List<string> ErrorBoxes
         {
             get { lock (errorBoxes) return errorBoxes.ToList(); }
+        }
+
+        public static List<string> Balloons
+        {
+            get { lock (balloons) return balloons.ToList(); }
         }
 
         public static T Run<T>(Func<T> action) => (T)invoker.Invoke(action);
@@ -333,7 +346,8 @@ namespace TrayAppTests
                 typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty });
         });
 
-        public static void Type(Form form, string name, string text) => Run(() => { All(form).First(c => c.Name == name).Text = text; });
+        /// <summary>Types into the text box of that name, or into the form's only one.</summary>
+        public static void Type(Form form, string name, string text) => Run(() => { All(form).First(c => c is TextBox && (name == null || c.Name == name)).Text = text; });
 
         public static string TextOf(Form form, string name) => Run(() => All(form).First(c => c.Name == name).Text);
 

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace TrayAppTests
 {
-    /// <summary>The branches the poll loop and the forms check, against the service or without it.</summary>
+    /// <summary>The branches the poll loop and the dialogs check.</summary>
     public class TrayFaultTests
     {
         [Fact]
@@ -15,6 +15,40 @@ namespace TrayAppTests
             {
                 Thread.Sleep(3500);
                 Assert.Equal("localhost:4445: нет связи\nlocalhost:4447: нет связи", tray.TrayText);
+                Assert.Empty(Tray.ErrorBoxes);
+            }
+        }
+
+        [Fact]
+        public void ChooserWhoseRequestEndedCloses()
+        {
+            using (var tray = new Tray())
+            using (var service = new Service(false, TrayJobTests.QrSystems(Service.FreePort())))
+            {
+                var payment = service.Begin("payments/executePayment", new JObject { ["type"] = "", ["amount"] = "12.00" });
+                var chooser = Tray.Wait<ChooserDialog>();
+
+                // A restart of the service ends the request: the payment is refused and the dialog goes.
+                service.Restarting("commons/restart", new JObject());
+                Assert.Equal("Сервис останавливается", (string)payment.Result["errorMessage"]);
+                Tray.WaitClosed(chooser);
+                Assert.Empty(Tray.ErrorBoxes);
+            }
+        }
+
+        [Fact]
+        public void ReturnDataIsDeclinedWhenTheSettingIsOff()
+        {
+            using (var tray = new Tray(enterReturnData: false))
+            using (var service = new Service(true))
+            {
+                service.Ok("shifts/openDay");
+                var refund = service.Begin("bills/openAndCloseRec", TrayJobTests.Receipt(2));
+
+                // Declined at the first poll, long before the request's two minutes.
+                Assert.True(refund.Wait(15000));
+                Assert.Contains("чеков-оснований обязательны", (string)refund.Result["errorMessage"]);
+                Assert.Null(Tray.Find<EnterReturnDataForm>());
                 Assert.Empty(Tray.ErrorBoxes);
             }
         }
