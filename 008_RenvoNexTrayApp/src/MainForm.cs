@@ -269,6 +269,9 @@ public class MainForm : Form
             }
         }
 
+        // A stopped service has dropped its requests, so their dialogs close as well.
+        await SyncDialogs(sessions, "choose", ChooserDialog.Sync);
+        await SyncDialogs(sessions, "return", EnterReturnDataForm.Sync);
         if (sessions.Count == 0)
             return;
 
@@ -283,9 +286,6 @@ public class MainForm : Form
         {
             invalidDateTimeForm?.Close();
         }
-
-        await SyncDialogs(sessions, "choose", ChooserDialog.Sync);
-        await SyncDialogs(sessions, "return", EnterReturnDataForm.Sync);
     }
 
     /// <summary>
@@ -300,7 +300,7 @@ public class MainForm : Form
             .FirstOrDefault(s => s.Item2.Length > 0);
         if (target.core == null)
         {
-            target = (sessions[0].core, new JObject[0]);
+            target = (sessions.Count > 0 ? sessions[0].core : cores[0], new JObject[0]);
         }
 
         try

@@ -62,6 +62,8 @@ namespace TrayAppTests
                 Ok("commons/register", new JObject { ["activationCode"] = "123456" }, false);
                 WaitUntil(() => (FmNumber = (string)((JArray)Ok("commons/getAllRegistrations", null, false)["registrations"])
                     .FirstOrDefault(r => (bool)r["isRegistered"])?["fmNumber"]) != null, "the module's registration");
+                if (licensed)
+                    WaitUntil(() => (int)Call("bills/getPaymentConfig")["status"] == 0, "the module's licence state");
             }
             catch (Exception e)
             {
@@ -118,15 +120,6 @@ namespace TrayAppTests
             int before = Started;
             Ok(command, body);
             WaitUntil(() => Started > before && Ready(), "the service to restart");
-        }
-
-        public string Log
-        {
-            get
-            {
-                using (var stream = new FileStream(Path.Combine(program, "log", "FiscalService.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                    return new StreamReader(stream).ReadToEnd();
-            }
         }
 
         private int Started
@@ -246,6 +239,7 @@ namespace TrayAppTests
                 }
                 process.Dispose();
             }
+            processes.Clear();
         }
     }
 
@@ -253,15 +247,14 @@ namespace TrayAppTests
     /// The tray app's hidden main window with its poll loop, made on the test process's one WinForms
     /// thread (Application.Run without a form, as Program.Main runs it). Its settings live under a key
     /// of their own. A message box would block that thread in its modal loop, so a timer there
-    /// closes every one it sees and keeps its text for ErrorBoxes; it also notes the text of each
-    /// tray balloon (under Mono a window of its own) for Balloons.
+    /// closes every one it sees and keeps its text for ErrorBoxes. Balloons has the text of each
+    /// balloon the tray icon showed (under Mono a window that replaces the one before).
     /// </summary>
     public sealed class Tray : IDisposable
     {
         private static Control invoker;
         private static readonly List<string> errorBoxes = new List<string>();
         private static readonly List<string> balloons = new List<string>();
-        private static readonly HashSet<Form> seen = new HashSet<Form>();
         private readonly MainForm form;
 
         /// <summary>Started from the first tray, not from a static constructor: the thread reads this class's fields.</summary>
@@ -283,10 +276,6 @@ namespace TrayAppTests
                         lock (errorBoxes) errorBoxes.Add(box.Text + ": " + text);
                         box.Close();
                     }
-                    foreach (Form balloon in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "BalloonWindow" && seen.Add(f)).ToList())
-                    {
-                        lock (balloons) balloons.Add(balloon.Text);
-                    }
                 };
                 watch.Start();
                 ready.Set();
@@ -306,7 +295,13 @@ namespace TrayAppTests
             lock (balloons) balloons.Clear();
             RegistryHelper.SaveSetting("enterReturnData", enterReturnData);
             form = Run(() => new MainForm());
+            Run(() => Icon.BalloonTipShown += (s, e) =>
+            {
+                lock (balloons) balloons.Add(Application.OpenForms.Cast<Form>().Last(f => f.GetType().Name == "BalloonWindow").Text);
+            });
         }
+
+        private NotifyIcon Icon => (NotifyIcon)typeof(MainForm).GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 
         public static List<string> ErrorBoxes
         {
@@ -346,8 +341,7 @@ namespace TrayAppTests
                 typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty });
         });
 
-        /// <summary>Types into the text box of that name, or into the form's only one.</summary>
-        public static void Type(Form form, string name, string text) => Run(() => { All(form).First(c => c is TextBox && (name == null || c.Name == name)).Text = text; });
+        public static void Type(Form form, string name, string text) => Run(() => { All(form).First(c => c.Name == name).Text = text; });
 
         public static string TextOf(Form form, string name) => Run(() => All(form).First(c => c.Name == name).Text);
 
@@ -355,7 +349,7 @@ namespace TrayAppTests
             parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
         /// <summary>The tray icon's tooltip: each service with its state.</summary>
-        public string TrayText => Run(() => ((NotifyIcon)typeof(MainForm).GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Text);
+        public string TrayText => Run(() => Icon.Text);
 
         public void Dispose()
         {

@@ -20,18 +20,17 @@ namespace TrayAppTests
         }
 
         [Fact]
-        public void ChooserWhoseRequestEndedCloses()
+        public void ChooserOfAStoppedServiceCloses()
         {
             using (var tray = new Tray())
             using (var service = new Service(false, TrayJobTests.QrSystems(Service.FreePort())))
             {
-                var payment = service.Begin("payments/executePayment", new JObject { ["type"] = "", ["amount"] = "12.00" });
+                service.Begin("payments/executePayment", new JObject { ["type"] = "", ["amount"] = "12.00" });
                 var chooser = Tray.Wait<ChooserDialog>();
 
-                // A restart of the service ends the request: the payment is refused and the dialog goes.
-                service.Restarting("commons/restart", new JObject());
-                Assert.Equal("Сервис останавливается", (string)payment.Result["errorMessage"]);
-                Tray.WaitClosed(chooser);
+                // The request went with the service: nothing is left to answer.
+                service.Dispose();
+                Tray.WaitClosed(chooser, 10);
                 Assert.Empty(Tray.ErrorBoxes);
             }
         }

@@ -1,3 +1,4 @@
+using Commons.Utils;
 using Newtonsoft.Json.Linq;
 using RenvoNexTrayApp.Forms;
 using System;
@@ -35,6 +36,13 @@ namespace TrayAppTests
             ["payItems"] = new JArray(new JObject { ["payType"] = 0, ["total"] = "30.00" }),
         };
 
+        /// <summary>An ESC/POS printer on the network (esc_pos over TCP).</summary>
+        private static JObject NetworkPrinter(int port) => new JObject
+        {
+            ["connectionMode"] = "tcp", ["tcpHost"] = "localhost", ["tcpPort"] = port,
+            ["mode"] = "text", ["charset"] = "cp866", ["paperWidthMm"] = 78, ["paperFeedLn"] = 3, ["cutMode"] = "half",
+        };
+
         [Fact]
         public void ChosenPaymentSystemTakesThePayment()
         {
@@ -66,11 +74,8 @@ namespace TrayAppTests
                 var qr = Tray.Wait<QRPopup>();
                 Assert.StartsWith($"http://127.0.0.1:{port}/", qr.Qr);
                 Assert.Contains("12.00", Tray.TextOf(qr, "lblPrice"));
+                // Sent to the port the payment came from, as the user the cashier's program logged in.
                 Tray.Click(qr, "Назад");
-                // bills/abortPosAction needs a user: with none logged in, the service asks the tray for a PIN.
-                var pin = Tray.Wait<RequestDialog>(d => d.Type == "pin");
-                Tray.Type(pin, null, "1397");
-                Tray.Click(pin, "ОК");
 
                 Assert.Equal("Операция отменена", (string)payment.Result["errorMessage"]);
                 Tray.WaitClosed(qr);
@@ -88,11 +93,7 @@ namespace TrayAppTests
                 service.Restarting("config/setPrinterSettings", new JObject
                 {
                     ["printerClass"] = "esc_pos", ["usePrintQueue"] = false, ["printToBitmaps"] = true,
-                    ["printerConfig"] = new JObject
-                    {
-                        ["connectionMode"] = "tcp", ["tcpHost"] = "localhost", ["tcpPort"] = port,
-                        ["mode"] = "text", ["charset"] = "cp866", ["paperWidthMm"] = 78, ["paperFeedLn"] = 3, ["cutMode"] = "half",
-                    },
+                    ["printerConfig"] = NetworkPrinter(port),
                 });
                 Assert.NotEqual(0, (int)service.Call("commons/printText", new JObject { ["text"] = "Повтор\tпечати", ["immediatePrint"] = true })["status"]);
                 var popup = Tray.Wait<FailedPrintPopup>();
@@ -142,7 +143,7 @@ namespace TrayAppTests
                 Tray.Click(form, "Подтвердить");
                 Tray.WaitClosed(form);
 
-                var now = DateTime.Parse((string)service.Ok("commons/getDateTime")["dateTime"]);
+                var now = Helper.parseDate((string)service.Ok("commons/getDateTime")["dateTime"]);
                 Assert.InRange(now, DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
                 Assert.Empty(Tray.ErrorBoxes);
             }
@@ -191,13 +192,14 @@ namespace TrayAppTests
                 service.Restarting("config/setPrinterSettings", new JObject
                 {
                     ["printerClass"] = "esc_pos", ["usePrintQueue"] = true,
-                    ["printerConfig"] = new JObject { ["connectionMode"] = "tcp", ["tcpHost"] = "localhost", ["tcpPort"] = port, ["mode"] = "text", ["charset"] = "cp866" },
+                    ["printerConfig"] = NetworkPrinter(port),
                 });
+                service.Ok("commons/printText", new JObject { ["text"] = "В очередь" });
                 Service.WaitUntil(() => (int)service.Ok("tray/getCurrentStatus")["currentPrinterIndex"] > 0, "a printer error");
                 string error = (string)service.Ok("tray/getCurrentStatus")["currentPrinterError"];
                 // Several polls later the same index has still been shown once.
                 Thread.Sleep(4000);
-                Assert.Single(Tray.Balloons, error);
+                Assert.True(Tray.Balloons.Count(b => b == error) == 1, string.Join(" | ", Tray.Balloons));
                 Assert.Empty(Tray.ErrorBoxes);
             }
         }
