@@ -194,6 +194,7 @@ namespace IntegrationTests
         public T Licensed<T>(Func<T> jobs)
         {
             var module = Module;
+            SpinWait.SpinUntil(() => module.GetLicenseServerStatus() is not (LicenseServerStatusEnum.UNKNOWN or LicenseServerStatusEnum.CHECKING), 10000);
             module.ValidateLicense(false);
             Assert.False(module.IsLicenseValid());
             module.SetLicenseState(LicenseStatusEnum.OK, DateTime.Now.AddDays(1), null, null);
