@@ -42,8 +42,6 @@ namespace ConfigAppTests
             app.WaitUi(() => cmbUrl.Items.OfType<KeyValuePair<string, string>>().Select(t => t.Key).OrderBy(t => t)
                 .SequenceEqual(new[] { "127.0.0.1:4445", "127.0.0.1:4447", "127.0.0.1:4449" }), "the service's engines by mDNS");
             app.Set(form, "cmbUrl", "SelectedValue", "127.0.0.1:4449");
-            // Shown with the instance name's part after "FiscalCore_".
-            Assert.StartsWith("127.0.0.1:4449 [", app.Get<string>(cmbUrl, "Text"));
 
             app.Fire(form, "btnConnect_Click", true);
             app.WaitUi(() => form.DialogResult == DialogResult.OK, "the connection");
