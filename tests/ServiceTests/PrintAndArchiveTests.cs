@@ -1,12 +1,11 @@
 using Commons.Utils;
-using FiscalCore.RPC.Handlers;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static ServiceTests.Service;
 
 namespace ServiceTests
 {
-    /// <summary>Printing, reprints and reports, the document archive, the tray protocol and the nomenclature.</summary>
+    /// <summary>Printing, reprints and reports, the document archive, and the tray protocol.</summary>
     [Collection("service")]
     public class PrintAndArchiveTests
     {
@@ -117,16 +116,6 @@ namespace ServiceTests
             Assert.Null(service.Ok(BLANK, "tray/getCurrentPaymentQr")["paymentQr"]);
             service.Ok(BLANK, "tray/completeYesNoRequest", new JObject { ["id"] = "none", ["result"] = true });
             service.Refused(BLANK, "tray/getChooserRequest", new JObject { ["id"] = "none" }, null, "Запрос не найден");
-        }
-
-        [Fact]
-        public void Nomenclature_finds_catalog_items_by_barcode()
-        {
-            service.Module.Preferences.Set("baseCatalog", new JArray(
-                new JObject { ["barcode"] = "4600000000017", ["name"] = "Хлеб" },
-                new JObject { ["barcode"] = "4600000000024", ["name"] = "Молоко" }));
-            JArray items = (JArray)service.Run(new NomenclatureFunctionsHandler(service.Core()).GetNomenclature, new JObject { ["barcode"] = "4600000000024" })["items"];
-            Assert.Equal("Молоко", (string)items.Single()["name"]);
         }
     }
 }

@@ -89,6 +89,30 @@ namespace ServiceTests
             Assert.Contains((string)inactive["name"], lists["calcItems"].Select(i => (string)i["name"]));
         }
 
+        [Fact]
+        public void Nomenclature_finds_the_portal_catalog_loaded_by_updateRESTData()
+        {
+            service.Ok(CLOUD, "commons/register", new JObject { ["activationCode"] = "CLOUD-CATALOG" });
+            string fm = (string)service.WaitRegistration(CLOUD, 1).First(r => (string)r["registrationData"]["activationCode"] == "CLOUD-CATALOG")["fmNumber"];
+            var before = service.Core();
+            service.Ok(CLOUD, "commons/updateRESTData", new JObject { ["username"] = "test", ["password"] = "test123", ["fmNumber"] = fm });
+            service.WaitRestarted(before);
+
+            string file = Path.Combine(service.Portal, "reference.json");
+            JObject reference = JObject.Parse(File.ReadAllText(file));
+            JToken item = reference["baseCatalog"][0];
+            Func<string, bool, JArray> find = (barcode, force) => (JArray)service.Ok(CLOUD, "nomenclature/getNomenclature",
+                new JObject { ["fmNumber"] = fm, ["barcode"] = barcode, ["forceUpdate"] = force })["items"];
+            service.Licensed(() =>
+            {
+                Assert.Equal((string)item["name"], (string)find((string)item["barcode"], false).Single()["name"]);
+                Assert.Empty(find("0000000000000", false));
+                item["name"] = "Хлеб ржаной";
+                File.WriteAllText(file, reference.ToString());
+                Assert.Equal("Хлеб ржаной", (string)find((string)item["barcode"], true).Single()["name"]);
+            }, service.Core("CLOUD").FiscalModules.Single(m => m.FiscalMemoryNumber == fm));
+        }
+
         private JObject PortalData => JObject.Parse(File.ReadAllText(Path.Combine(service.Portal, "cash-registers.json")));
 
         /// <summary>The portal's active or closed cash register of the fiscal memory.</summary>

@@ -179,8 +179,16 @@ namespace FiscalCore.Core
 		{
 		}
 
+		/// <summary>
+		/// The tax portal's catalog of goods (under the network config's RestUrl, with the login's
+		/// access token), kept as the module's "baseCatalog" for GetNomenclature.
+		/// </summary>
 		public virtual void LoadBaseCatalog(AuthDataDTO authData)
 		{
+			string baseUrl = fiscalCore.NetworkConfig?.RestUrl?.TrimEnd('/');
+			if (string.IsNullOrEmpty(baseUrl))
+				throw new FiscalCoreException(FiscalErrorEnum.ERR_FM_SETUP, "Не указан адрес сервиса налоговой службы");
+			preferences.Set("baseCatalog", new JArray(LoadReferenceList(baseUrl + "/api/lk/catalog", authData)));
 		}
 
 		protected virtual string GetFmNumber()

@@ -1,8 +1,8 @@
 // Stand-in for the tax authority's portal (lk.salyk.kg/web-control). Not the product: a small
 // working replacement for the engines' RestUrl on this machine. It logs users in from users.json,
-// serves the reference lists of reference.json (read at each request, so an edit is served at
-// once), activates fiscal memories, registers, re-registers and closes cash registers, and keeps
-// them in <data>/cash-registers.json.
+// serves the reference lists and the catalog of goods of reference.json (read at each request, so
+// an edit is served at once), activates fiscal memories, registers, re-registers and closes cash
+// registers, and keeps them in <data>/cash-registers.json.
 //
 //   TaxPortal [--port 18080] [--data <folder>] [--users <users.json>] [--reference <reference.json>]
 //
@@ -199,6 +199,13 @@ namespace TaxPortal
                     ["login"] = user["login"],
                     ["legalPerson"] = user["legalPerson"]?.DeepClone()
                 });
+            }
+            // The catalog of goods (reference.json's "baseCatalog") the engines look barcodes up in.
+            if (path == "/api/lk/catalog")
+            {
+                RequireMethod(method, "GET");
+                Authorize(request);
+                return (200, List("baseCatalog", false, null));
             }
             // PUT /api/lk/fiscalmemory/{fm}/cvv/{cvc}
             if (parts.Length == 6 && parts[0] == "api" && parts[1] == "lk" && parts[2] == "fiscalmemory" && parts[4] == "cvv")
