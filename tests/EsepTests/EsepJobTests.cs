@@ -79,19 +79,36 @@ namespace EsepTests
         {
             esep.OpenShift();
             uint sales = (uint)(esep.ConnectorState()["Operations"]["INCOME"]?["Count"] ?? 0);
-            // VAT 12% with sales tax 3% is allowed only for calculation item 2 at this connector.
-            JObject receipt = esep.Ok("bills/openAndCloseRec", new JObject
-            {
-                ["recType"] = 1,
-                ["goods"] = new JArray(new JObject { ["count"] = "2", ["price"] = "57.00", ["itemName"] = "Услуга", ["vatRate"] = 12, ["stRate"] = 3 }),
-                ["payItems"] = new JArray(new JObject { ["payType"] = 0, ["total"] = "114.00" }),
-            });
+            JObject receipt = Sale();
             JObject state = esep.ConnectorState();
             Assert.Equal(sales + 1, (uint)state["Operations"]["INCOME"]["Count"]);
             Assert.Equal((long)state["LastDocumentNumber"], (long)receipt["fdNumber"]);
             Assert.Equal((int)state["ShiftNumber"], (int)receipt["shiftNumber"]);
             Assert.Matches("^[0-9]+$", (string)receipt["fdSign"]);
             Assert.Equal(EsepService.FM_NUMBER, (string)receipt["fmNumber"]);
+        }
+
+        /// <summary>A cash sale of 114.00; VAT 12% with sales tax 3% is allowed only for calculation item 2 at this connector.</summary>
+        private JObject Sale() => esep.Ok("bills/openAndCloseRec", new JObject
+        {
+            ["recType"] = 1,
+            ["goods"] = new JArray(new JObject { ["count"] = "2", ["price"] = "57.00", ["itemName"] = "Услуга", ["vatRate"] = 12, ["stRate"] = 3 }),
+            ["payItems"] = new JArray(new JObject { ["payType"] = 0, ["total"] = "114.00" }),
+        });
+
+        [Fact]
+        public void GetState_ReportsTheShiftsNumbersAndSumsFromTheConnector()
+        {
+            esep.OpenShift();
+            Sale();
+            JObject state = esep.ConnectorState();
+            JObject shift = esep.Ok("shifts/getState");
+            uint receipts = (uint)state["Operations"].Values().Sum(o => (int)o["Count"]);
+            JToken sales = state["Operations"]["INCOME"];
+            Assert.Equal((int)state["ShiftNumber"], (int)shift["shiftNumber"]);
+            Assert.Equal((receipts + 1, receipts), ((uint)shift["documentNumber"], (uint)shift["billNumber"]));
+            Assert.Equal((uint)sales["Count"], (uint)shift["saleNumber"]);
+            Assert.Equal((decimal)sales["Cash"] + (decimal)sales["Cashless"], (decimal)shift["saleSum"]);
         }
 
         [Fact]

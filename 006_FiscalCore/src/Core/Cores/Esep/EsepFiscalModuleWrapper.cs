@@ -886,6 +886,9 @@ namespace FiscalCore.Core.Cores.Esep
             }
             SyncCash(text);
 
+            // The shift's document and receipt numbers, under the tags the shift state reads.
+            result.Put(TLVField.Make(FnTag.DOCUMENT_NUMBER_1040, (uint)result.GetTLV(FnTag.DOCUMENT_NUMBER_TLV_1111).Value));
+            result.Put(TLVField.Make(FnTag.BILL_NUMBER_1063, (uint)result.GetTLV(FnTag.AGGREGATE_COUNT_OF_DOCUMENTS_TLV_1118).Value));
             result.Put(TLVField.Make(FnTag.FISCAL_MEMORY_NUMBER_1041, FiscalMemoryNumber));
             result.Put(TLVField.Make(FnTag.REGISTRATION_NUMBER_OF_ECR_1037, registrationData.RegistrationNumber));
             return result;
