@@ -331,6 +331,21 @@ namespace ConfigTests
         }
 
         [Fact]
+        public void OnlyAPackageNewerThanTheServicesVersionIsOffered()
+        {
+            var version = Version.Parse((string)s.Ok("commons/getVersion")["serviceVersion"]);
+            string folder = Path.Combine(s.Updates, "FiscalService");
+            foreach (string package in Directory.GetFiles(folder))
+                File.Delete(package);
+            File.WriteAllBytes(Path.Combine(folder, "0.9.zip"), Zip(("marker.txt", Encoding.UTF8.GetBytes("x"))));
+            Assert.False((bool)s.Ok("config/checkForUpdates")["hasUpdate"]);
+            string newer = new Version(version.Major, version.Minor, version.Build + 1).ToString();
+            File.WriteAllBytes(Path.Combine(folder, newer + ".zip"), Zip(("marker.txt", Encoding.UTF8.GetBytes("x"))));
+            var check = s.Ok("config/checkForUpdates");
+            Assert.Equal((true, newer), ((bool)check["hasUpdate"], (string)check["version"]));
+        }
+
+        [Fact]
         public void UpdateIsFoundOnTheUpdateServerAndAnUploadedPackageIsCopiedIn()
         {
             File.WriteAllBytes(Path.Combine(s.Updates, "FiscalService", "99.1.zip"), Zip(("marker.txt", Encoding.UTF8.GetBytes("x"))));

@@ -45,6 +45,9 @@ namespace ConfigTests
                 WaitListening(updatesPort);
 
                 CopyFolder(Path.Combine(Root, "006_FiscalCore", "bin", "Debug", "net10.0"), Base);
+                // Without the hard restart's script an installed update restarts the engines in place,
+                // so the process the fixture holds stays the service.
+                File.Delete(Path.Combine(Base, "restart.sh"));
                 Directory.CreateDirectory(Path.Combine(Base, "data", "settings"));
                 File.WriteAllText(Path.Combine(Base, "data", "settings", "settings.json"), new JObject
                 {
