@@ -218,6 +218,9 @@ namespace ConfigAppTests
             invoker.BeginInvoke((Action)(() => method.Invoke(target, new object[] { null, args ?? EventArgs.Empty })));
         }
 
+        /// <summary>The texts of the message boxes shown since the last Fire.</summary>
+        public string[] Boxes => boxes.ToArray();
+
         public string NextBox()
         {
             Assert.True(boxes.TryTake(out var text, TimeSpan.FromSeconds(120)), "no message box");

@@ -7,6 +7,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Windows.Forms;
 using FiscalConfigurationApp;
+using FiscalConfigurationApp.Controls.Integrations;
 using FiscalConfigurationApp.Dialogs;
 using FiscalConfigurationApp.Dialogs._regions.KG;
 using Newtonsoft.Json.Linq;
@@ -198,6 +199,23 @@ namespace ConfigAppTests
                 app.Set(main, "cmbFmNumber", "SelectedItem", app.FmNumber);
                 app.Ui(() => menu.Dispose());
             }
+        }
+
+        [Fact]
+        public void AddedIntegrationOpensItsEmptyPanelWithoutAnError()
+        {
+            var dialog = app.Show(() => new IntegrationsEditorDialog());
+            app.WaitUi(() => App.Member(dialog, "lstIntegrations") is ListBox list && list.DataSource != null, "the module's integrations");
+            app.Fire(dialog, "btnAdd_Click", true);
+            App.WaitUntil(() => app.OpenForm<AddIntegrationDialog>() != null, "the add dialog", 10);
+            var add = app.OpenForm<AddIntegrationDialog>();
+            app.Set(add, "txtName", "Text", "rkeeper-new");
+            app.Call(add, "btnOk_Click", null, EventArgs.Empty);
+            app.WaitUi(() => ((Panel)App.Member(dialog, "pnlContainer")).Controls.OfType<RKeeperControl>().Any(), "the new integration's panel");
+            // The selection's second refresh, queued by the add, has run too.
+            app.Ui(() => { });
+            Assert.Empty(app.Boxes);
+            app.Ui(() => dialog.Close());
         }
 
         [Fact]

@@ -67,7 +67,9 @@ public class BaseIntegrationControl : UserControl
             if (result == null)
                 throw new Exception("Неизвестный тип интеграции: " + type);
 
-            await result.SetConfig(config);
+            // A new integration has no config yet, and the panels expect their keys.
+            if (config.Count > 0)
+                await result.SetConfig(config);
         }
         catch (Exception e)
         {
