@@ -73,6 +73,26 @@ namespace IntegrationTests
         }
 
         [Fact]
+        public void Settings_change_after_a_wrong_Belvaza_address_answers_and_the_corrected_one_connects()
+        {
+            service.SetIntegrations("ws://127.0.0.1:1/");
+            for (int i = 0; Get(service.BelvazaPort, "control/terminals").HasValues; i++)
+            {
+                Assert.True(i < 100, "the old Belvaza connection stayed open");
+                Thread.Sleep(100);
+            }
+            // The integration is now retrying to connect when its settings change again.
+            Thread.Sleep(1500);
+            Assert.True(Task.Run(() => service.SetIntegrations($"ws://127.0.0.1:{service.BelvazaPort}/subscriptions/")).Wait(TimeSpan.FromSeconds(30)),
+                "the settings change did not answer");
+            for (int i = 0; !Get(service.BelvazaPort, "control/terminals").HasValues; i++)
+            {
+                Assert.True(i < 100, "the corrected Belvaza integration did not connect");
+                Thread.Sleep(100);
+            }
+        }
+
+        [Fact]
         public void Duplicate_receipts_are_answered_without_a_second_document()
         {
             service.Shift(true);

@@ -120,23 +120,7 @@ namespace IntegrationTests
             FiscalService.StopFN();
             Assert.True(FiscalService.StartFN());
 
-            Ok(BLANK, "config/setIntegrationSettings", new JObject
-            {
-                ["fmNumber"] = FmNumber,
-                ["integrations"] = new JArray(
-                    Integration("rkeeper1", "rkeeper", true, new JObject
-                    {
-                        ["httpPort"] = RKeeperPort, ["rKeeperUrl"] = $"http://127.0.0.1:{RKeeperServerPort}/rk7api/v0/xmlinterface.xml",
-                        ["username"] = RKEEPER_USER, ["password"] = RKEEPER_PASSWORD,
-                    }),
-                    Integration(BELVAZA, "belvaza", true, new JObject
-                    {
-                        ["integrationUrl"] = $"ws://127.0.0.1:{BelvazaPort}/subscriptions/",
-                        ["clientIds"] = new JArray(new JObject { ["clientId"] = "client-1", ["terminalId"] = 7 }),
-                    }),
-                    Integration(MOY_SKLAD, "moy_sklad", true, new JObject { ["httpPort"] = MoySkladPort, ["storeId"] = STORE, ["st"] = 0, ["disablePrintReceipts"] = true }),
-                    Integration(DISABLED, "moy_sklad", false, new JObject { ["httpPort"] = DisabledPort, ["storeId"] = STORE, ["st"] = 0 })),
-            });
+            SetIntegrations($"ws://127.0.0.1:{BelvazaPort}/subscriptions/");
             WaitListening(RKeeperPort);
             WaitListening(MoySkladPort);
             for (int i = 0; !Get(BelvazaPort, "control/terminals").HasValues; i++)
@@ -145,6 +129,28 @@ namespace IntegrationTests
                 Thread.Sleep(100);
             }
         }
+
+        /// <summary>
+        /// config/setIntegrationSettings with an RKeeper, a Belvaza (at the given address), a MoySklad and
+        /// a disabled MoySklad integration.
+        /// </summary>
+        public void SetIntegrations(string belvazaUrl) => Ok(BLANK, "config/setIntegrationSettings", new JObject
+        {
+            ["fmNumber"] = FmNumber,
+            ["integrations"] = new JArray(
+                Integration("rkeeper1", "rkeeper", true, new JObject
+                {
+                    ["httpPort"] = RKeeperPort, ["rKeeperUrl"] = $"http://127.0.0.1:{RKeeperServerPort}/rk7api/v0/xmlinterface.xml",
+                    ["username"] = RKEEPER_USER, ["password"] = RKEEPER_PASSWORD,
+                }),
+                Integration(BELVAZA, "belvaza", true, new JObject
+                {
+                    ["integrationUrl"] = belvazaUrl,
+                    ["clientIds"] = new JArray(new JObject { ["clientId"] = "client-1", ["terminalId"] = 7 }),
+                }),
+                Integration(MOY_SKLAD, "moy_sklad", true, new JObject { ["httpPort"] = MoySkladPort, ["storeId"] = STORE, ["st"] = 0, ["disablePrintReceipts"] = true }),
+                Integration(DISABLED, "moy_sklad", false, new JObject { ["httpPort"] = DisabledPort, ["storeId"] = STORE, ["st"] = 0 })),
+        });
 
         private static JObject Integration(string id, string type, bool enabled, JObject config) =>
             new JObject { ["id"] = id, ["type"] = type, ["enabled"] = enabled, ["config"] = config };
