@@ -188,7 +188,7 @@ namespace FiscalCore.Core
 			string baseUrl = fiscalCore.NetworkConfig?.RestUrl?.TrimEnd('/');
 			if (string.IsNullOrEmpty(baseUrl))
 				throw new FiscalCoreException(FiscalErrorEnum.ERR_FM_SETUP, "Не указан адрес сервиса налоговой службы");
-			preferences.Set("baseCatalog", new JArray(LoadReferenceList(baseUrl + "/api/lk/catalog", authData)));
+			preferences.Set("baseCatalog", new JArray(LoadReferenceList(baseUrl + "/open/catalog", authData)));
 		}
 
 		protected virtual string GetFmNumber()

@@ -182,6 +182,8 @@ namespace TaxPortal
                     "tax-authority-departments" => (200, List("taxAuthorityDepartments", onlyActive, null)),
                     "entrepreneurship-objects" => (200, List("entrepreneurshipObjects", onlyActive, null)),
                     "business-activities" => (200, List("businessActivities", onlyActive, null)),
+                    // The catalog of goods the engines look barcodes up in.
+                    "catalog" => (200, List("baseCatalog", onlyActive, null)),
                     _ => throw new PortalException(HttpStatusCode.NotFound, "Справочник не найден: " + parts[1])
                 };
             }
@@ -199,13 +201,6 @@ namespace TaxPortal
                     ["login"] = user["login"],
                     ["legalPerson"] = user["legalPerson"]?.DeepClone()
                 });
-            }
-            // The catalog of goods (reference.json's "baseCatalog") the engines look barcodes up in.
-            if (path == "/api/lk/catalog")
-            {
-                RequireMethod(method, "GET");
-                Authorize(request);
-                return (200, List("baseCatalog", false, null));
             }
             // PUT /api/lk/fiscalmemory/{fm}/cvv/{cvc}
             if (parts.Length == 6 && parts[0] == "api" && parts[1] == "lk" && parts[2] == "fiscalmemory" && parts[4] == "cvv")

@@ -263,9 +263,13 @@ namespace FiscalCore.Core.Cores.Blank
         }
 
         /// <summary>
-        /// The blank engine loads no reference lists.
+        /// The blank engine loads no reference lists, nor the portal's catalog.
         /// </summary>
         public override void UpdateRESTData(AuthDataDTO authData)
+        {
+        }
+
+        public override void LoadBaseCatalog(AuthDataDTO authData)
         {
         }
 
