@@ -75,6 +75,8 @@ namespace IntegrationTests
         [Fact]
         public void Settings_change_after_a_wrong_Belvaza_address_answers_and_the_corrected_one_connects()
         {
+            // Settings change only with the shift closed.
+            service.Shift(false);
             service.SetIntegrations("ws://127.0.0.1:1/");
             for (int i = 0; Get(service.BelvazaPort, "control/terminals").HasValues; i++)
             {

@@ -322,13 +322,20 @@ namespace IntegrationTests
                 File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
         }
 
+        private static readonly HashSet<int> givenPorts = new HashSet<int>();
+
+        /// <summary>A free port not handed out before: a released port may come back at the next pick.</summary>
         private static int FreePort()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            while (true)
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                if (givenPorts.Add(port))
+                    return port;
+            }
         }
 
         private static string Root
