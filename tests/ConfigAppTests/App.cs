@@ -102,7 +102,6 @@ namespace ConfigAppTests
         public string FmNumber { get; }
         public string Base => Path.Combine(temp, "service");
         public static string Bin => Path.GetDirectoryName(typeof(App).Assembly.Location);
-        public static string Root => Path.GetFullPath(Path.Combine(Bin, "..", "..", "..", "..", ".."));
 
         public string Log
         {
@@ -283,12 +282,6 @@ namespace ConfigAppTests
             }
         }
 
-        private static void Write(string path, JToken json)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, json.ToString());
-        }
-
         private static int Count(string text, string value) => text.Split(new[] { value }, StringSplitOptions.None).Length - 1;
 
         private void Start(string dll, string workingDirectory, params string[] args)
@@ -301,15 +294,6 @@ namespace ConfigAppTests
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             processes.Add(process);
-        }
-
-        private static void CopyFolder(string source, string target)
-        {
-            Directory.CreateDirectory(target);
-            foreach (var file in Directory.GetFiles(source))
-                File.Copy(file, Path.Combine(target, Path.GetFileName(file)));
-            foreach (var dir in Directory.GetDirectories(source))
-                CopyFolder(dir, Path.Combine(target, Path.GetFileName(dir)));
         }
 
         public void Dispose()

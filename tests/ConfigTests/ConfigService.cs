@@ -71,16 +71,6 @@ namespace ConfigTests
         /// <summary>The update server's packages: &lt;component&gt;/&lt;version&gt;.zip.</summary>
         public string Updates => Path.Combine(temp, "updates");
         public int BackupPort { get; }
-        public static string Root
-        {
-            get
-            {
-                var dir = new DirectoryInfo(AppContext.BaseDirectory);
-                while (dir != null && !File.Exists(Path.Combine(dir.FullName, "Fiscal.sln")))
-                    dir = dir.Parent;
-                return dir?.FullName ?? throw new DirectoryNotFoundException("Fiscal.sln");
-            }
-        }
 
         /// <summary>What the service wrote to its console (the receipt queues report their settings there).</summary>
         public string Output
@@ -206,40 +196,7 @@ namespace ConfigTests
             return process;
         }
 
-        private static void CopyFolder(string source, string target)
-        {
-            Directory.CreateDirectory(target);
-            foreach (var file in Directory.GetFiles(source))
-                File.Copy(file, Path.Combine(target, Path.GetFileName(file)));
-            foreach (var dir in Directory.GetDirectories(source))
-                CopyFolder(dir, Path.Combine(target, Path.GetFileName(dir)));
-        }
-
-        private static void WaitListening(int port)
-        {
-            WaitUntil(() =>
-            {
-                try
-                {
-                    using var client = new TcpClient();
-                    client.Connect(IPAddress.Loopback, port);
-                    return true;
-                }
-                catch (SocketException)
-                {
-                    return false;
-                }
-            }, "port " + port);
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
+        private static void WaitListening(int port) => WaitUntil(() => Listening(port), "port " + port);
 
         private static void Stop(ref Process process)
         {

@@ -158,44 +158,6 @@ namespace EsepTests
             process = null;
         }
 
-        private static void WaitListening(int port)
-        {
-            for (int i = 0; i < 100; i++)
-            {
-                try
-                {
-                    using var client = new TcpClient();
-                    client.Connect(IPAddress.Loopback, port);
-                    return;
-                }
-                catch (SocketException)
-                {
-                    Thread.Sleep(100);
-                }
-            }
-            throw new TimeoutException("nothing listens on " + port);
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        private static string Root
-        {
-            get
-            {
-                var dir = new DirectoryInfo(AppContext.BaseDirectory);
-                while (dir != null && !File.Exists(Path.Combine(dir.FullName, "Fiscal.sln")))
-                    dir = dir.Parent;
-                return dir?.FullName ?? throw new DirectoryNotFoundException("Fiscal.sln");
-            }
-        }
-
         public void Dispose()
         {
             try

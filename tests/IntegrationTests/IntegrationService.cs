@@ -286,69 +286,6 @@ namespace IntegrationTests
             WaitListening(port);
         }
 
-        public static bool Listening(int port)
-        {
-            try
-            {
-                using var client = new TcpClient();
-                client.Connect(IPAddress.Loopback, port);
-                return true;
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
-        }
-
-        private static void WaitListening(int port)
-        {
-            for (int i = 0; !Listening(port); i++)
-            {
-                Assert.True(i < 100, "nothing listens on " + port);
-                Thread.Sleep(100);
-            }
-        }
-
-        private static void Write(string file, JToken content)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, content.ToString());
-        }
-
-        private static void CopyFolder(string from, string to)
-        {
-            Directory.CreateDirectory(to);
-            foreach (string file in Directory.GetFiles(from))
-                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-        }
-
-        private static readonly HashSet<int> givenPorts = new HashSet<int>();
-
-        /// <summary>A free port not handed out before: a released port may come back at the next pick.</summary>
-        private static int FreePort()
-        {
-            while (true)
-            {
-                var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
-                if (givenPorts.Add(port))
-                    return port;
-            }
-        }
-
-        private static string Root
-        {
-            get
-            {
-                var dir = new DirectoryInfo(AppContext.BaseDirectory);
-                while (dir != null && !File.Exists(Path.Combine(dir.FullName, "Fiscal.sln")))
-                    dir = dir.Parent;
-                return dir?.FullName ?? throw new DirectoryNotFoundException("Fiscal.sln");
-            }
-        }
-
         public void Dispose()
         {
             try

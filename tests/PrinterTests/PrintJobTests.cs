@@ -23,7 +23,7 @@ namespace PrinterTests
         [Fact]
         public void QueuedPrintWaitsOnDiskUntilThePrinterAnswers()
         {
-            int port = Printer.FreePort();
+            int port = FreePort();
             svc.Use("esc_pos", Tcp(port));
 
             svc.Ok("commons/printText", new JObject { ["text"] = "в очереди" });
@@ -38,7 +38,7 @@ namespace PrinterTests
         [Fact]
         public void FailedPrintIsOfferedToTheTrayAndPrintsAgainFromIt()
         {
-            int port = Printer.FreePort();
+            int port = FreePort();
             svc.Use("esc_pos", Tcp(port), new JObject { ["usePrintQueue"] = false, ["printToBitmaps"] = true });
             int index = svc.FailedPrintIndex;
 

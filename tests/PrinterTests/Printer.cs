@@ -74,15 +74,6 @@ namespace PrinterTests
             }
         }
 
-        public static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         private const int CLONE_NEWNS = 0x20000;
         private const ulong MS_BIND = 4096, MS_REC = 16384, MS_PRIVATE = 1 << 18;
 
@@ -128,17 +119,6 @@ namespace PrinterTests
         {
             if (result != 0)
                 throw new InvalidOperationException(what + " failed, errno " + Marshal.GetLastWin32Error());
-        }
-
-        private static string Root
-        {
-            get
-            {
-                var dir = new DirectoryInfo(AppContext.BaseDirectory);
-                while (dir != null && !File.Exists(Path.Combine(dir.FullName, "Fiscal.sln")))
-                    dir = dir.Parent;
-                return dir?.FullName ?? throw new DirectoryNotFoundException("Fiscal.sln");
-            }
         }
 
         public void Dispose()

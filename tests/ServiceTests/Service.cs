@@ -267,52 +267,7 @@ namespace ServiceTests
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             standIns.Add(process);
-            for (int i = 0; ; i++)
-            {
-                try
-                {
-                    using var client = new TcpClient();
-                    client.Connect(IPAddress.Loopback, port);
-                    return;
-                }
-                catch (SocketException) when (i < 100)
-                {
-                    Thread.Sleep(100);
-                }
-            }
-        }
-
-        private static void Write(string file, JToken content)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, content.ToString());
-        }
-
-        private static void CopyFolder(string from, string to)
-        {
-            Directory.CreateDirectory(to);
-            foreach (string file in Directory.GetFiles(from))
-                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        private static string Root
-        {
-            get
-            {
-                var dir = new DirectoryInfo(AppContext.BaseDirectory);
-                while (dir != null && !File.Exists(Path.Combine(dir.FullName, "Fiscal.sln")))
-                    dir = dir.Parent;
-                return dir?.FullName ?? throw new DirectoryNotFoundException("Fiscal.sln");
-            }
+            WaitListening(port);
         }
 
         public void Dispose()

@@ -74,17 +74,6 @@ namespace TrayAppTests
 
         public string FmNumber { get; private set; }
 
-        public static string Root
-        {
-            get
-            {
-                var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(Service).Assembly.Location));
-                while (dir != null && !File.Exists(Path.Combine(dir.FullName, "Fiscal.sln")))
-                    dir = dir.Parent;
-                return dir?.FullName ?? throw new DirectoryNotFoundException("Fiscal.sln");
-            }
-        }
-
         /// <summary>
         /// POST to the Blank engine as the cashier's program sends it: with the module's FM number and
         /// the administrator's PIN, unless module is false.
@@ -153,28 +142,7 @@ namespace TrayAppTests
         public void StandIn(string name, int port, params string[] args)
         {
             Start(null, "dotnet", null, new[] { Path.Combine(Root, "stubs", "hosts", name, "bin", "Debug", "net10.0", name + ".dll") }.Concat(args).ToArray());
-            WaitUntil(() =>
-            {
-                try
-                {
-                    using (var client = new TcpClient())
-                        client.Connect(IPAddress.Loopback, port);
-                    return true;
-                }
-                catch (SocketException)
-                {
-                    return false;
-                }
-            }, name + " on " + port);
-        }
-
-        public static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            WaitUntil(() => Listening(port), name + " on " + port);
         }
 
         public static void WaitUntil(Func<bool> condition, string what, int seconds = 60)
@@ -205,21 +173,6 @@ namespace TrayAppTests
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             processes.Add(process);
-        }
-
-        private static void Write(string file, JToken content)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, content.ToString());
-        }
-
-        private static void CopyFolder(string source, string target)
-        {
-            Directory.CreateDirectory(target);
-            foreach (string file in Directory.GetFiles(source))
-                File.Copy(file, Path.Combine(target, Path.GetFileName(file)));
-            foreach (string dir in Directory.GetDirectories(source))
-                CopyFolder(dir, Path.Combine(target, Path.GetFileName(dir)));
         }
 
         public void Dispose()

@@ -23,7 +23,7 @@ namespace TrayAppTests
         public void ChooserOfAStoppedServiceCloses()
         {
             using (var tray = new Tray())
-            using (var service = new Service(false, TrayJobTests.QrSystems(Service.FreePort())))
+            using (var service = new Service(false, TrayJobTests.QrSystems(FreePort())))
             {
                 service.Begin("payments/executePayment", new JObject { ["type"] = "", ["amount"] = "12.00" });
                 var chooser = Tray.Wait<ChooserDialog>();

@@ -46,7 +46,7 @@ namespace TrayAppTests
         [Fact]
         public void ChosenPaymentSystemTakesThePayment()
         {
-            int port = Service.FreePort();
+            int port = FreePort();
             using (var tray = new Tray())
             using (var service = new Service(true, QrSystems(port)))
             {
@@ -64,7 +64,7 @@ namespace TrayAppTests
         [Fact]
         public void QrPaymentShowsItsQrAndCancelAbortsIt()
         {
-            int port = Service.FreePort();
+            int port = FreePort();
             using (var tray = new Tray())
             using (var service = new Service(true, QrSystems(port)))
             {
@@ -86,7 +86,7 @@ namespace TrayAppTests
         [Fact]
         public void FailedPrintPrintsAgainFromItsPopup()
         {
-            int port = Service.FreePort();
+            int port = FreePort();
             using (var tray = new Tray())
             using (var service = new Service(false))
             {
@@ -184,7 +184,7 @@ namespace TrayAppTests
         [Fact]
         public void PrinterErrorIsShownOncePerNewIndex()
         {
-            int port = Service.FreePort();
+            int port = FreePort();
             using (var tray = new Tray())
             using (var service = new Service(false))
             {

@@ -8,15 +8,6 @@ namespace FiscalTests.Commons
 {
     public class HttpWebServerTests
     {
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         [Fact]
         public async Task AnswersRequestsAndTurnsCallbackErrorsInto500()
         {

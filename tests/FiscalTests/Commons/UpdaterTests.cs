@@ -19,7 +19,7 @@ namespace FiscalTests.Commons
             File.WriteAllText(Path.Combine(package, "data", "settings.json"), "{}");
             File.WriteAllText(Path.Combine(target, "FiscalService.txt"), "old version");
 
-            string built = Path.Combine(Solution.Root, "002_ExecuteUpdateexe", "bin", "Debug", "net48");
+            string built = Path.Combine(Root, "002_ExecuteUpdateexe", "bin", "Debug", "net48");
             Directory.CreateDirectory(updater);
             foreach (var file in Directory.GetFiles(built))
                 File.Copy(file, Path.Combine(updater, Path.GetFileName(file)));
