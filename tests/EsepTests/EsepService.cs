@@ -64,10 +64,7 @@ namespace EsepTests
 
                 Registration = Call("commons/register", RegisterBody("1234"), register: false);
                 Module = service.GetCores().Single(c => c.FiscalModules.Length > 0).FiscalModules.Single();
-                SpinWait.SpinUntil(() => Module.GetLicenseServerStatus() is not (LicenseServerStatusEnum.UNKNOWN or LicenseServerStatusEnum.CHECKING), 10000);
-                Module.ValidateLicense(false);
-                Assert.False(Module.IsLicenseValid());
-                Module.SetLicenseState(LicenseStatusEnum.OK, DateTime.Now.AddDays(1), null, null);
+                InProcessService.PutLicenseValid(Module);
             }
             catch
             {

@@ -48,16 +48,7 @@ namespace IntegrationTests
         public IntegrationService()
         {
             string ownBase = AppContext.BaseDirectory;
-            Directory.CreateDirectory(Base);
-            AppDomain.CurrentDomain.SetData("APP_CONTEXT_BASE_DIRECTORY", Base + Path.DirectorySeparatorChar);
-            try
-            {
-                FixFolders();
-            }
-            finally
-            {
-                AppDomain.CurrentDomain.SetData("APP_CONTEXT_BASE_DIRECTORY", ownBase);
-            }
+            InProcessService.FixFolders(Base);
             try
             {
                 Start(ownBase);
@@ -67,14 +58,6 @@ namespace IntegrationTests
                 Dispose();
                 throw;
             }
-        }
-
-        /// <summary>FiscalCore fixes its folders from the runtime's base directory, pointed at Base here.</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void FixFolders()
-        {
-            RuntimeHelpers.RunClassConstructor(typeof(FiscalCore.Core.FiscalCore).TypeHandle);
-            Assert.StartsWith(Path.GetTempPath(), FiscalCore.Core.FiscalCore.BASE_FOLDER);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -197,22 +180,7 @@ namespace IntegrationTests
         /// Runs jobs behind the licence check: the real check runs first (the licence server is
         /// unreachable, so it refuses), then the module's state is put valid for the jobs only.
         /// </summary>
-        public T Licensed<T>(Func<T> jobs)
-        {
-            var module = Module;
-            SpinWait.SpinUntil(() => module.GetLicenseServerStatus() is not (LicenseServerStatusEnum.UNKNOWN or LicenseServerStatusEnum.CHECKING), 10000);
-            module.ValidateLicense(false);
-            Assert.False(module.IsLicenseValid());
-            module.SetLicenseState(LicenseStatusEnum.OK, DateTime.Now.AddDays(1), null, null);
-            try
-            {
-                return jobs();
-            }
-            finally
-            {
-                module.SetLicenseState(LicenseStatusEnum.ERROR, new DateTime(1970, 1, 1), null, null);
-            }
-        }
+        public T Licensed<T>(Func<T> jobs) => InProcessService.BehindLicenceCheck(Module, jobs);
 
         /// <summary>A MoySklad retail demand (sale) of two loaves at 90.00 less 10 % (180.00), paid in cash.</summary>
         public static JObject Demand(string id, string store = STORE) => new JObject

@@ -45,16 +45,7 @@ namespace ServiceTests
         public Service()
         {
             string ownBase = AppContext.BaseDirectory;
-            Directory.CreateDirectory(Base);
-            AppDomain.CurrentDomain.SetData("APP_CONTEXT_BASE_DIRECTORY", Base + Path.DirectorySeparatorChar);
-            try
-            {
-                FixFolders();
-            }
-            finally
-            {
-                AppDomain.CurrentDomain.SetData("APP_CONTEXT_BASE_DIRECTORY", ownBase);
-            }
+            InProcessService.FixFolders(Base);
             try
             {
                 Start(ownBase);
@@ -64,13 +55,6 @@ namespace ServiceTests
                 Dispose();
                 throw;
             }
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void FixFolders()
-        {
-            RuntimeHelpers.RunClassConstructor(typeof(FiscalCore.Core.FiscalCore).TypeHandle);
-            Assert.StartsWith(Path.GetTempPath(), FiscalCore.Core.FiscalCore.BASE_FOLDER);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -204,24 +188,8 @@ namespace ServiceTests
         /// Runs jobs behind the licence check: the real check runs first (the licence server is
         /// unreachable, so it refuses), then the module's state is put valid for the jobs only.
         /// </summary>
-        public void Licensed(Action jobs, BaseFiscalModuleWrapper module = null)
-        {
-            module ??= Module;
-            // A check the module started in the background (at its start) ends first, or it would
-            // put its refusal over the state set here.
-            SpinWait.SpinUntil(() => module.GetLicenseServerStatus() is not (LicenseServerStatusEnum.UNKNOWN or LicenseServerStatusEnum.CHECKING), 10000);
-            module.ValidateLicense(false);
-            Assert.False(module.IsLicenseValid());
-            module.SetLicenseState(LicenseStatusEnum.OK, DateTime.Now.AddDays(1), null, null);
-            try
-            {
-                jobs();
-            }
-            finally
-            {
-                module.SetLicenseState(LicenseStatusEnum.ERROR, new DateTime(1970, 1, 1), null, null);
-            }
-        }
+        public void Licensed(Action jobs, BaseFiscalModuleWrapper module = null) =>
+            InProcessService.BehindLicenceCheck(module ?? Module, () => { jobs(); return 0; });
 
         /// <summary>Waits until a restart (commons/restart, setNetworkConfig) has replaced the Blank core and its port answers.</summary>
         public void WaitRestarted(FiscalCore.Core.FiscalCore before)
