@@ -221,13 +221,7 @@ namespace ConfigTests
         {
             Stop(ref service);
             Stop(ref services);
-            try
-            {
-                Directory.Delete(temp, true);
-            }
-            catch (IOException)
-            {
-            }
+            DeleteFolder(temp);
         }
     }
 }

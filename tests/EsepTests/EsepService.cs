@@ -146,12 +146,7 @@ namespace EsepTests
         {
             if (process == null)
                 return;
-            if (!process.HasExited)
-            {
-                process.Kill();
-                process.WaitForExit(10000);
-            }
-            process.Dispose();
+            Fixtures.Stop(process);
             process = null;
         }
 
@@ -165,13 +160,7 @@ namespace EsepTests
             {
                 Stop(ref connector);
                 Stop(ref portal);
-                try
-                {
-                    Directory.Delete(temp, true);
-                }
-                catch (IOException)
-                {
-                }
+                DeleteFolder(temp);
             }
         }
     }

@@ -263,21 +263,8 @@ namespace IntegrationTests
             finally
             {
                 foreach (var process in standIns)
-                {
-                    if (!process.HasExited)
-                    {
-                        process.Kill();
-                        process.WaitForExit(10000);
-                    }
-                    process.Dispose();
-                }
-                try
-                {
-                    Directory.Delete(Base, true);
-                }
-                catch (IOException)
-                {
-                }
+                    Stop(process);
+                DeleteFolder(Base);
             }
         }
     }

@@ -124,14 +124,7 @@ namespace PrinterTests
         public void Dispose()
         {
             foreach (var process in processes)
-            {
-                if (!process.HasExited)
-                {
-                    process.Kill();
-                    process.WaitForExit(10000);
-                }
-                process.Dispose();
-            }
+                Stop(process);
         }
     }
 }

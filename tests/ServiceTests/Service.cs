@@ -247,21 +247,8 @@ namespace ServiceTests
             finally
             {
                 foreach (var process in standIns)
-                {
-                    if (!process.HasExited)
-                    {
-                        process.Kill();
-                        process.WaitForExit(10000);
-                    }
-                    process.Dispose();
-                }
-                try
-                {
-                    Directory.Delete(Base, true);
-                }
-                catch (IOException)
-                {
-                }
+                    Stop(process);
+                DeleteFolder(Base);
             }
         }
     }

@@ -1,6 +1,7 @@
 global using static Tests.Fixtures;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -75,6 +76,29 @@ namespace Tests
         {
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllText(file, content.ToString());
+        }
+
+        /// <summary>Ends a process the fixture started: killed if it still runs.</summary>
+        public static void Stop(Process process)
+        {
+            if (!process.HasExited)
+            {
+                process.Kill();
+                process.WaitForExit(10000);
+            }
+            process.Dispose();
+        }
+
+        /// <summary>Deletes a fixture's temporary folder; one a process still holds stays.</summary>
+        public static void DeleteFolder(string folder)
+        {
+            try
+            {
+                Directory.Delete(folder, true);
+            }
+            catch (IOException)
+            {
+            }
         }
 
         /// <summary>Copies the folder with its subfolders.</summary>
