@@ -185,10 +185,7 @@ namespace FiscalCore.Core
 		/// </summary>
 		public virtual void LoadBaseCatalog(AuthDataDTO authData)
 		{
-			string baseUrl = fiscalCore.NetworkConfig?.RestUrl?.TrimEnd('/');
-			if (string.IsNullOrEmpty(baseUrl))
-				throw new FiscalCoreException(FiscalErrorEnum.ERR_FM_SETUP, "Не указан адрес сервиса налоговой службы");
-			preferences.Set("baseCatalog", new JArray(LoadReferenceList(baseUrl + "/open/catalog", authData)));
+			preferences.Set("baseCatalog", new JArray(LoadReferenceList(RestBaseUrl() + "/open/catalog", authData)));
 		}
 
 		protected virtual string GetFmNumber()
@@ -843,9 +840,7 @@ namespace FiscalCore.Core
 		/// </summary>
 		protected void UpdateRESTDataInternal(AuthDataDTO authData)
 		{
-			string baseUrl = fiscalCore.NetworkConfig?.RestUrl?.TrimEnd('/');
-			if (string.IsNullOrEmpty(baseUrl))
-				throw new FiscalCoreException(FiscalErrorEnum.ERR_FM_SETUP, "Не указан адрес сервиса налоговой службы");
+			string baseUrl = RestBaseUrl();
 
 			var taxSystems = LoadReferenceList(baseUrl + "/open/tax-systems", authData).Select(j => new TaxSystemDTO(GetCode(j), GetName(j))).ToList();
 			var calcItems = LoadReferenceList(baseUrl + "/open/calc-item-attributes", authData).Select(j => new CalcItemDTO(GetCode(j), GetName(j))).ToList();
@@ -876,6 +871,15 @@ namespace FiscalCore.Core
 				SetTaxRates(TaxType.VAT, vatRates.Select(r => r.Code).ToArray());
 				SetTaxRates(TaxType.ST, stRates.Select(r => r.Code).ToArray());
 			}
+		}
+
+		/// <summary>The tax portal's address: the network config's RestUrl.</summary>
+		private string RestBaseUrl()
+		{
+			string baseUrl = fiscalCore.NetworkConfig?.RestUrl?.TrimEnd('/');
+			if (string.IsNullOrEmpty(baseUrl))
+				throw new FiscalCoreException(FiscalErrorEnum.ERR_FM_SETUP, "Не указан адрес сервиса налоговой службы");
+			return baseUrl;
 		}
 
 		private static int GetCode(JObject item)
