@@ -1,3 +1,5 @@
+using System.Net;
+using System.Text;
 using Commons.Utils;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -93,6 +95,45 @@ namespace IntegrationTests
                 Thread.Sleep(100);
             }
         }
+
+        [Fact]
+        public void Settings_change_while_a_paid_invoice_is_handed_to_RKeeper_returns_and_the_integrations_start()
+        {
+            service.Shift(false);
+            string belvaza = $"ws://127.0.0.1:{service.BelvazaPort}/subscriptions/";
+            // An RKeeper server that holds its answer for this order: the payment thread's finish callback
+            // waits in it. Other orders handed on meanwhile are answered at once.
+            int port = FreePort();
+            using var rkeeperServer = new HttpListener();
+            rkeeperServer.Prefixes.Add($"http://127.0.0.1:{port}/");
+            rkeeperServer.Start();
+            var saveOrder = new TaskCompletionSource<HttpListenerResponse>();
+            Task.Run(() =>
+            {
+                while (true)
+                {
+                    HttpListenerContext context = rkeeperServer.GetContext();
+                    if (new StreamReader(context.Request.InputStream).ReadToEnd().Contains("guid=\"held\""))
+                        saveOrder.SetResult(context.Response);
+                    else
+                        AnswerOk(context.Response);
+                }
+            });
+            service.SetIntegrations(belvaza, $"http://127.0.0.1:{port}/rk7api/v0/xmlinterface.xml");
+            WaitListening(service.RKeeperPort);
+            var (status, qr) = Send(HttpMethod.Get, $"http://127.0.0.1:{service.RKeeperPort}/rkeeper/qr?amount=10&paymentSystem={PAYMENT_SYSTEM}&paymentId=1&paymentReason=1&stationId=1&employeeId=1&orderId=held");
+            Assert.True(status == 200, qr);
+            Assert.True(saveOrder.Task.Wait(TimeSpan.FromSeconds(90)), "the paid invoice was not handed to RKeeper");
+
+            // The module restarts while the callback runs; once answered, the callback uses the module.
+            Task restart = Task.Run(() => service.SetIntegrations(belvaza));
+            Thread.Sleep(1000);
+            AnswerOk(saveOrder.Task.Result);
+            Assert.True(restart.Wait(TimeSpan.FromSeconds(30)), "the restart did not return");
+            service.WaitIntegrations();
+        }
+
+        private static void AnswerOk(HttpListenerResponse response) => response.Close(Encoding.UTF8.GetBytes("<RK7QueryResult Status=\"Ok\"/>"), false);
 
         [Fact]
         public void Duplicate_receipts_are_answered_without_a_second_document()

@@ -104,6 +104,12 @@ namespace IntegrationTests
             Assert.True(FiscalService.StartFN());
 
             SetIntegrations($"ws://127.0.0.1:{BelvazaPort}/subscriptions/");
+            WaitIntegrations();
+        }
+
+        /// <summary>Waits until the integrations' servers listen and Belvaza has subscribed at its cloud.</summary>
+        public void WaitIntegrations()
+        {
             WaitListening(RKeeperPort);
             WaitListening(MoySkladPort);
             for (int i = 0; !Get(BelvazaPort, "control/terminals").HasValues; i++)
@@ -114,16 +120,16 @@ namespace IntegrationTests
         }
 
         /// <summary>
-        /// config/setIntegrationSettings with an RKeeper, a Belvaza (at the given address), a MoySklad and
-        /// a disabled MoySklad integration.
+        /// config/setIntegrationSettings with an RKeeper (at the stand-in unless another server is given), a
+        /// Belvaza (at the given address), a MoySklad and a disabled MoySklad integration.
         /// </summary>
-        public void SetIntegrations(string belvazaUrl) => Ok(BLANK, "config/setIntegrationSettings", new JObject
+        public void SetIntegrations(string belvazaUrl, string rKeeperUrl = null) => Ok(BLANK, "config/setIntegrationSettings", new JObject
         {
             ["fmNumber"] = FmNumber,
             ["integrations"] = new JArray(
                 Integration("rkeeper1", "rkeeper", true, new JObject
                 {
-                    ["httpPort"] = RKeeperPort, ["rKeeperUrl"] = $"http://127.0.0.1:{RKeeperServerPort}/rk7api/v0/xmlinterface.xml",
+                    ["httpPort"] = RKeeperPort, ["rKeeperUrl"] = rKeeperUrl ?? $"http://127.0.0.1:{RKeeperServerPort}/rk7api/v0/xmlinterface.xml",
                     ["username"] = RKEEPER_USER, ["password"] = RKEEPER_PASSWORD,
                 }),
                 Integration(BELVAZA, "belvaza", true, new JObject

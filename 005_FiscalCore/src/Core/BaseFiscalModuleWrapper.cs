@@ -488,31 +488,46 @@ namespace FiscalCore.Core
 			}
 		}
 
+		/// <summary>
+		/// The services are taken out under the lock and disposed after it is released: their
+		/// threads take the same lock in the module's getters, and disposing waits for them. The
+		/// integrations go last, as the payment thread hands finished payments to them.
+		/// </summary>
 		private void StopServices()
 		{
+			IDisposable[] services;
+			IntegrationManager integrations;
 			lock (servicesLock)
 			{
 				servicesStarted = false;
-				DisposeQuietly(receiptQueue);
-				DisposeQuietly(internalReceiptQueue);
-				DisposeQuietly(paymentManager);
-				DisposeQuietly(integrationManager);
+				services = new IDisposable[] { receiptQueue, internalReceiptQueue, paymentManager };
+				integrations = integrationManager;
 				receiptQueue = null;
 				internalReceiptQueue = null;
 				paymentManager = null;
+			}
+			DisposeQuietly(services);
+			lock (servicesLock)
+			{
+				if (!ReferenceEquals(integrationManager, integrations))
+					return;
 				integrationManager = null;
 			}
+			DisposeQuietly(integrations);
 		}
 
-		private void DisposeQuietly(IDisposable disposable)
+		private void DisposeQuietly(params IDisposable[] disposables)
 		{
-			try
+			foreach (IDisposable disposable in disposables)
 			{
-				disposable?.Dispose();
-			}
-			catch (Exception e)
-			{
-				Log(e);
+				try
+				{
+					disposable?.Dispose();
+				}
+				catch (Exception e)
+				{
+					Log(e);
+				}
 			}
 		}
 
@@ -534,9 +549,9 @@ namespace FiscalCore.Core
 		public void SoftRestart()
 		{
 			CheckIsRunning();
+			StopServices();
 			lock (servicesLock)
 			{
-				StopServices();
 				if (!string.IsNullOrEmpty(fiscalMemoryNumber))
 					CreateServices();
 			}
@@ -561,17 +576,16 @@ namespace FiscalCore.Core
 				Log(e);
 			}
 			StopServices();
+			IDisposable[] resources;
 			lock (servicesLock)
 			{
-				DisposeQuietly(reportsDbHandler);
-				DisposeQuietly(users);
-				DisposeQuietly(printer);
-				DisposeQuietly(sqlite);
+				resources = new IDisposable[] { reportsDbHandler, users, printer, sqlite };
 				reportsDbHandler = null;
 				users = null;
 				printer = null;
 				sqlite = null;
 			}
+			DisposeQuietly(resources);
 		}
 
 		public void Dispose()
