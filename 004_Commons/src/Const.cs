@@ -14,7 +14,7 @@ public static class Const
 
     public static class Urls
     {
-        public const string BelvazaUrlProd = "https://api.cloud.example";
-        public const string BelvazaUrlTest = "https://test.api.cloud.example";
+        public const string BelvazaUrlProd = "wss://api.cloud.example/subscriptions/";
+        public const string BelvazaUrlTest = "wss://test.api.cloud.example/subscriptions/";
     }
 }

@@ -201,21 +201,75 @@ namespace ConfigAppTests
             }
         }
 
-        [Fact]
-        public void AddedIntegrationOpensItsEmptyPanelWithoutAnError()
+        /// <summary>Adds an integration of the first type (R-Keeper) in the editor and returns its panel.</summary>
+        private RKeeperControl AddIntegration(IntegrationsEditorDialog dialog, string name)
         {
-            var dialog = app.Show(() => new IntegrationsEditorDialog());
             app.WaitUi(() => App.Member(dialog, "lstIntegrations") is ListBox list && list.DataSource != null, "the module's integrations");
             app.Fire(dialog, "btnAdd_Click", true);
             App.WaitUntil(() => app.OpenForm<AddIntegrationDialog>() != null, "the add dialog", 10);
             var add = app.OpenForm<AddIntegrationDialog>();
-            app.Set(add, "txtName", "Text", "rkeeper-new");
+            app.Set(add, "txtName", "Text", name);
             app.Call(add, "btnOk_Click", null, EventArgs.Empty);
             app.WaitUi(() => ((Panel)App.Member(dialog, "pnlContainer")).Controls.OfType<RKeeperControl>().Any(), "the new integration's panel");
             // The selection's second refresh, queued by the add, has run too.
             app.Ui(() => { });
+            return app.Ui(() => ((Panel)App.Member(dialog, "pnlContainer")).Controls.OfType<RKeeperControl>().Single());
+        }
+
+        [Fact]
+        public void AddedIntegrationOpensItsEmptyPanelWithoutAnError()
+        {
+            var dialog = app.Show(() => new IntegrationsEditorDialog());
+            AddIntegration(dialog, "rkeeper-new");
             Assert.Empty(app.Boxes);
             app.Ui(() => dialog.Close());
+        }
+
+        [Fact]
+        public void RKeeperIntegrationSavedInItsPanelIsStartedByTheService()
+        {
+            int port = FreePort();
+            var dialog = app.Show(() => new IntegrationsEditorDialog());
+            try
+            {
+                var panel = AddIntegration(dialog, "rkeeper-saved");
+                app.Set(dialog, "chkEnabled", "Checked", true);
+                app.Set(panel, "txtDomain", "Text", "http://127.0.0.1:18111/rk7api/v0/xmlinterface.xml");
+                app.Set(panel, "txtPort", "Text", port.ToString());
+                app.Set(panel, "txtUsername", "Text", "admin");
+                app.Set(panel, "txtPassword", "Text", "pw");
+                app.Fire(dialog, "btnSet_Click", true);
+                WaitListening(port);
+                Assert.Empty(app.Boxes);
+            }
+            finally
+            {
+                app.Ui(() => dialog.Close());
+                app.Ok("config/setIntegrationSettings", app.Fm(new JObject { ["integrations"] = new JArray() }));
+            }
+        }
+
+        [Fact]
+        public void IntegrationPanelsWriteTheKeysTheServiceReadsAndReadThemBack()
+        {
+            var configs = new (Func<BaseIntegrationControl>, string)[]
+            {
+                (() => new RKeeperControl(), "{rKeeperUrl:'http://127.0.0.1:18111/rk7api/v0/xmlinterface.xml',httpPort:18131,username:'admin',password:'pw'}"),
+                (() => new BelvazaControl(), "{clientIds:[{clientId:'client-1',terminalId:7}],client_secret:'s',bartender_id:'b',integrationUrl:'ws://127.0.0.1:18112/subscriptions/'}"),
+                (() => new MoySkladControl(), "{app_id:'a',access_token:'t',secret_key:'k',activation_token:'at',login:'l',password:'p'," +
+                    "doc_custom_entity_mapping:'d',balance_custom_entity_mapping:'b',storeId:'store-1',st:2,httpPort:18132}"),
+            };
+            foreach (var (create, text) in configs)
+            {
+                var config = JObject.Parse(text);
+                var written = app.Ui(() =>
+                {
+                    var panel = create();
+                    panel.SetConfig(config).Wait();
+                    return panel.GetConfig();
+                });
+                Assert.True(JToken.DeepEquals(config, written), written.ToString());
+            }
         }
 
         [Fact]

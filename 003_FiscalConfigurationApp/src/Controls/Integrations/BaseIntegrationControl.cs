@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json;
@@ -34,6 +35,18 @@ public class BaseIntegrationControl : UserControl
     public virtual JObject GetConfig()
     {
         throw new NotImplementedException();
+    }
+
+    /// <summary>
+    /// A box's text as the number the service reads; text that is no number is written as it is.
+    /// </summary>
+    protected static JToken Number(string text)
+    {
+        if (long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out long whole))
+            return whole;
+        if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal number))
+            return number;
+        return text;
     }
 
     public static async Task<BaseIntegrationControl> GetControl(string platform, string type, JObject config)

@@ -25,6 +25,8 @@ partial class BelvazaControl
         this.cbTest = new TwoStateToggle();
         this.label5 = new System.Windows.Forms.Label();
         this.txtDomain = new System.Windows.Forms.TextBox();
+        this.label6 = new System.Windows.Forms.Label();
+        this.txtTerminalId = new System.Windows.Forms.TextBox();
         this.SuspendLayout();
         // 
         // label1
@@ -110,6 +112,22 @@ partial class BelvazaControl
         this.txtDomain.Size = new System.Drawing.Size(300, 23);
         this.txtDomain.TabIndex = 4;
         // 
+        // label6
+        // 
+        this.label6.AutoSize = true;
+        this.label6.Location = new System.Drawing.Point(85, 162);
+        this.label6.Name = "label6";
+        this.label6.Size = new System.Drawing.Size(83, 15);
+        this.label6.TabIndex = 105;
+        this.label6.Text = "ID терминала";
+        // 
+        // txtTerminalId
+        // 
+        this.txtTerminalId.Location = new System.Drawing.Point(172, 159);
+        this.txtTerminalId.Name = "txtTerminalId";
+        this.txtTerminalId.Size = new System.Drawing.Size(190, 23);
+        this.txtTerminalId.TabIndex = 5;
+        // 
         // BelvazaControl
         // 
         this.AutoScaleDimensions = new System.Drawing.SizeF(7F, 15F);
@@ -124,8 +142,10 @@ partial class BelvazaControl
         this.Controls.Add(this.cbTest);
         this.Controls.Add(this.label5);
         this.Controls.Add(this.txtDomain);
+        this.Controls.Add(this.label6);
+        this.Controls.Add(this.txtTerminalId);
         this.Name = "BelvazaControl";
-        this.Size = new System.Drawing.Size(490, 175);
+        this.Size = new System.Drawing.Size(490, 204);
         this.ResumeLayout(false);
         this.PerformLayout();
     }
@@ -172,4 +192,6 @@ partial class BelvazaControl
     private TwoStateToggle cbTest;
     private System.Windows.Forms.Label label5;
     private System.Windows.Forms.TextBox txtDomain;
+    private System.Windows.Forms.Label label6;
+    private System.Windows.Forms.TextBox txtTerminalId;
 }

@@ -25,11 +25,14 @@ public partial class BelvazaControl : BaseIntegrationControl
 
     public override async Task SetConfig(JObject config)
     {
-        txtClientId.Text = Helper.getString(config, "client_id");
+        // The service takes a list of clients; the panel shows the first.
+        var client = (JObject)config.getArray("clientIds")[0];
+        txtClientId.Text = Helper.getString(client, "clientId");
+        txtTerminalId.Text = Helper.getString(client, "terminalId");
         txtClientSecret.Text = Helper.getString(config, "client_secret");
         txtBartender.Text = Helper.getString(config, "bartender_id");
 
-        txtDomain.Text = Helper.getString(config, "domain");
+        txtDomain.Text = Helper.getString(config, "integrationUrl");
 
         // The test flag is derived from the stored domain, so any domain other than the exact test
         // URL shows as production.
@@ -42,10 +45,10 @@ public partial class BelvazaControl : BaseIntegrationControl
         // the integration as changed.
         var res = new JObject
         {
-            { "client_id", txtClientId.Text.Trim() },
+            { "clientIds", new JArray(new JObject { { "clientId", txtClientId.Text.Trim() }, { "terminalId", Number(txtTerminalId.Text.Trim()) } }) },
             { "client_secret", txtClientSecret.Text.Trim() },
             { "bartender_id", txtBartender.Text.Trim() },
-            { "domain", txtDomain.Text.Trim() },
+            { "integrationUrl", txtDomain.Text.Trim() },
         };
 
         return res;

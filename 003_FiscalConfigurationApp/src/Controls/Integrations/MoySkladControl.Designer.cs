@@ -31,6 +31,12 @@ partial class MoySkladControl
         this.txtCustomEntityDocMapping = new System.Windows.Forms.TextBox();
         this.label8 = new System.Windows.Forms.Label();
         this.txtCustomEntityBalanceMapping = new System.Windows.Forms.TextBox();
+        this.label9 = new System.Windows.Forms.Label();
+        this.txtStoreId = new System.Windows.Forms.TextBox();
+        this.label10 = new System.Windows.Forms.Label();
+        this.txtSalesTax = new System.Windows.Forms.TextBox();
+        this.label11 = new System.Windows.Forms.Label();
+        this.txtPort = new System.Windows.Forms.TextBox();
         this.SuspendLayout();
         // 
         // label1
@@ -162,6 +168,54 @@ partial class MoySkladControl
         this.txtCustomEntityBalanceMapping.Size = new System.Drawing.Size(300, 23);
         this.txtCustomEntityBalanceMapping.TabIndex = 7;
         // 
+        // label9
+        // 
+        this.label9.AutoSize = true;
+        this.label9.Location = new System.Drawing.Point(60, 249);
+        this.label9.Name = "label9";
+        this.label9.Size = new System.Drawing.Size(108, 15);
+        this.label9.TabIndex = 108;
+        this.label9.Text = "ID точки продаж";
+        // 
+        // txtStoreId
+        // 
+        this.txtStoreId.Location = new System.Drawing.Point(172, 246);
+        this.txtStoreId.Name = "txtStoreId";
+        this.txtStoreId.Size = new System.Drawing.Size(300, 23);
+        this.txtStoreId.TabIndex = 8;
+        // 
+        // label10
+        // 
+        this.label10.AutoSize = true;
+        this.label10.Location = new System.Drawing.Point(95, 278);
+        this.label10.Name = "label10";
+        this.label10.Size = new System.Drawing.Size(73, 15);
+        this.label10.TabIndex = 109;
+        this.label10.Text = "Ставка НсП";
+        // 
+        // txtSalesTax
+        // 
+        this.txtSalesTax.Location = new System.Drawing.Point(172, 275);
+        this.txtSalesTax.Name = "txtSalesTax";
+        this.txtSalesTax.Size = new System.Drawing.Size(190, 23);
+        this.txtSalesTax.TabIndex = 9;
+        // 
+        // label11
+        // 
+        this.label11.AutoSize = true;
+        this.label11.Location = new System.Drawing.Point(137, 307);
+        this.label11.Name = "label11";
+        this.label11.Size = new System.Drawing.Size(31, 15);
+        this.label11.TabIndex = 110;
+        this.label11.Text = "Порт";
+        // 
+        // txtPort
+        // 
+        this.txtPort.Location = new System.Drawing.Point(172, 304);
+        this.txtPort.Name = "txtPort";
+        this.txtPort.Size = new System.Drawing.Size(190, 23);
+        this.txtPort.TabIndex = 10;
+        // 
         // MoySkladControl
         // 
         this.AutoScaleDimensions = new System.Drawing.SizeF(7F, 15F);
@@ -182,8 +236,15 @@ partial class MoySkladControl
         this.Controls.Add(this.txtCustomEntityDocMapping);
         this.Controls.Add(this.label8);
         this.Controls.Add(this.txtCustomEntityBalanceMapping);
+        this.Controls.Add(this.label9);
+        this.Controls.Add(this.txtStoreId);
+        this.Controls.Add(this.label10);
+        this.Controls.Add(this.txtSalesTax);
+        this.Controls.Add(this.label11);
+        this.Controls.Add(this.txtPort);
+        this.AutoScroll = true;
         this.Name = "MoySkladControl";
-        this.Size = new System.Drawing.Size(490, 262);
+        this.Size = new System.Drawing.Size(490, 349);
         this.ResumeLayout(false);
         this.PerformLayout();
     }
@@ -204,4 +265,10 @@ partial class MoySkladControl
     private System.Windows.Forms.TextBox txtCustomEntityDocMapping;
     private System.Windows.Forms.Label label8;
     private System.Windows.Forms.TextBox txtCustomEntityBalanceMapping;
+    private System.Windows.Forms.Label label9;
+    private System.Windows.Forms.TextBox txtStoreId;
+    private System.Windows.Forms.Label label10;
+    private System.Windows.Forms.TextBox txtSalesTax;
+    private System.Windows.Forms.Label label11;
+    private System.Windows.Forms.TextBox txtPort;
 }

@@ -24,6 +24,9 @@ public partial class MoySkladControl : BaseIntegrationControl
         txtBalancesLoginPassword.Text = Helper.getString(config, "password");
         txtCustomEntityDocMapping.Text = Helper.getString(config, "doc_custom_entity_mapping");
         txtCustomEntityBalanceMapping.Text = Helper.getString(config, "balance_custom_entity_mapping");
+        txtStoreId.Text = Helper.getString(config, "storeId");
+        txtSalesTax.Text = Helper.getString(config, "st");
+        txtPort.Text = Helper.getString(config, "httpPort");
     }
 
     /// <summary>
@@ -42,6 +45,9 @@ public partial class MoySkladControl : BaseIntegrationControl
             { "password", txtBalancesLoginPassword.Text },
             { "doc_custom_entity_mapping", txtCustomEntityDocMapping.Text },
             { "balance_custom_entity_mapping", txtCustomEntityBalanceMapping.Text },
+            { "storeId", txtStoreId.Text },
+            { "st", Number(txtSalesTax.Text) },
+            { "httpPort", Number(txtPort.Text) },
         };
 
         return res;

@@ -19,6 +19,10 @@ partial class RKeeperControl
         this.txtDomain = new System.Windows.Forms.TextBox();
         this.label2 = new System.Windows.Forms.Label();
         this.txtPort = new System.Windows.Forms.TextBox();
+        this.label3 = new System.Windows.Forms.Label();
+        this.txtUsername = new System.Windows.Forms.TextBox();
+        this.label4 = new System.Windows.Forms.Label();
+        this.txtPassword = new System.Windows.Forms.TextBox();
         this.SuspendLayout();
         // 
         // label1
@@ -53,6 +57,39 @@ partial class RKeeperControl
         this.txtPort.Size = new System.Drawing.Size(190, 23);
         this.txtPort.TabIndex = 1;
         // 
+        // label3
+        // 
+        this.label3.AutoSize = true;
+        this.label3.Location = new System.Drawing.Point(78, 75);
+        this.label3.Name = "label3";
+        this.label3.Size = new System.Drawing.Size(90, 15);
+        this.label3.TabIndex = 102;
+        this.label3.Text = "Пользователь";
+        // 
+        // txtUsername
+        // 
+        this.txtUsername.Location = new System.Drawing.Point(172, 72);
+        this.txtUsername.Name = "txtUsername";
+        this.txtUsername.Size = new System.Drawing.Size(190, 23);
+        this.txtUsername.TabIndex = 2;
+        // 
+        // label4
+        // 
+        this.label4.AutoSize = true;
+        this.label4.Location = new System.Drawing.Point(121, 104);
+        this.label4.Name = "label4";
+        this.label4.Size = new System.Drawing.Size(47, 15);
+        this.label4.TabIndex = 103;
+        this.label4.Text = "Пароль";
+        // 
+        // txtPassword
+        // 
+        this.txtPassword.Location = new System.Drawing.Point(172, 101);
+        this.txtPassword.Name = "txtPassword";
+        this.txtPassword.PasswordChar = '*';
+        this.txtPassword.Size = new System.Drawing.Size(190, 23);
+        this.txtPassword.TabIndex = 3;
+        // 
         // RKeeperControl
         // 
         this.AutoScaleDimensions = new System.Drawing.SizeF(7F, 15F);
@@ -61,8 +98,12 @@ partial class RKeeperControl
         this.Controls.Add(this.txtDomain);
         this.Controls.Add(this.label2);
         this.Controls.Add(this.txtPort);
+        this.Controls.Add(this.label3);
+        this.Controls.Add(this.txtUsername);
+        this.Controls.Add(this.label4);
+        this.Controls.Add(this.txtPassword);
         this.Name = "RKeeperControl";
-        this.Size = new System.Drawing.Size(490, 88);
+        this.Size = new System.Drawing.Size(490, 146);
         this.ResumeLayout(false);
         this.PerformLayout();
     }
@@ -71,4 +112,8 @@ partial class RKeeperControl
     private System.Windows.Forms.TextBox txtDomain;
     private System.Windows.Forms.Label label2;
     private System.Windows.Forms.TextBox txtPort;
+    private System.Windows.Forms.Label label3;
+    private System.Windows.Forms.TextBox txtUsername;
+    private System.Windows.Forms.Label label4;
+    private System.Windows.Forms.TextBox txtPassword;
 }

@@ -14,9 +14,10 @@ public partial class RKeeperControl : BaseIntegrationControl
 
     public override async Task SetConfig(JObject config)
     {
-        txtDomain.Text = Helper.getString(config, "domain");
-        // Port is kept as text; no number check is made before saving.
-        txtPort.Text = Helper.getString(config, "port");
+        txtDomain.Text = Helper.getString(config, "rKeeperUrl");
+        txtPort.Text = Helper.getString(config, "httpPort");
+        txtUsername.Text = Helper.getString(config, "username");
+        txtPassword.Text = Helper.getString(config, "password");
     }
 
     public override JObject GetConfig()
@@ -24,8 +25,10 @@ public partial class RKeeperControl : BaseIntegrationControl
         // Unlike BelvazaControl, values are saved untrimmed.
         var res = new JObject
         {
-            { "domain", txtDomain.Text },
-            { "port", txtPort.Text }
+            { "rKeeperUrl", txtDomain.Text },
+            { "httpPort", Number(txtPort.Text) },
+            { "username", txtUsername.Text },
+            { "password", txtPassword.Text },
         };
 
         return res;
