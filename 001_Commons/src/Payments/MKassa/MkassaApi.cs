@@ -86,15 +86,9 @@ namespace Commons.Payments.MKassa
                 }
                 else
                 {
-                    if (request == null)
-                    {
-                        // Requests that are not logged are still written to the console.
-                        Console.WriteLine(command);
-                    }
-                    else
-                    {
-                        Console.WriteLine(command + ": " + ToLog(request));
-                    }
+                    // Requests that are not logged are still written to the console, without
+                    // their body, which for login and refresh holds the password or token.
+                    Console.WriteLine(command);
                 }
 
                 using HttpRequestMessage message = request == null
