@@ -292,7 +292,7 @@ namespace Commons.Payments.ODengi
                         }
                     }
 
-                    if (totalAmount >= invoice.AmountInt)
+                    if (totalAmount > 0 && totalAmount >= invoice.AmountInt)
                     {
                         status = "APPROVED";
                     }
