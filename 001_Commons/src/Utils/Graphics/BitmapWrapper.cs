@@ -113,9 +113,9 @@ namespace Commons.Utils.Graphics
                     Span<Rgba32> pixelSpan = accessor.GetRowSpan(yy);
                     for (int x = 0; x < rectangle.Width; x++)
                     {
-                        // The index uses the absolute row yy, not yy minus Top, so the array must
-                        // hold rows from 0 up to Top + Height.
-                        pixelSpan[x] = (Rgba32)pixels[x + (yy * rectangle.Width)].Color;
+                        // The index uses the row relative to Top, so the array holds Width times
+                        // Height pixels.
+                        pixelSpan[x] = (Rgba32)pixels[x + ((yy - rectangle.Top) * rectangle.Width)].Color;
                     }
                 }
             });
