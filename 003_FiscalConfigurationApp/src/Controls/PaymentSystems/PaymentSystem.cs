@@ -17,10 +17,14 @@ namespace FiscalConfigurationApp.Controls.PaymentSystems
         {
             this.source = source;
 
-            // Default the flag in the source before the snapshot is taken, so that the snapshot
-            // and ToJson agree on this key and IsChanged is false right after loading.
+            // Default these keys in the source before the snapshot is taken, so that the snapshot
+            // and ToJson agree on them and IsChanged is false right after loading.
             if (!source.ContainsKey("refundsDisabled"))
                 source["refundsDisabled"] = false;
+            if (!source.ContainsKey("title"))
+                source["title"] = Helper.getString(source, "id");
+            if (!source.ContainsKey("useIconInQr"))
+                source["useIconInQr"] = false;
 
             this.originalObject = (JObject) source.DeepClone();
             this.Id = Helper.getString(source, "id");
