@@ -45,7 +45,7 @@ public class ShtrikhMPrinterControl : UserControl, IPrinterControl
         // SetOptions has to run first so that the saved port name is already in the list and can
         // be selected.
         cmbPortName.SelectedItem = config.GetValue("portName").ToString();
-        cmbBaudRate.SelectedItem = config.GetValue("baudRate").ToString();
+        cmbBaudRate.Text = config.GetValue("baudRate").ToString();
         // The width is shown with an "мм" suffix, which GetConfig strips again, so 80 becomes
         // "80мм".
         cmbPaperWidth.Text = config.GetValue("paperWidthMm").ToString() + "мм";
