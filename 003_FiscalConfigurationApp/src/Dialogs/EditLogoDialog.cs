@@ -60,7 +60,8 @@ namespace FiscalConfigurationApp.Dialogs
         {
             var bytes = Convert.FromBase64String(data);
             using (var stream = new MemoryStream(bytes))
-                return (Bitmap)Image.FromStream(stream);
+            using (var img = Image.FromStream(stream))
+                return new Bitmap(img);
         }
 
         private string SaveBitmap(Bitmap bitmap)
