@@ -60,6 +60,8 @@ namespace FiscalConfigurationApp.Dialogs
                 JArray data = response.getArray("integrations");
 
 
+                // Clearing the list raises selection changes for items that are being replaced.
+                ignoreNextChange = true;
                 integrations.Clear();
                 // Elements of the array that are not objects are skipped.
                 data.OfType<JObject>().Select(t => new Integration(t)).ToList().ForEach(t => integrations.Add(t));
