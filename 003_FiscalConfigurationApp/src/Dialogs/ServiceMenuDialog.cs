@@ -46,7 +46,7 @@ namespace FiscalConfigurationApp.Dialogs
                 if (regData != null)
                 {
                     this.BeginInvoke(this.Close);
-                    new _regions.KG.ForcedCloseFNDialog(regData).ShowDialog(this);
+                    new _regions.KG.ForcedCloseFNDialog(regData).ShowDialog(MainForm.Instance);
                 }
             }
         }
