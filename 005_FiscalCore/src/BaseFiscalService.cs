@@ -464,6 +464,7 @@ namespace FiscalCore.Web
             this.fileName = fileName;
             var p = Helper.parseJson(File.ReadAllText(fileName));
             id = Helper.getString(p, "id");
+            fileId = Helper.FilterPath(id);
             contextId = Helper.getString(p, "contextId");
             data = Helper.getString(p, "data");
             isError = p.ContainsKey("isError") && Helper.getBool(p, "isError");
