@@ -134,8 +134,11 @@ namespace FiscalCore.Core.Bills
 								{
 									// Deleting the file and dequeuing both happen under the lock,
 									// so Length and AddToQueue never see a half-removed item.
-									receipt.Delete();
-									queue.Dequeue();
+									if (queue.Count > 0 && ReferenceEquals(queue.Peek(), receipt))
+									{
+										receipt.Delete();
+										queue.Dequeue();
+									}
 									this.currentErrorMessage = null;
 									cE = 0L;
 								}
