@@ -815,14 +815,17 @@ namespace FiscalCore.Core.Bills
                 // of them changed.
                 fiscalModule.SQLite.ExecuteInTransactionScope(() =>
                 {
+                    var remainingChange = Change;
                     foreach (var payItem in payItems)
                     {
                         var payTotal = payItem.Total;
                         if (payItem.PayType == (int)PayType.CASH)
                         {
-                            // The whole change is taken from each cash item before it is added to
-                            // its section counter.
-                            payTotal = payTotal - Change;
+                            // The change is taken from the cash items in order until it is used up,
+                            // before each is added to its section counter.
+                            var taken = BigInteger.Min(remainingChange, payTotal);
+                            payTotal = payTotal - taken;
+                            remainingChange = remainingChange - taken;
                         }
                         if (recType == (int)DocRecTypes.RET_RECEIPT || recType == (int)DocRecTypes.RET_EXRECEIPT)
                         {
