@@ -78,7 +78,16 @@ namespace FiscalCore.Core.Counters
 			return resultCounters;
 		}
 
-		public SectionCounter[] Counters => GetCounters().OrderBy(t => t.Key).Select(t => t.Value).ToArray();
+		public SectionCounter[] Counters
+		{
+			get
+			{
+				lock (dataLock)
+				{
+					return GetCounters().OrderBy(t => t.Key).Select(t => t.Value).ToArray();
+				}
+			}
+		}
 
 		private IDictionary<int, SectionCounter> GetCounters()
 		{
