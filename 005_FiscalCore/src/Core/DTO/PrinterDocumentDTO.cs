@@ -17,7 +17,7 @@ namespace FiscalCore.Core.DTO
     {
         public PrinterDocumentDTO(int fontSize, String text)
         {
-            this.FontSize = 0;
+            this.FontSize = fontSize;
             this.Text = text;
 
             jObject = new JObject()
