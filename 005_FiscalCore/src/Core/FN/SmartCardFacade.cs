@@ -567,6 +567,9 @@ public class SmartCardFacade : IDisposable
     {
         lock (initLock)
         {
+            if (usageCounter <= 0)
+                return;
+
             usageCounter--;
 
             if (usageCounter > 0)
