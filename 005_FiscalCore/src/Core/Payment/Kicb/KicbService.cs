@@ -123,7 +123,7 @@ namespace FiscalCore.Core.Payment.Kicb
                 while (!isDisposed)
                 {
                     data = new JObject() { ["cmnd"] = "STATUS", ["id"] = id };
-                    response = ExecuteRequest(data, true);
+                    response = ExecuteRequest(data, false);
                     if (response != null) break;
                     CheckAbort();
                 }
@@ -131,7 +131,11 @@ namespace FiscalCore.Core.Payment.Kicb
                 // later failure calls CancelLastPayment before rethrowing.
                 decimal receiptAmount = parseDecimal(getString(response, "amount"));
                 if (amount != receiptAmount)
+                {
+                    // The charge is recorded, so the reversal below cancels what the terminal took.
+                    invoice.AddTransaction(getString(response, "rrn"), Type, Id, fiscalModule.FiscalCore.NowUnsafe, receiptAmount);
                     throw new FiscalCoreException(FiscalErrorEnum.OTHER, $"Ответ {Title}: сумма платежа не совпадает {amount}/{receiptAmount}");
+                }
 
                 invoice.AddTransaction(getString(response, "rrn"), Type, Id, fiscalModule.FiscalCore.NowUnsafe,
                     BuildReceipt(response));
@@ -140,6 +144,7 @@ namespace FiscalCore.Core.Payment.Kicb
             }
             catch (Exception)
             {
+                SetLastInvoice(invoice);
                 CancelLastPayment();
                 throw;
             }
