@@ -17,7 +17,7 @@ namespace FiscalCore.Core.Payment.PayMob_Web
 {
     /// <summary>
     /// Every command is a GET with its arguments in the query string. Payments and refunds then
-    /// poll "status" until it leaves WAIT. The terminal's processId is cached per invoice or
+    /// poll "status" while it is WAIT or 000. The terminal's processId is cached per invoice or
     /// refund, so a retry after a crash or restart resumes the same operation instead of starting a
     /// second one.
     /// </summary>
@@ -175,8 +175,8 @@ namespace FiscalCore.Core.Payment.PayMob_Web
 
         /// <summary>
         /// Resumes a cached operation for this invoice when its status is WAIT with a real
-        /// response, or 000. Otherwise it starts a new payment, then polls until the status leaves
-        /// WAIT or the service is disposed.
+        /// response, or 000. Otherwise it starts a new payment, then polls while the status is
+        /// WAIT or 000, until the service is disposed.
         /// </summary>
         protected override bool ExecutePaymentInternal(Invoice invoice)
         {
@@ -236,7 +236,7 @@ namespace FiscalCore.Core.Payment.PayMob_Web
 
                 // Each GetStatus call sleeps 500 ms first, so the terminal is polled at most twice
                 // a second.
-                while (!isDisposed && status.Equals("WAIT"))
+                while (!isDisposed && (status.Equals("WAIT") || status.Equals("000")))
                 {
                     status = GetStatus(transactionId, printPaymentReceipts, out response);
                     CheckAbort();
@@ -253,9 +253,9 @@ namespace FiscalCore.Core.Payment.PayMob_Web
                         lTransaction.TransactionDate, GetReceipt(response)).TransactionData = lTransaction.ToJson();
                     return true;
                 }
-                // WAIT survives the loop only when disposing. The cache is then kept, so the next
-                // attempt resumes the operation.
-                if (!status.Equals("WAIT"))
+                // WAIT or 000 survives the loop only when disposing. The cache is then kept, so the
+                // next attempt resumes the operation.
+                if (!status.Equals("WAIT") && !status.Equals("000"))
                 {
                     SetCaсhedTransactionId(cacheId, null);
                 }
@@ -436,7 +436,7 @@ namespace FiscalCore.Core.Payment.PayMob_Web
             {
                 // Only the polling is covered by this catch. If the initial request fails,
                 // canceloperation is not sent.
-                while (!isDisposed && status.Equals("WAIT"))
+                while (!isDisposed && (status.Equals("WAIT") || status.Equals("000")))
                 {
                     status = GetStatus(transactionId, printRefundReceipts, out response);
                     CheckAbort();
@@ -458,7 +458,7 @@ namespace FiscalCore.Core.Payment.PayMob_Web
             }
             else
             {
-                if (!status.Equals("WAIT"))
+                if (!status.Equals("WAIT") && !status.Equals("000"))
                 {
                     SetCaсhedTransactionId(refundId, null);
                 }
