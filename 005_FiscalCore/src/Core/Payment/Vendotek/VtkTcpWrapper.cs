@@ -121,9 +121,9 @@ namespace FiscalCore.Core.Payment.Vendotek {
         }
 
         /// <summary>
-        /// Frame layout: 2-byte big-endian body length, 2-byte big-endian protocol marker, then the
-        /// TLV body. Returns null while 3 or fewer bytes are waiting, so the caller just polls
-        /// again.
+        /// Frame layout: 2-byte big-endian length of the marker plus the body, 2-byte big-endian
+        /// protocol marker, then the TLV body. Returns null while 3 or fewer bytes are waiting, so
+        /// the caller just polls again.
         /// </summary>
         public static GenericResponse Read(TcpClient client, VtkPacket request) {
             if (client.Available <= 3) return null;
@@ -131,8 +131,13 @@ namespace FiscalCore.Core.Payment.Vendotek {
             client.Client.Receive(buff);
             ushort length = BitConverter.ToUInt16(FromBE(buff.subArray(0, 2)), 0);
             ushort prot = BitConverter.ToUInt16(FromBE(buff.subArray(2, 2)), 0);
-            buff = new byte[length];
-            client.Client.Receive(buff);
+            buff = new byte[length - 2];
+            int got = 0;
+            while (got < buff.Length) {
+                int n = client.Client.Receive(buff, got, buff.Length - got, SocketFlags.None);
+                if (n == 0) throw new Exception("Connection closed in POS communication");
+                got += n;
+            }
             // Incoming frames must carry 0x97FB and outgoing ones carry 0x96FB. A mismatch throws,
             // and the network thread then drops the connection and reconnects.
             if (prot != 0x97FB) throw new Exception("Proto error in POS communication");
@@ -297,7 +302,7 @@ namespace FiscalCore.Core.Payment.Vendotek {
                     }
                     client.Dispose();
                     Wait(5000);
-                    client = new TcpClient();
+                    client = new TcpClient { SendTimeout = 5000, ReceiveTimeout = 10000 };
                 }
             }
             Abort();
@@ -385,6 +390,8 @@ namespace FiscalCore.Core.Payment.Vendotek {
                 while (currentException == null && currentResponse == null) {
                     Wait(100);
                     if (tickCountOnEntry < Environment.TickCount64 - timeout * 1000) {
+                        // Only a payment is aborted; a FIN comes after the receipt is fiscalised.
+                        if (request is VtkPacket.Pay) Abort();
                         throw new Exception("Таймаут операции");
                     }
                     lock (networkLock) {
