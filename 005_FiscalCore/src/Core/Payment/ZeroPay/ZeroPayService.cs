@@ -53,9 +53,11 @@ namespace FiscalCore.Core.Payment.ZeroPay
                 // Tokens are obtained before the request is built so the Authorization header
                 // below gets a value. Login and refresh calls pass doNotAuth, which keeps them
                 // from recursing into this block.
+                var freshAuth = false;
                 if (!doNotAuth)
                     if (string.IsNullOrEmpty(accessToken))
                     {
+                        freshAuth = true;
                         // With a refresh token still held, a refresh is tried first. RefreshToken
                         // itself falls back to a full login.
                         if(string.IsNullOrEmpty(refreshToken))
@@ -66,7 +68,7 @@ namespace FiscalCore.Core.Payment.ZeroPay
                 var uri = new Uri(apiUrl, command);
                 // Status polling passes log: false, which keeps the log from filling with one line
                 // per poll.
-                if(log) Log(request != null ? $"{uri}: {request.ToString(Formatting.None)}" : $"{uri}");
+                if(log) Log(request != null ? $"{uri}: {ToLog(request)}" : $"{uri}");
                 using var httpRequest = new HttpRequestMessage(request == null ? HttpMethod.Get : HttpMethod.Post, uri);
                 if(!doNotAuth)
                     httpRequest.Headers.Add(@"Authorization", @"Bearer " + accessToken);
@@ -81,9 +83,9 @@ namespace FiscalCore.Core.Payment.ZeroPay
                     case System.Net.HttpStatusCode.OK:
                         return res;
                     case System.Net.HttpStatusCode.Unauthorized:
-                        // A 401 on login or refresh is final. Retrying would only repeat the same
-                        // credentials.
-                        if (doNotAuth) throw new Exception(@"ошибка авторизации");
+                        // A 401 on login or refresh, or with tokens fetched in this call, is final.
+                        // Retrying would only repeat the same credentials.
+                        if (doNotAuth || freshAuth) throw new Exception(@"ошибка авторизации");
                         // Only the access token is cleared, so the retry goes through RefreshToken
                         // before a new login.
                         accessToken = null;// forcing new login
