@@ -147,7 +147,7 @@ namespace FiscalCore.Core.Printer
                 }
                 for (int j = 0; j < text.Length; j++)
                 {
-                    AppendBuffer(buffer, text[j], lines, MaxChars);
+                    AppendBuffer(buffer, text[j], lines, lWidth);
                 }
                 empty = false;
             }
