@@ -477,6 +477,7 @@ namespace FiscalCore.Core.Printer.Hardware.ShtrikhM
 
             // Number of lines loaded since the last flush.
             int rest = lines.Length % maxEBufferLines;
+            if (rest == 0 && lines.Length > 0) rest = maxEBufferLines;
 
             if (rest > 0)
             {
@@ -972,6 +973,7 @@ namespace FiscalCore.Core.Printer.Hardware.ShtrikhM
             {
                 OpenPort(true);
                 WriteCommand(0x28, new byte[] { 0 }, false, false, true, true); // Открыть денежный ящик
+                ClosePort();
             }
             catch (Exception)
             {
