@@ -1,7 +1,7 @@
 // Stand-in for ESC_POS_USB_NET (not served): ESC_POS_USB_NET.Printer.Printer as
 // 005_FiscalCore/src/Core/Printer/Hardware/Windows/GenericWindowsPrinter.cs uses it. Commands are
 // collected as ESC/POS bytes and PrintDocument sends them as one RAW job to the named Windows
-// printer queue through winspool.drv; OpenDrawer sends its pulse at once.
+// printer queue through winspool.drv.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -88,10 +88,10 @@ namespace ESC_POS_USB_NET.Printer
             RawPrinter.Send(printerName, buffer.ToArray());
         }
 
-        /// <summary>Sends ESC p 0 t1 t2 (pin 2, 120 ms on, 240 ms off) at once.</summary>
+        /// <summary>Collects ESC p 0 t1 t2 (pin 2, 120 ms on, 240 ms off); PrintDocument sends it.</summary>
         public void OpenDrawer()
         {
-            RawPrinter.Send(printerName, new byte[] { ESC, (byte)'p', 0, 60, 120 });
+            buffer.AddRange(new byte[] { ESC, (byte)'p', 0, 60, 120 });
         }
     }
 

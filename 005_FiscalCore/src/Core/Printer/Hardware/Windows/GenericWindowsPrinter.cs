@@ -193,6 +193,13 @@ namespace FiscalCore.Core.Printer.Hardware.Windows
 					{
 						return;
 					}
+					if (currentImage == null)
+					{
+						// EndPrint came with no page held, so the job is cancelled.
+						e.Cancel = true;
+						pagePrintedEvent.Set();
+						return;
+					}
 					e.PageSettings.PaperSize = new System.Drawing.Printing.PaperSize("Custom", printDocument.DefaultPageSettings.PaperSize.Width, currentImage.Height);
 				};
 
@@ -262,6 +269,7 @@ namespace FiscalCore.Core.Printer.Hardware.Windows
 					catch (Exception ex)
 					{
 						lastException = new FiscalCoreException(FiscalErrorEnum.PRINTING_ERROR, ex.Message) { Tag = logTag };
+						pagePrintedEvent.Set();
 					}
 				});
 			}
@@ -322,7 +330,7 @@ namespace FiscalCore.Core.Printer.Hardware.Windows
 					// Set before releasing the last page so PrintPage reports no more pages and
 					// Print returns.
 					isEnding = true;
-					if (currentImage != null && lastException == null)
+					if (lastException == null)
 					{
 						nextPageEvent.Set();
 						pagePrintedEvent.WaitOne();
@@ -330,11 +338,10 @@ namespace FiscalCore.Core.Printer.Hardware.Windows
 
 					if (lastException != null)
 						throw lastException;
-
-					printDocument.Dispose();
 				}
 				finally
 				{
+					printDocument.Dispose();
 					// Reset so the next receipt can print several pages.
 					isEnding = false;
 				}
@@ -358,6 +365,7 @@ namespace FiscalCore.Core.Printer.Hardware.Windows
 		{
 			var printer = new ESC_POS_USB_NET.Printer.Printer(printerName, "IBM860");
 			printer.OpenDrawer();
+			printer.PrintDocument();
 		}
 
 		private bool disposed;
