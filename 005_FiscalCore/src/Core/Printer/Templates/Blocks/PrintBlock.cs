@@ -316,7 +316,7 @@ public class PrintBlock
         {
             case PrintBlockType.COMPLEX:
                 // Rebuilds the tab-separated form from the row's children.
-                return string.Join("\t", row.Children.Select(c => c.ToString()));
+                return string.Join("\t", row.Children.Where(c => c != this).Select(c => c.ToString()));
             case PrintBlockType.BITMAP:
                 return "BITMAP";
             case PrintBlockType.LOGO:
