@@ -40,7 +40,7 @@ public class LogicPrintBlock : IDisposable
             data = "<doc>" + data + "</doc>";
         }
 
-        prevElement.Parse(XElement.Parse(data), prevElement);
+        Parse(XElement.Parse(data), prevElement);
     }
 
     public virtual void Parse(XElement element, LogicPrintBlock? prevElement)
