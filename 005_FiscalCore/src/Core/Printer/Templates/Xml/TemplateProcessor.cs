@@ -333,6 +333,7 @@ public static class TemplateProcessor
                         }
 
                         tokens.Add(EvalInternal(data.Substring(i + 1, p2 - i - 1)).ToString());
+                        i = p2;
                         break;
                     }
                 case '&':
