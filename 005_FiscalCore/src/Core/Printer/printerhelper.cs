@@ -128,6 +128,8 @@ namespace FiscalCore.Core.Printer {
                 if (printer.Class == printerClass) {
                     printerConfig = preferences.GetJObject("printerConfig_" + printer.Class);
                     if (printerConfig != null) {
+                        this.printer?.Dispose();
+                        printerRenderer?.Dispose();
                         this.printer = printer.Create(logger, this, printerConfig);
                         // The fiscal memory number is added to the log tag only when the fiscal
                         // module is set up.
@@ -145,6 +147,7 @@ namespace FiscalCore.Core.Printer {
             // Without a data folder or with usePrintQueue off, printQueue stays null and every
             // print is immediate.
             if (preferences.GetBool("usePrintQueue", true) && !string.IsNullOrEmpty(dataFolder)) { //Кладем файлы в data папку т.к. это предсказуемое место в отличии от temp
+                printQueue?.Dispose();
                 printQueue = new PrintQueue(this);
             }
 
