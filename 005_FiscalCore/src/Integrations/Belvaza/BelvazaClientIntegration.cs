@@ -28,6 +28,11 @@ namespace FiscalCore.Integrations.Belvaza
         /// Гарантированная доставка
         /// </summary>
         private readonly object queueLock = new object();
+
+        /// <summary>
+        /// Отправка одного сообщения целиком по сокету
+        /// </summary>
+        private readonly object sendLock = new object();
     
         /// <summary>
         /// Идентификаторы клиентов и терминалов
@@ -419,10 +424,13 @@ namespace FiscalCore.Integrations.Belvaza
             var bytes = Encoding.UTF8.GetBytes(data.ToString(Newtonsoft.Json.Formatting.None));
             // Sends in frames of 1024 bytes and marks only the last one as end of message. For
             // example, 2500 bytes go out as 1024, 1024 and 452.
-            for (int i = 0; i < bytes.Length; i += 1024)
+            lock (sendLock)
             {
-                var buffer = new ArraySegment<byte>(bytes, i, Math.Min(1024, bytes.Length - i));
-                webSocket.SendAsync(buffer, WebSocketMessageType.Text, (i + buffer.Count) >= bytes.Length, cancellationToken.Token).Wait(cancellationToken.Token);
+                for (int i = 0; i < bytes.Length; i += 1024)
+                {
+                    var buffer = new ArraySegment<byte>(bytes, i, Math.Min(1024, bytes.Length - i));
+                    webSocket.SendAsync(buffer, WebSocketMessageType.Text, (i + buffer.Count) >= bytes.Length, cancellationToken.Token).Wait(cancellationToken.Token);
+                }
             }
         }
         
@@ -436,10 +444,13 @@ namespace FiscalCore.Integrations.Belvaza
                 throw new Exception("WebSocket client is not connected");
             
             var bytes = Encoding.UTF8.GetBytes(data.ToString(Newtonsoft.Json.Formatting.None));
-            for (int i = 0; i < bytes.Length; i += 1024)
+            lock (sendLock)
             {
-                var buffer = new ArraySegment<byte>(bytes, i, Math.Min(1024, bytes.Length - i));
-                webSocket.SendAsync(buffer, WebSocketMessageType.Text, (i + buffer.Count) >= bytes.Length, cancellationToken.Token).Wait(cancellationToken.Token);
+                for (int i = 0; i < bytes.Length; i += 1024)
+                {
+                    var buffer = new ArraySegment<byte>(bytes, i, Math.Min(1024, bytes.Length - i));
+                    webSocket.SendAsync(buffer, WebSocketMessageType.Text, (i + buffer.Count) >= bytes.Length, cancellationToken.Token).Wait(cancellationToken.Token);
+                }
             }
         }
 
