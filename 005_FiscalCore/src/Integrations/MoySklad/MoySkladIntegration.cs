@@ -523,8 +523,8 @@ namespace FiscalCore.Integrations.MoySklad
                         result["time"] = ((DateTime)record.GetTLV((FnTag)TLVTagEnum.OperationTime_1012).Value).ToString(DATE_FORMAT);
 
                         // Only sales are stored, keyed by the document id, so a later return can
-                        // read their fnNumber and fiscalDocNumber. ID is the primary key, so each
-                        // sale id can be stored once.
+                        // read their fnNumber and fiscalDocNumber. ID is the primary key, so a
+                        // repeated sale id replaces the stored row with the latest receipt.
                         if (refundData == null)
                         {
                             var saleTableEntry = new Dictionary<string, object>()
@@ -533,7 +533,7 @@ namespace FiscalCore.Integrations.MoySklad
                                 {"date", fiscalModule.FiscalCore.NowUnsafe.toUnixTimestamp() },
                                 {"data", result.ToString(Newtonsoft.Json.Formatting.None) }
                             };
-                            fiscalModule.SQLite.ExecuteNonQuery("INSERT INTO " + saleTableName + " (ID, DATE, SALE_DATA) VALUES (@id, @date, @data)", saleTableEntry);
+                            fiscalModule.SQLite.ExecuteNonQuery("INSERT OR REPLACE INTO " + saleTableName + " (ID, DATE, SALE_DATA) VALUES (@id, @date, @data)", saleTableEntry);
                         }
                     }, null, new JObject(), printOptions);
                     AppendReceipt(result, images);
