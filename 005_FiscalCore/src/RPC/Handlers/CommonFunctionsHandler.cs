@@ -175,6 +175,11 @@ namespace FiscalCore.RPC.Handlers
                     {
                         throw new RPCException(FiscalErrorEnum.ERR_FM_SETUP, "Предметы расчёта не выбраны");
                     }
+
+                    if (taxSystems.Length == 0)
+                    {
+                        throw new RPCException(FiscalErrorEnum.ERR_FM_SETUP, "Системы налогообложения не выбраны");
+                    }
                     int[] updateReasons = null;
 
                     // в первую очередь пробуем регистрироваться с помощью модуля который был передан в контексте
@@ -334,8 +339,8 @@ namespace FiscalCore.RPC.Handlers
                         regRecord = fiscalModule.ProcessDocument(regRecord);
 
                         fiscalModule.UpdateRegistrationData(registrationData);
-                        // The defaults take the first selected entries. calcTypes is known to be
-                        // non-empty from the check above.
+                        // The defaults take the first selected entries. calcTypes and taxSystems
+                        // are known to be non-empty from the checks above.
                         registrationData.DefaultTaxSystem = taxSystems[0];
                         registrationData.DefaultCalcType = calcTypes[0];
                         // The backup is started after the module's registration data has been
