@@ -563,7 +563,7 @@ public class TrayHandler : BaseFunctionsHandler
     /// <summary>
     /// Keyed by fm number, so return-data prompts for the same fiscal module coalesce.
     /// </summary>
-    public ReturnDataRequest(string? fmNumber, string fdNumber) : base("return", fmNumber!, fmNumber!)
+    public ReturnDataRequest(string? fmNumber, string fdNumber) : base("return", fmNumber ?? string.Empty, fmNumber ?? string.Empty)
     {
       FmNumber = fmNumber;
       FdNumber = fdNumber;
@@ -692,7 +692,7 @@ public class TrayHandler : BaseFunctionsHandler
   {
     private readonly BaseFiscalModuleWrapper fiscalModule;
 
-    public PinRequest(BaseFiscalModuleWrapper fiscalModule, string message) : base("pin", fiscalModule.FiscalMemoryNumber, message)
+    public PinRequest(BaseFiscalModuleWrapper fiscalModule, string message) : base("pin", fiscalModule.FiscalMemoryNumber ?? string.Empty, message)
     {
       this.fiscalModule = fiscalModule;
     }
