@@ -86,6 +86,10 @@ public class RPCMethodWrapper
 			{
 				throw ex.InnerException;
 			}
+			if (ex.InnerException is FiscalCoreException fiscalCoreException)
+			{
+				throw new RPCException(fiscalCoreException);
+			}
 			throw new RPCException(FiscalErrorEnum.INTERNAL_ERROR, ex.InnerException?.Message);
 		}
 		catch (Exception ex2)
