@@ -367,16 +367,19 @@ namespace FiscalCore.Utils.Backup
 
         /// <summary>
         /// Overwrites files in the data folder with the server's copy; files absent from the backup
-        /// are left in place. The finally block always ends the update registration.
+        /// are left in place. The finally block ends the update registration when this call began it.
         /// </summary>
         public void RestoreBackup(FiscalCore.Core.FiscalCore fiscalCore, string password, string parentTin, string fmNumber, string regNumber)
         {
             var lLastAnswer = string.Empty;
+            var registered = false;
 
             try
             {
                 if (!fiscalCore.FiscalService.RegisterUpdateBegin(true, this))
                     throw new FiscalCoreException(FiscalErrorEnum.ServerError, "Ядро занято обновлением или восстановлением, ожидайте");
+
+                registered = true;
 
                 // The current data goes to a sibling folder named _data_yyyyMMddHHmmss before
                 // anything is overwritten.
@@ -453,7 +456,8 @@ namespace FiscalCore.Utils.Backup
             }
             finally
             {
-                fiscalCore.FiscalService.RegisterUpdateEnd();
+                if (registered)
+                    fiscalCore.FiscalService.RegisterUpdateEnd();
             }
         }
 
