@@ -236,8 +236,8 @@ namespace FiscalCore.Core.Cores.Esep
         }
 
         /// <summary>
-        /// Logs in with the given credentials, using allowAuthorization=true. When the call returns
-        /// 401 it therefore re-enters SendAuth once with the stored login. The method builds new
+        /// Logs in with the given credentials, using allowAuthorization=false. When the call returns
+        /// 401 the reply is parsed without another login attempt. The method builds new
         /// RegistrationData from the reply and also updates the current registrationData in place
         /// when one exists.
         /// </summary>
@@ -248,7 +248,7 @@ namespace FiscalCore.Core.Cores.Esep
                 ["login"] = username,
                 ["password"] = password
             };
-            JObject resp = ExecuteRequest<JObject>("auth", req, true, true);
+            JObject resp = ExecuteRequest<JObject>("auth", req, false, true);
             string newAccessToken = Helper.getString(resp, "accessToken");
             string companyName = Helper.getString(resp, "fullName");
             string cashierName = Helper.getString(resp, "cashierName");
@@ -426,11 +426,15 @@ namespace FiscalCore.Core.Cores.Esep
                                         }
                                     // The service is asking for the PIN to be verified again.
                                     // VerifyPin goes back through ExecuteRequest. The original
-                                    // request is then repeated with canRetry left at its default,
-                                    // so this path has no retry limit of its own.
+                                    // request is then repeated once with canRetry=false, and a
+                                    // repeated 40417 or one on verify-pin itself throws.
                                     case 40417:
-                                        VerifyPin();
-                                        return ExecuteRequest<T>(command, data, allowAuthorization);
+                                        if (canRetry && !command.Equals("verify-pin", StringComparison.InvariantCultureIgnoreCase))
+                                        {
+                                            VerifyPin();
+                                            return ExecuteRequest<T>(command, data, allowAuthorization, false);
+                                        }
+                                        throw new FiscalCoreException(FiscalErrorEnum.INVALID_PARAMS, Helper.getString(respJson, "message"), 0, errorCode);
                                     // For state-shift, this code is rewritten as an opened shift
                                     // so GetState can proceed. For every other command it is an
                                     // error.
