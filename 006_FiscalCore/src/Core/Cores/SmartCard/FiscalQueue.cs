@@ -219,12 +219,15 @@ namespace FiscalCore.Core.Cores.SmartCard
                 }
 
                 // The record is queued under its own file before the zero document is deleted; if
-                // the sign is still 0, both use file 0, so the delete in SetZeroDocument removes
-                // the copy just written.
-                queue.Add(new FiscalQueueItem(this, null, zeroDocument.Record));
+                // the sign is still 0, both use file 0, which is then kept for the queued copy.
+                var item = new FiscalQueueItem(this, null, zeroDocument.Record);
+                queue.Add(item);
 
                 doc = zeroDocument.Record;
-                SetZeroDocument(null);
+                if (item.File == zeroDocument.File)
+                    zeroDocument = null;
+                else
+                    SetZeroDocument(null);
             }
 
             StartIfNeeded();
@@ -296,10 +299,11 @@ namespace FiscalCore.Core.Cores.SmartCard
             {
                 logger.Log(logTag, "Stopping queue");
                 isDisposed = true;
-                // This waits for the thread to see isDisposed, which can take up to one 500 ms
-                // step or one send in progress.
-                stopEvent.WaitOne();
             }
+            // This waits for the thread to see isDisposed, which can take up to one 500 ms
+            // step or one send in progress.
+            stopEvent.WaitOne();
+            stopEvent.Set();
         }
     }
 
