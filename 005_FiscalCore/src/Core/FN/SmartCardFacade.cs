@@ -296,7 +296,7 @@ public class SmartCardFacade : IDisposable
             int extCode2 = Helper.getInt(jResponse, "extCode2");
             // A non-zero extCode2 becomes a two-byte result in place of a reply, so the status
             // check below sees it.
-            result = extCode2 == 0 ? Helper.base64ToBytes(Helper.getString(jResponse, "responsePacket")) : Helper.ushortToBytesLE((ushort)extCode2);
+            result = extCode2 == 0 ? Helper.base64ToBytes(Helper.getString(jResponse, "responsePacket")) : Helper.ushortToBytes((ushort)extCode2);
         }
         else if (isGlobalPort)
         {
@@ -424,8 +424,8 @@ public class SmartCardFacade : IDisposable
 
         if(handleCode)
         {
-            // The status is read from the last two bytes.
-            ushort response = Helper.bytesToUShortLE(result, result.Length - 2);
+            // The status is read big-endian from the last two bytes.
+            ushort response = Helper.bytesToUShort(result, result.Length - 2);
             switch (response)
             {
                 default:

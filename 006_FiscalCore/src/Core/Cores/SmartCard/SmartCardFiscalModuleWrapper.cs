@@ -35,8 +35,8 @@ namespace FiscalCore.Core.Cores.SmartCard
 
             List<SmartCardInfoDTO> results = new();
 
-            // Each reader is probed in parallel, but List<T> is not thread-safe, so concurrent Add
-            // calls can race. The final sort gives a stable order whatever order the probes finish
+            // Each reader is probed in parallel, and List<T> is not thread-safe, so Add calls are
+            // made under a lock. The final sort gives a stable order whatever order the probes finish
             // in.
             Parallel.ForEach(cardReaders, (s) =>
             {
@@ -59,7 +59,10 @@ namespace FiscalCore.Core.Cores.SmartCard
                     Console.WriteLine(ex);
                 }
 
-                results.Add(new SmartCardInfoDTO(s, fiscalMemoryNumber));
+                lock (results)
+                {
+                    results.Add(new SmartCardInfoDTO(s, fiscalMemoryNumber));
+                }
             });
 
             // Sorting by reader name keeps the output in the same order from run to run.
@@ -434,9 +437,9 @@ namespace FiscalCore.Core.Cores.SmartCard
         }
 
         /// <summary>
-        /// The FN number is re-read from the card at most every 30 seconds; each call within the
-        /// window extends the window, so steady use skips the check, while a failed check leaves
-        /// the date alone so the next call checks again.
+        /// The FN number is re-read from the card at most every 30 seconds; calls within the
+        /// window skip the check, while a failed check leaves the date alone so the next call
+        /// checks again.
         /// </summary>
         private bool CheckCard(SmartCardFacade smartCard)
         {
@@ -454,7 +457,6 @@ namespace FiscalCore.Core.Cores.SmartCard
                 return correctCard;
             }
 
-            lastCardCheckDate = now;
             return true;
         }
 
@@ -549,10 +551,10 @@ namespace FiscalCore.Core.Cores.SmartCard
             }
 
             byte[] result = card.SendPacket(cnd, false);
-            // The last two bytes of every reply are the status word; they are read little-endian,
+            // The last two bytes of every reply are the status word; they are read big-endian,
             // so the checks against 0x9000 and the other codes depend on that byte order.
             byte[] sw = Helper.subArray(result, result.Length - 2, 2);
-            ushort ushort_sw = Helper.bytesToUShortLE(sw, 0);
+            ushort ushort_sw = Helper.bytesToUShort(sw, 0);
 
             if (ushort_sw != 0x9000)
             {
@@ -1762,20 +1764,23 @@ namespace FiscalCore.Core.Cores.SmartCard
         }
 
         /// <summary>
-        /// The queue and the TCP client are released under their own locks, so a send in progress
-        /// finishes before the client is disposed.
+        /// The queue is taken out under fmLock and stopped after it, as its thread can wait for
+        /// fmLock while it signs a document. The TCP client is released under its own lock, so a
+        /// send in progress finishes before the client is disposed.
         /// </summary>
         public override void StopInternal()
         {
+            FiscalQueue? stoppedQueue = null;
             lock (fmLock)
             {
                 if (queueStarted)
                 {
-                    queue!.Dispose();
+                    stoppedQueue = queue;
                     queue = null;
                     queueStarted = false;
                 }
             }
+            stoppedQueue?.Dispose();
 
             lock (networkLock)
             {
