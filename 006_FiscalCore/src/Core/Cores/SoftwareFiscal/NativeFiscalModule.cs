@@ -41,19 +41,24 @@ namespace FiscalCore.Core.Cores.SoftwareFiscal
                     };
                     JNI.Initialize(new JavaVMInitArgs(JNISharp.NativeInterface.JNI.Version.V1_6, options, false));
 
-                    cls = JNI.FindClass("com/renvonex/newcasficalcore/SoftwareFiscaleModuleWrapper");
-                    if (!cls.Valid())
+                    var loadedCls = JNI.FindClass("com/renvonex/newcasficalcore/SoftwareFiscaleModuleWrapper");
+                    if (!loadedCls.Valid())
                     {
                         // ThrowException only throws when a Java exception is pending; without
-                        // one, execution continues past the failed check.
+                        // one, the check throws itself.
                         ThrowException("Не загружен класс фискального модуля");
+                        throw new FiscalCoreException(FiscalErrorEnum.CompiledFilesNotFound, "Не загружен класс фискального модуля");
                     }
 
-                    constructor = JNI.GetMethodID(cls, "<init>", "()V");
-                    if (constructor.Handle == IntPtr.Zero)
+                    var loadedConstructor = JNI.GetMethodID(loadedCls, "<init>", "()V");
+                    if (loadedConstructor.Handle == IntPtr.Zero)
                     {
                         ThrowException("Не загружен конструктор фискального модуля");
+                        throw new FiscalCoreException(FiscalErrorEnum.CompiledFilesNotFound, "Не загружен конструктор фискального модуля");
                     }
+
+                    constructor = loadedConstructor;
+                    cls = loadedCls;
                 }
             }
             // Each wrapper gets its own Java object, created outside the lock after shared setup.
