@@ -106,12 +106,13 @@ namespace FiscalCore.Core.Cores.SoftwareFiscal {
     /// </summary>
     private void InitNativeModule(bool initIfNotSetup) {
       if (fiscalModule == null) {
-        fiscalModule = new NativeFiscalModule();
+        NativeFiscalModule module = new NativeFiscalModule();
         string dataFolder = Path.Combine(FiscalCore.DATA_FOLDER, FM_MODE);
         if (!Directory.Exists(dataFolder)) {
           Directory.CreateDirectory(dataFolder);
         }
-        fiscalModule.Init("63725", Path.Combine(dataFolder, "storage"), fiscalCore.NetworkConfig.OfdAddress, fiscalCore.NetworkConfig.OfdPort, false);
+        module.Init("63725", Path.Combine(dataFolder, "storage"), fiscalCore.NetworkConfig.OfdAddress, fiscalCore.NetworkConfig.OfdPort, false);
+        fiscalModule = module;
       }
       // Without setup the module is started only when the caller asks for it (Init passes true,
       // background init passes false), so a background start never runs an unconfigured module.
@@ -436,9 +437,12 @@ namespace FiscalCore.Core.Cores.SoftwareFiscal {
         // empty.
         using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Put, new System.Uri(fiscalCore.NetworkConfig.RestUrl + "/service-api/disable/fn/" + FiscalMemoryNumber + "/hash/" + fiscalModule.MakeToken()))) {
           request.Content = new ByteArrayContent(new byte[] { });
-          // The response status is not checked here, so only transport errors surface from
-          // closing.
-          using (httpClient.Send(request)) { }
+          // A non-success response status is turned into an exception, as are transport errors.
+          using (HttpResponseMessage response = httpClient.Send(request)) {
+            if (!response.IsSuccessStatusCode) {
+              throw ProcessException(response, true);
+            }
+          }
         }
       } catch (System.Exception e) {
         throw ProcessException(e, "/service-api/disable/fn/");
