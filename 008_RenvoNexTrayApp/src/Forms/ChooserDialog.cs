@@ -153,12 +153,15 @@ namespace RenvoNexTrayApp.Forms
                     JArray options = (await wrapper.MakeRequest(MainForm.Instance, "tray/getChooserRequest/", new JObject()
                     {
                         { "id", id }
-                    })).getArray("options");
+                    }))?.getArray("options");
 
-                    ChooserDialog dialog = new ChooserDialog(wrapper, id, message, options);
+                    if (options != null)
+                    {
+                        ChooserDialog dialog = new ChooserDialog(wrapper, id, message, options);
 
-                    dialogs.Add(dialog);
-                    dialog.Show();
+                        dialogs.Add(dialog);
+                        dialog.Show();
+                    }
                 }
 
                 ids.Add(id);
