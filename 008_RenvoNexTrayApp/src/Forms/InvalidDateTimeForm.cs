@@ -22,6 +22,7 @@ public partial class InvalidDateTimeForm : BaseForm
     {
         ignoreNext = true;
         dtPicker.Value = DateTime.Now;
+        ignoreNext = false;
         CurrentDate = dtPicker.Value;
     }
 
