@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using Microsoft.Data.Sqlite;
 
 namespace ServerCommons.Utils
@@ -11,10 +12,8 @@ namespace ServerCommons.Utils
         private readonly string password;
         private readonly bool pooling;
 
-        [ThreadStatic]
-        private SqliteConnection currentConnection = null;
-        [ThreadStatic]
-        private SqliteTransaction currentTransaction = null;
+        private readonly ThreadLocal<SqliteConnection> currentConnection = new ThreadLocal<SqliteConnection>();
+        private readonly ThreadLocal<SqliteTransaction> currentTransaction = new ThreadLocal<SqliteTransaction>();
 
         public SQLiteFacade(string basePath, string password = null, bool pooling = true)
         {
@@ -54,9 +53,9 @@ namespace ServerCommons.Utils
                 }
             }
 
-            if (currentTransaction != null)
+            if (currentTransaction.Value != null)
             {
-                cmd.Transaction = currentTransaction;
+                cmd.Transaction = currentTransaction.Value;
             }
 
             return cmd;
@@ -72,12 +71,12 @@ namespace ServerCommons.Utils
             SqliteConnection connection = null;
             try
             {
-                if (this.currentConnection == null)
+                if (this.currentConnection.Value == null)
                 {
                     connection = CreateConnection();
                 }
 
-                using (SqliteCommand cmd = GetCommand((this.currentConnection ?? connection), query, param))
+                using (SqliteCommand cmd = GetCommand((this.currentConnection.Value ?? connection), query, param))
                 {
                     var result = func(cmd);
 
@@ -175,18 +174,18 @@ namespace ServerCommons.Utils
         {
             try
             {
-                using (var connection = this.currentConnection = CreateConnection())
+                using (var connection = this.currentConnection.Value = CreateConnection())
                 {
-                    using (var transaction = this.currentTransaction = this.currentConnection.BeginTransaction())
+                    using (var transaction = this.currentTransaction.Value = connection.BeginTransaction())
                     {
                         try
                         {
                             action();
-                            this.currentTransaction.Commit();
+                            transaction.Commit();
                         }
                         catch
                         {
-                            this.currentTransaction.Rollback();
+                            transaction.Rollback();
                             throw;
                         }
                     }
@@ -194,8 +193,8 @@ namespace ServerCommons.Utils
             }
             finally
             {
-                this.currentTransaction = null;
-                this.currentConnection = null;
+                this.currentTransaction.Value = null;
+                this.currentConnection.Value = null;
             }
         }
 
