@@ -77,6 +77,23 @@ namespace ConfigAppTests
         }
 
         [Fact]
+        public void ShtrikhMPanelKeepsTheTopBaudRate()
+        {
+            var saved = app.Ui(() =>
+            {
+                using (var panel = new FiscalConfigurationApp.Controls.ShtrikhMPrinterControl())
+                {
+                    panel.SetOptions(new JObject { ["ports"] = new JArray(new JObject { ["name"] = "COM1" }) });
+                    panel.SetConfig(JObject.Parse("{portName:'COM1',baudRate:921600,mode:'text',charset:'win-1251',paperWidthMm:80,paperFeedLn:3,cutMode:'full',qrGraphicMode:false}"));
+                    var config = new JObject();
+                    panel.GetConfig(config);
+                    return config;
+                }
+            });
+            Assert.Equal(921600, (int)saved["baudRate"]);
+        }
+
+        [Fact]
         public void TestPrintPrintsAPage()
         {
             int pages = Pages;

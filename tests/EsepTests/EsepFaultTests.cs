@@ -1,3 +1,5 @@
+using System.Net;
+using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -60,6 +62,46 @@ namespace EsepTests
 
             esep.Ok("shifts/closeDay");
             Assert.False((bool)esep.ConnectorState()["ShiftOpened"]);
+        }
+
+        /// <summary>
+        /// A connector that refuses the login itself (401) or keeps asking for the PIN (40417), also to
+        /// the PIN check, is reported with its code instead of being asked again without end.
+        /// </summary>
+        [Fact]
+        public void ConnectorRefusingEveryLoginOrPinCheck_IsReportedWithItsCode()
+        {
+            esep.StopConnector();
+            try
+            {
+                foreach (var (http, code) in new[] { (401, 40100), (404, 40417) })
+                {
+                    using var listener = new HttpListener();
+                    listener.Prefixes.Add(esep.ServiceUrl);
+                    listener.Start();
+                    _ = Task.Run(() =>
+                    {
+                        try
+                        {
+                            while (true)
+                            {
+                                var context = listener.GetContext();
+                                context.Response.StatusCode = http;
+                                context.Response.ContentType = "application/json";
+                                context.Response.Close(Encoding.UTF8.GetBytes($"{{\"errorCode\":{code},\"message\":\"refused\"}}"), false);
+                            }
+                        }
+                        catch (Exception) { }
+                    });
+                    JObject reply = esep.Call("shifts/getDayState");
+                    Assert.NotEqual(0, (int)reply["status"]);
+                    Assert.Equal(code, (int)reply["extCode2"]);
+                }
+            }
+            finally
+            {
+                esep.StartConnector();
+            }
         }
 
         [Fact]

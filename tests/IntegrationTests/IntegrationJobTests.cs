@@ -83,6 +83,25 @@ namespace IntegrationTests
         }
 
         [Fact]
+        public void MoySklad_sale_sent_again_with_a_new_moment_is_answered_and_its_return_names_the_latest_receipt()
+        {
+            service.Shift(true);
+            string sale = "sale-" + Guid.NewGuid();
+            service.MoySkladOk("retaildemand", Demand(sale));
+            JObject edited = Demand(sale);
+            edited["moment"] = "2026-12-14 10:05:00";
+            JObject second = service.MoySkladOk("retaildemand", edited);
+            JObject refund = Demand("return-" + Guid.NewGuid());
+            refund["demand"] = new JObject { ["meta"] = new JObject { ["id"] = sale } };
+            refund["positions"][0]["quantity"] = 1;
+            refund["payments"]["cashSum"] = 9000;
+
+            JObject reply = service.MoySkladOk("retailsalesreturn", refund);
+            var document = service.Module.ReportsDbHandler.GetDocumentByDocId(ulong.Parse((string)reply["fiscalDocNumber"]));
+            Assert.Equal((string)second["fiscalDocNumber"], (string)document.Bill["sourceFDNumber"]);
+        }
+
+        [Fact]
         public void MoySklad_shift_close_is_fiscalised_and_answered_with_the_Z_report_totals()
         {
             service.Shift(true);

@@ -197,5 +197,20 @@ namespace PaymentTests
                 Assert.Equal(0, (int)s.Sell("ЦКТ", "40.00", sale)["status"]);
             });
         }
+
+        /// <summary>A declined card sale leaves the terminal's earlier stand-alone payment alone.</summary>
+        [Fact]
+        public void DeclinedSaleReversesNoEarlierPayment()
+        {
+            s.Licensed(() =>
+            {
+                int mark = s.Mark;
+                s.Ok("payments/executePayment", new JObject { ["type"] = "kicb", ["amount"] = 30.00m });
+                Assert.True(s.StandInSaid("[kicb] sale 30.00 approved", mark));
+                mark = s.Mark;
+                s.Declined("KICB", "8.13");
+                Assert.False(s.StandInSaid("[kicb] reversal", mark));
+            });
+        }
     }
 }

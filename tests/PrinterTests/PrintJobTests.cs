@@ -36,6 +36,19 @@ namespace PrinterTests
         }
 
         [Fact]
+        public void BigTextWrapsAtHalfTheLine()
+        {
+            int port = FreePort();
+            using var printer = new Printer(svc.Temp).Host("EscPosPrinter", "--port", port.ToString());
+            svc.Use("esc_pos", Tcp(port), new JObject { ["usePrintQueue"] = false });
+
+            svc.Ok("commons/printText", new JObject { ["text"] = "##BIG##" + new string('Ж', 30), ["immediatePrint"] = true });
+
+            Assert.Equal(new[] { new string('Ж', 24), new string('Ж', 6) },
+                printer.Entries("text").Where(e => (bool)e["doubleWidth"]).Select(e => (string)e["text"]));
+        }
+
+        [Fact]
         public void FailedPrintIsOfferedToTheTrayAndPrintsAgainFromIt()
         {
             int port = FreePort();

@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
 
 namespace PrinterTests
@@ -79,6 +80,22 @@ namespace PrinterTests
             Assert.All(images, i => Assert.Equal("graphics", (string)i["source"]));
             Assert.True(images.Sum(i => (int)i["black"]) > 1000);
             Assert.Single(printer.Entries("cut"));
+        }
+
+        [Fact]
+        public void ShtrikhMImageOfTwoFullBuffersPrintsBoth()
+        {
+            using var printer = new Printer(svc.Temp).SerialLine();
+            printer.Host("ShtrikhM", "--device", printer.Device, "--model", "ШТРИХ-ФР-Ф-KIRILL");
+            svc.Use("shtrikh_m", ShtrikhM("text"), new JObject { ["usePrintQueue"] = false });
+            // 110 rows: two full 55-row graphics buffers of this model.
+            using var image = new Image<Rgba32>(320, 110, new Rgba32(0, 0, 0));
+            using var png = new MemoryStream();
+            image.SaveAsPng(png);
+
+            printer.OnTtyS0(() => svc.Run("commons/printText", new JObject { ["text"] = "##IMG##" + Convert.ToBase64String(png.ToArray()), ["immediatePrint"] = true }));
+
+            Assert.Equal(110, printer.Entries("image").Where(i => (string)i["source"] == "graphics").Sum(i => (int)i["height"]));
         }
 
         [Fact]

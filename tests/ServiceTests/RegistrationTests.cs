@@ -125,6 +125,7 @@ namespace ServiceTests
             {
                 ("serialNumber", "", "Серийный номер ККМ не введён"),
                 ("calcTypes", new JArray(), "Предметы расчёта не выбраны"),
+                ("taxSystems", new JArray(), "Системы налогообложения не выбраны"),
                 ("location", null, "Cannot detect GPS location"),
             };
             foreach (var (key, value, message) in cases)

@@ -2,6 +2,7 @@ using System.Numerics;
 using Commons.Utils;
 using FiscalCore.Core.Bills;
 using FiscalCore.Core.Commons;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace FiscalTests.Core
@@ -170,6 +171,33 @@ namespace FiscalTests.Core
             finally
             {
                 service.Module.Preferences.Remove("disallowZeroReceipts");
+            }
+        }
+
+        [Fact]
+        public void ChangeLeavesTheSectionCountersOnce()
+        {
+            var counters = service.Module.SectionCounterWrapper;
+            counters.AddSectionCounter(41, 0, "Бар", -1, -1);
+            counters.AddSectionCounter(42, 0, "Кухня", -1, -1);
+            try
+            {
+                var reply = service.Call("bills/openAndCloseRec", new JObject
+                {
+                    ["recType"] = 1,
+                    ["goods"] = new JArray(new JObject { ["itemName"] = "Товар", ["price"] = "10", ["count"] = "1" }),
+                    ["payItems"] = new JArray(
+                        new JObject { ["payType"] = 0, ["total"] = "5", ["section"] = 41 },
+                        new JObject { ["payType"] = 0, ["total"] = "8", ["section"] = 42 }),
+                });
+                Assert.True(reply.Value<int>("status") == 0, reply.ToString());
+                // 13.00 cash for 10.00: the 3.00 change is taken off the counters once.
+                Assert.Equal(10.00m, counters.Get(41, 0).GetValue() + counters.Get(42, 0).GetValue());
+            }
+            finally
+            {
+                counters.DeleteSectionCounter(41);
+                counters.DeleteSectionCounter(42);
             }
         }
     }

@@ -1,4 +1,5 @@
 using FiscalCore.Core.DTO;
+using FiscalCore.Core.Printer.Templates.Xml;
 using Newtonsoft.Json.Linq;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
@@ -96,6 +97,12 @@ namespace FiscalTests.Core
             }
             // About 45 rows and a QR code: far more than a few lines, far less than a metre.
             Assert.InRange(height, 900, 6000);
+        }
+
+        [Fact]
+        public void ConditionReadsOnPastAParenthesisedGroup()
+        {
+            Assert.False(TemplateProcessor.Evaluate("1 & (0 | 0)", new Dictionary<string, object>(), null));
         }
     }
 }
