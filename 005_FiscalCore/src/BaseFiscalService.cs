@@ -59,7 +59,7 @@ namespace FiscalCore
             backupManager = new BackupManager(this);
         }
 
-        protected void СreateWebServer(Core.FiscalCore core, int port)
+        protected void CreateWebServer(Core.FiscalCore core, int port)
         {
             // The core is listed before its server starts, so handlers reached through this
             // service already see it.
@@ -150,7 +150,7 @@ namespace FiscalCore
 
                 TemplateProcessor.ResetCache();
 
-                // InitCores refills this list through СreateWebServer, so it is emptied first to
+                // InitCores refills this list through CreateWebServer, so it is emptied first to
                 // avoid duplicates after a restart.
                 supportedCores.Clear();
 

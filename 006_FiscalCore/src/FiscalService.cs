@@ -30,12 +30,12 @@ public class FiscalService : BaseFiscalService
             if (PreferenceStorage.GlobalPreference.GetBool("enableEsepCore"))
             {
                 var fiscalCore = new FiscalCore.Core.FiscalCore(this, new EsepFiscalModuleWrapper());
-                СreateWebServer(fiscalCore, 4445);
+                CreateWebServer(fiscalCore, 4445);
             }
             else
             {
                 var fiscalCore = new FiscalCore.Core.FiscalCore(this, new CloudFiscalModuleWrapper());
-                СreateWebServer(fiscalCore, 4445);
+                CreateWebServer(fiscalCore, 4445);
             }
             result = true;
         }
@@ -50,12 +50,12 @@ public class FiscalService : BaseFiscalService
             if (PreferenceStorage.GlobalPreference.GetBool("enableEsepCore"))
             {
                 var fiscalCore = new FiscalCore.Core.FiscalCore(this, new EsepFiscalModuleWrapper());
-                СreateWebServer(fiscalCore, 4447);
+                CreateWebServer(fiscalCore, 4447);
             }
             else
             {
                 var fiscalCore = new FiscalCore.Core.FiscalCore(this, new SmartCardFiscalModuleWrapper());
-                СreateWebServer(fiscalCore, 4447);
+                CreateWebServer(fiscalCore, 4447);
             }
             result = true;
         }
@@ -69,7 +69,7 @@ public class FiscalService : BaseFiscalService
             try
             {
                 var fiscalCore = new FiscalCore.Core.FiscalCore(this, new BlankFiscalModuleWrapper());
-                СreateWebServer(fiscalCore, 4449);
+                CreateWebServer(fiscalCore, 4449);
                 result = true;
             }
             catch (Exception ex)

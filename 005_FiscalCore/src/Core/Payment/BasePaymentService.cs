@@ -293,7 +293,7 @@ namespace FiscalCore.Core.Payment {
             return null;
         }
 
-        protected void SetCaсhedTransactionId(string cacheId, string transactionId) {
+        protected void SetCachedTransactionId(string cacheId, string transactionId) {
             Log("Setting cached transaction: " + transactionId);
             fiscalModule.Preferences.Set("PMT_data_" + id + "_cacheId", cacheId);
             fiscalModule.Preferences.Set("PMT_data_" + id + "_transactionId", transactionId);

@@ -223,7 +223,7 @@ namespace FiscalCore.Core.Payment.PayMob_Web
                     // operation rather than charging the card again.
                     if (status.Equals("WAIT"))
                     {
-                        SetCaсhedTransactionId(cacheId, transactionId);
+                        SetCachedTransactionId(cacheId, transactionId);
                     }
                 }
                 // Method starts as "card". On success it is replaced by chequeInfo.method, which
@@ -257,7 +257,7 @@ namespace FiscalCore.Core.Payment.PayMob_Web
                 // next attempt resumes the operation.
                 if (!status.Equals("WAIT") && !status.Equals("000"))
                 {
-                    SetCaсhedTransactionId(cacheId, null);
+                    SetCachedTransactionId(cacheId, null);
                 }
                 string message = response != null && response.ContainsKey("hostResultDesc") ? Helper.getString(response, "hostResultDesc") : status;
                 throw new FiscalCoreException(FiscalErrorEnum.DEVICE_ERROR, isDisposed ?
@@ -428,7 +428,7 @@ namespace FiscalCore.Core.Payment.PayMob_Web
 
                 if (status.Equals("WAIT"))
                 {
-                    SetCaсhedTransactionId(refundId, transactionId);
+                    SetCachedTransactionId(refundId, transactionId);
                 }
             }
             SetIsDayOpened(true);
@@ -451,7 +451,7 @@ namespace FiscalCore.Core.Payment.PayMob_Web
             if (status.Equals("SUCCESS"))
             {
                 // Cleared on success so a later refund of the same amount starts a new operation.
-                SetCaсhedTransactionId(refundId, null);
+                SetCachedTransactionId(refundId, null);
                 // Updates the passed object only. The stored row is not rewritten.
                 rTransaction.Method = Helper.getString(Helper.getObject(response, "chequeInfo", true), "method");
                 receipt = GetReceipt(response);
@@ -460,7 +460,7 @@ namespace FiscalCore.Core.Payment.PayMob_Web
             {
                 if (!status.Equals("WAIT") && !status.Equals("000"))
                 {
-                    SetCaсhedTransactionId(refundId, null);
+                    SetCachedTransactionId(refundId, null);
                 }
                 string message = response != null && response.ContainsKey("hostResultDesc") ? (response != null ? 
                     Helper.getString(response, "hostResultDesc") : null) : status;
