@@ -182,11 +182,11 @@ namespace FiscalConfigurationApp.Dialogs
         {
             try
             {
-                AddIntegrationDialog addIntagrationDialog = new AddIntegrationDialog(MainForm.Instance.Platform);
+                AddIntegrationDialog addIntegrationDialog = new AddIntegrationDialog(MainForm.Instance.Platform);
 
-                if (addIntagrationDialog.ShowDialog(this) == DialogResult.OK)
+                if (addIntegrationDialog.ShowDialog(this) == DialogResult.OK)
                 {
-                    Integration newItem = new Integration(addIntagrationDialog.IntegrationType, addIntagrationDialog.IntegrationName);
+                    Integration newItem = new Integration(addIntegrationDialog.IntegrationType, addIntegrationDialog.IntegrationName);
 
                     // Ids are compared case-insensitively, so "A" and "a" clash.
                     if (integrations.Any(p => p.Id.Equals(newItem.Id, StringComparison.InvariantCultureIgnoreCase)))

@@ -42,7 +42,7 @@ namespace FiscalCore.Core.Bills
 		private string currentErrorMessage;
 		private AutoResetEvent stopEvent;
 		private int delay;
-		private long cE;
+		private long errorCount;
 		private bool isStarted;
 		protected bool isEnabled;
 		private bool isDisposed;
@@ -140,7 +140,7 @@ namespace FiscalCore.Core.Bills
 										queue.Dequeue();
 									}
 									this.currentErrorMessage = null;
-									cE = 0L;
+									errorCount = 0L;
 								}
 								fiscalModule.FiscalCore.Logger.Log(logTag, $"Sent {receipt.Id}.");
 							}
@@ -151,10 +151,10 @@ namespace FiscalCore.Core.Bills
 				{
 					lock (queueLock)
 					{
-						cE++;
+						errorCount++;
 						// A message is logged only when it differs from the last one logged. That
 						// check is cleared on each successful send.
-						if (!isDisposed && !ex.Message.Equals(currentErrorMessage) && cE % 10 != 0)
+						if (!isDisposed && !ex.Message.Equals(currentErrorMessage) && errorCount % 10 != 0)
 						{
 							currentErrorMessage = ex.Message;
 							fiscalModule.FiscalCore.Logger.Log(logTag, ex);

@@ -713,23 +713,23 @@ namespace FiscalCore.Core.Bills
                 // the running remainder only drops to zero or below after the third.
                 BigInteger totalCashless = GetCashless();
                 var myTransactions = new List<PaymentTransaction>();
-                foreach (var transction in transactions)
+                foreach (var transaction in transactions)
                 {
-                    myTransactions.Add(transction);
-                    totalCashless -= transction.AmountPaidInt;
+                    myTransactions.Add(transaction);
+                    totalCashless -= transaction.AmountPaidInt;
                     if (totalCashless <= 0)
                     {
                         break;
                     }
                 }
                 myTransactions = myTransactions.OrderBy(t => t.Date).ToList();
-                foreach (var transction in myTransactions)
+                foreach (var transaction in myTransactions)
                 {
-                    var printModel = fiscalModule.PaymentManager.GetPaymentService(transction.PaymentSystemId ?? transction.PaymentType);
-                    string str = printModel?.Title ?? transction.Title + "\t=" + Helper.decimalToMoneyString(transction.AmountPaid);
-                    if (!string.IsNullOrEmpty(transction.Receipt))
+                    var printModel = fiscalModule.PaymentManager.GetPaymentService(transaction.PaymentSystemId ?? transaction.PaymentType);
+                    string str = printModel?.Title ?? transaction.Title + "\t=" + Helper.decimalToMoneyString(transaction.AmountPaid);
+                    if (!string.IsNullOrEmpty(transaction.Receipt))
                     {
-                        str += "\n" + transction.Receipt;
+                        str += "\n" + transaction.Receipt;
                     }
                     if (AdditionalData.ContainsKey("middleText"))
                     {

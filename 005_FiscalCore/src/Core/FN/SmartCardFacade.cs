@@ -128,15 +128,15 @@ public class SmartCardFacade : IDisposable
             if(string.IsNullOrEmpty(cardReaderName))
                 throw new FiscalCoreException(FiscalErrorEnum.SMARTCARD_NOT_CONFIGURED, "Смарт-карта не настроена");
 
-            var el = cardReaderName.ToLower();
-            if (!cardReaders.ContainsKey(el))
-                cardReaders[el] = new SmartCardFacade(cardReaderName);
+            var readerKey = cardReaderName.ToLower();
+            if (!cardReaders.ContainsKey(readerKey))
+                cardReaders[readerKey] = new SmartCardFacade(cardReaderName);
 
-            var facade = cardReaders[el];
+            var facade = cardReaders[readerKey];
 
             facade.usageCounter++;
 
-            return cardReaders[el];
+            return cardReaders[readerKey];
         }
     }
 

@@ -218,13 +218,13 @@ namespace FiscalCore.Core.Payment {
                     // The chooser appears only with more than one service, none marked default,
                     // and pay items that carry no original text and no section counter.
                     if (paymentServices.Count > 1 && !paymentServices.Any(p => p.IsDefault) && payItems.All(p => string.IsNullOrEmpty(p.OriginalItemText) && payItems.All(a => a.SectionCounter == null))) {
-                        var choosedPaymentId = TrayHandler.RequestChooser("payment_systems_internal", "Выберите платёжную систему", paymentServices.Select(t => new TrayHandler.ChooserOption(t.Id, t.Title, t.Icon)).ToArray(), false);
+                        var chosenPaymentId = TrayHandler.RequestChooser("payment_systems_internal", "Выберите платёжную систему", paymentServices.Select(t => new TrayHandler.ChooserOption(t.Id, t.Title, t.Icon)).ToArray(), false);
                         // Closing the chooser without a choice aborts the payment with an
                         // exception.
-                        if (string.IsNullOrEmpty(choosedPaymentId))
+                        if (string.IsNullOrEmpty(chosenPaymentId))
                             throw new Exception("Платёжная система не выбрана");
 
-                        var service = paymentServices.First(t => t.Id == choosedPaymentId);
+                        var service = paymentServices.First(t => t.Id == chosenPaymentId);
                         if (service.ExecutePaymentFiltered(billItems, payItems, out var chosenTransactions))
                             result = true;
                         transactions.AddRange(chosenTransactions);
@@ -291,11 +291,11 @@ namespace FiscalCore.Core.Payment {
 
                 if (!result) {
                     if (paymentServices.Count > 1 && !paymentServices.Any(p => p.IsDefault) && payItems.All(p => string.IsNullOrEmpty(p.OriginalItemText) && payItems.All(a => a.SectionCounter == null))) {
-                        var choosedPaymentId = TrayHandler.RequestChooser("payment_systems_internal", "Выберите платёжную систему", paymentServices.Select(t => new TrayHandler.ChooserOption(t.Id, t.Title, t.Icon)).ToArray(), false);
-                        if (string.IsNullOrEmpty(choosedPaymentId))
+                        var chosenPaymentId = TrayHandler.RequestChooser("payment_systems_internal", "Выберите платёжную систему", paymentServices.Select(t => new TrayHandler.ChooserOption(t.Id, t.Title, t.Icon)).ToArray(), false);
+                        if (string.IsNullOrEmpty(chosenPaymentId))
                             throw new Exception("Платёжная система не выбрана");
 
-                        var service = paymentServices.First(t => t.Id == choosedPaymentId);
+                        var service = paymentServices.First(t => t.Id == chosenPaymentId);
 
                         if (service.ExecuteRefundFiltered(sourceFmNumber, sourceFdNumber, billItems, payItems))
                             result = true;

@@ -16,7 +16,7 @@ namespace FiscalCore.Core.Printer
         private static readonly BitmapWrapper defaultLogo;
         protected readonly ILogoService logoService;
         protected readonly JObject config;
-        protected readonly ILogger gn;
+        protected readonly ILogger logger;
 
         public abstract string Class { get; }
         public abstract string Title { get; }
@@ -48,7 +48,7 @@ namespace FiscalCore.Core.Printer
 
         protected BasePrinter(ILogger logger, ILogoService logoService, JObject config)
         {
-            this.gn = logger;
+            this.logger = logger;
             this.logoService = logoService;
             this.config = config;
         }
@@ -76,13 +76,13 @@ namespace FiscalCore.Core.Printer
         protected void Log(string message)
         {
             // Logging is optional; with no logger, this does nothing.
-            gn?.Log(LogTag, message);
+            logger?.Log(LogTag, message);
         }
 
         protected void Log(Exception ex)
         {
             ex = Helper.WalkError(ex);
-            gn?.Log(LogTag, ex);
+            logger?.Log(LogTag, ex);
         }
         public abstract PrinterInfoDTO GetPrintersInfo();
 

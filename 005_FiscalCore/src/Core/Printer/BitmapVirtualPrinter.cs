@@ -100,8 +100,8 @@ namespace FiscalCore.Core.Printer
             {
                 return;
             }
-            int hg = bitmaps.Sum(b => b.Height);
-            using (BitmapWrapper bitmap = new BitmapWrapper(bitmaps[0].Width, hg, default))
+            int totalHeight = bitmaps.Sum(b => b.Height);
+            using (BitmapWrapper bitmap = new BitmapWrapper(bitmaps[0].Width, totalHeight, default))
             {
                 bitmap.SetResolution(bitmaps[0].HorizontalResolution, bitmaps[0].VerticalResolution);
                 int y = 0;

@@ -56,7 +56,7 @@ namespace FiscalCore.Core.Printer
         /// </summary>
         private readonly double lineSpacing = 1;                                                     
 
-        private float fk;
+        private float dpiScale;
         private int cX = 0, cY = 0;
         private int maxClipCx = 0, maxClipCy = 0;
 
@@ -243,7 +243,7 @@ namespace FiscalCore.Core.Printer
             dpiX = printer.DpiX;
             dpiY = printer.DpiY;
             // Ratio of vertical DPI to 200. For example, 203 dpi gives 1.015.
-            fk = (float)dpiY / 200;
+            dpiScale = (float)dpiY / 200;
         }
 
         /// <summary>

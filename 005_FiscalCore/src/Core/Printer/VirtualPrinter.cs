@@ -34,7 +34,7 @@ namespace FiscalCore.Core.Printer
         public override int PrintHeight => BITMAP_HEIGHT;
 
         /// <summary>
-        /// At 200 dpi the graphic renderer's fk ratio is exactly 1.
+        /// At 200 dpi the graphic renderer's dpiScale ratio is exactly 1.
         /// </summary>
         public override int DpiX => 200;
 

@@ -28,7 +28,7 @@ namespace FiscalCore.Integrations.MoySklad
 
         private readonly string saleTableName;
         private readonly string storeId;
-        private readonly Decimal st;
+        private readonly Decimal salesTaxRate;
         private readonly bool disablePrintReceipts;
         private readonly PdfRenderer pdfRenderer = new PdfRenderer();
 
@@ -38,7 +38,7 @@ namespace FiscalCore.Integrations.MoySklad
             LogRequests = true;
             storeId = specificConfig.getString("storeId");
             // This rate is applied as the ST tax to every item of every bill.
-            st = specificConfig.getDecimal("st");
+            salesTaxRate = specificConfig.getDecimal("st");
             // A missing key means receipts are printed on paper.
             disablePrintReceipts = specificConfig.ContainsKey("disablePrintReceipts") && specificConfig.getBool("disablePrintReceipts");
             // Each instance gets its own table, derived from its Id and passed through ToTableName
@@ -466,7 +466,7 @@ namespace FiscalCore.Integrations.MoySklad
                             posQuantity.ToString(),
                             posSum.ToString(),
                             fiscalModule.GetTaxRate(TaxType.VAT, posVat),
-                            fiscalModule.GetTaxRate(TaxType.ST, st),
+                            fiscalModule.GetTaxRate(TaxType.ST, salesTaxRate),
                             kind,
                             spec,
                             posMark,

@@ -102,14 +102,14 @@ namespace FiscalCore.RPC.Handlers
             // check if our registration mode
             if (request.IsProvided("activationCode") && !request.IsProvided("username"))
             {
-                var c = GetFiscalCore(false).BaseFiscalModule;
+                var fiscalModule = GetFiscalCore(false).BaseFiscalModule;
                 // If the current core's module is neither online nor blank, the first core in the
                 // service whose module is one of those kinds is used.
-                if (!(c is IOnlineFiscalModuleWrapper) && !(c is IBlankFiscalModuleWrapper))
+                if (!(fiscalModule is IOnlineFiscalModuleWrapper) && !(fiscalModule is IBlankFiscalModuleWrapper))
                 {
-                    c = mainFiscalService.GetCores().FirstOrDefault(c => c.BaseFiscalModule is IBlankFiscalModuleWrapper || c.BaseFiscalModule is IOnlineFiscalModuleWrapper).BaseFiscalModule;
+                    fiscalModule = mainFiscalService.GetCores().FirstOrDefault(c => c.BaseFiscalModule is IBlankFiscalModuleWrapper || c.BaseFiscalModule is IOnlineFiscalModuleWrapper).BaseFiscalModule;
                 }
-                c.RegisterInBackground(null, request.GetString("activationCode"));
+                fiscalModule.RegisterInBackground(null, request.GetString("activationCode"));
             }
             else
             {

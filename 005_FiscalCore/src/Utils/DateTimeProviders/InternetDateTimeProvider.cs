@@ -29,7 +29,7 @@ namespace FiscalCore.Utils.DateTimeProviders
         private NtpClient ntpClient;
         private int baseOffset;
         private string oldError;
-        private int? poolInterval;
+        private int? pollInterval;
         /// <summary>
         /// Starts at 1 because whoever triggers construction in GetInstance holds the first
         /// reference.
@@ -69,7 +69,7 @@ namespace FiscalCore.Utils.DateTimeProviders
                             // 2048, raised to 28800; at 0.5 s per iteration below, 28800
                             // iterations wait 4 hours.
                             var interval = Math.Max(
-                                Math.Min(poolInterval == null ? 8 * 60 * 60 : Math.Pow(2, poolInterval.Value) * 2,
+                                Math.Min(pollInterval == null ? 8 * 60 * 60 : Math.Pow(2, pollInterval.Value) * 2,
                                     24 * 60 * 60), 8 * 60 * 60);
 
                             // Ждём следующего раза
@@ -104,12 +104,12 @@ namespace FiscalCore.Utils.DateTimeProviders
                         // Runs after success too, so a successful sync is followed by the interval
                         // wait plus this one. 2400 × 0.5 s = 20 minutes; before any time is known,
                         // 10 × 0.5 s = 5 s.
-                        var waiteCount = 10 * 60 * 2;
+                        var waitCount = 10 * 60 * 2;
 
                         if (lLittleBit && baseTime == null)
-                            waiteCount = 10;
+                            waitCount = 10;
 
-                        for (var i = 0; i < waiteCount; i++)
+                        for (var i = 0; i < waitCount; i++)
                         {
                             Thread.Sleep(500);
 
@@ -134,7 +134,7 @@ namespace FiscalCore.Utils.DateTimeProviders
                 var clock = ntpClient.Query();
                 // Stored even when the response is not synchronized, so the next interval still
                 // uses it.
-                poolInterval = clock.Response.PollInterval;
+                pollInterval = clock.Response.PollInterval;
 
                 if (clock.Synchronized)
                 {

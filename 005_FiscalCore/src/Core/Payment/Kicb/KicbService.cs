@@ -52,10 +52,10 @@ namespace FiscalCore.Core.Payment.Kicb
                     {
                         var r = JObject.Parse(response.Content.ReadAsStringAsync().Result);
                         Log(ToLog(r));
-                        var rs = parseInt(getString(r, "rc"));
+                        var resultCode = parseInt(getString(r, "rc"));
                         // rc 0 and -11 are both accepted. Any other rc throws with rcText as the
                         // message.
-                        if (rs != 0 && rs != -11) throw new FiscalCoreException(FiscalErrorEnum.OTHER, getString(r, "rcText"));
+                        if (resultCode != 0 && resultCode != -11) throw new FiscalCoreException(FiscalErrorEnum.OTHER, getString(r, "rcText"));
                         return r;
                     }
                 }

@@ -96,7 +96,7 @@ namespace FiscalCore.Core.Payment.PosSoft
 
                 // The 8192-byte buffer is reused. Longer messages are assembled frame by frame in
                 // the MemoryStream until EndOfMessage.
-                ArraySegment<byte> recBuferSegment = new ArraySegment<byte>(new byte[8192]);
+                ArraySegment<byte> recBufferSegment = new ArraySegment<byte>(new byte[8192]);
                 WebSocketReceiveResult result = null;
 
                 // Each "wait" reply restarts the loop after 100 ms. Only disposal ends the waiting
@@ -107,8 +107,8 @@ namespace FiscalCore.Core.Payment.PosSoft
                     {
                         do
                         {
-                            result = webSocket.ReceiveAsync(recBuferSegment, CancellationToken.None).Result;
-                            ms.Write(recBuferSegment.Array, recBuferSegment.Offset, result.Count);
+                            result = webSocket.ReceiveAsync(recBufferSegment, CancellationToken.None).Result;
+                            ms.Write(recBufferSegment.Array, recBufferSegment.Offset, result.Count);
                         } while (result.EndOfMessage == false);
 
                         ms.Seek(0, SeekOrigin.Begin);

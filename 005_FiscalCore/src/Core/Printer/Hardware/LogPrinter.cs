@@ -37,7 +37,7 @@ namespace FiscalCore.Core.Printer.Hardware
 
 		public override void Initialize() { }
 
-		public override IPrinterRenderer CreateRenderer() => new StandardTextRenderer(gn);
+		public override IPrinterRenderer CreateRenderer() => new StandardTextRenderer(logger);
 
 		public override void BeginPrint()
 		{

@@ -1131,17 +1131,17 @@ namespace FiscalCore.Core.Cores.Esep
                             // always 0.
                             Helper.put(req, "paySum", totalSum);
                             Helper.put(req, "deliverySum", 0);
-                            string ot = "";
+                            string operationType = "";
 
                             // Check types outside 1 to 4 send an empty operationType.
                             switch ((byte)data.GetTLV(FnTag.CHECK_TYPE_1054).Value)
                             {
-                                case 1: ot = "INCOME"; break;
-                                case 2: ot = "INCOME_RETURN"; break;
-                                case 3: ot = "EXPENDITURE"; break;
-                                case 4: ot = "EXPENDITURE_RETURN"; break;
+                                case 1: operationType = "INCOME"; break;
+                                case 2: operationType = "INCOME_RETURN"; break;
+                                case 3: operationType = "EXPENDITURE"; break;
+                                case 4: operationType = "EXPENDITURE_RETURN"; break;
                             }
-                            Helper.put(req, "operationType", ot);
+                            Helper.put(req, "operationType", operationType);
 
                             if (data.HasField(FnTag.CORRECTION_PARAMETER_FD_NUMBER_1063))
                             {

@@ -538,19 +538,19 @@ namespace FiscalCore.Core.Cores.SmartCard
             // APDU layout is CLA 0x80, INS, P1, P2 and, only when data is given, an Lc byte plus
             // the data. Lc is one byte, so data over 255 bytes would be truncated in the length
             // byte.
-            byte[] cnd = new byte[4 + (data == null ? 0 : data.Length + 1)];
-            cnd[0] = 0x80;
-            cnd[1] = (byte)command;//INS
-            cnd[2] = (byte)p1; //P1
-            cnd[3] = (byte)p2; //P2
+            byte[] apdu = new byte[4 + (data == null ? 0 : data.Length + 1)];
+            apdu[0] = 0x80;
+            apdu[1] = (byte)command;//INS
+            apdu[2] = (byte)p1; //P1
+            apdu[3] = (byte)p2; //P2
 
             if (data != null)
             {
-                cnd[4] = (byte)data.Length;
-                Buffer.BlockCopy(data, 0, cnd, 5, data.Length);
+                apdu[4] = (byte)data.Length;
+                Buffer.BlockCopy(data, 0, apdu, 5, data.Length);
             }
 
-            byte[] result = card.SendPacket(cnd, false);
+            byte[] result = card.SendPacket(apdu, false);
             // The last two bytes of every reply are the status word; they are read big-endian,
             // so the checks against 0x9000 and the other codes depend on that byte order.
             byte[] sw = Helper.subArray(result, result.Length - 2, 2);
