@@ -102,7 +102,7 @@ namespace FiscalConfigurationApp.Controls
                 // Settings are read back only on status 0. Any other status keeps the previous
                 // atolConfig.
                 var status = driver.showProperties(0, MainForm.Instance.Handle);
-                if (status == 0)
+                if (status == Fptr.LIBFPTR_OK)
                 {
                     atolConfig = driver.getSettings();
                 }

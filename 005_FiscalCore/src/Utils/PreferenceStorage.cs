@@ -456,8 +456,7 @@ namespace FiscalCore.Utils
         {
             lock (prefLock)
             {
-                PreferenceStorage storage = new PreferenceStorage();
-                return storage;
+                return new PreferenceStorage();
             }
         }
 

@@ -19,7 +19,7 @@ namespace FiscalCore.Core.DTO
         /// True once an open shift has lasted one day minus one second. For example, a shift opened
         /// at 10:00:00 counts as expired after 09:59:59 the next day.
         /// </summary>
-        public bool ShiftExpired => ShiftOpened && ShiftOpenedDate.AddDays(1).AddSeconds(-1) < FiscalModule.FiscalCore.Now;
+        public bool ShiftExpired => ShiftOpened && ShiftOpenedDate.AddDays(global::Commons.Const.SHIFT_EXPIRATION_DAYS).AddSeconds(-1) < FiscalModule.FiscalCore.Now;
 
         public DateTime ExpirationDate { get; }
 

@@ -113,8 +113,7 @@ public class SmartCardFacade : IDisposable
                 readers.Add(Helper.getString(reader, "name"));
         }
         
-        string[] result = readers.ToArray();
-        return result;
+        return readers.ToArray();
     }
 
     /// <summary>

@@ -484,9 +484,7 @@ namespace FiscalCore.Core.Payment {
                 });
             }
 
-            var sendMessage = messages.ToString();
-
-            return sendMessage;
+            return messages.ToString();
         }
 
         /// <summary>

@@ -605,7 +605,7 @@ namespace FiscalCore.Core.Printer
                             break;
 
                         case 1: // Center
-                            graphics.DrawImage(logo, (int)printWidth/2 - fSize.Width/2, cY, fSize.Width, fSize.Height);
+                            graphics.DrawImage(logo, printWidth / 2 - fSize.Width/2, cY, fSize.Width, fSize.Height);
                             break;
 
                         case 2: // Right
@@ -632,7 +632,7 @@ namespace FiscalCore.Core.Printer
                                 break;
 
                             case 1: // Center
-                                graphics.DrawImage(bitmap, (int)printWidth / 2 - fSize1.Width / 2, cY, fSize1.Width, fSize1.Height);
+                                graphics.DrawImage(bitmap, printWidth / 2 - fSize1.Width / 2, cY, fSize1.Width, fSize1.Height);
                                 break;
 
                             case 2: // Right

@@ -406,7 +406,7 @@ namespace FiscalCore.Integrations.Belvaza
                     // Forwards the inner type and data to the named integration. An unknown id
                     // becomes a configuration error.
                     if (integration != null)
-                        return integration.ProcessMessage(data.getString("type"), (JObject)data.getObject("data", true));
+                        return integration.ProcessMessage(data.getString("type"), data.getObject("data", true));
                     throw new FiscalCoreException(FiscalErrorEnum.CONFIGURATION_ERROR, "Интеграция с id " + integrationId + " не найдена");
                 }
             }

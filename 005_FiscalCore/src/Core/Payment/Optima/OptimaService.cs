@@ -213,7 +213,7 @@ public class OptimaService : BasePaymentService
         JObject response = RefundInternal(prevStep, amount);
 
         // The sent amount sums TotalMoney, while the recorded amount sums Total cast to long.
-        ProcessResponse(response, (BigInteger)payItems.Sum(t => (long)t.Total), out string receipt);
+        ProcessResponse(response, payItems.Sum(t => (long)t.Total), out string receipt);
 
         AddPrintReceiptData(payItems, receipt);
         return true;
@@ -241,8 +241,7 @@ public class OptimaService : BasePaymentService
         if (!string.IsNullOrEmpty(transaction.TransactionNumber))
             data["transactionId"] = transaction.TransactionNumber;
 
-        JObject result = ExecuteRequest("refund", data);
-        return result;
+        return ExecuteRequest("refund", data);
     }
 
     protected override bool FinishPaymentInternal(ulong docId, List<PayItem> payItems)

@@ -178,7 +178,7 @@ namespace FiscalCore.Core.Payment.PayMob
         protected override bool ExecuteRefundInternal(string sourceFmNumber, ulong sourceFdNumber,
             List<BillItem> billItems, List<PayItem> payItems)
         {
-            BigInteger amount = (BigInteger)payItems.Sum(t => (long)t.Total);
+            BigInteger amount = payItems.Sum(t => (long)t.Total);
 
             var json = new JObject()
             {

@@ -292,7 +292,7 @@ namespace FiscalCore.Core.Payment.PosSoft
             List<BillItem> billItems, List<PayItem> payItems)
         {
             decimal amount = payItems.Sum(x => x.TotalMoney);
-            BigInteger amountInt = (BigInteger)payItems.Sum(x => (long)x.Total);
+            BigInteger amountInt = payItems.Sum(x => (long)x.Total);
 
             if (!sourceFmNumber.Equals(fiscalModule.FiscalMemoryNumber))
                 throw new FiscalCoreException(FiscalErrorEnum.ERR_PAYMENT,

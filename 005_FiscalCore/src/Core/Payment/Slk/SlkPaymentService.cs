@@ -137,7 +137,7 @@ namespace FiscalCore.Core.Payment.Slk {
             var status = "PENDING";
 
             var request = new JObject {
-                ["transactionId"] = ((object)invoice.SourceData["invoiceId"]).ToString(),
+                ["transactionId"] = invoice.SourceData["invoiceId"].ToString(),
                 ["LS"] = accountId,
                 ["bank"] = bank
             };
@@ -162,7 +162,7 @@ namespace FiscalCore.Core.Payment.Slk {
                     if (!invoice.Amount.Equals(amount)) throw new FiscalCoreException(FiscalErrorEnum.PAYMENT_ERROR, "Сумма оплаты " + decimalToMoneyString(amount) + " не совпадает с суммой счёта " + decimalToMoneyString(invoice.Amount));
                 }
                 payments = new List<PaymentTransaction> {
-                    new PaymentTransaction(invoice, ((object)invoice.SourceData["invoiceId"]).ToString(), Type, Id, fiscalModule.FiscalCore.NowUnsafe, invoice.Amount) {
+                    new PaymentTransaction(invoice, invoice.SourceData["invoiceId"].ToString(), Type, Id, fiscalModule.FiscalCore.NowUnsafe, invoice.Amount) {
                         Receipt = $"ID {Title}\t{invoice.SourceData["invoiceId"]}",
                     }
                 };

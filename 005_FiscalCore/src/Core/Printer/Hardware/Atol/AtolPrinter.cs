@@ -111,7 +111,7 @@ namespace FiscalCore.Core.Printer.Hardware.Atol
         /// </summary>
         private void CheckError(int status)
         {
-            if (status != 0)
+            if (status != Fptr.LIBFPTR_OK)
             {
                 string error = printer.errorDescription();
                 if (!string.IsNullOrEmpty(error))

@@ -143,8 +143,7 @@ namespace FiscalCore.Core.Printer.Hardware.ShtrikhM
             // "graphic" in any case selects bitmap rendering; any other mode selects text.
             if (mode.ToLower().Equals("graphic"))
             {
-                StandardGraphicRenderer renderer = new StandardGraphicRenderer(logger, config);
-                return renderer;
+                return new StandardGraphicRenderer(logger, config);
             }
             else
             {

@@ -632,9 +632,7 @@ public static class TemplateProcessor
                 });
         }
 
-        PrintTemplateDTO[] resp = data.ToArray();
-
-        return resp;
+        return data.ToArray();
     }
 
     public static PrintTemplateDTO GetTemplate(string categoryId, string templateId, string? fallbackId)
