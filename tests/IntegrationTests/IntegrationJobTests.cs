@@ -1,3 +1,4 @@
+using FiscalCore.Core.Reports;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static IntegrationTests.IntegrationService;
@@ -65,19 +66,25 @@ namespace IntegrationTests
             Assert.Equal((18000, 18000), ((int)document.Amount, (int)document.CashAmount));
         }
 
+        /// <summary>Returns one item of the sale for 90.00 cash; the return's fiscal document.</summary>
+        private HistoricalDocument ReturnOneItem(string sale)
+        {
+            JObject refund = Demand("return-" + Guid.NewGuid());
+            refund["demand"] = new JObject { ["meta"] = new JObject { ["id"] = sale } };
+            refund["positions"][0]["quantity"] = 1;
+            refund["payments"]["cashSum"] = 9000;
+            JObject reply = service.MoySkladOk("retailsalesreturn", refund);
+            return service.Module.ReportsDbHandler.GetDocumentByDocId(ulong.Parse((string)reply["fiscalDocNumber"]));
+        }
+
         [Fact]
         public void MoySklad_return_is_fiscalised_against_the_sale_it_names()
         {
             service.Shift(true);
             string sale = "sale-" + Guid.NewGuid();
             JObject saleReply = service.MoySkladOk("retaildemand", Demand(sale));
-            JObject refund = Demand("return-" + Guid.NewGuid());
-            refund["demand"] = new JObject { ["meta"] = new JObject { ["id"] = sale } };
-            refund["positions"][0]["quantity"] = 1;
-            refund["payments"]["cashSum"] = 9000;
 
-            JObject reply = service.MoySkladOk("retailsalesreturn", refund);
-            var document = service.Module.ReportsDbHandler.GetDocumentByDocId(ulong.Parse((string)reply["fiscalDocNumber"]));
+            var document = ReturnOneItem(sale);
             Assert.Equal(9000, (int)document.Amount);
             Assert.Equal(((string)saleReply["fnNumber"], (string)saleReply["fiscalDocNumber"]), ((string)document.Bill["sourceFMNumber"], (string)document.Bill["sourceFDNumber"]));
         }
@@ -91,13 +98,8 @@ namespace IntegrationTests
             JObject edited = Demand(sale);
             edited["moment"] = "2026-12-14 10:05:00";
             JObject second = service.MoySkladOk("retaildemand", edited);
-            JObject refund = Demand("return-" + Guid.NewGuid());
-            refund["demand"] = new JObject { ["meta"] = new JObject { ["id"] = sale } };
-            refund["positions"][0]["quantity"] = 1;
-            refund["payments"]["cashSum"] = 9000;
 
-            JObject reply = service.MoySkladOk("retailsalesreturn", refund);
-            var document = service.Module.ReportsDbHandler.GetDocumentByDocId(ulong.Parse((string)reply["fiscalDocNumber"]));
+            var document = ReturnOneItem(sale);
             Assert.Equal((string)second["fiscalDocNumber"], (string)document.Bill["sourceFDNumber"]);
         }
 
