@@ -443,15 +443,7 @@ namespace FiscalCore.Integrations.Belvaza
             if (webSocket == null || webSocket.State != WebSocketState.Open)
                 throw new Exception("WebSocket client is not connected");
             
-            var bytes = Encoding.UTF8.GetBytes(data.ToString(Newtonsoft.Json.Formatting.None));
-            lock (sendLock)
-            {
-                for (int i = 0; i < bytes.Length; i += 1024)
-                {
-                    var buffer = new ArraySegment<byte>(bytes, i, Math.Min(1024, bytes.Length - i));
-                    webSocket.SendAsync(buffer, WebSocketMessageType.Text, (i + buffer.Count) >= bytes.Length, cancellationToken.Token).Wait(cancellationToken.Token);
-                }
-            }
+            Send(webSocket, data);
         }
 
         #endregion
