@@ -236,7 +236,7 @@ namespace FiscalCore.Core.Payment.PayMob_Web
 
                 // Each GetStatus call sleeps 500 ms first, so the terminal is polled at most twice
                 // a second.
-                while (!isDisposed && (status.Equals("WAIT") || status.Equals("000")))
+                while (!isDisposed && InProgress(status))
                 {
                     status = GetStatus(transactionId, printPaymentReceipts, out response);
                     CheckAbort();
@@ -255,7 +255,7 @@ namespace FiscalCore.Core.Payment.PayMob_Web
                 }
                 // WAIT or 000 survives the loop only when disposing. The cache is then kept, so the
                 // next attempt resumes the operation.
-                if (!status.Equals("WAIT") && !status.Equals("000"))
+                if (!InProgress(status))
                 {
                     SetCachedTransactionId(cacheId, null);
                 }
@@ -436,7 +436,7 @@ namespace FiscalCore.Core.Payment.PayMob_Web
             {
                 // Only the polling is covered by this catch. If the initial request fails,
                 // canceloperation is not sent.
-                while (!isDisposed && (status.Equals("WAIT") || status.Equals("000")))
+                while (!isDisposed && InProgress(status))
                 {
                     status = GetStatus(transactionId, printRefundReceipts, out response);
                     CheckAbort();
@@ -458,7 +458,7 @@ namespace FiscalCore.Core.Payment.PayMob_Web
             }
             else
             {
-                if (!status.Equals("WAIT") && !status.Equals("000"))
+                if (!InProgress(status))
                 {
                     SetCachedTransactionId(refundId, null);
                 }
@@ -468,6 +468,9 @@ namespace FiscalCore.Core.Payment.PayMob_Web
                     "Платёжное ядро останавливается" : $"{Title} вернул статус {message}");
             }
         }
+
+        /// <summary>WAIT and 000 are the statuses of an operation the terminal is still running.</summary>
+        private static bool InProgress(string status) => status.Equals("WAIT") || status.Equals("000");
 
         /// <summary>
         /// Never throws. The status comes back upper-cased, and a response without a status counts

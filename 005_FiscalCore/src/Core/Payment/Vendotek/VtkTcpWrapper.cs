@@ -204,7 +204,7 @@ namespace FiscalCore.Core.Payment.Vendotek {
         /// </summary>
         readonly object networkLock = new object();
         readonly object requestLock = new object();
-        TcpClient client = new TcpClient();
+        TcpClient client = NewClient();
         readonly string host;
         readonly int port;
         /// <summary>
@@ -233,8 +233,6 @@ namespace FiscalCore.Core.Payment.Vendotek {
             this.logger = logger;
             this.host = host;
             this.port = port;
-            client.SendTimeout = 5000;
-            client.ReceiveTimeout = 10000;
             var thread = new Thread(NetworkThread);
             thread.Name = "VTK Control thread at " + host;
             thread.Start();
@@ -302,7 +300,7 @@ namespace FiscalCore.Core.Payment.Vendotek {
                     }
                     client.Dispose();
                     Wait(5000);
-                    client = new TcpClient { SendTimeout = 5000, ReceiveTimeout = 10000 };
+                    client = NewClient();
                 }
             }
             Abort();
@@ -328,6 +326,8 @@ namespace FiscalCore.Core.Payment.Vendotek {
 
             }
         }
+
+        private static TcpClient NewClient() => new TcpClient { SendTimeout = 5000, ReceiveTimeout = 10000 };
 
         private void Wait(int timeout) {
             while (!isDisposed && timeout > 0) {
