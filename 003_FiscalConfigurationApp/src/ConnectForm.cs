@@ -48,6 +48,9 @@ namespace FiscalConfigurationApp
             var prefix = "FiscalCore_";
             mdns.ServiceInstanceDiscovered += (s, e) =>
             {
+                // Other HTTP services on the network answer the same query; only cores are listed.
+                if (!e.ServiceInstanceName.Labels[0].StartsWith(prefix))
+                    return;
                 // "address:port" from the A and SRV records (their text layout varies with the TTL).
                 string url = e.Message.AdditionalRecords.OfType<ARecord>().First().Address + ":" +
                        e.Message.AdditionalRecords.OfType<SRVRecord>().First().Port;

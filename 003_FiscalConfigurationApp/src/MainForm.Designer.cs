@@ -382,7 +382,6 @@ public partial class MainForm
         // 
         cmbOFDServer.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
         cmbOFDServer.FormattingEnabled = true;
-        cmbOFDServer.Items.AddRange(new object[] { "pool.ntp.org", "time.nist.gov", "time.google.com", "time.windows.com" });
         cmbOFDServer.Location = new System.Drawing.Point(88, 182);
         cmbOFDServer.Name = "cmbOFDServer";
         cmbOFDServer.Size = new System.Drawing.Size(110, 23);

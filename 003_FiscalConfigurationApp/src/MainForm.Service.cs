@@ -157,8 +157,8 @@ public partial class MainForm
 	}
 
 	/// <summary>
-	/// Lists the service's network profiles in the OFD server box. Without profiles the box keeps
-	/// what it has and its text is sent as the OFD address.
+	/// Lists the service's network profiles in the OFD server box. Without profiles the box stays
+	/// empty and the set button does nothing.
 	/// </summary>
 	private async Task LoadNetworkProfiles()
 	{

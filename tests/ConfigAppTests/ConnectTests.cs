@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Commons.Utils;
 using FiscalConfigurationApp;
+using Makaretu.Dns;
 using Xunit;
 
 namespace ConfigAppTests
@@ -42,6 +43,19 @@ namespace ConfigAppTests
             app.WaitUi(() => cmbUrl.Items.OfType<KeyValuePair<string, string>>().Select(t => t.Key).OrderBy(t => t)
                 .SequenceEqual(new[] { "127.0.0.1:4445", "127.0.0.1:4447", "127.0.0.1:4449" }), "the service's engines by mDNS");
             app.Set(form, "cmbUrl", "SelectedValue", "127.0.0.1:4449");
+
+            // Other HTTP services answer the same query, with names shorter or longer than a core's prefix.
+            var discovered = (MulticastDelegate)App.Member(App.Member(form, "mdns"), "ServiceInstanceDiscovered");
+            foreach (string name in new[] { "Printer", "LabelPrinter_Office" })
+            {
+                var answer = new Makaretu.Dns.Message();
+                answer.AdditionalRecords.Add(new ARecord { Name = name + ".local", Address = System.Net.IPAddress.Loopback });
+                answer.AdditionalRecords.Add(new SRVRecord { Name = name + "._http._tcp.local", Target = name + ".local", Port = 8080 });
+                discovered.DynamicInvoke(null, new ServiceInstanceDiscoveryEventArgs { ServiceInstanceName = new DomainName(name + "._http._tcp.local"), Message = answer });
+            }
+            app.Ui(() => { });
+            Assert.Equal(3, app.Ui(() => cmbUrl.Items.Count));
+            Assert.DoesNotContain(app.Boxes, b => b.StartsWith("exception"));
 
             app.Fire(form, "btnConnect_Click", true);
             app.WaitUi(() => form.DialogResult == DialogResult.OK, "the connection");

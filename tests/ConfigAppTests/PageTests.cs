@@ -46,6 +46,27 @@ namespace ConfigAppTests
             app.WaitUi(() => status.Text.StartsWith("Лицензия недействительна") && status.Text.Contains("Сервер лицензий: "), "the licence status");
         }
 
+        /// <summary>Without the service's network profiles (its file is missing) the OFD server box offers nothing to set.</summary>
+        [Fact]
+        public void OfdServerBoxOffersOnlyTheServicesProfiles()
+        {
+            string profiles = Path.Combine(app.Base, "tools", "networkProfiles.KG.json");
+            File.Move(profiles, profiles + ".off");
+            var form = app.Show(() => new MainForm("BLANK", "linux", string.Empty), false);
+            try
+            {
+                app.Call(form, "LoadNetworkProfiles");
+                var servers = app.Get<ComboBox>(form, "cmbOFDServer");
+                Assert.Empty(app.Ui(() => servers.Items.Cast<object>().ToArray()));
+            }
+            finally
+            {
+                File.Move(profiles + ".off", profiles);
+                app.Ui(() => form.Dispose());
+                typeof(MainForm).GetProperty("Instance").SetValue(null, main);
+            }
+        }
+
         [Fact]
         public void RestartButtonRestartsTheService()
         {
