@@ -212,5 +212,64 @@ namespace PaymentTests
                 Assert.False(s.StandInSaid("[kicb] reversal", mark));
             });
         }
+
+        /// <summary>
+        /// At a shift close the PosSoft terminal stops answering (its payment timeout is 2 s) and
+        /// the MBank terminal is out of reach, after a sale and a refund each tried there: the
+        /// shift still closes, and both terminals settle at the next close.
+        /// </summary>
+        [Fact]
+        public void SettlementMissedAtShiftCloseIsMadeAtTheNext()
+        {
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using var mute = new HttpListener();
+            mute.Prefixes.Add($"http://{PaymentService.Loopback}:{port}/");
+            mute.Start();
+            var sockets = new List<System.Net.WebSockets.WebSocket>();
+            _ = Task.Run(async () =>
+            {
+                while (mute.IsListening)
+                    try { sockets.Add((await (await mute.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket); }
+                    catch (Exception) { return; }
+            });
+            var systems = (JArray)s.Systems.DeepClone();
+            foreach (JObject system in systems)
+            {
+                if ((string)system["id"] == "possoft")
+                    (system["config"]["port"], system["paymentTimeoutInSeconds"]) = (port, 2);
+                if ((string)system["id"] == "mkassa")
+                    system["config"]["url"] = $"http://{PaymentService.Loopback}:1/api/";
+            }
+            var cash = new JObject
+            {
+                ["recType"] = 1, ["goods"] = new JArray(new JObject { ["itemName"] = "Хлеб", ["price"] = "10", ["count"] = "1" }),
+                ["payItems"] = new JArray(new JObject { ["payType"] = 0, ["total"] = "10" }),
+            };
+            s.Licensed(() =>
+            {
+                JToken transaction = s.Sell("МБанк карта", "30.00")["transactions"][0];
+                s.Ok("shifts/closeDay");
+                s.Ok("config/setPaymentSystems", new JObject { ["paymentSystems"] = systems });
+                try
+                {
+                    s.Ok("bills/openAndCloseRec", cash);
+                    Assert.Contains("не отвечает", s.Declined("PosSoft", "30.00"));
+                    Assert.Equal("Failed", (string)s.Ok("payments/executeRefund", new JObject { ["transaction"] = transaction, ["amount"] = 5.00m })["result"]["status"]);
+                    s.Ok("shifts/closeDay");
+                }
+                finally
+                {
+                    s.Ok("config/setPaymentSystems", new JObject { ["paymentSystems"] = s.Systems });
+                }
+                s.Ok("bills/openAndCloseRec", cash);
+                int mark = s.Mark;
+                s.Ok("shifts/closeDay");
+                Assert.True(s.StandInSaid("[possoft] shift", mark), "PosSoft did not settle");
+                Assert.True(s.StandInSaid("[mkassa] shift", mark), "MBank did not settle");
+            });
+        }
     }
 }

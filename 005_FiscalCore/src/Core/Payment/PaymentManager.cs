@@ -470,16 +470,14 @@ namespace FiscalCore.Core.Payment {
                         var message = service.CloseShift()?.Trim('\n');
                         if (!string.IsNullOrEmpty(message))
                             lock (messages) messages.AppendLine($"Данные {service.Id}\n{message}");
-
+                        // Cleared only when the shift closed, so a failed close is tried again at
+                        // the next one.
+                        service.SetHadOperations(false);
                     }
                     catch (Exception e) {
                         // One service failing does not stop the others. Its error text becomes
                         // part of the returned messages.
                         lock (messages) messages.AppendLine($"{service.Id}: {e.Message}");
-                    }
-                    finally {
-                        // Clears the operations flag even when closing the shift failed.
-                        service.SetHadOperations(false);
                     }
                 });
             }

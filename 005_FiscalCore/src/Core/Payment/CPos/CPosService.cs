@@ -28,8 +28,9 @@ namespace FiscalCore.Core.Payment.CPos
 
         public CPosService(BaseFiscalModuleWrapper fiscalModule, JObject serviceConfig, JObject specificConfig) : base(fiscalModule, serviceConfig, specificConfig, true)
         {
-            // Without a specific config no dbHandler is created and usePayouts stays false, so
-            // withdrawals are refused.
+            this.dbHandler = new CPosDbHandler(fiscalModule);
+
+            // Without a specific config usePayouts stays false, so withdrawals are refused.
             if (specificConfig == null)
             {
                 return;
@@ -39,8 +40,6 @@ namespace FiscalCore.Core.Payment.CPos
             // with or without a trailing backslash ends up the same.
             this.customConfigFolder = specificConfig.ContainsKey("customConfigFolder") ? Helper.getString(specificConfig, "customConfigFolder").TrimEnd('\\') + "\\" : null;
             this.usePayouts = Helper.getBool(specificConfig, "usePayouts");
-
-            this.dbHandler = new CPosDbHandler(fiscalModule);
         }
 
         protected override string DefaultTitle => "CPos";

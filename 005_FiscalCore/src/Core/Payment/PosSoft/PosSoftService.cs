@@ -53,8 +53,7 @@ namespace FiscalCore.Core.Payment.PosSoft
             serviceAddress = new Uri("ws://" + specificConfig.getString("host") + ":" +
                                      specificConfig.getString("port"));
 
-            // The WebSocket calls below use CancellationToken.None, so this timeout applies only
-            // to the base class's HTTP client.
+            // The WebSocket replies are awaited for the same time, each message afresh.
             httpClient.Timeout = TimeSpan.FromSeconds(paymentTimeoutInSeconds);
 
             dbHandler = new PosSoftDbHandler(fiscalModule);
@@ -99,15 +98,16 @@ namespace FiscalCore.Core.Payment.PosSoft
                 ArraySegment<byte> recBufferSegment = new ArraySegment<byte>(new byte[8192]);
                 WebSocketReceiveResult result = null;
 
-                // Each "wait" reply restarts the loop after 100 ms. Only disposal ends the waiting
-                // from outside.
+                // Each "wait" reply restarts the loop after 100 ms. Disposal, or no message within
+                // the payment timeout, ends the waiting.
                 while (!isDisposed)
                 {
                     using (var ms = new MemoryStream())
+                    using (var receiveTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(paymentTimeoutInSeconds)))
                     {
                         do
                         {
-                            result = webSocket.ReceiveAsync(recBufferSegment, CancellationToken.None).Result;
+                            result = webSocket.ReceiveAsync(recBufferSegment, receiveTimeout.Token).Result;
                             ms.Write(recBufferSegment.Array, recBufferSegment.Offset, result.Count);
                         } while (result.EndOfMessage == false);
 
@@ -438,8 +438,10 @@ namespace FiscalCore.Core.Payment.PosSoft
                 ["operation"] = "settlement",
                 ["CRN"] = dbHandler.GetNextTransactionId()
             };
-            // Passing false clears the flag before the settlement request is sent.
-            ExecuteRequest(request, false);
+            // The flag is cleared only after the settlement succeeds, so a failed one is retried at
+            // the next shift close.
+            ExecuteRequest(request, true);
+            SetLastOperations(false);
 
             return null;
         }  

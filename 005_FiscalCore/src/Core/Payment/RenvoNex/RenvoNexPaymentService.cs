@@ -147,7 +147,7 @@ namespace FiscalCore.Core.Payment.RenvoNex
             }
             // On exit, response is the last reply that parsed, which may be the initial one.
             fiscalModule.Logger.Log(logTag, response?.ToString(Formatting.None));
-            if (status == PaymentOperationStatus.FAILED)
+            if (status != PaymentOperationStatus.SUCCESS)
             {
                 var reason = response.getString("reason");
                 throw new FiscalCoreException(
@@ -245,7 +245,7 @@ namespace FiscalCore.Core.Payment.RenvoNex
                 Thread.Sleep(500);
             }
             fiscalModule.Logger.Log(logTag, response?.ToString(Formatting.None));
-            if (status == PaymentOperationStatus.FAILED)
+            if (status != PaymentOperationStatus.SUCCESS)
             {
                 var reason = response.getString("reason");
                 throw new FiscalCoreException(
