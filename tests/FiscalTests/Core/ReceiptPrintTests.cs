@@ -1,8 +1,11 @@
+using Commons.Utils.Graphics;
 using FiscalCore.Core.DTO;
+using FiscalCore.Core.Printer.Templates.Blocks;
 using FiscalCore.Core.Printer.Templates.Xml;
 using Newtonsoft.Json.Linq;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
+using System.Xml.Linq;
 using Xunit;
 
 namespace FiscalTests.Core
@@ -103,6 +106,25 @@ namespace FiscalTests.Core
         public void ConditionReadsOnPastAParenthesisedGroup()
         {
             Assert.False(TemplateProcessor.Evaluate("1 & (0 | 0)", new Dictionary<string, object>(), null));
+        }
+
+        [Fact]
+        public void ItemsInTwoColumnsFillEveryRowWithTwoCells()
+        {
+            var items = new ItemsPrintItem();
+            items.Parse(XElement.Parse("<items source=\"[list]\" columns=\"2\"><left>[item]</left></items>"), null);
+            var rows = items.ProcessRows(new Dictionary<string, object?> { ["list"] = new object[] { "a", "b", "c", "d" } }, null!)!;
+            Assert.Equal(new[] { "a|b", "c|d" }, rows.Select(r => string.Join("|", r.Children.Select(c => c.Text))));
+        }
+
+        /// <summary>A template's image block, queued for printing, keeps its image through the saved JSON.</summary>
+        [Fact]
+        public void ImageBlockKeepsItsImageInJson()
+        {
+            var row = new PrintRow();
+            var block = new PrintBlock(row, new BitmapWrapper(24, 8), 1).Clone(row);
+            var saved = PrintBlock.FromJson(row, block.ToJson());
+            Assert.Equal((24, 8), (saved.Bitmap!.Width, saved.Bitmap.Height));
         }
     }
 }

@@ -102,7 +102,7 @@ namespace Commons.Utils.Graphics
         }
         /// <summary>
         /// Pixels are read row-major with rectangle.Width per row, and each row is written starting
-        /// at column 0, so rectangle.X is not used.
+        /// at column rectangle.X.
         /// </summary>
         public void SetPixels(ColorWrapper[] pixels, Rectangle rectangle)
         {
@@ -115,7 +115,7 @@ namespace Commons.Utils.Graphics
                     {
                         // The index uses the row relative to Top, so the array holds Width times
                         // Height pixels.
-                        pixelSpan[x] = (Rgba32)pixels[x + ((yy - rectangle.Top) * rectangle.Width)].Color;
+                        pixelSpan[rectangle.X + x] = (Rgba32)pixels[x + ((yy - rectangle.Top) * rectangle.Width)].Color;
                     }
                 }
             });

@@ -258,7 +258,7 @@ public class PrintBlock
 
         if (bitmap != null)
         {
-            jObject["bitmap"] = Helper.base64BitmapAddMediaType(sourceBitmap);
+            jObject["bitmap"] = Helper.base64BitmapAddMediaType(sourceBitmap ?? bitmap.bitmapToBase64());
         }
 
         if (!string.IsNullOrEmpty(qr))

@@ -67,14 +67,13 @@ public class ItemsPrintItem : LogicPrintBlock
                     }
 
                     row.Children.Add(c);
+                    i++;
                     if (i >= Columns)
                     {
                         i = 0;
                         resultRows.Add(row);
                         row = parent.CloneWithoutChildren();
                     }
-
-                    i++;
                 });
                 if (row.Children.Any())
                 {
