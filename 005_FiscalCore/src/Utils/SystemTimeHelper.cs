@@ -59,13 +59,13 @@ namespace FiscalCore.Utils
 
                     if (dateTime > t1)
                     {
+                        // A nested call made while the expired shift is being processed skips
+                        // the check, and leaves the flag to the outer call.
+                        if (processingExpiredShift)
+                            return;
+
                         try
                         {
-                            // A nested call made while the expired shift is being processed skips
-                            // the check.
-                            if (processingExpiredShift)
-                                return;
-
                             processingExpiredShift = true;
                             // If the module cannot process the expired shift, the request fails
                             // with TIMEOUT.
