@@ -24,7 +24,7 @@ namespace FiscalCore.Utils.Backup
     {
         private const string BACKUP_SERVER = "https://backup.example/backup/";
         private const string BACKUP_USERNAME = "backup@backup.example";
-        private const string BACKUP_PASSWORD = "<BACKUP_PASSWORD>";
+        private static string BackupPassword => PreferenceStorage.GlobalPreference.GetString("backupPassword", null);
         private static string BackupServer => PreferenceStorage.GlobalPreference.GetString("backupServer", BACKUP_SERVER);
 
         /// <summary>
@@ -196,7 +196,7 @@ namespace FiscalCore.Utils.Backup
                         ["data"] = bigData
                     };
 
-                    var lNeedRaw = BACKUP_USERNAME + ":" + BACKUP_PASSWORD;
+                    var lNeedRaw = BACKUP_USERNAME + ":" + BackupPassword;
                     var lBase64 = Convert.ToBase64String(Encoding.ASCII.GetBytes(lNeedRaw));
                     request.Headers.Add("Authorization", "Basic " + lBase64);
                     request.Content = new ByteArrayContent(Helper.Compress(Encoding.UTF8.GetBytes(jObj.ToString(Formatting.None))));
