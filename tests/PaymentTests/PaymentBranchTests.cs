@@ -221,10 +221,7 @@ namespace PaymentTests
         [Fact]
         public void SettlementMissedAtShiftCloseIsMadeAtTheNext()
         {
-            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = PaymentService.FreeRange(1);
             using var mute = new HttpListener();
             mute.Prefixes.Add($"http://{PaymentService.Loopback}:{port}/");
             mute.Start();
