@@ -11,7 +11,7 @@
 //
 // Uploads are kept under <data> (default ./data): <data>/backup, <data>/receipts, <data>/sent.
 // The service reaches them through settings that point here (the code's constants stay the defaults):
-//   backup     global preference (data/settings/settings.json) "backupServer": "http://127.0.0.1:<port>/backup/", "backupPassword": "<password>"
+//   backup     global preference (data/settings/settings.json) "backupServer": "http://127.0.0.1:<port>/backup/", "backupPassword": "<password>" (no default)
 //   receipts   module or engine preference "receiptUploadServer": "http://127.0.0.1:<port>/BackSLK/hs/Sales/Put/{TIN}/{FmNumber}/{RegNumber}"
 //              (with "receiptUploadEnabled": true), "internalReceiptUploadServer": "http://127.0.0.1:<port>/v1/receipts"
 //   sender     engine preference (data/settings/FiscalCorePreferences_<Mode>/settings.json) "senderServer": "http://127.0.0.1:<port>"
